@@ -1,0 +1,5 @@
+namespace v2rayN.Desktop.Views.Cyviro;
+
+public static partial class PlugDraw
+{
+}
