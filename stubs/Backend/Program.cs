@@ -4,7 +4,12 @@
 using Stubs.Backend;
 
 var builder = WebApplication.CreateBuilder(args);
-var state = new BackendState();
+// https://127.0.0.1:18443 unless --urls or ASPNETCORE_URLS names another address.
+var urls = builder.Configuration["urls"] ?? BackendState.DefaultUrl;
+builder.WebHost.UseUrls(urls);
+builder.WebHost.ConfigureKestrel(k => k.ConfigureHttpsDefaults(h => h.ServerCertificate = BackendState.LoadCertificate()));
+var state = new BackendState { Port = new Uri(urls.Split(';')[0].Replace("*", "localhost")).Port };
+if (int.TryParse(builder.Configuration["note_version"], out var noteVersion)) state.NoteVersion = noteVersion;
 builder.Services.AddSingleton(state);
 var app = builder.Build();
 
