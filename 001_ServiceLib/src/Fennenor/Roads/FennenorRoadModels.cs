@@ -159,7 +159,7 @@ public sealed class FennenorRoadAttempt : IDisposable
     /// </summary>
     internal FennenorRoadAttempt(FennenorRoadAttemptOrigin info, HttpResponseMessage? response, int? headerStatus,
         Exception? error, bool headersSent, bool callerCancelled, bool deadlineFired, FennenorRoadTrust trust,
-        string? refusal, FennenorRoadTrust refusalTrust)
+        string? refusal = null, FennenorRoadTrust refusalTrust = FennenorRoadTrust.None)
     {
         Road = info.Road;
         Channel = info.Channel;

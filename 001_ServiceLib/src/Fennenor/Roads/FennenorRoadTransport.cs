@@ -519,7 +519,7 @@ public sealed class FennenorRoadTransport : IDisposable
         var rules = new FennenorIdentityRules(_options.PinnedRoots, book.NameRoots, strict);
         // The note channel is judged as note-only.
         var verdict = FennenorRoadIdentity.Decide(road.Kind, road.Pins, facts, rules,
-            noteOnly: channel == FennenorRoadChannel.Note);
+            noteLadder: channel == FennenorRoadChannel.Note);
         if (!verdict.Accepted)
         {
             trust.Refuse(verdict.Refusal!, verdict.Trust);
