@@ -1,0 +1,6 @@
+namespace ServiceLib.Enums;
+
+public enum EInboundProtocol
+{
+    socks = 0,
+}

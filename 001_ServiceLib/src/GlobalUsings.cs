@@ -1,0 +1,12 @@
+global using System.Text.Json;
+global using System.Text.Json.Nodes;
+global using ServiceLib.Common;
+global using ServiceLib.Enums;
+global using ServiceLib.Events;
+global using ServiceLib.Handler;
+global using ServiceLib.Manager;
+global using ServiceLib.Models.Configs;
+global using ServiceLib.Models.CoreConfigs;
+global using ServiceLib.Models.Dto;
+global using ServiceLib.Models.Entities;
+global using ServiceLib.Resx;
