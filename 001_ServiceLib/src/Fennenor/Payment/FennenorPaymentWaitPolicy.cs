@@ -99,3 +99,18 @@ public static class FennenorPaymentWaitPolicy
     /// <summary>Maximum number of status requests one run may commit: ladder plus nudge reserve.</summary>
     public static int MaxRequestsPerWaitRun { get; } = LadderRequests + NudgeReserve;
 }
+
+/// <summary>Which budget a status request is charged to: the automatic ladder or a manual nudge.</summary>
+public enum PaymentRequestKind
+{
+    Ladder,
+    Nudge,
+}
+
+/// <summary>Answer to asking for a run's single request slot.</summary>
+public enum PaymentRequestSlot
+{
+    Granted,
+    Busy,
+    BudgetSpent,
+}
