@@ -168,14 +168,6 @@ public enum FennenorHomeCardState
     Live = Active,
 }
 
-/// <summary>Protects secrets at rest (DPAPI on Windows).</summary>
-public interface IFennenorSecretProtector
-{
-    byte[] Protect(byte[] plaintext);
-
-    byte[]? Unprotect(byte[] ciphertext);
-}
-
 /// <summary>Remembers which support effects were already played.</summary>
 public interface IFennenorShownEffects
 {
