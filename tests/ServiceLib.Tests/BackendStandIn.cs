@@ -15,6 +15,9 @@ namespace ServiceLib.Tests;
 /// </summary>
 public sealed class BackendStandIn : IAsyncLifetime
 {
+    /// <summary>The subscription a fresh stand-in serves at /sub/{id}.</summary>
+    public const string SeededSubId = "0d6f4c1e-6a3b-4b8e-9f55-2f4c7d1a9e01";
+
     private Process? _process;
 
     /// <summary>The loopback port the stand-in listens on.</summary>

@@ -178,9 +178,12 @@ public sealed class FennenorNoteLadder : IFennenorNoteRefresh, IDisposable
                 var (road, result) = await done.ConfigureAwait(false);
                 if (result is FennenorNotePassResult.New or FennenorNotePassResult.Confirm)
                 {
-                    // A valid note settles the pass; the rest of the level is cut.
+                    // A valid note settles the pass; the rest of the level is cut. A road of the
+                    // level that brought the note first makes the pass New.
                     levelCts.Cancel();
-                    await Task.WhenAll(pending).ConfigureAwait(false);
+                    var rest = await Task.WhenAll(pending).ConfigureAwait(false);
+                    if (result == FennenorNotePassResult.Confirm && rest.FirstOrDefault(r => r.Result == FennenorNotePassResult.New) is { Road: not null } first)
+                        (road, result) = first;
                     return Done(Pass(result, road.Id, started, attempts));
                 }
                 if (Rank(result) > Rank(best)) (best, bestRoad) = (result, road.Id);

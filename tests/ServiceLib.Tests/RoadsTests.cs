@@ -1,0 +1,180 @@
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Text.Json.Nodes;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Crypto.Signers;
+using Org.BouncyCastle.Security;
+using ServiceLib.Fennenor.Freshness;
+using ServiceLib.Fennenor.Roads;
+using ServiceLib.Services;
+
+namespace ServiceLib.Tests;
+
+public class RoadsTests(BackendStandIn standIn)
+{
+    private static CancellationToken Ct => TestContext.Current.CancellationToken;
+
+    [Fact]
+    public async Task LadderTakesAndCachesTheNewerNote_RefusesABadSignatureAndAnOlderNote()
+    {
+        using var roads = new StandInRoads(standIn);
+        Assert.Equal(1, roads.Service.Floor);
+
+        var pass = await roads.Ladder.PassAsync(Ct);
+
+        Assert.Equal(FennenorNotePassResult.New, pass.Result);
+        Assert.Equal(2, roads.Service.Floor);
+        Assert.Equal(2, roads.Books.Current.Book.NoteVersion);
+        var cached = roads.NewService().Load();
+        Assert.Equal((2L, FennenorNoteSource.Cache), (cached.Version, cached.Source));
+
+        var envelope = JsonNode.Parse(roads.Service.InForce.EnvelopeJson)!;
+        var payload = Convert.FromBase64String((string)envelope["payload"]!);
+        payload[^2] ^= 1;
+        envelope["payload"] = Convert.ToBase64String(payload);
+        var forged = roads.Service.AcceptFromNetwork(envelope.ToJsonString());
+        var older = roads.Service.AcceptFromNetwork(FennenorBaked.NoteEnvelope);
+
+        Assert.Equal((FennenorNoteAcceptResult.Rejected, "bad_signature"), (forged.Result, forged.Reason));
+        Assert.Equal((FennenorNoteAcceptResult.Unchanged, FennenorNoteGate.OlderThanFloor), (older.Result, older.Reason));
+        Assert.Equal(2, roads.Service.Floor);
+    }
+
+    [Fact]
+    public async Task RoadClientReachesTheStandInOverItsPinnedRoad()
+    {
+        using var roads = new StandInRoads(standIn);
+        await roads.Ladder.PassAsync(Ct);
+        using var client = FennenorRoadClient.Personal(roads.Runtime);
+
+        using var response = await client.GetAsync("/api/web/ping", Ct);
+
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.True(FennenorPingAnswer.Parse(await response.Content.ReadAsStringAsync(Ct)).IsOurs);
+        Assert.Equal(FennenorRoadTrust.Pin, FennenorSubFetcherViaRoads.TrustOf(response));
+        Assert.True(FennenorSubFetcherViaRoads.DecidesOf(response));
+        Assert.Contains("road=I:127.0.0.1:" + standIn.Port, File.ReadAllText(roads.Journal.FilePath));
+    }
+
+    [Fact]
+    public async Task SubscriptionFetchViaRoadsReturnsTheBodyAndItsUserinfo()
+    {
+        using var roads = new StandInRoads(standIn);
+        await roads.Ladder.PassAsync(Ct);
+        var fetcher = new FennenorSubFetcherViaRoads(roads.Runtime, new FennenorSubOrigin(Path.Combine(roads.Dir, "origin.json")));
+
+        var result = await fetcher.FetchResultAsync($"https://{FennenorBaked.MainHost}/sub/{BackendStandIn.SeededSubId}");
+
+        Assert.Equal((FennenorSubTransport.Answered, 200, true), (result.Outcome, result.Status, result.IsProvenTrust));
+        Assert.Equal(System.Text.Json.JsonValueKind.Array, System.Text.Json.JsonDocument.Parse(result.Body!).RootElement.ValueKind);
+        Assert.Contains("Stand-in direct", result.Body);
+        Assert.Matches(@"^upload=\d+; download=\d+; total=\d+; expire=\d+$", result.UserinfoHeader);
+    }
+
+    [Fact]
+    public async Task AfterACutTheMoneyCallIsNotReplayedWhileAGetIsReplayedOnTheOtherServer()
+    {
+        using var cutter = new Cutter();
+        var key = new Ed25519PrivateKeyParameters(new SecureRandom());
+        var keys = new Dictionary<string, string> { ["t"] = Convert.ToHexStringLower(key.GeneratePublicKey().GetEncoded()) };
+        var pin = FennenorRoadIdentity.SpkiPin(cutter.Certificate);
+        var note = $$"""
+            {"schema_version":1,"version":5,"issued_at":"2026-12-01T00:00:00Z","soft_expires_at":"2027-01-01T00:00:00Z",
+             "hard_expires_at":"2027-03-01T00:00:00Z","key_id":"t","servers":[{"code":"lo","ip":"127.0.0.1","port":{{standIn.Port}}}],
+             "control_planes":[{"host":"{{FennenorBaked.MainHost}}"}],"domain_pool":[],
+             "roads":[{"id":"cut","kind":"ip","host":"127.0.0.1","port":{{cutter.Port}},"weight":3,"pin":"{{pin}}"},
+                      {"id":"lo","kind":"ip","host":"127.0.0.1","port":{{standIn.Port}},"weight":2,"pin":"{{pin}}"}]}
+            """;
+        var envelope = Sign(key, "t", Encoding.UTF8.GetBytes(note));
+
+        using (var roads = new StandInRoads(standIn, keys, envelope))
+        using (var client = FennenorRoadClient.Personal(roads.Runtime))
+        {
+            using var pay = new StringContent("""{"plan":"pro"}""", Encoding.UTF8, "application/json");
+            await Assert.ThrowsAnyAsync<HttpRequestException>(() => client.PostAsync("/api/web/payment/create", pay, Ct));
+            Assert.Equal(1, cutter.Requests);
+        }
+        using (var roads = new StandInRoads(standIn, keys, envelope))
+        using (var client = FennenorRoadClient.Personal(roads.Runtime))
+        {
+            using var response = await client.GetAsync("/api/web/ping", Ct);
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.True(cutter.Requests > 1);
+            Assert.Contains($"att=2 fn=probe method=GET path=/api/web/ping road=I:127.0.0.1:{standIn.Port} ", File.ReadAllText(roads.Journal.FilePath));
+        }
+    }
+
+    private static string Sign(Ed25519PrivateKeyParameters key, string keyId, byte[] payload)
+    {
+        var signer = new Ed25519Signer();
+        signer.Init(true, key);
+        signer.BlockUpdate(payload, 0, payload.Length);
+        return new JsonObject
+        {
+            ["payload"] = Convert.ToBase64String(payload),
+            ["sig"] = Convert.ToBase64String(signer.GenerateSignature()),
+            ["key_id"] = keyId,
+        }.ToJsonString();
+    }
+
+    /// <summary>A TLS server with the stand-in's certificate that reads each request whole and closes without an answer.</summary>
+    private sealed class Cutter : IDisposable
+    {
+        private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
+        private int _requests;
+
+        public Cutter()
+        {
+            using var pem = X509Certificate2.CreateFromPemFile(
+                Path.Combine(BackendStandIn.ProjectDir, "certs", "standin.crt"), Path.Combine(BackendStandIn.ProjectDir, "certs", "standin.key"));
+            Certificate = X509CertificateLoader.LoadPkcs12(pem.Export(X509ContentType.Pkcs12), null);
+            _listener.Start();
+            _ = AcceptAsync();
+        }
+
+        public X509Certificate2 Certificate { get; }
+        public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
+        public int Requests => Volatile.Read(ref _requests);
+
+        private async Task AcceptAsync()
+        {
+            while (true)
+            {
+                TcpClient tcp;
+                try { tcp = await _listener.AcceptTcpClientAsync(); } catch (Exception) { return; }
+                _ = Task.Run(async () =>
+                {
+                    using var _ = tcp;
+                    try
+                    {
+                        await using var tls = new SslStream(tcp.GetStream());
+                        await tls.AuthenticateAsServerAsync(Certificate);
+                        var seen = new StringBuilder();
+                        var buffer = new byte[4096];
+                        int read;
+                        while ((read = await tls.ReadAsync(buffer)) > 0)
+                        {
+                            seen.Append(Encoding.ASCII.GetString(buffer, 0, read));
+                            var text = seen.ToString();
+                            var end = text.IndexOf("\r\n\r\n", StringComparison.Ordinal);
+                            if (end < 0) continue;
+                            var length = System.Text.RegularExpressions.Regex.Match(text, @"Content-Length:\s*(\d+)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                            if (text.Length - end - 4 >= (length.Success ? int.Parse(length.Groups[1].Value) : 0)) break;
+                        }
+                        if (read > 0) Interlocked.Increment(ref _requests);
+                    }
+                    catch (Exception) { }
+                });
+            }
+        }
+
+        public void Dispose()
+        {
+            _listener.Stop();
+            Certificate.Dispose();
+        }
+    }
+}
