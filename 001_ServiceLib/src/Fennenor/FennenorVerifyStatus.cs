@@ -1,0 +1,4 @@
+namespace ServiceLib.Fennenor;
+
+/// <summary>Whether a signed update manifest passed its checks.</summary>
+public enum FennenorVerifyStatus { Ok, Reject }
