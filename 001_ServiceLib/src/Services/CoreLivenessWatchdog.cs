@@ -93,7 +93,7 @@ public sealed class CoreLivenessWatchdog : IDisposable
             _lastTickMs = _monotonicNowMs();
             _timer = Observable
                 .Interval(_pollInterval, _scheduler)
-                .Subscribe(_ => _ = TickAsync());
+                .Subscribe(tick => _ = TickAsync());
         }
     }
 

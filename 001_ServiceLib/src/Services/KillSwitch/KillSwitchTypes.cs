@@ -56,3 +56,21 @@ public sealed record KillSwitchPlan(
     IReadOnlySet<string> ServerIps,
     bool AllowLan,
     bool SealIpv6);
+
+/// <summary>Whether a connect may arm the kill switch: only with at least one server permit.</summary>
+public enum KsEngageDecision
+{
+    ArmWithDoors,
+    Refuse,
+}
+
+/// <summary>What stopped the connection; ClassifyExit names the deliberate ones.</summary>
+public enum ExitSignal
+{
+    DisconnectTurbine,
+    DisconnectAsync,
+    AppExitRequested,
+    OsShutdownRequested,
+    KillSwitchToggledOff,
+    CoreExited,
+}

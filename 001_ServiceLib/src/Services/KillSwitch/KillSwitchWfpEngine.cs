@@ -182,7 +182,7 @@ namespace ServiceLib.Services.KillSwitch
         {
             this._sealIpv6 = sealIpv6;
             var plan = new KillSwitchPlan(serverIps, allowLan, sealIpv6);
-            var specs = KillSwitchPolicy.BuildAllowList(plan);
+            var specs = KillSwitchPolicy.BuildAllowList(plan, tunLuid: null);
             this.RunInTransaction(scope =>
             {
                 var providerKeyPtr = this.EnsureObjects(scope);
