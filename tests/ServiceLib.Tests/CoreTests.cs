@@ -1,0 +1,233 @@
+using System.Reactive.Concurrency;
+using ServiceLib.Enums;
+using ServiceLib.Fennenor;
+using ServiceLib.Handler;
+using ServiceLib.Manager;
+using ServiceLib.Services;
+using ServiceLib.Services.KillSwitch;
+
+namespace ServiceLib.Tests;
+
+/// <summary>The core area: core files, kill-switch policy, session ports, liveness back-off, elevation verbs.</summary>
+public class CoreTests
+{
+    [Fact]
+    public void CoreFilesCheckFollowsTheManifest()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            Assert.Equal(FennenorCoreFilesState.NoManifest, FennenorCoreFiles.CheckInstalled(dir, [ECoreType.Xray]).State);
+
+            var exe = Path.Combine(dir, "bin", "xray", ServiceLib.Common.Utils.GetExeName("xray"));
+            Directory.CreateDirectory(Path.GetDirectoryName(exe)!);
+            File.WriteAllText(exe, "core v1");
+            var sha = FennenorCoreFiles.Sha256Cached(exe);
+            void Manifest(string path, string hash, long size) => File.WriteAllText(Path.Combine(dir, FennenorCoreFiles.ManifestFileName),
+                $$"""{"cores":[{"path":"{{path}}","sha256":"{{hash}}","size":{{size}}}]}""");
+
+            Manifest("bin/xray/" + Path.GetFileName(exe), sha.ToUpperInvariant(), 7);
+            Assert.Equal(FennenorCoreFilesState.Consistent, FennenorCoreFiles.CheckInstalled(dir, [ECoreType.Xray, ECoreType.Xray]).State);
+
+            File.WriteAllText(exe, "core v2"); // same size, other bytes: the hash cache must not answer
+            File.SetLastWriteTimeUtc(exe, File.GetLastWriteTimeUtc(exe).AddSeconds(2));
+            var v = FennenorCoreFiles.CheckInstalled(dir, [ECoreType.Xray]);
+            Assert.Equal((FennenorCoreFilesState.Mismatch, sha[..12]), (v.State, v.Expected));
+
+            Manifest("bin/xray/" + Path.GetFileName(exe), sha, 8);
+            Assert.Equal("8 bytes", FennenorCoreFiles.CheckInstalled(dir, [ECoreType.Xray]).Expected);
+
+            File.Delete(exe);
+            Assert.Equal("no file", FennenorCoreFiles.CheckInstalled(dir, [ECoreType.Xray]).Found);
+
+            // Not a name of the core, a path outside bin/{core}/file, an empty list: all mismatches.
+            Manifest("bin/xray/other", sha, 7);
+            Assert.Equal(FennenorCoreFilesState.Mismatch, FennenorCoreFiles.CheckInstalled(dir, [ECoreType.Xray]).State);
+            Manifest("bin/xray/sub/xray", sha, 7);
+            Assert.StartsWith("unreadable", FennenorCoreFiles.CheckInstalled(dir, [ECoreType.Xray]).Found);
+            File.WriteAllText(Path.Combine(dir, FennenorCoreFiles.ManifestFileName), """{"cores":[]}""");
+            Assert.Equal(FennenorCoreFilesState.Mismatch, FennenorCoreFiles.CheckInstalled(dir, [ECoreType.Xray]).State);
+            Assert.Null(FennenorCoreFiles.ListedFileName("""{"cores":[]}""", ECoreType.Xray));
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+        }
+    }
+
+    [Fact]
+    public void KillSwitchBuildsItsAllowListPerFamily()
+    {
+        var plan = new KillSwitchPlan(new HashSet<string> { "1.2.3.4", "0:0:0:0:0:0:0:1", "::1", "bogus", "5.6.7.8 " }, AllowLan: false, SealIpv6: true);
+        var noTun = KillSwitchPolicy.BuildAllowList(plan, null);
+        Assert.Equal(
+            "Loopback Server:1.2.3.4 Server:5.6.7.8 Dhcp BlockAll Loopback Server:::1 Dhcp BlockAll",
+            string.Join(' ', noTun.Select(f => f.RemoteIp == null ? $"{f.Kind}" : $"{f.Kind}:{f.RemoteIp}")));
+        var withTun = KillSwitchPolicy.BuildAllowList(plan with { AllowLan = true, SealIpv6 = false }, 42);
+        Assert.Equal([15, 14, 13, 13, 12, 11, 0], withTun.Select(f => (int)f.Weight));
+        Assert.Equal(42ul, withTun.Single(f => f.Kind == KsFilterKind.Tun).TunLuid);
+        Assert.All(withTun, f => Assert.Equal(KsLayer.Ipv4, f.Layer));
+    }
+
+    [Fact]
+    public void KillSwitchPolicyDecisions()
+    {
+        Assert.Equal(Reconcile.Noop, KillSwitchPolicy.DecideReconcile(true, true, false));
+        Assert.Equal(Reconcile.KeepAndRecover, KillSwitchPolicy.DecideReconcile(true, true, true));
+        Assert.Equal(Reconcile.RemoveAll, KillSwitchPolicy.DecideReconcile(true, false, true));
+        Assert.Equal(Reconcile.RemoveAll, KillSwitchPolicy.DecideReconcile(false, true, true));
+
+        var permits = KillSwitchPolicy.BuildServerPermitSet(
+            ["10.0.0.1/32", "10.0.0.2/24", "10.1", "[2001:db8::1]", "::ffff:1.2.3.4", "edge.example", "", "10.0.0.1"], "vpn.example");
+        Assert.Equal(["1.2.3.4", "10.0.0.1", "2001:db8::1"], permits.Order(StringComparer.Ordinal));
+        Assert.Equal(KsEngageDecision.ArmWithDoors, KillSwitchPolicy.DecideEngage(permits));
+        Assert.Equal(KsEngageDecision.Refuse, KillSwitchPolicy.DecideEngage(KillSwitchPolicy.BuildServerPermitSet([], "vpn.example")));
+
+        var (add, remove) = KillSwitchPolicy.DiffServerAllow(
+            new HashSet<string> { "0:0:0:0:0:0:0:1", "9.9.9.9", "junk " }, new HashSet<string> { "::1", "8.8.8.8" });
+        Assert.Equal(["8.8.8.8"], add);
+        Assert.Equal(["9.9.9.9", "junk"], remove);
+
+        Assert.Equal(ExitKind.Deliberate, KillSwitchPolicy.ClassifyExit(ExitSignal.OsShutdownRequested));
+        Assert.Equal(ExitKind.Unexpected, KillSwitchPolicy.ClassifyExit(ExitSignal.CoreExited));
+        Assert.True(KillSwitchPolicy.ShouldOfferUnstrand(markerArmed: true, engagedHere: false, carrying: false));
+        Assert.False(KillSwitchPolicy.ShouldOfferUnstrand(markerArmed: true, engagedHere: true, carrying: true));
+    }
+
+    [Fact]
+    public async Task KillSwitchServiceStandsDownOffWindows()
+    {
+        if (OperatingSystem.IsWindows()) return;
+        var r = await KillSwitchService.Instance.EngageAsync(new KillSwitchPlan(new HashSet<string> { "1.2.3.4" }, true, true));
+        Assert.Equal((false, false), (r.Engaged, r.Supported));
+        Assert.False(KillSwitchService.Instance.IsEngaged);
+    }
+
+    [Fact]
+    public void KillSwitchStateRoundTripsAndToleratesCorruption()
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, KillSwitchState.FileName);
+        new KillSwitchState(true, true, ["1.2.3.4"], "t").SaveAtomic(path);
+        Assert.Equal(["1.2.3.4"], KillSwitchState.Load(path)!.ServerIps);
+        File.WriteAllText(path, "{broken");
+        Assert.Null(KillSwitchState.Load(path));
+        KillSwitchState.Clear(path);
+        Assert.False(File.Exists(path));
+    }
+
+    [Fact]
+    public void CorePortsChoosesNeighbourThenRandom()
+    {
+        var busy = new HashSet<int> { 10808, 10818 };
+        var ports = new FennenorCorePorts(p => !busy.Contains(p), () => 50000);
+        Assert.Equal(10828, ports.Choose(10808));
+        Assert.Equal(10828, ports.Socks(10808));
+        Assert.Equal(10808, ports.Choose(10808, own: 10808));
+        busy.UnionWith([10808, 10818, 10828, 10838, 10848]);
+        Assert.Equal(50000, ports.Choose(10808));
+        Assert.Equal([65530], FennenorCorePorts.Candidates(65530));
+        Assert.Empty(FennenorCorePorts.Candidates(0));
+        ports.Restore(70000);
+        Assert.Null(ports.Session);
+        Assert.Equal(10808, ports.Socks(10808));
+    }
+
+    [Fact]
+    public void CorePortsRewritesOnlyTheLoopbackSocksInbound()
+    {
+        const string json = """{"inbounds":[{"protocol":"socks","listen":"0.0.0.0","port":1080},{"protocol":"http","listen":"127.0.0.1","port":10809},{"protocol":"socks","listen":"127.0.0.1","port":"10808"}]}""";
+        var rewritten = FennenorCorePorts.RetargetLoopbackSocks(json, null, 10828)!;
+        Assert.Equal(10828, FennenorCorePorts.LoopbackSocksPort(rewritten, null));
+        Assert.Contains("\"port\":1080}", rewritten);
+        Assert.Null(FennenorCorePorts.RetargetLoopbackSocks(json, 10808, 10808));
+        Assert.Null(FennenorCorePorts.RetargetLoopbackSocks(json, 1080, 10828));
+        Assert.Null(FennenorCorePorts.RetargetLoopbackSocks("{not json", null, 1));
+        Assert.True(FennenorCorePorts.IsBindFailure("listen tcp 127.0.0.1:10808: bind: address already in use"));
+        Assert.True(FennenorCorePorts.IsBindFailure("Only one usage of each socket address is normally permitted"));
+        Assert.False(FennenorCorePorts.IsBindFailure("started"));
+    }
+
+    [Fact]
+    public async Task WatchdogBacksOffAndStopsAfterFiveTries()
+    {
+        var truth = EFennenorLinkTruth.Dead;
+        var fired = new List<int>();
+        var tick = 0;
+        var snaps = new List<CoreLivenessSnapshot>();
+        using var dog = new CoreLivenessWatchdog(() => truth, () => true,
+            () => { fired.Add(tick); return Task.CompletedTask; }, snaps.Add, ImmediateScheduler.Instance);
+        for (tick = 1; tick <= 30; tick++) await dog.TickAsync();
+        Assert.Equal([1, 3, 6, 10, 15], fired);
+        Assert.True(snaps[^1].Reconnecting);
+
+        truth = EFennenorLinkTruth.Unknown; // neither resets nor advances
+        await dog.TickAsync();
+        Assert.Equal((WitnessKind.ProbeThrew, true), (snaps[^1].Witness, snaps[^1].Reconnecting));
+
+        truth = EFennenorLinkTruth.Alive;
+        await dog.TickAsync();
+        Assert.False(snaps[^1].Reconnecting);
+        truth = EFennenorLinkTruth.Dead;
+        fired.Clear();
+        tick = 99;
+        await dog.TickAsync();
+        Assert.Equal([99], fired);
+        Assert.False(dog.IsStale(Environment.TickCount64));
+    }
+
+    [Fact]
+    public async Task WatchdogProbeFaultAndUnarmedNeverReconnect()
+    {
+        var fired = 0;
+        var snaps = new List<CoreLivenessSnapshot>();
+        using var dog = new CoreLivenessWatchdog(() => throw new IOException(), () => true,
+            () => { fired++; return Task.CompletedTask; }, snaps.Add, ImmediateScheduler.Instance);
+        await dog.TickAsync();
+        Assert.Equal(EFennenorLinkTruth.Unknown, snaps.Single().Truth);
+        using var unarmed = new CoreLivenessWatchdog(() => EFennenorLinkTruth.Dead, () => false,
+            () => { fired++; return Task.CompletedTask; }, snaps.Add, ImmediateScheduler.Instance);
+        for (var i = 0; i < 5; i++) await unarmed.TickAsync();
+        Assert.Equal(0, fired);
+    }
+
+    [Fact]
+    public void ElevationVerbsAndTaskBinding()
+    {
+        Assert.Equal(EElevationCliVerb.Install, ElevationTaskHandler.ParseCliVerb(["--stop-app", "--install-elevation-task"]));
+        Assert.Equal(EElevationCliVerb.KillSwitchDisable, ElevationTaskHandler.ParseCliVerb(["--killswitch-disable"]));
+        Assert.Null(ElevationTaskHandler.TryHandleCliVerb(["rebootas"]));
+        if (!OperatingSystem.IsWindows())
+        {
+            Assert.Equal(1, ElevationTaskHandler.TryHandleCliVerb(["--stop-app"]));
+        }
+
+        Assert.False(ElevationTaskHandler.IsTaskActionStale("\" C:/App/V2RAYN.exe \"", @"c:\app\v2rayN.exe"));
+        Assert.True(ElevationTaskHandler.IsTaskActionStale(null, @"c:\app\v2rayN.exe"));
+        Assert.True(ElevationTaskHandler.IsTaskActionStale(@"c:\old\v2rayN.exe", @"c:\app\v2rayN.exe"));
+        Assert.True(ElevationTaskHandler.ShouldBypassSingleInstance(["rebootas"]));
+        Assert.False(ElevationTaskHandler.ShouldBypassSingleInstance(["REBOOTAS"]));
+    }
+
+    [Fact]
+    public void ElevationStopSweepPicksOnlyOwnImages()
+    {
+        (int, string?)[] procs = [(1, @"C:\App\v2rayN.exe"), (2, @"C:\App\bin\xray\xray.exe"), (3, @"C:\App2\xray.exe"),
+            (4, @"C:\App\notes.exe"), (5, null), (6, @"C:/App/v2rayN.exe")];
+        Assert.Equal([2, 6], ElevationTaskHandler.SelectPidsUnderInstallDir(procs, @"C:\App\", selfPid: 1, ["v2rayN", "xray.exe"]));
+        Assert.Equal(1, ElevationTaskHandler.TrustedLauncherPid("1", procs, @"C:\App"));
+        Assert.Null(ElevationTaskHandler.TrustedLauncherPid("2", procs, @"C:\App"));
+        Assert.Null(ElevationTaskHandler.TrustedLauncherPid("+1", procs, @"C:\App"));
+    }
+
+    [Fact]
+    public void ElevatedRelaunchWaitsAboutFiveSecondsForTheCopy()
+    {
+        long now = 0;
+        var probes = 0;
+        Assert.False(ElevationTaskHandler.RelaunchViaTaskAndYield([], _ => true, () => { probes++; return false; }, () => now, ms => now += ms));
+        Assert.Equal(51, probes);
+        now = 0;
+        Assert.True(ElevationTaskHandler.RelaunchViaTaskAndYield([], _ => true, () => now >= 300, () => now, ms => now += ms));
+        Assert.False(ElevationTaskHandler.RelaunchViaTaskAndYield([], _ => false, () => true, () => now, ms => now += ms));
+    }
+}
