@@ -1,6 +1,7 @@
 using Avalonia;
 using ReactiveUI.Avalonia;
 using ServiceLib.Fennenor;
+using ServiceLib.Fennenor.Roads;
 using ServiceLib.Handler;
 using ServiceLib.Manager;
 
@@ -23,6 +24,8 @@ internal static class Program
 
         var config = ConfigHandler.LoadConfig() ?? new ServiceLib.Models.Configs.Config();
         AppManager.Instance.InitApp(config);
+        // With roads on, the note ladder runs, so a newer signed note replaces the shipped one.
+        FennenorNoteRuntime.Start();
 
         BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
         return 0;
