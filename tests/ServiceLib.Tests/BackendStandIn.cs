@@ -40,7 +40,7 @@ public sealed class BackendStandIn : IAsyncLifetime
         Root = X509CertificateLoader.LoadCertificateFromFile(Path.Combine(ProjectDir, "certs", "standin-root.crt"));
         var dll = FindBuilt() ?? await BuildAsync();
         Port = FreePort();
-        var start = new ProcessStartInfo("dotnet")
+        var start = new ProcessStartInfo(Dotnet)
         {
             WorkingDirectory = Path.GetDirectoryName(dll)!,
             RedirectStandardOutput = true,
@@ -106,6 +106,9 @@ public sealed class BackendStandIn : IAsyncLifetime
         }
     }
 
+    /// <summary>The dotnet host running the tests (set by the SDK), else the one on PATH.</summary>
+    private static string Dotnet => Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") is { Length: > 0 } host ? host : "dotnet";
+
     private static int FreePort()
     {
         using var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -122,7 +125,7 @@ public sealed class BackendStandIn : IAsyncLifetime
 
     private static async Task<string> BuildAsync()
     {
-        var build = new ProcessStartInfo("dotnet") { UseShellExecute = false };
+        var build = new ProcessStartInfo(Dotnet) { UseShellExecute = false };
         build.ArgumentList.Add("build");
         build.ArgumentList.Add(Path.Combine(ProjectDir, "Backend.csproj"));
         using var process = Process.Start(build)!;
