@@ -78,17 +78,7 @@ public class RoadsTests(BackendStandIn standIn)
     public async Task AfterACutTheMoneyCallIsNotReplayedWhileAGetIsReplayedOnTheOtherServer()
     {
         using var cutter = new Cutter();
-        var key = new Ed25519PrivateKeyParameters(new SecureRandom());
-        var keys = new Dictionary<string, string> { ["t"] = Convert.ToHexStringLower(key.GeneratePublicKey().GetEncoded()) };
-        var pin = FennenorRoadIdentity.SpkiPin(cutter.Certificate);
-        var note = $$"""
-            {"schema_version":1,"version":5,"issued_at":"2026-12-01T00:00:00Z","soft_expires_at":"2027-01-01T00:00:00Z",
-             "hard_expires_at":"2027-03-01T00:00:00Z","key_id":"t","servers":[{"code":"lo","ip":"127.0.0.1","port":{{standIn.Port}}}],
-             "control_planes":[{"host":"{{FennenorBaked.MainHost}}"}],"domain_pool":[],
-             "roads":[{"id":"cut","kind":"ip","host":"127.0.0.1","port":{{cutter.Port}},"weight":3,"pin":"{{pin}}"},
-                      {"id":"lo","kind":"ip","host":"127.0.0.1","port":{{standIn.Port}},"weight":2,"pin":"{{pin}}"}]}
-            """;
-        var envelope = Sign(key, "t", Encoding.UTF8.GetBytes(note));
+        var (keys, envelope) = Note(cutter.Port);
 
         using (var roads = new StandInRoads(standIn, keys, envelope))
         using (var client = FennenorRoadClient.Personal(roads.Runtime))
@@ -105,6 +95,44 @@ public class RoadsTests(BackendStandIn standIn)
             Assert.True(cutter.Requests > 1);
             Assert.Contains($"att=2 fn=probe method=GET path=/api/web/ping road=I:127.0.0.1:{standIn.Port} ", File.ReadAllText(roads.Journal.FilePath));
         }
+    }
+
+    [Fact]
+    public async Task AMoneyCallNoRoadCarriedGoesToTheOtherServer()
+    {
+        int closed;
+        using (var listener = new TcpListener(IPAddress.Loopback, 0))
+        {
+            listener.Start();
+            closed = ((IPEndPoint)listener.LocalEndpoint).Port;
+        }
+        var (keys, envelope) = Note(closed);
+        using var roads = new StandInRoads(standIn, keys, envelope);
+        using var client = FennenorRoadClient.Personal(roads.Runtime);
+        using var pay = new StringContent("""{"plan":"pro"}""", Encoding.UTF8, "application/json");
+
+        using var response = await client.PostAsync("/api/web/payment/create", pay, Ct);
+
+        var journal = File.ReadAllText(roads.Journal.FilePath);
+        Assert.Contains($"att=1 fn=pay.create method=POST path=/api/web/payment/create road=I:127.0.0.1:{closed} ", journal);
+        Assert.Contains($"att=2 fn=pay.create method=POST path=/api/web/payment/create road=I:127.0.0.1:{standIn.Port} ", journal);
+    }
+
+    /// <summary>A note signed with a key of the test's own: a first road to the given port, then the stand-in.</summary>
+    private (Dictionary<string, string> Keys, string Envelope) Note(int firstPort)
+    {
+        var key = new Ed25519PrivateKeyParameters(new SecureRandom());
+        var keys = new Dictionary<string, string> { ["t"] = Convert.ToHexStringLower(key.GeneratePublicKey().GetEncoded()) };
+        using var cert = Cutter.StandInCertificate();
+        var pin = FennenorRoadIdentity.SpkiPin(cert);
+        var note = $$"""
+            {"schema_version":1,"version":5,"issued_at":"2026-12-01T00:00:00Z","soft_expires_at":"2027-01-01T00:00:00Z",
+             "hard_expires_at":"2027-03-01T00:00:00Z","key_id":"t","servers":[{"code":"lo","ip":"127.0.0.1","port":{{standIn.Port}}}],
+             "control_planes":[{"host":"{{FennenorBaked.MainHost}}"}],"domain_pool":[],
+             "roads":[{"id":"first","kind":"ip","host":"127.0.0.1","port":{{firstPort}},"weight":3,"pin":"{{pin}}"},
+                      {"id":"lo","kind":"ip","host":"127.0.0.1","port":{{standIn.Port}},"weight":2,"pin":"{{pin}}"}]}
+            """;
+        return (keys, Sign(key, "t", Encoding.UTF8.GetBytes(note)));
     }
 
     private static string Sign(Ed25519PrivateKeyParameters key, string keyId, byte[] payload)
@@ -128,11 +156,16 @@ public class RoadsTests(BackendStandIn standIn)
 
         public Cutter()
         {
-            using var pem = X509Certificate2.CreateFromPemFile(
-                Path.Combine(BackendStandIn.ProjectDir, "certs", "standin.crt"), Path.Combine(BackendStandIn.ProjectDir, "certs", "standin.key"));
-            Certificate = X509CertificateLoader.LoadPkcs12(pem.Export(X509ContentType.Pkcs12), null);
+            Certificate = StandInCertificate();
             _listener.Start();
             _ = AcceptAsync();
+        }
+
+        public static X509Certificate2 StandInCertificate()
+        {
+            using var pem = X509Certificate2.CreateFromPemFile(
+                Path.Combine(BackendStandIn.ProjectDir, "certs", "standin.crt"), Path.Combine(BackendStandIn.ProjectDir, "certs", "standin.key"));
+            return X509CertificateLoader.LoadPkcs12(pem.Export(X509ContentType.Pkcs12), null);
         }
 
         public X509Certificate2 Certificate { get; }

@@ -47,6 +47,8 @@ public static class FennenorRoadWorld
             lock (s_gate)
             {
                 if (s_built is { } built && ReferenceEquals(built.Parts, parts)) return built.Runtime;
+                // The book is built from the note in force, so the baked or cached note is loaded first.
+                parts.Service.Load();
                 var transport = new FennenorRoadTransport(FennenorRoadTransportOptions.FromProfile(
                     FennenorBaked.Trust, () => Switches.NameTrustStrict));
                 var runtime = new FennenorRoadRuntime(parts.Books, transport, new FennenorRoadLayerOptions
