@@ -15,7 +15,7 @@ public static class Global
     public static string FennenorApiBase => "https://" + FennenorBaked.MainHost;
 
     /// <summary>The signed desktop update manifest on the backend.</summary>
-    public static string FennenorUpdateManifestUrl => FennenorApiBase + "/m/pc.json";
+    public static string FennenorUpdateManifestUrl => FennenorApiBase + FennenorRoadLimits.PcJsonPath;
 
     /// <summary>The web billing page, opened when in-app purchase is off.</summary>
     public static string FennenorBillingUrl => FennenorApiBase + "/billing";
