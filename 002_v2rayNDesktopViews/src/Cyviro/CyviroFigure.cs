@@ -90,12 +90,12 @@ public static class CyviroFigure {
             LegPose l = p.Legs[s];
             PathRec st = new();
             st.MoveTo(l.HipX, l.HipY);
-            st.QuadTo(l.Kx, l.Ky, l.Fx, l.Ay);
+            st.QuadTo(l.KneeX, l.KneeY, l.FootX, l.FootY);
             Dc.Stroke(dc, st.ToGeometry(), CyviroArt.LegC, 4.2, 1, PenLineCap.Round, PenLineJoin.Miter);
             // The first leg's foot is mirrored on x so the two feet point outward; the sole line
             // below is drawn outside the mirror because it is symmetric.
             double mir = s == 0 ? -1 : 1;
-            using (dc.PushTransform(Mx.Chain(Mx.T(l.FootX, l.FootY), Mx.R(l.Rot), Mx.S(l.ScX, l.ScY)))) {
+            using (dc.PushTransform(Mx.Chain(Mx.T(l.TarX, l.TarY), Mx.R(l.Rot), Mx.S(l.Bulge, l.FSq)))) {
                 using (dc.PushTransform(Mx.S(mir, 1))) {
                     Dc.Fill(dc, art.Foot, Svg.Linear(0, 0, 0, 1, CyviroArt.CBody, 1));
                     Dc.Stroke(dc, art.Foot, acc, 1.1, 1, PenLineCap.Flat, PenLineJoin.Round);

@@ -236,13 +236,13 @@ public static class CyviroPoser
             var gr = C(grip);
             var rr = rotD * Math.PI / 180;
             return new ArmPose(
-                Small: ms,
+                Front: ms,
                 Sx: sx, Sy: sy, Ex: ex, Ey: ey, Hx: hxA, Hy: hyA,
-                Rot: rotD,
-                ThR: -8 - 30 * gr,
-                ThL: 8 + 30 * gr,
-                KtX: hxA + Math.Cos(rr) * 3.4,
-                KtY: hyA + Math.Sin(rr) * 3.4);
+                Ang: rotD,
+                F1: -8 - 30 * gr,
+                F2: 8 + 30 * gr,
+                TipX: hxA + Math.Cos(rr) * 3.4,
+                TipY: hyA + Math.Sin(rr) * 3.4);
         }
 
         var pose = new Pose(

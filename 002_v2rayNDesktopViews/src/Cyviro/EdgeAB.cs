@@ -5,7 +5,7 @@ namespace v2rayN.Desktop.Views.Cyviro;
 
 public sealed class EdgeAB : EdgeVariant
 {
-    public override System.Collections.Generic.IReadOnlyList<(double Time, string Key)> Hapt { get; } = new (double, string)[] { (0.14d, "tick"), (0.5d, "tick"), (1, "heavy"), (1.2d, "click"), (1.76d, "click"), (2.22d, "tick"), (2.62d, "swish") };
+    public override System.Collections.Generic.IReadOnlyList<(double at, string kind)> Hapt { get; } = new (double, string)[] { (0.14d, "tick"), (0.5d, "tick"), (1, "heavy"), (1.2d, "click"), (1.76d, "click"), (2.22d, "tick"), (2.62d, "swish") };
     public EdgeAB() : base("edge_aB", 3.25d, 2.55d, false, 1.62d) { }
     public override EdgeFrame Frame(double t, Lay3 l)
     {
@@ -30,7 +30,7 @@ public sealed class EdgeAB : EdgeVariant
         {
             // The scale burst is 1.16, plus 3% per active kick.
             double burst = 1.16d + 0.03d * (press + scold);
-            u = new EdgeT(FxConst.Ch(-40 * S0, t, FxConst.K(0.72d, 0.34d * W, 0.62d, 11d), FxConst.K(EdgeVariant.Te + 0.04d, -42 * S0, 0.86d, 13d)), 0.88d * H, FxConst.Ch(18d, t, FxConst.K(0.72d, 4d, 0.55d, 10d), FxConst.K(EdgeVariant.Te, 18d, 0.8d, 12d)) + shake, S0 * burst);
+            u = new EdgeT(FxConst.Ch(-40 * S0, t, FxConst.K(0.72d, 0.34d * W, 0.62d, 11d), FxConst.K(Te + 0.04d, -42 * S0, 0.86d, 13d)), 0.88d * H, FxConst.Ch(18d, t, FxConst.K(0.72d, 4d, 0.55d, 10d), FxConst.K(Te, 18d, 0.8d, 12d)) + shake, S0 * burst);
         }
         FxPose xp = new FxPose(); PoseInput p = xp.P;
         p.T = t; p.Gear = 520 * t; p.Heart = 1d; p.HGlow = .12d;
@@ -59,18 +59,18 @@ public sealed class EdgeAB : EdgeVariant
         // is clamped to 0..1.
         FxFist _rfA = new FxFist(te ? FxConst.StepResp(t - 0.88d, 0.6d, 18d) * (1d - FxConst.Ss((t - 2.4d) / 0.1d)) : 0d, FxConst.C01(FxConst.StepResp(t - 0.96d, 0.42d, 17d) - FxConst.StepResp(t - 2.32d, 1d, 24d)), 0d, 1 + 0.2 * press);
         FxFist _fl = new FxFist(te ? FxConst.StepResp(t - 0.92d, 0.6d, 18d) * (1d - FxConst.Ss((t - 2.4d) / 0.1d)) : 0d, FxConst.C01(FxConst.StepResp(t - 1.04d, 0.42d, 17d) - FxConst.StepResp(t - 2.32d, 1d, 24d)), 0d, 1 + 0.2 * scold);
-        return new EdgeFrame(u, xp, FxConst.Ch(0d, t, FxConst.K(0d, 1d, 1d, 12d), FxConst.K(EdgeVariant.Te + 0.12d, 0d, 1d, 8d)), FxConst.Ch(0d, t, FxConst.K(0.9d, 1d, 0.45d, 11d), FxConst.K(2.4d, 0d, 1d, 10d)), _rfA, _fl, (hs, pp) =>
+        return new EdgeFrame(u, xp, FxConst.Ch(0d, t, FxConst.K(0d, 1d, 1d, 12d), FxConst.K(Te + 0.12d, 0d, 1d, 8d)), FxConst.Ch(0d, t, FxConst.K(0.9d, 1d, 0.45d, 11d), FxConst.K(2.4d, 0d, 1d, 10d)), _rfA, _fl, (hs, pp) =>
         {
             var V = new System.Collections.Generic.List<Prim>();
             // The vein overlay exists only from 1.18 to Te; outside that window an empty list is
             // returned, so nothing is drawn.
-            if (t < 1.18d || t > EdgeVariant.Te) return V;
+            if (t < 1.18d || t > Te) return V;
             // Vein size follows the overlay's scale u.S and swells by up to 18% around 1.62 and
             // again around 2.0.
             double sw = u.S * 0.95d * FxConst.StepResp(t - 1.18d, 0.42d, 16d) * (1d + 0.18d * FxConst.BumpD((t - 1.62d) / 0.2d) + 0.18d * FxConst.BumpD((t - 2d) / 0.2d));
             // Opacity fades to zero over 0.12 starting 0.1 before Te, so it is gone by the time
             // the early return cuts it off.
-            return new System.Collections.Generic.List<Prim> { new Prim(FxConst.Vein, null, false, Svg.Rgb("#FF6B6B", 1d), 1.05d, 1d - FxConst.Ss((t - EdgeVariant.Te + 0.1d) / 0.12d), true, false, null, new Tf(hs.VeinX, hs.VeinY, u.Er + 8d, sw)) };
+            return new System.Collections.Generic.List<Prim> { new Prim(FxConst.Vein, null, false, Svg.Rgb("#FF6B6B", 1d), 1.05d, 1d - FxConst.Ss((t - Te + 0.1d) / 0.12d), true, false, null, new Tf(hs.VeinX, hs.VeinY, u.Er + 8d, sw)) };
         });
     }
 }

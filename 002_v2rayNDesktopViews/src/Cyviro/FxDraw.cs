@@ -75,7 +75,7 @@ public static class FxDraw
         foreach (var p in frame.Parts)
             if (!p.Grid && p.Back) DrawPart(dc, p, p.X, p.Y, fx);
 
-        if (calm || f.E.On)
+        if (calm || frame.E.On)
         {
             // 落地时脸部缩放随 blob 形变走；只改 scale 不改平移
             var jx = f.Jx;
@@ -95,15 +95,15 @@ public static class FxDraw
             // for example, with an offset of 20 and S0 of 2, u is 62.5.
             var u = 57.5 + (land ? 0.5 * (blob.Cy - l.T.Y) / l.S0 : 0);   // 缩放中心（角色局部 Y）
 
-            hk.Emerge = calm ? Emerge.Full : f.E;
+            hk.Emerge = calm ? Emerge.Full : frame.E;
             hk.TorsoA = calm ? 1 : v.TorsoAlpha(t);
-            hk.Puff = f.Puff;
+            hk.Puff = frame.Puff;
             hk.PuffWhole = false;
-            hk.FistR = f.FistR;
-            hk.FistL = f.FistL;
+            hk.FistR = frame.FistR;
+            hk.FistL = frame.FistL;
             hk.FistStyle = FistStyle.Camera;
-            hk.FrontR = f.ForceR;
-            hk.FrontL = f.ForceL;
+            hk.FrontR = frame.ForceR;
+            hk.FrontL = frame.ForceL;
 
             // Reading from the right: shift so local (32, 57.5) becomes the origin, stretch there,
             // move back to the pivot (32, u), then place the anchor (32, 79.5) at the layout

@@ -544,16 +544,16 @@ public static class FxInk
         // on top.
         var p = pool.Take();
         if (Ribbon(st, u0, u1, 2.1, 0.9 * wid, null, p))
-            prims.Add(new Prim(p, Haze, opacity: 0.035 * op, tf: tf));
+            prims.Add(new Prim(p, Haze, Op: 0.035 * op, Tf: tf));
         var p2 = pool.Take();
         if (Ribbon(st, u0, u1, 1.5, 0.3 * wid, null, p2))
-            prims.Add(new Prim(p2, Halo, opacity: InkHotLen * op, tf: tf));
+            prims.Add(new Prim(p2, Halo, Op: InkHotLen * op, Tf: tf));
         var p3 = pool.Take();
         if (Ribbon(st, u0, u1, 1, 0, null, p3))
-            prims.Add(new Prim(p3, BodyC, opacity: (cool ?? 0.97) * op, tf: tf));
+            prims.Add(new Prim(p3, BodyC, Op: (cool ?? 0.97) * op, Tf: tf));
         var p4 = pool.Take();
         if (Ribbon(st, u0, u1, 0.36, 0, null, p4))
-            prims.Add(new Prim(p4, Core, opacity: 0.9 * op, tf: tf));
+            prims.Add(new Prim(p4, Core, Op: 0.9 * op, Tf: tf));
         if (hot > 0.01)
         {
             // The hot tip covers the last hotLen of u and brightens from 0.25 toward full width at
@@ -562,7 +562,7 @@ public static class FxInk
             var tip = pool.Take();
             if (Ribbon(st, ua, u1, 0.62, 0.12 * wid,
                 uu => 0.25 + 0.75 * FxConst.Ss((uu - ua) / hotLen), tip))
-                prims.Add(new Prim(tip, Colors.White, opacity: hot * op, tf: tf));
+                prims.Add(new Prim(tip, Colors.White, Op: hot * op, Tf: tf));
         }
         return prims;
     }
@@ -629,10 +629,10 @@ public static class FxInk
 
     public static List<Prim> CordPrims(PathRec path, double cw, double op = 1) => new()
     {
-        new Prim(path, stroke: Svg.Rgb("#06100b"), sw: cw, opacity: op, halfPx: true),
-        new Prim(path, stroke: Svg.Rgb("#5f7d70"), sw: cw * 0.6, opacity: op, halfPx: true),
-        new Prim(path, stroke: Svg.Rgb("#b9d0c4"), sw: cw * 0.16, opacity: 0.55 * op,
-            tf: new Tf(0, -cw * 0.14, 0, 1, 0, 0), halfPx: true),
+        new Prim(path, Stroke: Svg.Rgb("#06100b"), Sw: cw, Op: op, Cap: true),
+        new Prim(path, Stroke: Svg.Rgb("#5f7d70"), Sw: cw * 0.6, Op: op, Cap: true),
+        new Prim(path, Stroke: Svg.Rgb("#b9d0c4"), Sw: cw * 0.16, Op: 0.55 * op,
+            Tf: new Tf(0, -cw * 0.14, 0, 1, 0, 0), Cap: true),
     };
 
     public static List<Prim> DropletPrims(double p0x, double p0y, double ang, double tau, double w, double w0, PathPool pool)
@@ -657,7 +657,7 @@ public static class FxInk
             double r = q[2] * w0 * (1 - 0.4 * FxConst.Ss(tau / 0.5));
             var el = pool.Take();
             el.AddOval(x - r, y - r, x + r, y + r);
-            prims.Add(new Prim(el, BodyC, opacity: 0.9 * (1 - FxConst.Ss((tau - 0.12) / 0.4))));
+            prims.Add(new Prim(el, BodyC, Op: 0.9 * (1 - FxConst.Ss((tau - 0.12) / 0.4))));
         }
         return prims;
     }

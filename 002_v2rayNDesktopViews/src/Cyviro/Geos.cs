@@ -87,9 +87,9 @@ namespace v2rayN.Desktop.Views.Cyviro
             Un = un;
             var w0 = 0.0145 * l.W;
             St = FxInk.MkStroke(pts,
-                vk: (u, v) => Math.Max(0.12, Math.Min(1, v * (1 - 0.75 * Gss(u, 0, 0.04)) + 0.7 * FxConst.Ss((u - un) / 0.030))),
-                w: (u, v) => w0 * (0.16 + 1.25 * Math.Pow(1 - Math.Min(1, v), 1.3)) * (0.35 + 0.65 * FxConst.Ss(u / 0.025)) * (1 - 0.96 * FxConst.Ss((u - un) / (1 - un))) * (1 + 0.08 * Math.Sin(u * 41 + 1.3)),
-                ne: 1.2);
+                vf: (u, v) => Math.Max(0.12, Math.Min(1, v * (1 - 0.75 * Gss(u, 0, 0.04)) + 0.7 * FxConst.Ss((u - un) / 0.030))),
+                wf: (u, v) => w0 * (0.16 + 1.25 * Math.Pow(1 - Math.Min(1, v), 1.3)) * (0.35 + 0.65 * FxConst.Ss(u / 0.025)) * (1 - 0.96 * FxConst.Ss((u - un) / (1 - un))) * (1 + 0.08 * Math.Sin(u * 41 + 1.3)),
+                d: 1.2);
             // Set after construction because the width lambda only captures w0 and MkStroke is not
             // given it.
             St.W0 = w0;
@@ -97,7 +97,7 @@ namespace v2rayN.Desktop.Views.Cyviro
             TB = FxInk.TimeAtU(St, Ub);
             TN = FxInk.TimeAtU(St, Un);
             FillP = new PathRec();
-            FxInk.Polyline(baseLoop, FillP, closed: true);
+            FxInk.Polyline(baseLoop, FillP, close: true);
         }
 
         internal static double Gss(double u, double c, double w)
@@ -128,8 +128,8 @@ namespace v2rayN.Desktop.Views.Cyviro
             {
                 var ptsLeft = FxInk.HeartPts(Cx, Cy, Hw, 0, Math.PI, dir, 160, (th, x, y) => new[] { x * sx, y });
                 var st = FxInk.MkStroke(ptsLeft,
-                    vk: (u, v) => Math.Max(0.15, Math.Min(1, v * (1 - 0.6 * GeoKA.Gss(u, 0, 0.06)))),
-                    w: (u, v) => w0 * (0.18 + 1.2 * Math.Pow(1 - Math.Min(1, v), 1.3)) * (0.35 + 0.65 * FxConst.Ss(u / 0.04)) * (1 + 0.08 * Math.Sin(u * 29 + ph)), ne: 0.85);
+                    vf: (u, v) => Math.Max(0.15, Math.Min(1, v * (1 - 0.6 * GeoKA.Gss(u, 0, 0.06)))),
+                    wf: (u, v) => w0 * (0.18 + 1.2 * Math.Pow(1 - Math.Min(1, v), 1.3)) * (0.35 + 0.65 * FxConst.Ss(u / 0.04)) * (1 + 0.08 * Math.Sin(u * 29 + ph)), d: 0.85);
                 st.W0 = w0;
                 return st;
             }
@@ -146,7 +146,7 @@ namespace v2rayN.Desktop.Views.Cyviro
             rightList.Reverse();
             leftList.AddRange(rightList);
             FillP = new PathRec();
-            FxInk.Polyline(leftList, FillP, closed: true);
+            FxInk.Polyline(leftList, FillP, close: true);
 
             Top = Cy - 14.5 * K;
             Bot = Cy + 14.5 * K;
@@ -179,8 +179,8 @@ namespace v2rayN.Desktop.Views.Cyviro
             // start sit at that point.
             var pts = FxInk.HeartPts(Cx, Cy, Hw, Math.PI, 3 * Math.PI, 1, 240, null);
             St = FxInk.MkStroke(pts,
-                vk: (u, v) => Math.Max(0.2, Math.Min(1, v * (1 - 0.6 * GeoKA.Gss(u, 0, 0.05) - 0.6 * GeoKA.Gss(u, 1, 0.06)))),
-                w: (_, _) => cw, ne: 1);
+                vf: (u, v) => Math.Max(0.2, Math.Min(1, v * (1 - 0.6 * GeoKA.Gss(u, 0, 0.05) - 0.6 * GeoKA.Gss(u, 1, 0.06)))),
+                wf: (_, _) => cw, d: 1);
             St.W0 = cw;
             B = pts[0];
             // Starts 8 units left of the view's left edge, so the lead-in enters from off screen.
@@ -194,7 +194,7 @@ namespace v2rayN.Desktop.Views.Cyviro
             Lead = lead;
             FillP = new PathRec();
             // The fill outline uses 140 samples, coarser than the stroke's 240.
-            FxInk.Polyline(FxInk.HeartPts(Cx, Cy, Hw, Math.PI, 3 * Math.PI, 1, 140, null), FillP, closed: true);
+            FxInk.Polyline(FxInk.HeartPts(Cx, Cy, Hw, Math.PI, 3 * Math.PI, 1, 140, null), FillP, close: true);
         }
     }
 }
