@@ -20,11 +20,17 @@ public sealed class CyviroStage : CyviroCanvas
 
     public CyviroHomeKeep Keep { get; init; } = CyviroHomeKeep.Shared;
 
-    /// <summary>The world is a ball of radius R = 0.3614 B centred in the stage.</summary>
+    private const double IslandGap = 10;
+
+    /// <summary>
+    /// The world is a ball of radius R = 0.3614 B; the board's top (0.46 B above the centre) stays
+    /// below the island's tallest pill, and the ball's bottom inside the stage.
+    /// </summary>
     public static CyviroHomeKeep.StageLayout LayoutOf(Size s)
     {
-        var b = System.Math.Min(s.Width, s.Height) * 1.1;
-        return new CyviroHomeKeep.StageLayout(s.Width, s.Height, b, s.Width / 2, s.Height / 2, s.Height, 10);
+        var top = IslandGap + IslandEngine.Normal.HErr + 8;
+        var b = System.Math.Max(0, System.Math.Min(s.Width * 1.1, (s.Height - top) / (0.46 + 0.3614) * 0.98));
+        return new CyviroHomeKeep.StageLayout(s.Width, s.Height, b, s.Width / 2, top + 0.46 * b, s.Height, IslandGap);
     }
 
     protected override void Step(double dt)

@@ -31,7 +31,7 @@ public sealed class IslandEngine
         public const double H = 36;
         public const double HErr = 44;
         public const double Min = 36;
-        public const double CharW = 7.2;
+        public const double CharW = 8;
     }
 
     /// <summary>One drawn state of the pill; Empty when nothing shows.</summary>
@@ -78,7 +78,7 @@ public sealed class IslandEngine
     {
         var chars = t.A.Length + (t.B?.Length ?? 0) + (t.B is null ? 0 : 1);
         // icon, padding and text, kept inside the stage with 16 px on either side
-        var w = Normal.H + 20 + chars * Normal.CharW;
+        var w = Normal.H + 24 + chars * Normal.CharW;
         return Math.Max(Normal.Min, Math.Min(Width - 32, w));
     }
 
