@@ -21,20 +21,14 @@ public class CyviroTests
         for (var s = 0.0; s < seconds && until?.Invoke() != true; s += 1.0 / 60) keep.Step(1.0 / 60, Lay);
     }
 
-    private static double Spread(WriteableBitmap bmp)
+    private static int Spread(Bitmap bmp)
     {
-        using var fb = bmp.Lock();
-        var px = new int[fb.Size.Width * fb.Size.Height];
-        System.Runtime.InteropServices.Marshal.Copy(fb.Address, px, 0, px.Length);
+        var (w, h) = (bmp.PixelSize.Width, bmp.PixelSize.Height);
+        var px = new int[w * h];
+        var pin = System.Runtime.InteropServices.GCHandle.Alloc(px, System.Runtime.InteropServices.GCHandleType.Pinned);
+        try { bmp.CopyPixels(new PixelRect(0, 0, w, h), pin.AddrOfPinnedObject(), px.Length * 4, w * 4); }
+        finally { pin.Free(); }
         return px.Distinct().Count();
-    }
-
-    private static double Spread(RenderTargetBitmap rtb)
-    {
-        using var ms = new MemoryStream();
-        rtb.Save(ms);
-        ms.Position = 0;
-        return Spread(WriteableBitmap.Decode(ms));
     }
 
     [Fact]
