@@ -35,8 +35,8 @@ public sealed class FennenorCyviroAvatar : CyviroCanvas
         _frame ??= CyviroRender.Render(_engine);
         var r = s / 2;
         using (SafeScope.Clip(dc, new EllipseGeometry(new Rect(Bounds.Width / 2 - r, Bounds.Height / 2 - r, s, s))))
-        // head and torso (figure units 14..62) fill the circle
-        using (dc.PushTransform(Mx.Chain(Mx.T(Bounds.Width / 2, Bounds.Height / 2), Mx.S(s / 48), Mx.T(-32, -40))))
+        // head and chest (figure units 14..70) fill the circle
+        using (dc.PushTransform(Mx.Chain(Mx.T(Bounds.Width / 2, Bounds.Height / 2), Mx.S(s / 56), Mx.T(-32, -42))))
         {
             CyviroFigure.Draw(dc, _frame.Pose, _frame.Col, _art, _fx, _hooks);
         }
