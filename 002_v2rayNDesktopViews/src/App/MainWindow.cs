@@ -21,11 +21,16 @@ public class MainWindow : ReactiveWindow<MainWindowViewModel>
         MinWidth = 800;
         MinHeight = 560;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
-        Content = new TextBlock
+        var panel = new DockPanel();
+        var version = new TextBlock
         {
             Text = $"{ServiceLib.Global.AppName} v{Utils.GetVersionInfo()}",
             HorizontalAlignment = HorizontalAlignment.Center,
-            VerticalAlignment = VerticalAlignment.Center,
+            Margin = new Avalonia.Thickness(8),
         };
+        DockPanel.SetDock(version, Dock.Bottom);
+        panel.Children.Add(version);
+        panel.Children.Add(new CyviroStage());
+        Content = panel;
     }
 }
