@@ -179,7 +179,7 @@ public sealed class FennenorFreshnessService
             var onStoreSide = state?.Phase == AccountPhase.Offline || state?.Me?.Decides != false;
             if (haveSub && state?.IsActive != true && onStoreSide &&
                 FennenorCardStateResolver.Resolve(state, await FennenorPlaneBReader.LoadRenderableExpireAsync(_config).ConfigureAwait(false)) !=
-                FennenorCardState.Active)
+                FennenorHomeCardState.Active)
             {
                 return AbortAndLog(FennenorFreshnessAbort.SubscriptionInactive, ResUI.MsgFennenorSubscriptionInactive, "me-inactive") with
                 {
