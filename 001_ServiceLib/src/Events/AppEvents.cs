@@ -27,4 +27,5 @@ public static class AppEvents
     public static readonly EventChannel FennenorUpdateOfferChanged = new();
     public static readonly EventChannel AppExitRequested = new();
     public static readonly EventChannel<bool> ShowHideWindowRequested = new();
+    public static readonly EventChannel<ServiceLib.Fennenor.Account.FennenorPaymentWatchState> FennenorPaymentWatchChanged = new();
 }

@@ -1,5 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using ServiceLib.Events;
+using ServiceLib.Fennenor.Payment;
 using ServiceLib.Models.Configs;
 
 namespace ServiceLib.Fennenor.Account;

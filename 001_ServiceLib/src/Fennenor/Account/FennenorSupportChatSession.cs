@@ -62,7 +62,7 @@ public sealed class FennenorSupportChatSession
         var store = new FennenorTokenStore(configDir, null);
         var api = FennenorApiClient.CreateDefault(store, deviceId);
         return new FennenorSupportChatSession(api, shownEffects, media: FennenorChatMediaLoader.ForProgram(
-            store, reauthenticate: ct => api.ReAuthAsync(store, deviceId, ct)));
+            store, reAuth: ct => api.ReAuthAsync(store, deviceId, ct)));
     }
 
     public FennenorSupportChatState State
@@ -395,7 +395,7 @@ public sealed class FennenorSupportChatSession
             // applies.
             return IsSafeInlineUrl(url) ? url : null;
         }
-        return FennenorPaymentUrlRule.ToOpen(url, FennenorPaymentUrlRule.ProfileHosts, LinkTrust, strictDirect: true, LinkDecides);
+        return FennenorPaymentUrlRule.ToOpen(url, FennenorPaymentUrlRule.ProfileHosts, LinkTrust, useRoads: true, LinkDecides);
     }
 
     // Worst-case aggregation across pages: one degraded page closes links opened across

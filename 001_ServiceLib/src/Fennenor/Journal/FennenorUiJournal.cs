@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Globalization;
 using System.Resources;
 using System.Threading;
+using ServiceLib.Fennenor.Account;
 using ServiceLib.Handler;
 using ServiceLib.Resx;
 
