@@ -105,6 +105,29 @@ public sealed class AccountTests(BackendStandIn backend) : IDisposable
     }
 
     [Fact]
+    public async Task OverTheProgramsRoadsTheAccountLoadsAndAChatPictureArrives()
+    {
+        using var roads = new StandInRoads(backend);
+        var dir = Directory.CreateTempSubdirectory("fennenor-acc").FullName;
+        _dirs.Add(dir);
+        var id = new FennenorDeviceId(dir, null, () => null);
+        var tokens = new FennenorTokenStore(dir);
+        FennenorApiClient? api = null;
+        Func<CancellationToken, Task<string?>> reAuth = ct => api!.ReAuthAsync(tokens, id, ct);
+        api = new FennenorApiClient(ServiceLib.Fennenor.Roads.FennenorRoadClient.Api(roads.Runtime, tokens, reAuth));
+        var state = await new FennenorAccountService(id, tokens, api, dir).EnsureAuthAndLoadAsync();
+        Assert.Equal(AccountPhase.Loaded, state.Phase);
+        Assert.NotEqual(ServiceLib.Fennenor.Freshness.FennenorRoadTrust.None, state.Me!.Trust);
+
+        var media = new FennenorChatMediaLoader(() => ServiceLib.Fennenor.Roads.FennenorRoadClient.PersonalAttachment(roads.Runtime, tokens, reAuth));
+        var chat = new FennenorSupportChatSession(api, null, () => true, media);
+        await chat.LoadMessagesAsync();
+        var picture = await chat.LoadPictureAsync(chat.State.Messages.Single(), p => p);
+        Assert.Null(picture.Refusal);
+        Assert.Equal((16, 16), (picture.Picture!.Width, picture.Picture.Height));
+    }
+
+    [Fact]
     public async Task PlansAreLoadedCachedAndMappedToPrices()
     {
         var d = NewDevice();
