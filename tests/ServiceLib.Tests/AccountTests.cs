@@ -108,6 +108,8 @@ public sealed class AccountTests(BackendStandIn backend) : IDisposable
     public async Task OverTheProgramsRoadsTheAccountLoadsAndAChatPictureArrives()
     {
         using var roads = new StandInRoads(backend);
+        // The newer note from this stand-in puts its own port in the book.
+        await roads.Ladder.PassAsync(TestContext.Current.CancellationToken);
         var dir = Directory.CreateTempSubdirectory("fennenor-acc").FullName;
         _dirs.Add(dir);
         var id = new FennenorDeviceId(dir, null, () => null);
