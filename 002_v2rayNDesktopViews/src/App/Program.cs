@@ -1,6 +1,7 @@
 using Avalonia;
 using ReactiveUI.Avalonia;
 using ServiceLib.Fennenor;
+using ServiceLib.Fennenor.Account;
 using ServiceLib.Fennenor.Roads;
 using ServiceLib.Handler;
 using ServiceLib.Manager;
@@ -26,8 +27,12 @@ internal static class Program
         AppManager.Instance.InitApp(config);
         // With roads on, the note ladder runs, so a newer signed note replaces the shipped one.
         FennenorNoteRuntime.Start();
+        // An unfinished payment is watched again; the watch checks UsePaymentWatch itself.
+        _ = FennenorPendingPaymentService.Instance.StartAsync(config);
 
         BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
+        // The stop keeps the pending payment's id, so the next start resumes it.
+        FennenorPendingPaymentService.Instance.StopAsync().GetAwaiter().GetResult();
         return 0;
     }
 
