@@ -85,7 +85,7 @@ public static class FennenorSubUserinfoCapture
 
             // An injected fetcher wins; otherwise the Roads fetcher is preferred, with the default
             // fetcher when Roads yields null.
-            fetcher ??= FennenorSubFetchers.Roads() ?? new DefaultSubUserinfoFetcher();
+            fetcher ??= (ISubUserinfoFetcher?)FennenorSubFetchers.Roads() ?? new DefaultSubUserinfoFetcher();
             string? header = await fetcher.FetchHeaderAsync(item.Url, blProxy);
             return await TryPersistAsync(config, item, header);
         }

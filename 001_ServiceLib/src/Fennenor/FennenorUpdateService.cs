@@ -84,13 +84,13 @@ public sealed class FennenorUpdateService
             static (url, dest, progress, ct) => ProdDownloadAsync(url, dest, progress, ct);
 
         return new FennenorUpdateDeps(
-            pinnedKeysHex: FennenorUpdateKeys.Pinned,
-            manifestUrls: urls,
-            fetchManifest: fetcher,
-            downloadFile: downloader,
-            store: new FileStateStore(),
-            nowUtc: static () => DateTimeOffset.UtcNow,
-            installedVersionName: Utils.GetVersionInfo)
+            PinnedKeysHex: FennenorUpdateKeys.Pinned,
+            ManifestUrls: urls,
+            FetchManifest: fetcher,
+            DownloadFile: downloader,
+            Store: new FileStateStore(),
+            NowUtc: static () => DateTimeOffset.UtcNow,
+            InstalledVersionName: Utils.GetVersionInfo)
         {
             // The road world, when one is running.
             Sources = FennenorRoadWorld.Current is { } rt ? new FennenorUpdateRoadSources(rt) : null,

@@ -23,3 +23,38 @@ public enum FennenorFreshness
     Stale,
     HardExpired,
 }
+
+/// <summary>Whether the signed manifest passed the checks.</summary>
+public enum FennenorVerifyStatus
+{
+    Ok,
+    Reject,
+}
+
+/// <summary>How one update run ended.</summary>
+public enum FennenorUpdateRunOutcome
+{
+    UpToDate,
+    Downloaded,
+    DownloadFailed,
+    CheckFailed,
+}
+
+/// <summary>What the startup subscription probe did.</summary>
+public enum FennenorStartupProbeOutcome
+{
+    FlagOff,
+    NoIdentityRow,
+    FreshCapture,
+    Stamped,
+    NotStamped,
+    Debounced,
+}
+
+/// <summary>Where the update check keeps its anti-replay and rollback state.</summary>
+public interface IFennenorUpdateStateStore
+{
+    FennenorUpdateState Load();
+
+    void Save(FennenorUpdateState state);
+}

@@ -3,7 +3,6 @@ namespace ServiceLib.Handler;
 /// <summary>Why a connect failed.</summary>
 public enum EFennenorLinkFailureReason
 {
-    None,
     CoreFilesMismatch,
     CoreFilesRepairing,
 }
