@@ -1,8 +1,15 @@
 using System.Reactive.Concurrency;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Crypto.Signers;
+using Org.BouncyCastle.Security;
 using ServiceLib.Enums;
 using ServiceLib.Fennenor;
 using ServiceLib.Handler;
 using ServiceLib.Manager;
+using ServiceLib.Models.Configs;
 using ServiceLib.Services;
 using ServiceLib.Services.KillSwitch;
 
@@ -229,5 +236,57 @@ public class CoreTests
         now = 0;
         Assert.True(ElevationTaskHandler.RelaunchViaTaskAndYield([], _ => true, () => now >= 300, () => now, ms => now += ms));
         Assert.False(ElevationTaskHandler.RelaunchViaTaskAndYield([], _ => false, () => true, () => now, ms => now += ms));
+    }
+
+    private sealed class MemoryUpdateStore : IFennenorUpdateStateStore
+    {
+        public FennenorUpdateState State = new();
+        public FennenorUpdateState Load() => State;
+        public void Save(FennenorUpdateState state) => State = state;
+    }
+
+    [Fact]
+    public async Task UpdateOffersOnlyASignedFreshNewerBuildAndChecksTheDownload()
+    {
+        var key = new Ed25519PrivateKeyParameters(new SecureRandom());
+        string Envelope(long version, string name, int code, string hard = "2027-01-01T00:00:00Z", string sha = "", string keyId = "k1")
+        {
+            var raw = Encoding.UTF8.GetBytes($$"""{"kind":"pc","schema_version":1,"version":{{version}},"issued_at":"2026-12-01T00:00:00Z","soft_expires_at":"{{hard}}","hard_expires_at":"{{hard}}","pc":{"version_name":"{{name}}","version_code":{{code}},"sha256":"{{sha.PadRight(64, 'a')}}","size":3,"urls":["https://127.0.0.1/a.zip","https://127.0.0.1/b.zip"]} }""");
+            var signer = new Ed25519Signer();
+            signer.Init(true, key);
+            signer.BlockUpdate(raw, 0, raw.Length);
+            return JsonSerializer.Serialize(new { payload = Convert.ToBase64String(raw), sig = Convert.ToBase64String(signer.GenerateSignature()), key_id = keyId });
+        }
+
+        var body = "";
+        var store = new MemoryUpdateStore();
+        var ui = new List<(bool, string)>();
+        var deps = new FennenorUpdateDeps(
+            new Dictionary<string, string> { ["k1"] = Convert.ToHexString(key.GeneratePublicKey().GetEncoded()) },
+            ["https://127.0.0.1/m/pc.json"],
+            (_, _) => Task.FromResult(body),
+            async (url, dest, _, _) => { await File.WriteAllTextAsync(dest, url.EndsWith("a.zip") ? "bad" : "zip"); return true; },
+            store, () => DateTimeOffset.Parse("2026-12-14T00:00:00Z"), () => "1.2.3");
+        var svc = new FennenorUpdateService(new Config(), (b, s) => { ui.Add((b, s)); return Task.CompletedTask; }, deps);
+
+        body = Envelope(5, "1.3.0", 1_003_000);
+        Assert.Equal(FennenorOfferStatus.Available, (await svc.CheckOfferAsync()).Status);
+        Assert.Equal(5, store.State.LastSeenVersion);
+        body = Envelope(6, "1.2.3", 1_002_003);
+        Assert.Equal(FennenorOfferStatus.UpToDate, (await svc.CheckOfferAsync()).Status);
+        foreach (var refused in new[] { Envelope(4, "1.4.0", 1_004_000), Envelope(7, "1.4.0", 1_004_000, hard: "2026-12-13T00:00:00Z"),
+            Envelope(7, "1.4.0", 1_004_000, keyId: "k2"), Envelope(7, "1.4.0", 1_004_000).Replace("\"sig\":\"", "\"sig\":\"A"), "<html>" })
+        {
+            body = refused;
+            Assert.Equal(FennenorOfferStatus.Failed, (await svc.CheckOfferAsync()).Status);
+        }
+        Assert.Equal(6, store.State.LastSeenVersion);
+
+        // The first mirror's file fails the signed hash, the second one is handed over.
+        body = Envelope(7, "1.4.0", 1_004_000, sha: Convert.ToHexStringLower(SHA256.HashData("zip"u8)));
+        Assert.Equal(FennenorUpdateRunOutcome.Downloaded, await svc.CheckAsync(checkOnly: false));
+        var path = Uri.UnescapeDataString(ui.Single(u => u.Item1).Item2);
+        Assert.Equal("zip", File.ReadAllText(path));
+        File.Delete(path);
     }
 }
