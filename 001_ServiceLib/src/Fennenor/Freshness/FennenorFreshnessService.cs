@@ -122,7 +122,7 @@ public sealed partial class FennenorFreshnessService
         {
             // Connect queued behind a running round: the story must say so instead
             // of this Connect returning without a line while another one logs.
-            return FennenorFreshnessOutcome.Aborted(FennenorFreshnessAbort.AlreadyRunning)
+            return FennenorFreshnessOutcome.Aborted(FennenorFreshnessAbort.AlreadyRunning, null)
                 with { Conn = Line(storedOn, journalConn, "refused", "already_running", startTs) };
         }
 
@@ -179,7 +179,7 @@ public sealed partial class FennenorFreshnessService
             var onStoreSide = state?.Phase == AccountPhase.Offline || state?.Me?.Decides != false;
             if (haveSub && state?.IsActive != true && onStoreSide &&
                 FennenorCardStateResolver.Resolve(state, await FennenorPlaneBReader.LoadRenderableExpireAsync(_config).ConfigureAwait(false)) !=
-                FennenorCardState.Active)
+                FennenorHomeCardState.Active)
             {
                 return AbortAndLog(FennenorFreshnessAbort.SubscriptionInactive, ResUI.MsgFennenorSubscriptionInactive, "me-inactive") with
                 {
@@ -695,7 +695,7 @@ public sealed partial class FennenorFreshnessService
         return false;
     }
 
-    private static readonly FennenorSubFetchResult DeadlineResult = new(null, null, FennenorRoadTrust.None, FennenorSubTransport.Deadline);
+    private static readonly FennenorSubFetchResult DeadlineResult = new(null, null, FennenorRoadTrust.None, FennenorSubTransport.Deadline, null);
 
     /// <summary>
     /// Only cancellation caused by the deadline is swallowed. A caller cancellation still
@@ -706,7 +706,7 @@ public sealed partial class FennenorFreshnessService
         using var gate = CancellationTokenSource.CreateLinkedTokenSource(caller, deadline.Token);
         try
         {
-            return await fetcher.FetchResultAsync(url, cancellationToken: gate.Token).ConfigureAwait(false);
+            return await fetcher.FetchResultAsync(url, false, budget, gate.Token).ConfigureAwait(false);
         }
         catch (OperationCanceledException) when (deadline.IsCancellationRequested)
         {
