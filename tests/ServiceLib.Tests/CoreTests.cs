@@ -7,6 +7,8 @@ using Org.BouncyCastle.Crypto.Signers;
 using Org.BouncyCastle.Security;
 using ServiceLib.Enums;
 using ServiceLib.Fennenor;
+using ServiceLib.Fennenor.Account;
+using ServiceLib.Fennenor.Freshness;
 using ServiceLib.Handler;
 using ServiceLib.Manager;
 using ServiceLib.Models.Configs;
@@ -288,5 +290,54 @@ public class CoreTests
         var path = Uri.UnescapeDataString(ui.Single(u => u.Item1).Item2);
         Assert.Equal("zip", File.ReadAllText(path));
         File.Delete(path);
+    }
+}
+
+/// <summary>The check before Connect against the backend stand-in: re-fetch the subscription, import it, refuse when inactive.</summary>
+public sealed class CoreFreshnessTests(BackendStandIn backend)
+{
+    /// <summary>Fetches the program's /sub address from the stand-in (the host is the shipped profile's).</summary>
+    private sealed class StandInSubFetcher(HttpClient client) : ISubBodyFetcher
+    {
+        public Task<string> FetchAsync(string url, bool blProxy = false) => client.GetStringAsync(new Uri(url).PathAndQuery);
+
+        public async Task<FennenorSubFetch> FetchWithUserinfoAsync(string url, bool blProxy = false)
+        {
+            using var answer = await client.GetAsync(new Uri(url).PathAndQuery);
+            return new(await answer.Content.ReadAsStringAsync(), answer.Headers.TryGetValues("Subscription-Userinfo", out var v) ? v.First() : null);
+        }
+    }
+
+    [Fact]
+    public async Task RefreshBeforeConnectImportsTheSubscriptionAndRefusesWhenInactive()
+    {
+        var dir = Directory.CreateTempSubdirectory("fennenor-core").FullName;
+        var id = new FennenorDeviceId(dir, null, () => null);
+        var tokens = new FennenorTokenStore(dir);
+        FennenorApiClient? api = null;
+        var auth = new FennenorAuthHandler(tokens, ct => api!.ReAuthAsync(tokens, id, ct))
+        {
+            InnerHandler = new SocketsHttpHandler
+            {
+                SslOptions = new() { RemoteCertificateValidationCallback = (_, c, _, _) => c?.Issuer == backend.Root.Subject },
+            },
+        };
+        api = new FennenorApiClient(new HttpClient(auth) { BaseAddress = new Uri(backend.BaseUrl) });
+        var config = new Config { UiItem = new UiItem { FennenorUx = new FennenorUxItem { UseFreshConnect = true, UseSubUserinfo = true } } };
+        var svc = new FennenorFreshnessService(config, new FennenorAccountService(id, tokens, api, dir), api, new StandInSubFetcher(backend.DirectClient()));
+
+        var outcome = await svc.RefreshBeforeConnectAsync();
+        Assert.True(outcome.CanConnect && outcome.DidRefresh, outcome.NoticeText);
+        var row = (await AppManager.Instance.SubItems()).Single(s => FennenorFreshnessService.TryParseSubUuid(s.Url) != null);
+        Assert.Contains(await AppManager.Instance.ProfileItems(row.Id), p => p.Remarks == "Stand-in direct");
+        Assert.Equal(107_374_182_400, row.SubUserinfoTotal);
+
+        using (var client = backend.DirectClient())
+        {
+            (await client.PostAsync($"/test/devices/{id.Get()}/trial-ends", null)).EnsureSuccessStatusCode();
+        }
+        var refused = await new FennenorFreshnessService(config, new FennenorAccountService(id, tokens, api, dir), api,
+            new StandInSubFetcher(backend.DirectClient())).RefreshBeforeConnectAsync();
+        Assert.Equal((false, FennenorFreshnessAbort.SubscriptionInactive), (refused.CanConnect, refused.Abort));
     }
 }
