@@ -8,6 +8,7 @@ using Org.BouncyCastle.Security;
 using ServiceLib.Enums;
 using ServiceLib.Fennenor;
 using ServiceLib.Fennenor.Account;
+using ServiceLib.Fennenor.Account.Models;
 using ServiceLib.Fennenor.Freshness;
 using ServiceLib.Handler;
 using ServiceLib.Manager;
@@ -238,6 +239,34 @@ public class CoreTests
         now = 0;
         Assert.True(ElevationTaskHandler.RelaunchViaTaskAndYield([], _ => true, () => now >= 300, () => now, ms => now += ms));
         Assert.False(ElevationTaskHandler.RelaunchViaTaskAndYield([], _ => false, () => true, () => now, ms => now += ms));
+    }
+
+    [Fact]
+    public void FreshnessClassifiesSubAnswersAndPicks()
+    {
+        const string importable = """[{"inbounds":[],"outbounds":[],"route":{},"dns":{}}]""";
+        FennenorSubVerdict V(int? status, FennenorRoadTrust trust, string? body = null, FennenorSubTransport t = FennenorSubTransport.Answered)
+            => FennenorFreshnessService.ClassifySubAnswer(new(body, status, trust, t, null));
+        Assert.Equal(FennenorSubVerdict.Fresh, V(200, FennenorRoadTrust.SysRoot, importable));
+        Assert.Equal(FennenorSubVerdict.NoAnswer, V(200, FennenorRoadTrust.SysRoot, "<html>"));
+        Assert.Equal(FennenorSubVerdict.ServerSaidNo, V(200, FennenorRoadTrust.Pin, """[{"inbounds":[],"outbounds":[],"route":{}}]"""));
+        Assert.Equal(FennenorSubVerdict.NoAnswer, V(429, FennenorRoadTrust.Pin));
+        Assert.Equal(FennenorSubVerdict.ServerSaidNo, V(403, FennenorRoadTrust.LeRoot));
+        Assert.Equal(FennenorSubVerdict.NoAnswer, V(403, FennenorRoadTrust.NameOnly));
+        Assert.Equal(FennenorSubVerdict.Unknown, V(null, FennenorRoadTrust.None, t: FennenorSubTransport.Deadline));
+        Assert.Equal(FennenorSubVerdict.NoAnswer, V(null, FennenorRoadTrust.None, t: FennenorSubTransport.Cut));
+
+        var servers = new ServerListResponse { Servers = [new() { Code = "de", CountryFlag = "🇩🇪" }, new() { Code = "de-2", CountryFlag = "🇩🇪" }], Mode = "admin_pinned", PinnedServer = "de-2" };
+        string[] remarks = ["🇩🇪 Berlin", "🇩🇪 Frankfurt-2", "🇳🇱 Amsterdam"];
+        Assert.Equal(1, FennenorFreshnessService.FindProfileIndexForPick("DE-2", null, servers, remarks));
+        Assert.Equal(2, FennenorFreshnessService.FindProfileIndexForPick("de", "🇳🇱 Amsterdam", servers, remarks));
+        Assert.Equal(-1, FennenorFreshnessService.FindProfileIndexForPick("de", null, servers, ["🇩🇪 a", "🇩🇪 b"]));
+        Assert.Equal("de-2", FennenorFreshnessService.TryMapProfileToServerCode("🇩🇪 Frankfurt-2", servers));
+
+        var ux = new FennenorUxItem { SelectedServerCode = "de", SelectedServerRemarks = "🇩🇪 Berlin" };
+        Assert.True(FennenorFreshnessService.ReconcileSelectedServerCode(servers, ux));
+        Assert.Equal(("de-2", null), (ux.SelectedServerCode, ux.SelectedServerRemarks));
+        Assert.False(FennenorFreshnessService.ReconcileSelectedServerCode(servers with { Mode = "auto", PinnedServer = "x" }, ux));
     }
 
     private sealed class MemoryUpdateStore : IFennenorUpdateStateStore
