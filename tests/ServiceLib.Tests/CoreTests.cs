@@ -10,6 +10,7 @@ using ServiceLib.Fennenor;
 using ServiceLib.Fennenor.Account;
 using ServiceLib.Fennenor.Account.Models;
 using ServiceLib.Fennenor.Freshness;
+using ServiceLib.Fennenor.Journal;
 using ServiceLib.Handler;
 using ServiceLib.Manager;
 using ServiceLib.Models.Configs;
@@ -267,6 +268,14 @@ public class CoreTests
         Assert.True(FennenorFreshnessService.ReconcileSelectedServerCode(servers, ux));
         Assert.Equal(("de-2", null), (ux.SelectedServerCode, ux.SelectedServerRemarks));
         Assert.False(FennenorFreshnessService.ReconcileSelectedServerCode(servers with { Mode = "auto", PinnedServer = "x" }, ux));
+    }
+
+    [Fact]
+    public void JournalMapsShownTextBackToItsId()
+    {
+        Assert.Equal(nameof(ServiceLib.Resx.ResUI.MsgFennenorSubFetchFailed), FennenorUiJournal.MsgIdOf(ServiceLib.Resx.ResUI.MsgFennenorSubFetchFailed));
+        Assert.Equal("FennenorPurchaseService.QuickPayWait", FennenorUiJournal.MsgIdOf(FennenorPurchaseService.QuickPayWait));
+        Assert.Null(FennenorUiJournal.MsgIdOf("free text"));
     }
 
     private sealed class MemoryUpdateStore : IFennenorUpdateStateStore
