@@ -278,6 +278,25 @@ public class CoreTests
         Assert.Null(FennenorUiJournal.MsgIdOf("free text"));
     }
 
+    [Fact]
+    public async Task SubOriginGuardsTheStoredProfiles()
+    {
+        var origin = new FennenorSubOrigin(Path.Combine(Directory.CreateTempSubdirectory().FullName, FennenorSubOrigin.FileName));
+        var (subId, uuid) = (Guid.NewGuid().ToString("N"), Guid.NewGuid().ToString());
+        Task<int> Import(string remarks) => ServiceLib.Handler.ConfigHandler.AddBatchServers(new Config(),
+            $$"""[{"remarks":"{{remarks}}","inbounds":[],"outbounds":[],"routing":{} }]""", subId, true);
+        Assert.Equal(FennenorSubOriginState.None, await origin.StateAsync(subId, uuid));
+        Assert.Equal(1, await origin.CommitImportAsync(subId, uuid, FennenorRoadTrust.Pin, () => Import("a")));
+        Assert.True(FennenorSubOrigin.AllowsStoredConnect(await origin.StateAsync(subId, uuid)));
+        // An unproven answer never replaces confirmed profiles, nor another account's row.
+        Assert.Equal(FennenorSubOrigin.RefusedByOrigin, await origin.CommitImportAsync(subId, uuid, FennenorRoadTrust.SysRoot, () => Import("b")));
+        Assert.Equal(FennenorSubOrigin.RefusedByOrigin, await origin.CommitImportAsync(subId, uuid, FennenorRoadTrust.Pin, () => Import("b"), Guid.NewGuid().ToString(), decides: false));
+        await Import("changed behind the record");
+        Assert.Equal(FennenorSubOriginState.Unconfirmed, await origin.StateAsync(subId, uuid));
+        Assert.Equal(1, await origin.CommitImportAsync(subId, uuid, FennenorRoadTrust.SysRoot, () => Import("d")));
+        Assert.False(FennenorSubOrigin.AllowsStoredConnect(await origin.StateAsync(subId, uuid)));
+    }
+
     private sealed class MemoryUpdateStore : IFennenorUpdateStateStore
     {
         public FennenorUpdateState State = new();
