@@ -24,13 +24,6 @@ public enum FennenorFreshness
     HardExpired,
 }
 
-/// <summary>Whether the signed manifest passed the checks.</summary>
-public enum FennenorVerifyStatus
-{
-    Ok,
-    Reject,
-}
-
 /// <summary>How one update run ended.</summary>
 public enum FennenorUpdateRunOutcome
 {
