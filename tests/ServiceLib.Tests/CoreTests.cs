@@ -297,6 +297,23 @@ public class CoreTests
         Assert.False(FennenorSubOrigin.AllowsStoredConnect(await origin.StateAsync(subId, uuid)));
     }
 
+    private sealed class SilentUserinfoFetcher : ISubUserinfoFetcher
+    {
+        public Task<string?> FetchHeaderAsync(string url, bool blProxy = false) => Task.FromResult<string?>(null);
+    }
+
+    [Fact]
+    public async Task ManualUserinfoRefreshIsDebouncedForAMinute()
+    {
+        FennenorStartupSubProbe.ResetForTests();
+        var config = new Config { UiItem = new UiItem { FennenorUx = new FennenorUxItem { UseSubUserinfo = true } } };
+        var t0 = DateTimeOffset.UnixEpoch;
+        Assert.NotEqual(FennenorStartupProbeOutcome.Debounced, await FennenorStartupSubProbe.ForceRefreshAsync(config, new SilentUserinfoFetcher(), t0));
+        Assert.Equal(FennenorStartupProbeOutcome.Debounced, await FennenorStartupSubProbe.ForceRefreshAsync(config, new SilentUserinfoFetcher(), t0.AddSeconds(59)));
+        Assert.NotEqual(FennenorStartupProbeOutcome.Debounced, await FennenorStartupSubProbe.ForceRefreshAsync(config, new SilentUserinfoFetcher(), t0.AddSeconds(61)));
+        Assert.Equal(FennenorStartupProbeOutcome.FlagOff, await FennenorStartupSubProbe.RunAsync(new Config()));
+    }
+
     private sealed class MemoryUpdateStore : IFennenorUpdateStateStore
     {
         public FennenorUpdateState State = new();

@@ -18,13 +18,15 @@ public static class ProxySettingWindows
     private static extern bool InternetSetOption(IntPtr hInternet, int dwOption, IntPtr lpBuffer, int dwBufferLength);
 
     /// <summary>
-    /// Turns the system proxy off (direct connection) and tells running programs the settings changed.
+    /// Turns the system proxy off (direct connection: no proxy server, no PAC script) and tells
+    /// running programs the settings changed.
     /// </summary>
     public static bool UnsetProxy()
     {
         using (var key = Registry.CurrentUser.CreateSubKey(InternetSettingsKey, writable: true))
         {
             key.SetValue("ProxyEnable", 0, RegistryValueKind.DWord);
+            key.DeleteValue("AutoConfigURL", throwOnMissingValue: false);
         }
         return InternetSetOption(IntPtr.Zero, INTERNET_OPTION_SETTINGS_CHANGED, IntPtr.Zero, 0)
             && InternetSetOption(IntPtr.Zero, INTERNET_OPTION_REFRESH, IntPtr.Zero, 0);
