@@ -1,8 +1,19 @@
 using System.Reactive.Concurrency;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Crypto.Signers;
+using Org.BouncyCastle.Security;
 using ServiceLib.Enums;
 using ServiceLib.Fennenor;
+using ServiceLib.Fennenor.Account;
+using ServiceLib.Fennenor.Account.Models;
+using ServiceLib.Fennenor.Freshness;
+using ServiceLib.Fennenor.Journal;
 using ServiceLib.Handler;
 using ServiceLib.Manager;
+using ServiceLib.Models.Configs;
 using ServiceLib.Services;
 using ServiceLib.Services.KillSwitch;
 
@@ -229,5 +240,178 @@ public class CoreTests
         now = 0;
         Assert.True(ElevationTaskHandler.RelaunchViaTaskAndYield([], _ => true, () => now >= 300, () => now, ms => now += ms));
         Assert.False(ElevationTaskHandler.RelaunchViaTaskAndYield([], _ => false, () => true, () => now, ms => now += ms));
+    }
+
+    [Fact]
+    public void FreshnessClassifiesSubAnswersAndPicks()
+    {
+        const string importable = """[{"inbounds":[],"outbounds":[],"route":{},"dns":{}}]""";
+        FennenorSubVerdict V(int? status, FennenorRoadTrust trust, string? body = null, FennenorSubTransport t = FennenorSubTransport.Answered)
+            => FennenorFreshnessService.ClassifySubAnswer(new(body, status, trust, t, null));
+        Assert.Equal(FennenorSubVerdict.Fresh, V(200, FennenorRoadTrust.SysRoot, importable));
+        Assert.Equal(FennenorSubVerdict.NoAnswer, V(200, FennenorRoadTrust.SysRoot, "<html>"));
+        Assert.Equal(FennenorSubVerdict.ServerSaidNo, V(200, FennenorRoadTrust.Pin, """[{"inbounds":[],"outbounds":[],"route":{}}]"""));
+        Assert.Equal(FennenorSubVerdict.NoAnswer, V(429, FennenorRoadTrust.Pin));
+        Assert.Equal(FennenorSubVerdict.ServerSaidNo, V(403, FennenorRoadTrust.LeRoot));
+        Assert.Equal(FennenorSubVerdict.NoAnswer, V(403, FennenorRoadTrust.NameOnly));
+        Assert.Equal(FennenorSubVerdict.Unknown, V(null, FennenorRoadTrust.None, t: FennenorSubTransport.Deadline));
+        Assert.Equal(FennenorSubVerdict.NoAnswer, V(null, FennenorRoadTrust.None, t: FennenorSubTransport.Cut));
+
+        var servers = new ServerListResponse { Servers = [new() { Code = "de", CountryFlag = "🇩🇪" }, new() { Code = "de-2", CountryFlag = "🇩🇪" }], Mode = "admin_pinned", PinnedServer = "de-2" };
+        string[] remarks = ["🇩🇪 Berlin", "🇩🇪 Frankfurt-2", "🇳🇱 Amsterdam"];
+        Assert.Equal(1, FennenorFreshnessService.FindProfileIndexForPick("DE-2", null, servers, remarks));
+        Assert.Equal(2, FennenorFreshnessService.FindProfileIndexForPick("de", "🇳🇱 Amsterdam", servers, remarks));
+        Assert.Equal(-1, FennenorFreshnessService.FindProfileIndexForPick("de", null, servers, ["🇩🇪 a", "🇩🇪 b"]));
+        Assert.Equal("de-2", FennenorFreshnessService.TryMapProfileToServerCode("🇩🇪 Frankfurt-2", servers));
+
+        var ux = new FennenorUxItem { SelectedServerCode = "de", SelectedServerRemarks = "🇩🇪 Berlin" };
+        Assert.True(FennenorFreshnessService.ReconcileSelectedServerCode(servers, ux));
+        Assert.Equal(("de-2", null), (ux.SelectedServerCode, ux.SelectedServerRemarks));
+        Assert.False(FennenorFreshnessService.ReconcileSelectedServerCode(servers with { Mode = "auto", PinnedServer = "x" }, ux));
+    }
+
+    [Fact]
+    public void JournalMapsShownTextBackToItsId()
+    {
+        Assert.Equal(nameof(ServiceLib.Resx.ResUI.MsgFennenorSubFetchFailed), FennenorUiJournal.MsgIdOf(ServiceLib.Resx.ResUI.MsgFennenorSubFetchFailed));
+        Assert.Equal("FennenorPurchaseService.QuickPayWait", FennenorUiJournal.MsgIdOf(FennenorPurchaseService.QuickPayWait));
+        Assert.Null(FennenorUiJournal.MsgIdOf("free text"));
+    }
+
+    [Fact]
+    public async Task SubOriginGuardsTheStoredProfiles()
+    {
+        var origin = new FennenorSubOrigin(Path.Combine(Directory.CreateTempSubdirectory().FullName, FennenorSubOrigin.FileName));
+        var (subId, uuid) = (Guid.NewGuid().ToString("N"), Guid.NewGuid().ToString());
+        Task<int> Import(string remarks) => ServiceLib.Handler.ConfigHandler.AddBatchServers(new Config(),
+            $$"""[{"remarks":"{{remarks}}","inbounds":[],"outbounds":[],"routing":{} }]""", subId, true);
+        Assert.Equal(FennenorSubOriginState.None, await origin.StateAsync(subId, uuid));
+        Assert.Equal(1, await origin.CommitImportAsync(subId, uuid, FennenorRoadTrust.Pin, () => Import("a")));
+        Assert.True(FennenorSubOrigin.AllowsStoredConnect(await origin.StateAsync(subId, uuid)));
+        // An unproven answer never replaces confirmed profiles, nor another account's row.
+        Assert.Equal(FennenorSubOrigin.RefusedByOrigin, await origin.CommitImportAsync(subId, uuid, FennenorRoadTrust.SysRoot, () => Import("b")));
+        Assert.Equal(FennenorSubOrigin.RefusedByOrigin, await origin.CommitImportAsync(subId, uuid, FennenorRoadTrust.Pin, () => Import("b"), Guid.NewGuid().ToString(), decides: false));
+        await Import("changed behind the record");
+        Assert.Equal(FennenorSubOriginState.Unconfirmed, await origin.StateAsync(subId, uuid));
+        Assert.Equal(1, await origin.CommitImportAsync(subId, uuid, FennenorRoadTrust.SysRoot, () => Import("d")));
+        Assert.False(FennenorSubOrigin.AllowsStoredConnect(await origin.StateAsync(subId, uuid)));
+    }
+
+    private sealed class SilentUserinfoFetcher : ISubUserinfoFetcher
+    {
+        public Task<string?> FetchHeaderAsync(string url, bool blProxy = false) => Task.FromResult<string?>(null);
+    }
+
+    [Fact]
+    public async Task ManualUserinfoRefreshIsDebouncedForAMinute()
+    {
+        FennenorStartupSubProbe.ResetForTests();
+        var config = new Config { UiItem = new UiItem { FennenorUx = new FennenorUxItem { UseSubUserinfo = true } } };
+        var t0 = DateTimeOffset.UnixEpoch;
+        Assert.NotEqual(FennenorStartupProbeOutcome.Debounced, await FennenorStartupSubProbe.ForceRefreshAsync(config, new SilentUserinfoFetcher(), t0));
+        Assert.Equal(FennenorStartupProbeOutcome.Debounced, await FennenorStartupSubProbe.ForceRefreshAsync(config, new SilentUserinfoFetcher(), t0.AddSeconds(59)));
+        Assert.NotEqual(FennenorStartupProbeOutcome.Debounced, await FennenorStartupSubProbe.ForceRefreshAsync(config, new SilentUserinfoFetcher(), t0.AddSeconds(61)));
+        Assert.Equal(FennenorStartupProbeOutcome.FlagOff, await FennenorStartupSubProbe.RunAsync(new Config()));
+    }
+
+    private sealed class MemoryUpdateStore : IFennenorUpdateStateStore
+    {
+        public FennenorUpdateState State = new();
+        public FennenorUpdateState Load() => State;
+        public void Save(FennenorUpdateState state) => State = state;
+    }
+
+    [Fact]
+    public async Task UpdateOffersOnlyASignedFreshNewerBuildAndChecksTheDownload()
+    {
+        var key = new Ed25519PrivateKeyParameters(new SecureRandom());
+        string Envelope(long version, string name, int code, string hard = "2027-01-01T00:00:00Z", string sha = "", string keyId = "k1")
+        {
+            var raw = Encoding.UTF8.GetBytes($$"""{"kind":"pc","schema_version":1,"version":{{version}},"issued_at":"2026-12-01T00:00:00Z","soft_expires_at":"{{hard}}","hard_expires_at":"{{hard}}","pc":{"version_name":"{{name}}","version_code":{{code}},"sha256":"{{sha.PadRight(64, 'a')}}","size":3,"urls":["https://127.0.0.1/a.zip","https://127.0.0.1/b.zip"]} }""");
+            var signer = new Ed25519Signer();
+            signer.Init(true, key);
+            signer.BlockUpdate(raw, 0, raw.Length);
+            return JsonSerializer.Serialize(new { payload = Convert.ToBase64String(raw), sig = Convert.ToBase64String(signer.GenerateSignature()), key_id = keyId });
+        }
+
+        var body = "";
+        var store = new MemoryUpdateStore();
+        var ui = new List<(bool, string)>();
+        var deps = new FennenorUpdateDeps(
+            new Dictionary<string, string> { ["k1"] = Convert.ToHexString(key.GeneratePublicKey().GetEncoded()) },
+            ["https://127.0.0.1/m/pc.json"],
+            (_, _) => Task.FromResult(body),
+            async (url, dest, _, _) => { await File.WriteAllTextAsync(dest, url.EndsWith("a.zip") ? "bad" : "zip"); return true; },
+            store, () => DateTimeOffset.Parse("2026-12-14T00:00:00Z"), () => "1.2.3");
+        var svc = new FennenorUpdateService(new Config(), (b, s) => { ui.Add((b, s)); return Task.CompletedTask; }, deps);
+
+        body = Envelope(5, "1.3.0", 1_003_000);
+        Assert.Equal(FennenorOfferStatus.Available, (await svc.CheckOfferAsync()).Status);
+        Assert.Equal(5, store.State.LastSeenVersion);
+        body = Envelope(6, "1.2.3", 1_002_003);
+        Assert.Equal(FennenorOfferStatus.UpToDate, (await svc.CheckOfferAsync()).Status);
+        foreach (var refused in new[] { Envelope(4, "1.4.0", 1_004_000), Envelope(7, "1.4.0", 1_004_000, hard: "2026-12-13T00:00:00Z"),
+            Envelope(7, "1.4.0", 1_004_000, keyId: "k2"), Envelope(7, "1.4.0", 1_004_000).Replace("\"sig\":\"", "\"sig\":\"A"), "<html>" })
+        {
+            body = refused;
+            Assert.Equal(FennenorOfferStatus.Failed, (await svc.CheckOfferAsync()).Status);
+        }
+        Assert.Equal(6, store.State.LastSeenVersion);
+
+        // The first mirror's file fails the signed hash, the second one is handed over.
+        body = Envelope(7, "1.4.0", 1_004_000, sha: Convert.ToHexStringLower(SHA256.HashData("zip"u8)));
+        Assert.Equal(FennenorUpdateRunOutcome.Downloaded, await svc.CheckAsync(checkOnly: false));
+        var path = Uri.UnescapeDataString(ui.Single(u => u.Item1).Item2);
+        Assert.Equal("zip", File.ReadAllText(path));
+        File.Delete(path);
+    }
+}
+
+/// <summary>The check before Connect against the backend stand-in: re-fetch the subscription, import it, refuse when inactive.</summary>
+public sealed class CoreFreshnessTests(BackendStandIn backend)
+{
+    /// <summary>Fetches the program's /sub address from the stand-in (the host is the shipped profile's).</summary>
+    private sealed class StandInSubFetcher(HttpClient client) : ISubBodyFetcher
+    {
+        public Task<string> FetchAsync(string url, bool blProxy = false) => client.GetStringAsync(new Uri(url).PathAndQuery);
+
+        public async Task<FennenorSubFetch> FetchWithUserinfoAsync(string url, bool blProxy = false)
+        {
+            using var answer = await client.GetAsync(new Uri(url).PathAndQuery);
+            return new(await answer.Content.ReadAsStringAsync(), answer.Headers.TryGetValues("Subscription-Userinfo", out var v) ? v.First() : null);
+        }
+    }
+
+    [Fact]
+    public async Task RefreshBeforeConnectImportsTheSubscriptionAndRefusesWhenInactive()
+    {
+        var dir = Directory.CreateTempSubdirectory("fennenor-core").FullName;
+        var id = new FennenorDeviceId(dir, null, () => null);
+        var tokens = new FennenorTokenStore(dir);
+        FennenorApiClient? api = null;
+        var auth = new FennenorAuthHandler(tokens, ct => api!.ReAuthAsync(tokens, id, ct))
+        {
+            InnerHandler = new SocketsHttpHandler
+            {
+                SslOptions = new() { RemoteCertificateValidationCallback = (_, c, _, _) => c?.Issuer == backend.Root.Subject },
+            },
+        };
+        api = new FennenorApiClient(new HttpClient(auth) { BaseAddress = new Uri(backend.BaseUrl) });
+        var config = new Config { UiItem = new UiItem { FennenorUx = new FennenorUxItem { UseFreshConnect = true, UseSubUserinfo = true } } };
+        var svc = new FennenorFreshnessService(config, new FennenorAccountService(id, tokens, api, dir), api, new StandInSubFetcher(backend.DirectClient()));
+
+        var outcome = await svc.RefreshBeforeConnectAsync();
+        Assert.True(outcome.CanConnect && outcome.DidRefresh, outcome.NoticeText);
+        var row = (await AppManager.Instance.SubItems()).Single(s => FennenorFreshnessService.TryParseSubUuid(s.Url) != null);
+        Assert.Contains(await AppManager.Instance.ProfileItems(row.Id), p => p.Remarks == "Stand-in direct");
+        Assert.Equal(107_374_182_400, row.SubUserinfoTotal);
+
+        using (var client = backend.DirectClient())
+        {
+            (await client.PostAsync($"/test/devices/{id.Get()}/trial-ends", null)).EnsureSuccessStatusCode();
+        }
+        var refused = await new FennenorFreshnessService(config, new FennenorAccountService(id, tokens, api, dir), api,
+            new StandInSubFetcher(backend.DirectClient())).RefreshBeforeConnectAsync();
+        Assert.Equal((false, FennenorFreshnessAbort.SubscriptionInactive), (refused.CanConnect, refused.Abort));
     }
 }

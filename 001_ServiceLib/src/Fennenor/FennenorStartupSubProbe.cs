@@ -84,7 +84,7 @@ public static class FennenorStartupSubProbe
 
             // config is non-null here because the flag check above returned FlagOff for a null
             // config.
-            return await FennenorSubUserinfoCapture.TryProbeAndPersistAsync(config!, item, singleAttempt: false, fetcher: fetcher).ConfigureAwait(false)
+            return await FennenorSubUserinfoCapture.TryProbeAndPersistAsync(config!, item, blProxy: false, fetcher: fetcher).ConfigureAwait(false)
                 ? FennenorStartupProbeOutcome.Stamped
                 : FennenorStartupProbeOutcome.NotStamped;
         }
@@ -141,7 +141,7 @@ public static class FennenorStartupSubProbe
                 return FennenorStartupProbeOutcome.NoIdentityRow;
             }
 
-            if (await FennenorSubUserinfoCapture.TryProbeAndPersistAsync(config!, item, singleAttempt: false, fetcher: fetcher).ConfigureAwait(false))
+            if (await FennenorSubUserinfoCapture.TryProbeAndPersistAsync(config!, item, blProxy: false, fetcher: fetcher).ConfigureAwait(false))
             {
                 // Only a stamped result triggers the refresh; NotStamped leaves subscriptions
                 // untouched.

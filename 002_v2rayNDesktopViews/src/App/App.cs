@@ -1,7 +1,9 @@
 using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Themes.Fluent;
+using Avalonia.Threading;
 using ServiceLib.Events;
+using ServiceLib.Fennenor.Journal;
 
 namespace v2rayN.Desktop;
 
@@ -19,6 +21,10 @@ public class App : Application
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
             desktop.MainWindow = new Views.MainWindow();
+            // The UI thread's liveness is journalled while the window is up.
+            var stallWatch = FennenorUiStallWatch.StartDefault(a => Dispatcher.UIThread.Post(a));
+            desktop.MainWindow.Opened += (_, _) => stallWatch.SetActive(true);
+            desktop.MainWindow.Closed += (_, _) => stallWatch.SetActive(false);
             desktop.ShutdownRequested += (_, _) => AppEvents.AppExitRequested.Publish();
         }
         base.OnFrameworkInitializationCompleted();

@@ -5,6 +5,7 @@ using ServiceLib.Fennenor.Account;
 using ServiceLib.Fennenor.Roads;
 using ServiceLib.Handler;
 using ServiceLib.Manager;
+using ServiceLib.Services.KillSwitch;
 
 namespace v2rayN.Desktop;
 
@@ -17,10 +18,19 @@ internal static class Program
     [STAThread]
     public static int Main(string[] args)
     {
+        // --stop-app reads the launcher's pid, so it is taken before the verbs run.
+        ElevationTaskHandler.TakeLauncherPidFromEnvironment();
         var verb = ElevationTaskHandler.TryHandleCliVerb(args) ?? FennenorCoreFiles.TryHandleCliVerb(args);
         if (verb is { } exitCode)
         {
             return exitCode;
+        }
+        // On Windows the run may be handed to the elevation task; elsewhere each of these is false.
+        if (ElevationTaskHandler.TryStartupRelaunchElevatedViaTask(args)
+            || ElevationTaskHandler.TryStartupRelaunchViaTask(args)
+            || ElevationTaskHandler.TryStartupSelfHealElevationTask(args))
+        {
+            return 0;
         }
 
         var config = ConfigHandler.LoadConfig() ?? new ServiceLib.Models.Configs.Config();
@@ -29,6 +39,9 @@ internal static class Program
         FennenorNoteRuntime.Start();
         // An unfinished payment is watched again; the watch checks UsePaymentWatch itself.
         _ = FennenorPendingPaymentService.Instance.StartAsync(config);
+        // A kill switch left engaged by an earlier run is brought in line with the config.
+        _ = KillSwitchService.Instance.ReconcileAsync(config);
+        FennenorUpdateWatcher.Instance.Start(config);
 
         BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
         // The stop keeps the pending payment's id, so the next start resumes it.
