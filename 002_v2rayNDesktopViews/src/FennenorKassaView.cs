@@ -739,6 +739,15 @@ public sealed partial class FennenorKassaView : Panel
     }
 
     internal static readonly Avalonia.Media.Color Brand = Avalonia.Media.Color.Parse("#00FFA3");
+
+    // A soft brand glow around text; opacity is the glow's strength.
+    static DropShadowEffect Glow(double opacity) => new()
+    {
+        Color = Avalonia.Media.Color.FromArgb((byte)Math.Round(Math.Clamp(opacity, 0, 1) * 255), Brand.R, Brand.G, Brand.B),
+        BlurRadius = 14,
+        OffsetX = 0,
+        OffsetY = 0,
+    };
     static readonly Avalonia.Media.Color Ink2 = Avalonia.Media.Color.Parse("#E8EEEA");
     static readonly Avalonia.Media.Color Zinc300 = Avalonia.Media.Color.Parse("#D4D4D8");
 }

@@ -315,16 +315,16 @@ public partial class FennenorProCard : UserControl
         avatarDot.IsVisible = true;
 
         periodSection.IsVisible = true;
-        txtDaysLeft.Text = left.HoursOnly
-            ? string.Format(ResUI.FennenorLeftHours, left.Hours)
-            : string.Format(ResUI.FennenorLeftDays, left.Days);
-        FennenorCardPaint.PaintDaysBadge(daysBadge, txtDaysLeft, true, left.HoursOnly);
+        txtDaysLeft.Text = left.LowTime
+            ? string.Format(ResUI.FennenorLeftHours, left.HoursLeft)
+            : string.Format(ResUI.FennenorLeftDays, left.DaysLeft);
+        FennenorCardPaint.PaintDaysBadge(daysBadge, txtDaysLeft, true, left.LowTime);
 
         dateRange.IsVisible = true;
         // Only the end date is known from an expiry time, so the start column is hidden and there
         // is no progress bar.
         txtDateStart.IsVisible = false;
-        txtDateEnd.Text = left.ValidUntil;
+        txtDateEnd.Text = left.ExpireDate;
         progressTrack.IsVisible = false;
         progressDot.IsVisible = false;
         // Cleared so a later resize of the hidden track does not repaint the bar with values from

@@ -197,7 +197,7 @@ public partial class FennenorPurchaseDialog
         var maxExtras = Math.Max(minExtras, seats.Ceiling - seats.Limit);
         slotHost.Children.Add(BuildQtyRow(SlotKey, extras, extras > minExtras, extras < maxExtras));
         slotHost.Children.Add(new Border { Height = 22 });
-        slotHost.Children.Add(BuildSlotReceipt(interactive: true));
+        slotHost.Children.Add(BuildSlotReceipt(tick: true));
         if (_slotLastQuoteError is { } qe)
         {
             slotHost.Children.Add(new Border { Height = 12 });

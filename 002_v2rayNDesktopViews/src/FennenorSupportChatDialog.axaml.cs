@@ -875,7 +875,7 @@ public partial class FennenorSupportChatDialog : UserControl
 
         // When the geometry resource is missing, the path is left without data and the avatar
         // shows an empty circle.
-        if (TryFindResource(geometryKey, out var resource) && resource is Geometry geom)
+        if (this.TryFindResource(geometryKey, out var resource) && resource is Geometry geom)
         {
             path.Data = geom;
         }
@@ -888,6 +888,6 @@ public partial class FennenorSupportChatDialog : UserControl
     {
         // A missing resource, or one that is not a FontFamily, gives null, and the time text then
         // uses the inherited font.
-        return TryFindResource(key, out var value) ? value as FontFamily : null;
+        return this.TryFindResource(key, out var value) ? value as FontFamily : null;
     }
 }

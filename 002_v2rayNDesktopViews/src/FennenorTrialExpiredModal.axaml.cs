@@ -66,7 +66,7 @@ public partial class FennenorTrialExpiredModal : UserControl
         });
         // The clock stops itself through the predicate while the modal is hidden, so each
         // visibility change has to wake it again.
-        GetObservable(IsVisibleProperty).Subscribe(_ => _clock.Kick());
+        this.GetObservable(IsVisibleProperty).Subscribe(_ => _clock.Kick());
 
         // Сияние пересчитывается при любом изменении границ карточки и при
         // подключении к визуальному дереву, когда становится известен масштаб.
@@ -199,7 +199,7 @@ public partial class FennenorTrialExpiredModal : UserControl
         {
             var typeface = new Typeface(t.FontFamily, t.FontStyle, t.FontWeight);
             if (FontManager.Current.TryGetGlyphTypeface(
-                    typeface, out IGlyphTypeface? glyphTypeface))
+                    typeface, out GlyphTypeface? glyphTypeface))
             {
                 var metrics = glyphTypeface.Metrics;
                 // The ascent is in font design units and its sign depends on the font's
