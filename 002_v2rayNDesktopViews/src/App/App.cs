@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Themes.Fluent;
 using Avalonia.Threading;
 using ServiceLib.Events;
@@ -13,6 +14,10 @@ public class App : Application
     public override void Initialize()
     {
         Styles.Add(new FluentTheme());
+        // The app's palette, sizes, icons and flags, then the style classes the views set.
+        var baseUri = new Uri("avares://DorbeTec/");
+        Resources.MergedDictionaries.Add(new ResourceInclude(baseUri) { Source = new Uri("avares://DorbeTec/src/App/FennenorTheme.axaml") });
+        Styles.Add(new StyleInclude(baseUri) { Source = new Uri("avares://DorbeTec/src/App/FennenorStyles.axaml") });
         RequestedThemeVariant = Avalonia.Styling.ThemeVariant.Dark;
     }
 
