@@ -32,16 +32,16 @@ namespace v2rayN.Desktop.Views
                 };
                 nameScope?.Register("grpHeader", header);
                 header.Classes.Add("fennenor-group-header");
-                // The header carries the "collapsed" class exactly when IsEditMode is false, the
+                // The header carries the "collapsed" class exactly when IsExpanded is false, the
                 // same state that hides the row list below, so header styling and content
                 // visibility stay in step.
-                header.BindClass("collapsed", new Binding("!IsEditMode") { Source = root }, null);
+                header.BindClass("collapsed", new Binding("!IsExpanded"), null);
                 // Direct and Bubble are both registered so the handler also runs for clicks raised
                 // inside the header's content.
                 header.AddHandler(Button.ClickEvent, new EventHandler<RoutedEventArgs>(root.GroupHeader_Click), RoutingStrategies.Direct | RoutingStrategies.Bubble);
-                // With IsWide false the header is hidden but the row list still follows IsEditMode
+                // With HasHeader false the header is hidden but the row list still follows IsExpanded
                 // alone, so rows can show without a header.
-                header.Bind(Visual.IsVisibleProperty, new Binding("IsWide") { Source = root });
+                header.Bind(Visual.IsVisibleProperty, new Binding("HasHeader"));
                 panel.Children.Add(header);
 
                 var grid = new Grid
@@ -66,8 +66,8 @@ namespace v2rayN.Desktop.Views
                 // HasFlag and HasNoFlag come from separate bindings; if both are true the flag and
                 // globe share the one panel cell and overlap, and if both are false the cell is
                 // empty.
-                flag.Bind(Image.SourceProperty, new Binding("FlagImageSource") { Source = root });
-                flag.Bind(Visual.IsVisibleProperty, new Binding("HasFlag") { Source = root });
+                flag.Bind(Image.SourceProperty, new Binding("FlagImageSource"));
+                flag.Bind(Visual.IsVisibleProperty, new Binding("HasFlag"));
                 flag.Bind(Layoutable.WidthProperty, new DynamicResourceExtension("Fennenor.Dim.HeaderFlagW"));
                 flag.Bind(Layoutable.HeightProperty, new DynamicResourceExtension("Fennenor.Dim.HeaderFlagH"));
                 flagPanel.Children.Add(flag);
@@ -79,7 +79,7 @@ namespace v2rayN.Desktop.Views
                     HorizontalAlignment = HorizontalAlignment.Center,
                     VerticalAlignment = VerticalAlignment.Center,
                 };
-                globe.Bind(Visual.IsVisibleProperty, new Binding("HasNoFlag") { Source = root });
+                globe.Bind(Visual.IsVisibleProperty, new Binding("HasNoFlag"));
                 globe.Child = CreateIcon(root, "Fennenor.Icon.Globe", "Fennenor.Brush.Brand");
                 flagPanel.Children.Add(globe);
 
@@ -96,7 +96,7 @@ namespace v2rayN.Desktop.Views
                 };
                 nameScope?.Register("grpName", groupName);
                 Grid.SetColumn(groupName, 1);
-                groupName.Bind(TextBlock.TextProperty, new Binding("GroupName") { Source = root });
+                groupName.Bind(TextBlock.TextProperty, new Binding("GroupName"));
                 groupName.Bind(TextBlock.FontSizeProperty, new DynamicResourceExtension("Fennenor.Text.13"));
                 groupName.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("Fennenor.Brush.TextPrimary"));
                 grid.Children.Add(groupName);
@@ -133,7 +133,7 @@ namespace v2rayN.Desktop.Views
                 nameScope?.Register("grpCount", count);
                 Grid.SetColumn(count, 3);
                 count.Classes.Add("mono");
-                count.Bind(TextBlock.TextProperty, new Binding("ServerCountText") { Source = root });
+                count.Bind(TextBlock.TextProperty, new Binding("ServerCountText"));
                 count.Bind(TextBlock.FontSizeProperty, new DynamicResourceExtension("Fennenor.Text.11"));
                 count.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("Fennenor.Brush.PlateMuted"));
                 grid.Children.Add(count);
@@ -165,11 +165,11 @@ namespace v2rayN.Desktop.Views
                     ItemTemplate = new FuncDataTemplate<FennenorServerRow>((row, scope) => (Control)Build_4(provider)),
                 };
                 nameScope?.Register("grpContent", content);
-                content.Bind(ItemsControl.ItemsSourceProperty, new Binding("Rows") { Source = root });
+                content.Bind(ItemsControl.ItemsSourceProperty, new Binding("Rows"));
                 // The margin comes from a dynamic resource, so the gap between header and rows
                 // follows theme changes at runtime.
                 content.Bind(Layoutable.MarginProperty, new DynamicResourceExtension("Fennenor.Thickness.HeaderToPlate"));
-                content.Bind(Visual.IsVisibleProperty, new Binding("IsEditMode") { Source = root });
+                content.Bind(Visual.IsVisibleProperty, new Binding("IsExpanded"));
                 panel.Children.Add(content);
 
                 return panel;

@@ -148,7 +148,7 @@ public partial class FennenorServersView : UserControl
 
         // A missing flag resource, or one that is not an image, yields no flag rather than an
         // error.
-        return TryFindResource("Fennenor.Flag." + key, out var value) ? value as IImage : null;
+        return this.TryFindResource("Fennenor.Flag." + key, out var value) ? value as IImage : null;
     }
 
     private async Task ApplySelectionAsync(FennenorServerRow row)

@@ -21,8 +21,8 @@ namespace v2rayN.Desktop.Views
             };
             row.Classes.Add("fennenor-server-row");
             row.Click += ServerRow_Click;
-            row.Bind(AutomationProperties.NameProperty, new Binding("ListAutomationName"));
-            row.Bind(AutomationProperties.AutomationIdProperty, new Binding("RowAutomationId"));
+            row.Bind(AutomationProperties.NameProperty, new Binding("AutomationName"));
+            row.Bind(AutomationProperties.AutomationIdProperty, new Binding("AutomationId"));
 
             var plate = new Panel();
             row.Content = plate;
@@ -75,8 +75,8 @@ namespace v2rayN.Desktop.Views
                 MaxLines = 1,
             };
             nameScope.Register("rowTitle", rowTitle);
-            rowTitle.BindClass("mono", new Binding("ListRowMono"), null);
-            rowTitle.Bind(TextBlock.TextProperty, new Binding("ListRowTitle"));
+            rowTitle.BindClass("mono", new Binding("IsMonoTitle"), null);
+            rowTitle.Bind(TextBlock.TextProperty, new Binding("Title"));
             BindResource(rowTitle, TextBlock.FontSizeProperty, "Fennenor.Text.16");
             labels.Children.Add(rowTitle);
 
@@ -89,7 +89,7 @@ namespace v2rayN.Desktop.Views
                 MaxLines = 1,
             };
             nameScope.Register("rowRec", rowRec);
-            rowRec.Bind(Visual.IsVisibleProperty, new Binding("ListRowShowsRecommendedStrip"));
+            rowRec.Bind(Visual.IsVisibleProperty, new Binding("IsRecommended"));
             BindResource(rowRec, TextBlock.FontSizeProperty, "Fennenor.Text.10.5");
             labels.Children.Add(rowRec);
 
@@ -104,11 +104,11 @@ namespace v2rayN.Desktop.Views
             Grid.SetColumn(rowLoadBar, 1);
             BindResource(rowLoadBar, Layoutable.HeightProperty, "Fennenor.Dim.LoadGrooveH");
             BindResource(rowLoadBar, Border.CornerRadiusProperty, "Fennenor.Radius.2");
-            rowLoadBar.Bind(Visual.IsVisibleProperty, new Binding("ListRowShowsLoadGroove"));
+            rowLoadBar.Bind(Visual.IsVisibleProperty, new Binding("HasRing"));
             grid.Children.Add(rowLoadBar);
 
             var loadFill = new Border();
-            loadFill.Bind(Border.BackgroundProperty, new Binding("LoadAccent"));
+            loadFill.Bind(Border.BackgroundProperty, new Binding("LoadGrooveBrush"));
             rowLoadBar.Child = loadFill;
 
             var delay = new TextBlock
@@ -119,10 +119,10 @@ namespace v2rayN.Desktop.Views
             };
             Grid.SetColumn(delay, 2);
             delay.Classes.Add("mono");
-            delay.Bind(TextBlock.TextProperty, new Binding("ListRowDelayLabel"));
-            delay.Bind(Visual.IsVisibleProperty, new Binding("ListRowShowsLoadGroove"));
+            delay.Bind(TextBlock.TextProperty, new Binding("LoadText"));
+            delay.Bind(Visual.IsVisibleProperty, new Binding("HasRing"));
             BindResource(delay, TextBlock.FontSizeProperty, "Fennenor.Text.13");
-            delay.Bind(TextBlock.ForegroundProperty, new Binding("LoadAccent"));
+            delay.Bind(TextBlock.ForegroundProperty, new Binding("LoadTierBrush"));
             grid.Children.Add(delay);
 
             var btnRowFav = new Button
@@ -133,9 +133,9 @@ namespace v2rayN.Desktop.Views
             nameScope.Register("btnRowFav", btnRowFav);
             Grid.SetColumn(btnRowFav, 3);
             btnRowFav.Classes.Add("fennenor-row-fav");
-            btnRowFav.BindClass("on", new Binding("ListRowFavVisual"), null);
+            btnRowFav.BindClass("on", new Binding("ShowFavoriteFill"), null);
             btnRowFav.Click += RowFav_Click;
-            btnRowFav.Bind(ContentControl.ContentProperty, new Binding("ListRowFavGlyph"));
+            btnRowFav.Bind(ContentControl.ContentProperty, new Binding("FavoriteGlyph"));
             grid.Children.Add(btnRowFav);
 
             var ring = new Border

@@ -304,11 +304,11 @@ public partial class FennenorShellView : UserControl
     /// </summary>
     private IBrush? ResolveBrush(string key)
     {
-        return TryFindResource(key, out var v) && v is IBrush b ? b : null;
+        return this.TryFindResource(key, out var v) && v is IBrush b ? b : null;
     }
     private FontFamily? ResolveFont(string key)
     {
-        return TryFindResource(key, out var v) && v is FontFamily f ? f : null;
+        return this.TryFindResource(key, out var v) && v is FontFamily f ? f : null;
     }
 
     /// <summary>Сервис новостей; создаётся при первом обращении.</summary>
