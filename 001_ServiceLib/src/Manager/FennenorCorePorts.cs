@@ -148,6 +148,40 @@ public sealed class FennenorCorePorts
         }
     }
 
+    /// <summary>
+    /// Puts the session's user and password on every loopback SOCKS inbound, so only this
+    /// program's requests pass it. Returns null when the JSON is malformed or has no such inbound.
+    /// </summary>
+    public static string? GuardLoopbackSocks(string json, LoopbackSocksCredential credential)
+    {
+        try
+        {
+            var root = JsonNode.Parse(json);
+            var socks = (root?["inbounds"] as JsonArray)?.OfType<JsonObject>().Where(IsLoopbackSocks).ToList();
+            if (socks is not { Count: > 0 })
+            {
+                return null;
+            }
+
+            foreach (var inbound in socks)
+            {
+                if (inbound["settings"] is not JsonObject settings)
+                {
+                    inbound["settings"] = settings = new JsonObject();
+                }
+
+                settings["auth"] = "password";
+                settings["accounts"] = new JsonArray(new JsonObject { ["user"] = credential.User, ["pass"] = credential.Pass });
+            }
+
+            return root!.ToJsonString();
+        }
+        catch (JsonException)
+        {
+            return null;
+        }
+    }
+
     public static int? LoopbackSocksPort(string json, int? preferred)
     {
         try
