@@ -8,6 +8,8 @@ using Avalonia.Controls.Templates;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
+using ReactiveUI;
+using System.Reactive.Linq;
 using ServiceLib.Fennenor.Account;
 using ServiceLib.Fennenor.Journal;
 using ServiceLib.Manager;
@@ -58,6 +60,9 @@ public partial class FennenorServersView
         panel.Children.Add(_emptyText);
         Content = new ScrollViewer { Content = panel };
         SetFilter(ServerFilter.All);
+        // The saved profiles load in the background; the rows follow each reload.
+        _profilesVm.WhenAnyValue(x => x.ProfileItems).Skip(1)
+            .Subscribe(_ => Dispatcher.UIThread.Post(RebuildRows));
 
         AttachedToVisualTree += (_, _) =>
         {

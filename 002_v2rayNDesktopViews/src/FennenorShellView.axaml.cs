@@ -85,8 +85,8 @@ public partial class FennenorShellView : UserControl
         // Persistent Fennenor banner — observes merged TurbinePose.
         // While KillSwitch is Blocked we want the persistent banner visible
         // even if the Connect view is not currently rendered.
-        StatusBarViewModel.Instance.WhenAnyValue(x => x.TurbinePose)
-            .ObserveOn(RxSchedulers.MainThreadScheduler)
+        ReactiveUI.Primitives.LinqExtensions.ObserveOn(StatusBarViewModel.Instance.WhenAnyValue(x => x.TurbinePose),
+                RxSchedulers.MainThreadScheduler)
             .Subscribe(RaiseBannerFor);
 
         // The Connect button is checked in XAML, so the initial content must match it without
@@ -114,10 +114,9 @@ public partial class FennenorShellView : UserControl
             target = _bannerFailure;
         }
 
-        // The banner only ever gets replaced, never cleared: once a pose stops rendering
-        // kill-switch or failure, the last banner stays in the slot. Reassigning the same instance
-        // is skipped so a repeated pose does not reattach the control.
-        if (target is not null && !ReferenceEquals(conBannerSlot.Content, target))
+        // A pose that renders neither clears the slot. Reassigning the same instance is skipped so
+        // a repeated pose does not reattach the control.
+        if (!ReferenceEquals(conBannerSlot.Content, target))
         {
             conBannerSlot.Content = target;
         }
