@@ -12,6 +12,7 @@ using ServiceLib.Fennenor.Account;
 using Avalonia.Media.Imaging;
 using ServiceLib.Resx;
 using ServiceLib.ViewModels;
+using Account = ServiceLib.Fennenor.Account;
 
 namespace v2rayN.Desktop.Views;
 
@@ -24,7 +25,7 @@ public partial class DorbeTecHomeView : ReactiveUserControl<StatusBarViewModel>,
         _lastPlaneBExpire = planeBExpire;
         GateTrialExpired(true);
         // Runs before the loading check so the avatar is updated even while the skeleton is shown.
-        ApplyAvatar(state.Me?.User?.Id);
+        ApplyAvatar(state.Me?.User?.Id.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
         if (state.Phase == Account.AccountPhase.Loading)
         {

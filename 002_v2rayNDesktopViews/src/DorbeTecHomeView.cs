@@ -9,6 +9,7 @@ using Avalonia.Threading;
 using Avalonia.Input;
 using v2rayN.Desktop.Views.Cyviro;
 using ReactiveUI;
+using static ReactiveUI.Primitives.LinqExtensions;
 using ReactiveUI.Avalonia;
 using ServiceLib.Fennenor;
 using ServiceLib.Fennenor.Account;
@@ -117,12 +118,12 @@ public partial class DorbeTecHomeView : ReactiveUserControl<StatusBarViewModel>,
         WireServerCard();
         FennenorStartupSubProbe.EnsureStartedAsync(ServiceLib.Manager.AppManager.Instance.Config, null);
         WireProCardAccount();
-        dlgPurchase.Init(null, _ => _ = LoadHomeProCardAsync());
+        dlgPurchase.Init(null, state => _ = LoadHomeProCardAsync());
         if (ServiceLib.Manager.AppManager.Instance.Config.UiItem.FennenorUx.UseProfile)
         {
             // This subscription is not tied to the activation disposables, so it lives as long as
             // the event source keeps it.
-            ServiceLib.Events.AppEvents.SubscriptionsRefreshRequested.AsObservable().Subscribe(_ =>
+            ServiceLib.Events.AppEvents.SubscriptionsRefreshRequested.AsObservable().Subscribe(e =>
                 Dispatcher.UIThread.Post(() => _ = LoadHomeProCardAsync()));
         }
     }

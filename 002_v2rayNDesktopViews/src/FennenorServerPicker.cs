@@ -1,0 +1,78 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Layout;
+using Avalonia.Media;
+
+namespace v2rayN.Desktop.Views;
+
+/// <summary>
+/// The server list as an overlay over the home screen: a scrim and a sheet hosting the servers
+/// view. Esc, the close button or a tap on the scrim closes it.
+/// </summary>
+public sealed class FennenorServerPicker : UserControl
+{
+    private readonly ContentControl _host = new();
+
+    public FennenorServerPicker()
+    {
+        IsVisible = false;
+
+        var scrim = new Border { Background = new SolidColorBrush(Color.Parse("#D9000000")) };
+        scrim.PointerPressed += (_, e) =>
+        {
+            Hide();
+            e.Handled = true;
+        };
+
+        var close = new Button
+        {
+            Content = "✕",
+            HorizontalAlignment = HorizontalAlignment.Right,
+            VerticalAlignment = VerticalAlignment.Top,
+            Margin = new Thickness(8),
+        };
+        close.Classes.Add("fennenor-dialog-close");
+        close.Click += (_, _) => Hide();
+
+        var sheet = new Border
+        {
+            MaxWidth = 460,
+            Margin = new Thickness(10, 40, 10, 10),
+            CornerRadius = new CornerRadius(24),
+            ClipToBounds = true,
+            Background = new SolidColorBrush(Color.Parse("#FF0A0D0B")),
+            BorderBrush = new SolidColorBrush(Color.Parse("#1AFFFFFF")),
+            BorderThickness = new Thickness(1),
+            Child = new Panel { Children = { _host, close } },
+        };
+
+        Content = new Panel { Children = { scrim, sheet } };
+
+        KeyDown += (_, e) =>
+        {
+            if (e.Key == Key.Escape)
+            {
+                Hide();
+                e.Handled = true;
+            }
+        };
+    }
+
+    public void Init(FennenorShellView shell)
+    {
+        _host.Content = new FennenorServersView(shell);
+    }
+
+    public void Show()
+    {
+        IsVisible = true;
+        Focusable = true;
+        Focus();
+    }
+
+    public void Hide()
+    {
+        IsVisible = false;
+    }
+}
