@@ -13,6 +13,7 @@ namespace v2rayN.Desktop.Views;
 public sealed class FennenorServerPicker : UserControl
 {
     private readonly ContentControl _host = new();
+    private FennenorShellView? _shell;
 
     public FennenorServerPicker()
     {
@@ -61,11 +62,16 @@ public sealed class FennenorServerPicker : UserControl
 
     public void Init(FennenorShellView shell)
     {
-        _host.Content = new FennenorServersView(shell);
+        _shell = shell;
     }
 
     public void Show()
     {
+        // The list is built on first show, so the home screen does not pay for it at start.
+        if (_host.Content is null && _shell is not null)
+        {
+            _host.Content = new FennenorServersView(_shell);
+        }
         IsVisible = true;
         Focusable = true;
         Focus();
