@@ -100,12 +100,13 @@ public partial class DorbeTecHomeView : ReactiveUserControl<StatusBarViewModel>,
                     vm => vm.ConnectButtonText,
                     v => v.btnConnectToggle.Content)
                 .DisposeWith(disposables);
+            // The view model changes its pose from the connect task's thread; the paint runs on the UI thread.
             this.WhenAnyValue(x => x.ViewModel.TurbinePose)
-                .Subscribe(pose =>
+                .Subscribe(pose => Dispatcher.UIThread.Post(() =>
                 {
                     PaintTurbine(pose);
                     cyviroStage.Keep.SetPose(pose);
-                })
+                }))
                 .DisposeWith(disposables);
             this.BindCommand(ViewModel,
                     vm => vm.EnableFullProtectionCmd,
