@@ -237,8 +237,8 @@ public static class AccountRoutes
 
         api.MapGet("/servers", (HttpRequest request) => Authed(state, request, _ => Results.Json(new
         {
-            servers = new[] { new { code = "lo", country = "Loopback", country_flag = "🏳️", city = "Local", load_percent = 12, is_recommended = true } },
-            current_server = "lo",
+            servers = state.Servers.Select(s => new { code = s.Code, country = s.Country, country_flag = s.CountryFlag, city = s.City, load_percent = s.LoadPercent, is_recommended = s.IsRecommended }),
+            current_server = state.Servers.FirstOrDefault()?.Code,
             pinned_server = (string?)null,
             mode = "auto",
         })));

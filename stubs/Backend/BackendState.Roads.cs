@@ -25,6 +25,9 @@ public sealed class StandInSubscription
         $"upload={Upload}; download={Download}; total={Total}; expire={Expire.ToUnixTimeSeconds()}";
 }
 
+/// <summary>One server of the list, by its code (country key and position number).</summary>
+public sealed record StandInServer(string Code, string Country, string CountryFlag, string City, int LoadPercent, bool IsRecommended);
+
 public sealed partial class BackendState
 {
     /// <summary>The port of the roads in the notes, unless the listening URL names another.</summary>
@@ -44,6 +47,14 @@ public sealed partial class BackendState
     public DateTimeOffset NoteIssuedAt { get; set; } = DateTimeOffset.UtcNow;
     public Dictionary<string, StandInSubscription> Subscriptions { get; } = new(StringComparer.OrdinalIgnoreCase);
 
+    /// <summary>The servers /api/.../servers lists; each is one config of the seeded subscription.</summary>
+    public List<StandInServer> Servers { get; } =
+    [
+        new("NL-1", "Netherlands", "🇳🇱", "Amsterdam", 12, true),
+        new("DE-1", "Germany", "🇩🇪", "Frankfurt", 40, false),
+        new("LV-1", "Latvia", "🇱🇻", "Riga", 75, false),
+    ];
+
     private string? _noteEnvelope;
     private long _noteEnvelopeVersion = -1;
 
@@ -54,15 +65,39 @@ public sealed partial class BackendState
             Id = SeededSubId, Upload = 1_048_576, Download = 52_428_800, Total = 107_374_182_400,
             Expire = DateTimeOffset.UtcNow.AddDays(30),
         };
-        sub.Configs.Add(new JsonObject
+        foreach (var server in Servers)
         {
-            ["remarks"] = "Stand-in direct",
-            ["inbounds"] = new JsonArray(),
-            ["outbounds"] = new JsonArray(new JsonObject { ["protocol"] = "freedom", ["tag"] = "direct" }),
-            ["routing"] = new JsonObject { ["rules"] = new JsonArray() },
-        });
+            sub.Configs.Add(ServerConfig(server));
+        }
         Subscriptions[sub.Id] = sub;
     }
+
+    /// <summary>
+    /// A full config the Debian v2ray core runs: a loopback SOCKS inbound with a user/password
+    /// account (the program puts its session port and credential on it) and a freedom outbound,
+    /// so every "server" leads straight out of this machine. The remarks carry the server's flag
+    /// and position number, as the program matches profiles to server codes by them.
+    /// </summary>
+    public static JsonObject ServerConfig(StandInServer server) => new()
+    {
+        ["remarks"] = $"{server.CountryFlag} {server.City}-{server.Code.Split('-')[^1]}",
+        ["log"] = new JsonObject { ["loglevel"] = "warning" },
+        ["inbounds"] = new JsonArray(new JsonObject
+        {
+            ["tag"] = "socks",
+            ["listen"] = "127.0.0.1",
+            ["port"] = 10808,
+            ["protocol"] = "socks",
+            ["settings"] = new JsonObject
+            {
+                ["auth"] = "password",
+                ["accounts"] = new JsonArray(new JsonObject { ["user"] = "standin", ["pass"] = "standin" }),
+                ["udp"] = true,
+            },
+        }),
+        ["outbounds"] = new JsonArray(new JsonObject { ["tag"] = "direct", ["protocol"] = "freedom", ["settings"] = new JsonObject() }),
+        ["routing"] = new JsonObject { ["domainStrategy"] = "AsIs", ["rules"] = new JsonArray() },
+    };
 
     /// <summary>The stand-in's certificate (leaf and its root) with its key, from certs/.</summary>
     public static X509Certificate2 LoadCertificate()

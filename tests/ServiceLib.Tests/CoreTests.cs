@@ -368,6 +368,7 @@ public class CoreTests
 }
 
 /// <summary>The check before Connect against the backend stand-in: re-fetch the subscription, import it, refuse when inactive.</summary>
+[Collection("Subscription store")]
 public sealed class CoreFreshnessTests(BackendStandIn backend)
 {
     /// <summary>Fetches the program's /sub address from the stand-in (the host is the shipped profile's).</summary>
@@ -403,7 +404,7 @@ public sealed class CoreFreshnessTests(BackendStandIn backend)
         var outcome = await svc.RefreshBeforeConnectAsync();
         Assert.True(outcome.CanConnect && outcome.DidRefresh, outcome.NoticeText);
         var row = (await AppManager.Instance.SubItems()).Single(s => FennenorFreshnessService.TryParseSubUuid(s.Url) != null);
-        Assert.Contains(await AppManager.Instance.ProfileItems(row.Id), p => p.Remarks == "Stand-in direct");
+        Assert.Contains(await AppManager.Instance.ProfileItems(row.Id), p => p.Remarks == "🇳🇱 Amsterdam-1");
         Assert.Equal(107_374_182_400, row.SubUserinfoTotal);
 
         using (var client = backend.DirectClient())

@@ -70,7 +70,7 @@ public class RoadsTests(BackendStandIn standIn)
 
         Assert.Equal((FennenorSubTransport.Answered, 200, true), (result.Outcome, result.Status, result.IsProvenTrust));
         Assert.Equal(System.Text.Json.JsonValueKind.Array, System.Text.Json.JsonDocument.Parse(result.Body!).RootElement.ValueKind);
-        Assert.Contains("Stand-in direct", result.Body);
+        Assert.Contains("Amsterdam-1", result.Body);
         Assert.Matches(@"^upload=\d+; download=\d+; total=\d+; expire=\d+$", result.UserinfoHeader);
     }
 

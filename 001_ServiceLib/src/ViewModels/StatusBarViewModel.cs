@@ -75,9 +75,11 @@ public class StatusBarViewModel : MyReactiveObject
     {
     }
 
-    internal StatusBarViewModel(CoreManager core, IScheduler scheduler)
+    /// <summary>Tests hand in the config and the check before Connect (over the backend stand-in).</summary>
+    internal StatusBarViewModel(CoreManager core, IScheduler scheduler, Config? config = null, FennenorFreshnessService? freshness = null)
     {
-        _config ??= AppManager.Instance.Config;
+        _config = config ?? _config ?? AppManager.Instance.Config;
+        _freshness = freshness;
         _core = core;
         _watchdog = new CoreLivenessWatchdog(
             () => _core.IsRunning ? EFennenorLinkTruth.Alive : EFennenorLinkTruth.Dead,

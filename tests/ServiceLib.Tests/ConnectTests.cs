@@ -1,0 +1,137 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Reactive.Concurrency;
+using System.Reactive.Linq;
+using ServiceLib.Fennenor.Account;
+using ServiceLib.Fennenor.Freshness;
+using ServiceLib.Handler;
+using ServiceLib.Manager;
+using ServiceLib.Models.Configs;
+using ServiceLib.Models.Entities;
+using ServiceLib.Resx;
+using ServiceLib.Services;
+using ServiceLib.ViewModels;
+
+namespace ServiceLib.Tests;
+
+/// <summary>
+/// The connect toggle end to end: the check before Connect against the backend stand-in, then the
+/// real v2ray core on the chosen profile, reached over its loopback SOCKS port with the session's
+/// credential; toggling again stops it. One collection with the other test that imports the
+/// stand-in's subscription, as an import replaces the profiles the connect picks from.
+/// </summary>
+[Collection("Subscription store")]
+public sealed class ConnectTests(BackendStandIn backend)
+{
+    private const string CoreConfig =
+        """{"inbounds":[{"listen":"127.0.0.1","port":10808,"protocol":"socks","settings":{}}],"outbounds":[{"protocol":"freedom"}],"routing":{"rules":[]}}""";
+
+    /// <summary>Fetches the program's /sub address from the stand-in (the host is the shipped profile's).</summary>
+    private sealed class StandInSubFetcher(HttpClient client) : ISubBodyFetcher
+    {
+        public Task<string> FetchAsync(string url, bool blProxy = false) => client.GetStringAsync(new Uri(url).PathAndQuery);
+
+        public async Task<FennenorSubFetch> FetchWithUserinfoAsync(string url, bool blProxy = false)
+        {
+            using var answer = await client.GetAsync(new Uri(url).PathAndQuery);
+            return new(await answer.Content.ReadAsStringAsync(), answer.Headers.TryGetValues("Subscription-Userinfo", out var v) ? v.First() : null);
+        }
+    }
+
+    private FennenorFreshnessService Freshness(Config config)
+    {
+        var dir = Directory.CreateTempSubdirectory("fennenor-connect").FullName;
+        var id = new FennenorDeviceId(dir, null, () => null);
+        var tokens = new FennenorTokenStore(dir);
+        FennenorApiClient? api = null;
+        var auth = new FennenorAuthHandler(tokens, ct => api!.ReAuthAsync(tokens, id, ct))
+        {
+            InnerHandler = new SocketsHttpHandler
+            {
+                SslOptions = new() { RemoteCertificateValidationCallback = (_, c, _, _) => c?.Issuer == backend.Root.Subject },
+            },
+        };
+        api = new FennenorApiClient(new HttpClient(auth) { BaseAddress = new Uri(backend.BaseUrl) });
+        return new FennenorFreshnessService(config, new FennenorAccountService(id, tokens, api, dir), api, new StandInSubFetcher(backend.DirectClient()));
+    }
+
+    /// <summary>The stand-in's ping, asked over the core's SOCKS port.</summary>
+    private async Task<HttpStatusCode> PingOverSocksAsync(int port, NetworkCredential? credential)
+    {
+        using var client = new HttpClient(new SocketsHttpHandler
+        {
+            Proxy = new WebProxy($"socks5://127.0.0.1:{port}") { Credentials = credential },
+            SslOptions = new() { RemoteCertificateValidationCallback = (_, c, _, _) => c?.Issuer == backend.Root.Subject },
+        });
+        using var answer = await client.GetAsync(backend.BaseUrl + "/api/web/ping");
+        return answer.StatusCode;
+    }
+
+    [Fact]
+    public async Task ToggleConnectRunsTheChosenServerThroughTheCoreAndToggleStopsIt()
+    {
+        var config = new Config { UiItem = new UiItem { FennenorUx = new FennenorUxItem { UseFreshConnect = true, SelectedServerCode = "DE-1" } } };
+        var freshness = Freshness(config);
+        // The server list lets the picked code find its profile by flag and number.
+        Assert.NotNull(await freshness.RefreshServerListAsync());
+        var vm = new StatusBarViewModel(CoreManager.Instance, TaskPoolScheduler.Default, config, freshness);
+
+        await vm.ToggleConnectCmd.Execute();
+
+        Assert.Equal((FennenorTurbinePose.Connected, true, ResUI.TbDisconnect), (vm.TurbinePose, vm.IsConnected, vm.ConnectButtonText));
+        var profiles = await AppManager.Instance.ProfileItems(null);
+        Assert.Equal("🇩🇪 Frankfurt-1", profiles.Single(p => p.IndexId == config.IndexId).Remarks);
+        var port = CoreManager.Instance.SocksPort!.Value;
+        var pair = AppManager.Instance.LoopbackSocksCredential;
+        Assert.Equal(HttpStatusCode.OK, await PingOverSocksAsync(port, new NetworkCredential(pair.User, pair.Pass)));
+        // The inbound takes only this session's credential, not the one the subscription carried.
+        await Assert.ThrowsAsync<HttpRequestException>(() => PingOverSocksAsync(port, new NetworkCredential("standin", "standin")));
+
+        await vm.ToggleConnectCmd.Execute();
+
+        Assert.Equal((FennenorTurbinePose.Disconnected, false, ResUI.TbConnect), (vm.TurbinePose, vm.IsConnected, vm.ConnectButtonText));
+        Assert.False(CoreManager.Instance.IsRunning);
+        await Assert.ThrowsAsync<SocketException>(() => new TcpClient().ConnectAsync(IPAddress.Loopback, port));
+    }
+
+    [Fact]
+    public async Task ACoreThatDoesNotStartLeavesTheFailedPose()
+    {
+        // The check before Connect is off (stock): the stored profile goes straight to the core.
+        var config = new Config();
+        Assert.Equal(1, await ConfigHandler.AddBatchServers(config,
+            "[" + CoreConfig.Replace("freedom", "no-such-protocol") + "]", "connect-tests-broken", true));
+        await ConfigHandler.SetDefaultServerIndex(config, (await AppManager.Instance.ProfileItems("connect-tests-broken")).Single().IndexId);
+        var vm = new StatusBarViewModel(CoreManager.Instance, TaskPoolScheduler.Default, config);
+
+        await vm.ToggleConnectCmd.Execute();
+
+        Assert.Equal((FennenorTurbinePose.Failed, false, ResUI.TbConnect), (vm.TurbinePose, vm.IsConnected, vm.ConnectButtonText));
+        Assert.False(CoreManager.Instance.IsRunning);
+    }
+
+    [Fact]
+    public async Task ACoreRefusedItsPortMovesToAnother()
+    {
+        // The taken port looks free to the port choice, so only the core's own output tells.
+        using var taken = new TcpListener(IPAddress.Loopback, 0);
+        taken.Start();
+        var takenPort = ((IPEndPoint)taken.LocalEndpoint).Port;
+        var previous = FennenorCorePorts.Current;
+        FennenorCorePorts.Current = new FennenorCorePorts(free: _ => true);
+        try
+        {
+            var config = new Config { Inbound = [new InItem { LocalPort = takenPort }] };
+            var result = await CoreManager.Instance.StartAsync(config, new ProfileItem { Remarks = "port", CoreConfig = CoreConfig });
+
+            Assert.True(result.Started, result.Error);
+            Assert.NotEqual(takenPort, result.SocksPort);
+            Assert.Equal(result.SocksPort, FennenorCorePorts.Current.Session);
+        }
+        finally
+        {
+            await CoreManager.Instance.StopAsync();
+            FennenorCorePorts.Current = previous;
+        }
+    }
+}
