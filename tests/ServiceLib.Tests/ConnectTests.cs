@@ -10,6 +10,7 @@ using ServiceLib.Models.Configs;
 using ServiceLib.Models.Entities;
 using ServiceLib.Resx;
 using ServiceLib.Services;
+using ReactiveUI;
 using ServiceLib.ViewModels;
 
 namespace ServiceLib.Tests;
@@ -107,6 +108,34 @@ public sealed class ConnectTests(BackendStandIn backend)
         await vm.ToggleConnectCmd.Execute();
 
         Assert.Equal((FennenorTurbinePose.Failed, false, ResUI.TbConnect), (vm.TurbinePose, vm.IsConnected, vm.ConnectButtonText));
+        Assert.False(CoreManager.Instance.IsRunning);
+    }
+
+    [Fact]
+    public async Task ACoreThatDiesShowsFailedAndTheWatchdogStartsItAgain()
+    {
+        var config = new Config();
+        Assert.Equal(1, await ConfigHandler.AddBatchServers(config, "[" + CoreConfig + "]", "connect-tests-watchdog", true));
+        await ConfigHandler.SetDefaultServerIndex(config, (await AppManager.Instance.ProfileItems("connect-tests-watchdog")).Single().IndexId);
+        var vm = new StatusBarViewModel(CoreManager.Instance, TaskPoolScheduler.Default, config);
+        var poses = new List<FennenorTurbinePose>();
+        vm.WhenAnyValue(x => x.TurbinePose).Subscribe(p => { lock (poses) poses.Add(p); });
+        await vm.ToggleConnectCmd.Execute();
+        var first = CoreManager.Instance.ProcessId!.Value;
+
+        using (var core = System.Diagnostics.Process.GetProcessById(first))
+        {
+            core.Kill();
+        }
+        // The exit shows at once; the next poll finds the restarted core carrying again.
+        for (var i = 0; i < 100 && (vm.TurbinePose != FennenorTurbinePose.Connected || CoreManager.Instance.ProcessId is not { } pid || pid == first); i++)
+        {
+            await Task.Delay(100);
+        }
+
+        Assert.True(CoreManager.Instance.IsRunning);
+        lock (poses) Assert.Equal([FennenorTurbinePose.Connecting, FennenorTurbinePose.Connected, FennenorTurbinePose.Failed, FennenorTurbinePose.Connected], poses.Skip(1));
+        await vm.ToggleConnectCmd.Execute();
         Assert.False(CoreManager.Instance.IsRunning);
     }
 

@@ -35,6 +35,8 @@ public sealed class CoreManager
 
     public bool IsRunning => _process is { HasExited: false };
 
+    internal int? ProcessId => _process?.Id;
+
     /// <summary>The running core's loopback SOCKS port; null when no core runs.</summary>
     public int? SocksPort { get; private set; }
 

@@ -235,9 +235,10 @@ public class StatusBarViewModel : MyReactiveObject
     private async Task ReconnectAsync()
     {
         var node = _runningNode;
-        if (_wantConnected && node != null)
+        if (_wantConnected && node != null && await StartCoreAsync(node).ConfigureAwait(false) && !_wantConnected)
         {
-            await StartCoreAsync(node).ConfigureAwait(false);
+            // Disconnected while the core restarted.
+            await _core.StopAsync().ConfigureAwait(false);
         }
     }
 
