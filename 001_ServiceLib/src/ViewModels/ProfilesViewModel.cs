@@ -9,6 +9,7 @@ public class ProfilesViewModel : MyReactiveObject
 {
     private ProfileItemModel? _selectedProfile;
     private IReadOnlyList<ProfileItemModel> _profileItems = [];
+    private readonly SynchronizationContext? _ui = SynchronizationContext.Current;
 
     public ProfileItemModel? SelectedProfile
     {
@@ -36,13 +37,23 @@ public class ProfilesViewModel : MyReactiveObject
     {
         var subs = await AppManager.Instance.SubItems().ConfigureAwait(false);
         var profiles = await AppManager.Instance.ProfileItems(null).ConfigureAwait(false);
-        ProfileItems = [.. profiles.Select(p => new ProfileItemModel
+        List<ProfileItemModel> items = [.. profiles.Select(p => new ProfileItemModel
         {
             IndexId = p.IndexId,
             Remarks = p.Remarks,
             SubRemarks = subs.FirstOrDefault(s => s.Id == p.Subid)?.Remarks ?? string.Empty,
             IsActive = p.IndexId == _config.IndexId,
         })];
+        // Set on the thread the view model was made on (the UI thread in the program), as the
+        // refresh request may come from any thread.
+        if (_ui is null || SynchronizationContext.Current == _ui)
+        {
+            ProfileItems = items;
+        }
+        else
+        {
+            _ui.Post(_ => ProfileItems = items, null);
+        }
     }
 
     /// <summary>

@@ -29,6 +29,8 @@ public class StatusBarViewModel : MyReactiveObject
 
     private ProfileItem? _runningNode;
 
+    private readonly SynchronizationContext? _ui = SynchronizationContext.Current;
+
     private bool _isConnected;
     private FennenorTurbinePose _turbinePose = FennenorTurbinePose.Disconnected;
     private string _connectButtonText = ResUI.TbConnect;
@@ -129,7 +131,7 @@ public class StatusBarViewModel : MyReactiveObject
         try
         {
             _wantConnected = true;
-            SetPose(FennenorTurbinePose.Connecting);
+            Show(FennenorTurbinePose.Connecting, false, false);
 
             var freshness = GetOrCreateFreshness();
             if (freshness != null)
@@ -170,8 +172,7 @@ public class StatusBarViewModel : MyReactiveObject
             }
 
             await EngageKillSwitchAsync(node).ConfigureAwait(false);
-            IsConnected = true;
-            SetPose(FennenorTurbinePose.Connected);
+            Show(FennenorTurbinePose.Connected, true, false);
             _watchdog.Start();
         }
         catch (Exception ex)
@@ -199,9 +200,8 @@ public class StatusBarViewModel : MyReactiveObject
             await KillSwitchService.Instance.DisengageAsync().ConfigureAwait(false);
         }
 
-        IsKillSwitchBlocking = KillSwitchService.Instance.IsEngaged;
-        IsConnected = false;
-        SetPose(IsKillSwitchBlocking ? FennenorTurbinePose.KillSwitchBlocking : FennenorTurbinePose.Disconnected);
+        var blocking = KillSwitchService.Instance.IsEngaged;
+        Show(blocking ? FennenorTurbinePose.KillSwitchBlocking : FennenorTurbinePose.Disconnected, false, blocking);
     }
 
     /// <summary>The profile the config names; a stale or empty choice falls to the first profile.</summary>
@@ -249,11 +249,11 @@ public class StatusBarViewModel : MyReactiveObject
             return;
         }
 
-        IsConnected = snapshot.Carrying;
-        IsKillSwitchBlocking = !snapshot.Carrying && KillSwitchService.Instance.IsEngaged;
-        SetPose(snapshot.Carrying
+        var blocking = !snapshot.Carrying && KillSwitchService.Instance.IsEngaged;
+        Show(snapshot.Carrying
             ? FennenorTurbinePose.Connected
-            : IsKillSwitchBlocking ? FennenorTurbinePose.KillSwitchBlocking : FennenorTurbinePose.Failed);
+            : blocking ? FennenorTurbinePose.KillSwitchBlocking : FennenorTurbinePose.Failed,
+            snapshot.Carrying, blocking);
     }
 
     private async Task EngageKillSwitchAsync(ProfileItem node)
@@ -289,15 +289,33 @@ public class StatusBarViewModel : MyReactiveObject
             FennenorUiJournal.Failed("home", "connect:Failed", noticeText);
         }
 
-        IsConnected = false;
-        SetPose(FennenorTurbinePose.Failed);
+        Show(FennenorTurbinePose.Failed, false, false);
     }
 
-    private void SetPose(FennenorTurbinePose pose)
+    /// <summary>
+    /// The connect state as the views show it, set on the thread the view model was made on
+    /// (the UI thread in the program), as the views bind it to controls.
+    /// </summary>
+    private void Show(FennenorTurbinePose pose, bool connected, bool killSwitchBlocking)
     {
-        TurbinePose = pose;
-        ConnectButtonText = _wantConnected ? ResUI.TbDisconnect : ResUI.TbConnect;
+        var text = _wantConnected ? ResUI.TbDisconnect : ResUI.TbConnect;
         FennenorUiJournal.ConnectPose(pose);
+        void Apply()
+        {
+            IsConnected = connected;
+            IsKillSwitchBlocking = killSwitchBlocking;
+            TurbinePose = pose;
+            ConnectButtonText = text;
+        }
+
+        if (_ui is null || SynchronizationContext.Current == _ui)
+        {
+            Apply();
+        }
+        else
+        {
+            _ui.Post(_ => Apply(), null);
+        }
     }
 
     /// <summary>The picked server by code (null = Auto) and its profile's remarks.</summary>
