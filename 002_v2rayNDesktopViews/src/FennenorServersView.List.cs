@@ -42,7 +42,9 @@ public partial class FennenorServersView
     {
         _shell = shell;
         _profilesVm = shell.ServersViewModel;
+        // The XAML's panel moves into a scroller, so a long list scrolls.
         var panel = (StackPanel)Content!;
+        Content = null;
         panel.Margin = new Thickness(24, 56, 24, 24);
         var filters = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         foreach (var (filter, text) in new[] { (ServerFilter.All, "Все"), (ServerFilter.Favorites, "Избранные"), (ServerFilter.Recent, "Недавние") })

@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Headless;
+using ReactiveUI.Avalonia;
 
 [assembly: AvaloniaTestApplication(typeof(DorbeTec.Tests.TestAppBuilder))]
 
@@ -8,5 +9,5 @@ namespace DorbeTec.Tests;
 public class TestAppBuilder
 {
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<Avalonia.Application>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+        AppBuilder.Configure<v2rayN.Desktop.App>().UseReactiveUI(_ => { }).UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 }

@@ -1,15 +1,10 @@
 using Avalonia.Controls;
-using Avalonia.Layout;
 using ReactiveUI.Avalonia;
-using ServiceLib.Common;
 using v2rayN.Desktop.ViewModels;
 
 namespace v2rayN.Desktop.Views;
 
-/// <summary>
-/// The main window. It hosts the shell once the shell's files are in the build; until then it
-/// shows the parts that are.
-/// </summary>
+/// <summary>The main window: it hosts the shell, which holds every screen.</summary>
 public class MainWindow : ReactiveWindow<MainWindowViewModel>
 {
     public MainWindow()
@@ -21,16 +16,6 @@ public class MainWindow : ReactiveWindow<MainWindowViewModel>
         MinWidth = 800;
         MinHeight = 560;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
-        var panel = new DockPanel();
-        var version = new TextBlock
-        {
-            Text = $"{ServiceLib.Global.AppName} v{Utils.GetVersionInfo()}",
-            HorizontalAlignment = HorizontalAlignment.Center,
-            Margin = new Avalonia.Thickness(8),
-        };
-        DockPanel.SetDock(version, Dock.Bottom);
-        panel.Children.Add(version);
-        panel.Children.Add(new CyviroStage());
-        Content = panel;
+        Content = new FennenorShellView(this);
     }
 }
