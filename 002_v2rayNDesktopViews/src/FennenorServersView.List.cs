@@ -32,6 +32,7 @@ public partial class FennenorServersView
     private ServerFilter _filter = ServerFilter.All;
     private List<FennenorServerRow> _rows = [];
     private bool _onScreen;
+    private bool _retryPending;
 
     public FennenorServersView()
     {
@@ -91,10 +92,13 @@ public partial class FennenorServersView
         var freshness = StatusBarViewModel.Instance.GetOrCreateFreshness();
         var servers = freshness is null ? null : await freshness.RefreshServerListAsync();
         RebuildRows();
-        if (servers is not { Servers.Count: > 0 })
+        // One retry waits at a time, however often the view is shown again.
+        if (servers is not { Servers.Count: > 0 } && !_retryPending)
         {
+            _retryPending = true;
             DispatcherTimer.RunOnce(() =>
             {
+                _retryPending = false;
                 if (_onScreen)
                 {
                     _ = RefreshAsync();

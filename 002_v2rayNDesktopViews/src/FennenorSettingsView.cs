@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
-using Avalonia.Threading;
 using ServiceLib.Common;
 using ServiceLib.Fennenor;
 using ServiceLib.Manager;
@@ -27,14 +26,17 @@ public sealed class FennenorSettingsView : UserControl
         var version = Text($"{ServiceLib.Global.AppName} v{Utils.GetVersionInfo()}", "Fennenor.Text.13", "Fennenor.Brush.TextMuted");
         version.Classes.Add("mono");
         _updateStatus = Text(StatusOf(FennenorUpdateWatcher.Instance.Current), "Fennenor.Text.13", "Fennenor.Brush.TextSecondary");
+        _updateStatus.IsVisible = _updateStatus.Text.Length > 0;
         _checkButton = new Button { Content = "Проверить обновления", Padding = new Thickness(16, 8), Margin = new Thickness(0, 4, 0, 0) };
         _checkButton.Classes.Add("fennenor-flat-cta");
         _checkButton.Click += async (_, _) =>
         {
             _checkButton.IsEnabled = false;
             _updateStatus.Text = "Проверяем…";
+            _updateStatus.IsVisible = true;
             var offer = await FennenorUpdateWatcher.Instance.CheckNowAsync(AppManager.Instance.Config);
             _updateStatus.Text = StatusOf(offer);
+            _updateStatus.IsVisible = true;
             _checkButton.IsEnabled = true;
         };
 

@@ -1,9 +1,11 @@
 using System;
+using System.Globalization;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
+using ServiceLib.Fennenor.Account;
 using ServiceLib.Fennenor.News;
 
 namespace v2rayN.Desktop.Views.News;
@@ -29,7 +31,7 @@ public sealed class FennenorNewsView : UserControl
             {
                 Margin = new Thickness(32, 56, 32, 32),
                 MaxWidth = 640,
-                HorizontalAlignment = HorizontalAlignment.Left,
+                HorizontalAlignment = HorizontalAlignment.Stretch,
                 Spacing = 16,
                 Children =
                 {
@@ -90,7 +92,8 @@ public sealed class FennenorNewsView : UserControl
                 Child = new TextBlock { Text = "Важно", FontSize = 11, FontWeight = FontWeight.Bold, Foreground = Brushes.White },
             });
         }
-        head.Children.Add(new TextBlock { Text = item.CreatedAt, FontSize = 12, Foreground = FennenorNewsUi.TextSecondary });
+        var date = FennenorSubscriptionMath.ParseFlexibleUtc(item.CreatedAt)?.ToLocalTime().ToString("dd.MM.yyyy", CultureInfo.InvariantCulture);
+        head.Children.Add(new TextBlock { Text = date ?? item.CreatedAt, FontSize = 12, Foreground = FennenorNewsUi.TextSecondary });
         head.Children.Add(new TextBlock
         {
             Text = item.Title, FontSize = 16, FontWeight = FontWeight.Bold, Foreground = Brushes.White, TextWrapping = TextWrapping.Wrap,
