@@ -12,6 +12,7 @@ using Avalonia.Styling;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using ServiceLib.Common;
+using ServiceLib.Handler;
 using ServiceLib.Fennenor.Account;
 using ServiceLib.Fennenor.Account.Models;
 using ServiceLib.Fennenor.Freshness;
@@ -179,6 +180,21 @@ public class ShellTests
         Assert.Equal("99", text.Text);
         onState.Invoke(shell, [new FennenorNewsState([], false, 0, null)]);
         Assert.False(badge.IsVisible);
+    }
+
+    [AvaloniaFact]
+    public void BannerSlotFollowsTheTurbinePose()
+    {
+        var shell = OpenShell();
+        var raise = typeof(FennenorShellView).GetMethod("RaiseBannerFor", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        var slot = shell.FindControl<ContentControl>("conBannerSlot")!;
+
+        raise.Invoke(shell, [FennenorTurbinePose.KillSwitchBlocking]);
+        Assert.IsType<FennenorKillSwitchBanner>(slot.Content);
+        raise.Invoke(shell, [FennenorTurbinePose.Failed]);
+        Assert.IsType<FennenorFailureBanner>(slot.Content);
+        raise.Invoke(shell, [FennenorTurbinePose.Connected]);
+        Assert.Null(slot.Content);
     }
 
     [AvaloniaFact]
