@@ -100,13 +100,12 @@ public partial class DorbeTecHomeView : ReactiveUserControl<StatusBarViewModel>,
                     vm => vm.ConnectButtonText,
                     v => v.btnConnectToggle.Content)
                 .DisposeWith(disposables);
-            // The view model changes its pose from the connect task's thread; the paint runs on the UI thread.
             this.WhenAnyValue(x => x.ViewModel.TurbinePose)
-                .Subscribe(pose => Dispatcher.UIThread.Post(() =>
+                .Subscribe(pose =>
                 {
                     PaintTurbine(pose);
                     cyviroStage.Keep.SetPose(pose);
-                }))
+                })
                 .DisposeWith(disposables);
             this.BindCommand(ViewModel,
                     vm => vm.EnableFullProtectionCmd,

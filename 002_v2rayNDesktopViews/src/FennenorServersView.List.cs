@@ -32,6 +32,7 @@ public partial class FennenorServersView
     private ServerFilter _filter = ServerFilter.All;
     private List<FennenorServerRow> _rows = [];
     private bool _onScreen;
+    private bool _retryPending;
 
     public FennenorServersView()
     {
@@ -42,7 +43,9 @@ public partial class FennenorServersView
     {
         _shell = shell;
         _profilesVm = shell.ServersViewModel;
+        // The XAML's panel moves into a scroller, so a long list scrolls.
         var panel = (StackPanel)Content!;
+        Content = null;
         panel.Margin = new Thickness(24, 56, 24, 24);
         var filters = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         foreach (var (filter, text) in new[] { (ServerFilter.All, "Все"), (ServerFilter.Favorites, "Избранные"), (ServerFilter.Recent, "Недавние") })
@@ -89,10 +92,13 @@ public partial class FennenorServersView
         var freshness = StatusBarViewModel.Instance.GetOrCreateFreshness();
         var servers = freshness is null ? null : await freshness.RefreshServerListAsync();
         RebuildRows();
-        if (servers is not { Servers.Count: > 0 })
+        // One retry waits at a time, however often the view is shown again.
+        if (servers is not { Servers.Count: > 0 } && !_retryPending)
         {
+            _retryPending = true;
             DispatcherTimer.RunOnce(() =>
             {
+                _retryPending = false;
                 if (_onScreen)
                 {
                     _ = RefreshAsync();

@@ -147,8 +147,10 @@ public sealed class HomeTests(BackendStandIn backend)
     {
         UseAppResources();
         var home = new DorbeTecHomeView(new FennenorShellView());
+        // A view model of this test's UI session (the shared instance keeps the session it was made in).
+        var vm = new StatusBarViewModel();
+        home.ViewModel = vm;
         Show(home);
-        var vm = StatusBarViewModel.Instance;
         var stage = Named<CyviroStage>(home, "cyviroStage");
         var toggle = Named<Button>(home, "btnConnectToggle");
         Assert.Equal(FennenorTurbinePose.Disconnected, vm.TurbinePose);

@@ -9,5 +9,5 @@ namespace DorbeTec.Tests;
 public class TestAppBuilder
 {
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<Avalonia.Application>().UseSkia().UseReactiveUI(_ => { }).UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+        AppBuilder.Configure<v2rayN.Desktop.App>().UseReactiveUI(_ => { }).UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 }
