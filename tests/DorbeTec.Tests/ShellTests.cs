@@ -31,8 +31,8 @@ public class ShellTests
     private static bool s_ready;
 
     /// <summary>
-    /// One config for the run with the Fennenor screens on. The status bar's freshness service asks a
-    /// local answer for the server list instead of the backend.
+    /// The run's config (the one all view models share, whichever test made one first) with the Fennenor
+    /// screens on. The status bar's freshness service asks a local answer for the server list instead of the backend.
     /// </summary>
     private static void Setup()
     {
@@ -42,12 +42,12 @@ public class ShellTests
             {
                 return;
             }
-            var config = new Config();
+            var config = AppManager.Instance.Config;
             var ux = config.UiItem.FennenorUx;
             (ux.UseServers, ux.UseSettings, ux.UseFreshConnect) = (true, true, true);
             ux.FavoriteServerCodes = ["DE-1"];
             ux.RecentServerCodes = ["FR-1"];
-            AppManager.Instance.InitApp(config);
+            ux.SelectedServerCode = null; // Auto, whatever an earlier run saved.
             var json = JsonSerializer.Serialize(new ServerListResponse
             {
                 Servers =
