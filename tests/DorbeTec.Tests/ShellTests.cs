@@ -32,7 +32,8 @@ public class ShellTests
 
     /// <summary>
     /// The run's config (the one all view models share, whichever test made one first) with the Fennenor
-    /// screens on. The status bar's freshness service asks a local answer for the server list instead of the backend.
+    /// screens on but the legacy connect tab (the home view has tests of its own). The status bar's freshness
+    /// service asks a local answer for the server list instead of the backend.
     /// </summary>
     private static void Setup()
     {
@@ -44,7 +45,7 @@ public class ShellTests
             }
             var config = AppManager.Instance.Config;
             var ux = config.UiItem.FennenorUx;
-            (ux.UseServers, ux.UseSettings, ux.UseFreshConnect) = (true, true, true);
+            (ux.UseConnect, ux.UseServers, ux.UseSettings, ux.UseFreshConnect) = (false, true, true, true);
             ux.FavoriteServerCodes = ["DE-1"];
             ux.RecentServerCodes = ["FR-1"];
             ux.SelectedServerCode = null; // Auto, whatever an earlier run saved.
