@@ -1,3 +1,4 @@
+// Part of the plain backend stand-in (stubs/Backend): its shared state. Not the real backend.
 namespace Stubs.Backend;
 
 /// <summary>Everything the stand-in knows; each route reads and changes it under its own lock.</summary>
