@@ -1,5 +1,5 @@
-// A plain stand-in for the backend (account, billing, support, news, servers, subscription, note,
-// updates), which is not part of this project. It serves HTTPS on loopback with its own certificate
+// A plain stand-in for the backend (account, billing, support, news, servers, subscription, note),
+// which is not part of this project. It serves HTTPS on loopback with its own certificate
 // and answers from the state it holds; payments stay unpaid unless a test's own call pays them.
 using Stubs.Backend;
 
