@@ -174,17 +174,7 @@ public sealed class HomeTests(BackendStandIn backend)
         UseAppResources();
         File.Delete(Path.Combine(Utils.GetConfigPath(""), FennenorPlansCache.FileName));
         var dir = Directory.CreateTempSubdirectory("fennenor-home").FullName;
-        var id = new FennenorDeviceId(dir, null, () => null);
-        var tokens = new FennenorTokenStore(dir);
-        FennenorApiClient? api = null;
-        var http = new HttpClient(new FennenorAuthHandler(tokens, ct => api!.ReAuthAsync(tokens, id, ct))
-        {
-            InnerHandler = new SocketsHttpHandler
-            {
-                SslOptions = new SslClientAuthenticationOptions { RemoteCertificateValidationCallback = (_, c, _, _) => ChainsToStandIn(c) },
-            },
-        }) { BaseAddress = new Uri(backend.BaseUrl), Timeout = TimeSpan.FromSeconds(10) };
-        api = new FennenorApiClient(http);
+        var (id, tokens, api) = backend.NewApi(dir);
         var account = new FennenorAccountService(id, tokens, api, dir);
         var state = await account.EnsureAuthAndLoadAsync();
 
@@ -220,14 +210,5 @@ public sealed class HomeTests(BackendStandIn backend)
         Assert.True(Named<Control>(sheet, "stepSuccess").IsVisible);
         Assert.True(purchased!.IsActive);
         Assert.NotEqual("trial", purchased.Subscription!.Plan);
-    }
-
-    private bool ChainsToStandIn(X509Certificate? cert)
-    {
-        using var chain = new X509Chain();
-        chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
-        chain.ChainPolicy.CustomTrustStore.Add(backend.Root);
-        chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
-        return cert is not null && chain.Build(X509CertificateLoader.LoadCertificate(cert.GetRawCertData()));
     }
 }

@@ -19,27 +19,8 @@ public sealed class AccountTests(BackendStandIn backend) : IDisposable
     {
         dir ??= Directory.CreateTempSubdirectory("fennenor-acc").FullName;
         _dirs.Add(dir);
-        var id = new FennenorDeviceId(dir, null, () => null);
-        var tokens = new FennenorTokenStore(dir);
-        FennenorApiClient? api = null;
-        var http = new HttpClient(new FennenorAuthHandler(tokens, ct => api!.ReAuthAsync(tokens, id, ct))
-        {
-            InnerHandler = new SocketsHttpHandler
-            {
-                SslOptions = new SslClientAuthenticationOptions { RemoteCertificateValidationCallback = (_, c, _, _) => ChainsToStandIn(c) },
-            },
-        }) { BaseAddress = new Uri(baseUrl ?? backend.BaseUrl), Timeout = TimeSpan.FromSeconds(10) };
-        api = new FennenorApiClient(http);
+        var (id, tokens, api) = backend.NewApi(dir, baseUrl);
         return new Device(dir, id, tokens, api, new FennenorAccountService(id, tokens, api, dir));
-    }
-
-    private bool ChainsToStandIn(X509Certificate? cert)
-    {
-        using var chain = new X509Chain();
-        chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
-        chain.ChainPolicy.CustomTrustStore.Add(backend.Root);
-        chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
-        return cert is not null && chain.Build(X509CertificateLoader.LoadCertificate(cert.GetRawCertData()));
     }
 
     /// <summary>A call of the test itself to the stand-in (pay a payment, expire tokens, end a trial).</summary>

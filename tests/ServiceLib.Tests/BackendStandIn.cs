@@ -78,6 +78,27 @@ public sealed class BackendStandIn : IAsyncLifetime
         SslOptions = new SslClientAuthenticationOptions { RemoteCertificateValidationCallback = (_, cert, _, _) => ChainsToRoot(cert) },
     }) { BaseAddress = new Uri(BaseUrl) };
 
+    /// <summary>
+    /// A device's API client as the program builds it: device id and token store in <paramref name="dir"/>,
+    /// the bearer handler with re-auth, over a handler that trusts the stand-in's root.
+    /// </summary>
+    public (ServiceLib.Fennenor.Account.FennenorDeviceId Id, ServiceLib.Fennenor.Account.FennenorTokenStore Tokens,
+        ServiceLib.Fennenor.Account.FennenorApiClient Api) NewApi(string dir, string? baseUrl = null)
+    {
+        var id = new ServiceLib.Fennenor.Account.FennenorDeviceId(dir, null, () => null);
+        var tokens = new ServiceLib.Fennenor.Account.FennenorTokenStore(dir);
+        ServiceLib.Fennenor.Account.FennenorApiClient? api = null;
+        var http = new HttpClient(new ServiceLib.Fennenor.Account.FennenorAuthHandler(tokens, ct => api!.ReAuthAsync(tokens, id, ct))
+        {
+            InnerHandler = new SocketsHttpHandler
+            {
+                SslOptions = new SslClientAuthenticationOptions { RemoteCertificateValidationCallback = (_, cert, _, _) => ChainsToRoot(cert) },
+            },
+        }) { BaseAddress = new Uri(baseUrl ?? BaseUrl), Timeout = TimeSpan.FromSeconds(10) };
+        api = new ServiceLib.Fennenor.Account.FennenorApiClient(http);
+        return (id, tokens, api);
+    }
+
     private bool ChainsToRoot(X509Certificate? cert)
     {
         if (cert is null) return false;

@@ -42,17 +42,7 @@ public sealed class ConnectTests(BackendStandIn backend)
     private FennenorFreshnessService Freshness(Config config)
     {
         var dir = Directory.CreateTempSubdirectory("fennenor-connect").FullName;
-        var id = new FennenorDeviceId(dir, null, () => null);
-        var tokens = new FennenorTokenStore(dir);
-        FennenorApiClient? api = null;
-        var auth = new FennenorAuthHandler(tokens, ct => api!.ReAuthAsync(tokens, id, ct))
-        {
-            InnerHandler = new SocketsHttpHandler
-            {
-                SslOptions = new() { RemoteCertificateValidationCallback = (_, c, _, _) => c?.Issuer == backend.Root.Subject },
-            },
-        };
-        api = new FennenorApiClient(new HttpClient(auth) { BaseAddress = new Uri(backend.BaseUrl) });
+        var (id, tokens, api) = backend.NewApi(dir);
         return new FennenorFreshnessService(config, new FennenorAccountService(id, tokens, api, dir), api, new StandInSubFetcher(backend.DirectClient()));
     }
 

@@ -387,17 +387,7 @@ public sealed class CoreFreshnessTests(BackendStandIn backend)
     public async Task RefreshBeforeConnectImportsTheSubscriptionAndRefusesWhenInactive()
     {
         var dir = Directory.CreateTempSubdirectory("fennenor-core").FullName;
-        var id = new FennenorDeviceId(dir, null, () => null);
-        var tokens = new FennenorTokenStore(dir);
-        FennenorApiClient? api = null;
-        var auth = new FennenorAuthHandler(tokens, ct => api!.ReAuthAsync(tokens, id, ct))
-        {
-            InnerHandler = new SocketsHttpHandler
-            {
-                SslOptions = new() { RemoteCertificateValidationCallback = (_, c, _, _) => c?.Issuer == backend.Root.Subject },
-            },
-        };
-        api = new FennenorApiClient(new HttpClient(auth) { BaseAddress = new Uri(backend.BaseUrl) });
+        var (id, tokens, api) = backend.NewApi(dir);
         var config = new Config { UiItem = new UiItem { FennenorUx = new FennenorUxItem { UseFreshConnect = true, UseSubUserinfo = true } } };
         var svc = new FennenorFreshnessService(config, new FennenorAccountService(id, tokens, api, dir), api, new StandInSubFetcher(backend.DirectClient()));
 
