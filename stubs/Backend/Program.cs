@@ -10,10 +10,12 @@ builder.WebHost.UseUrls(urls);
 builder.WebHost.ConfigureKestrel(k => k.ConfigureHttpsDefaults(h => h.ServerCertificate = BackendState.LoadCertificate()));
 var state = new BackendState { Port = new Uri(urls.Split(';')[0].Replace("*", "localhost")).Port };
 if (int.TryParse(builder.Configuration["note_version"], out var noteVersion)) state.NoteVersion = noteVersion;
+if (builder.Configuration["update_version"] is { Length: > 0 } updateVersion) state.UpdateVersion = updateVersion;
 builder.Services.AddSingleton(state);
 var app = builder.Build();
 
 RoadRoutes.Map(app, state);
 AccountRoutes.Map(app, state);
+UpdateRoutes.Map(app, state);
 
 app.Run();
