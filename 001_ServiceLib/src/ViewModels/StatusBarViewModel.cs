@@ -263,7 +263,9 @@ public class StatusBarViewModel : MyReactiveObject
             return;
         }
 
-        var permits = KillSwitchPolicy.BuildServerPermitSet([], node.Address);
+        // The edge servers are the signed note's servers; a full-config node has no Address.
+        var edges = Fennenor.Roads.FennenorNoteRuntime.EnsureCreated()?.Service.Load()?.Note.Servers.Select(s => s.Ip) ?? [];
+        var permits = KillSwitchPolicy.BuildServerPermitSet(edges, node.Address);
         if (KillSwitchPolicy.DecideEngage(permits) == KsEngageDecision.Refuse)
         {
             Logging.SaveLog("StatusBarViewModel kill switch: no server permit, not engaged");
