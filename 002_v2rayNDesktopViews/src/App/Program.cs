@@ -33,6 +33,18 @@ internal static class Program
             return 0;
         }
 
+        // One instance per install: the event ElevationTaskHandler.LiveInstanceExists looks for.
+        EventWaitHandle? instance = null;
+        if (OperatingSystem.IsWindows())
+        {
+            instance = new EventWaitHandle(false, EventResetMode.AutoReset,
+                ServiceLib.Common.Utils.GetMd5(ServiceLib.Common.Utils.GetExePath()), out var createdNew);
+            if (!createdNew && !ElevationTaskHandler.ShouldBypassSingleInstance(args))
+            {
+                return 0;
+            }
+        }
+
         var config = ConfigHandler.LoadConfig() ?? new ServiceLib.Models.Configs.Config();
         AppManager.Instance.InitApp(config);
         // With roads on, the note ladder runs, so a newer signed note replaces the shipped one.
@@ -46,6 +58,7 @@ internal static class Program
         BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
         // The stop keeps the pending payment's id, so the next start resumes it.
         FennenorPendingPaymentService.Instance.StopAsync().GetAwaiter().GetResult();
+        GC.KeepAlive(instance);
         return 0;
     }
 
