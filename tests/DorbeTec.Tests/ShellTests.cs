@@ -104,6 +104,31 @@ public class ShellTests
         string.Join(" | ", Groups(view).Select(g => $"{g.CountryKey ?? g.GroupName}:{string.Join(",", g.Rows.Select(r => r.IsAuto ? "auto" : r.Code))}"));
 
     [AvaloniaFact]
+    public async Task SettingsFollowTheUpdateWatcherAndSaveTheKillSwitch()
+    {
+        Setup();
+        var config = AppManager.Instance.Config;
+        var settings = new FennenorSettingsView();
+        new Window { Content = settings }.Show();
+        var texts = settings.GetVisualDescendants().OfType<TextBlock>().ToList();
+        var download = settings.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, "Скачать обновление"));
+
+        // The status line repaints from the watcher's offer when the offer changes.
+        var offer = await ServiceLib.Fennenor.FennenorUpdateWatcher.Instance.CheckNowAsync(config);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Contains(texts, t => t.IsVisible && t.Text == ServiceLib.Fennenor.FennenorUpdatePresenter.StatusText(offer!));
+        Assert.Equal(offer is { Status: ServiceLib.Fennenor.FennenorOfferStatus.Available, Pc: not null }, download.IsVisible);
+
+        var killSwitch = settings.GetVisualDescendants().OfType<ToggleSwitch>().Single();
+        Assert.False(killSwitch.IsChecked);
+        killSwitch.IsChecked = true;
+        WaitFor(() => ConfigHandler.LoadConfig()?.TunModeItem.KillSwitchEnabled == true);
+        killSwitch.IsChecked = false;
+        WaitFor(() => ConfigHandler.LoadConfig()?.TunModeItem.KillSwitchEnabled == false);
+        Assert.False(config.TunModeItem.KillSwitchEnabled);
+    }
+
+    [AvaloniaFact]
     public void ShellBuildsEachTabOnceAndSwitchesBetweenThem()
     {
         var shell = OpenShell();

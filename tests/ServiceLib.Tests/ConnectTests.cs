@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reactive.Concurrency;
 using System.Reactive.Linq;
+using ServiceLib.Common;
 using ServiceLib.Fennenor.Account;
 using ServiceLib.Fennenor.Freshness;
 using ServiceLib.Handler;
@@ -99,6 +100,36 @@ public sealed class ConnectTests(BackendStandIn backend)
 
         Assert.Equal((FennenorTurbinePose.Failed, false, ResUI.TbConnect), (vm.TurbinePose, vm.IsConnected, vm.ConnectButtonText));
         Assert.False(CoreManager.Instance.IsRunning);
+    }
+
+    [Fact]
+    public async Task AConnectWithTheKillSwitchOnHandsTheNoteServersToTheKillSwitchService()
+    {
+        // The program's config with roads on, as shipped; a full-config profile has no Address, so
+        // the permit comes from the note's servers alone.
+        var config = new Config { TunModeItem = new TunModeItem { KillSwitchEnabled = true }, UiItem = new UiItem { FennenorUx = new FennenorUxItem { UseRoads = true } } };
+        var previous = AppManager.Instance.Config;
+        AppManager.Instance.InitApp(config);
+        var log = new FileInfo(Path.Combine(Utils.StartupPath(), "guiLogs", $"{DateTime.Now:yyyy-MM-dd}.txt"));
+        var before = log.Exists ? log.Length : 0;
+        try
+        {
+            Assert.Equal(1, await ConfigHandler.AddBatchServers(config, "[" + CoreConfig + "]", "connect-tests-kill-switch", true));
+            await ConfigHandler.SetDefaultServerIndex(config, (await AppManager.Instance.ProfileItems("connect-tests-kill-switch")).Single().IndexId);
+            var vm = new StatusBarViewModel(CoreManager.Instance, TaskPoolScheduler.Default, config);
+
+            await vm.ToggleConnectCmd.Execute();
+            await vm.ToggleConnectCmd.Execute();
+        }
+        finally
+        {
+            AppManager.Instance.InitApp(previous);
+        }
+
+        using var reader = new StreamReader(new FileStream(log.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+        reader.BaseStream.Seek(before, SeekOrigin.Begin);
+        // Reached, not refused for want of a permit; off Windows the service answers "not supported".
+        Assert.Contains("StatusBarViewModel kill switch: engaged=False supported=False", await reader.ReadToEndAsync());
     }
 
     [Fact]

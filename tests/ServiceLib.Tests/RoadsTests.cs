@@ -7,6 +7,7 @@ using System.Text.Json.Nodes;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Crypto.Signers;
 using Org.BouncyCastle.Security;
+using ServiceLib.Fennenor;
 using ServiceLib.Fennenor.Freshness;
 using ServiceLib.Fennenor.Roads;
 using ServiceLib.Services;
@@ -116,6 +117,33 @@ public class RoadsTests(BackendStandIn standIn)
         var journal = File.ReadAllText(roads.Journal.FilePath);
         Assert.Contains($"att=1 fn=pay.create method=POST path=/api/web/payment/create road=I:127.0.0.1:{closed} ", journal);
         Assert.Contains($"att=2 fn=pay.create method=POST path=/api/web/payment/create road=I:127.0.0.1:{standIn.Port} ", journal);
+    }
+
+    [Fact]
+    public async Task UpdateDownloadFetchesTheOfferedPackageOverTheRoadsAndRefusesOneByteOff()
+    {
+        using var roads = new StandInRoads(standIn);
+        await roads.Ladder.PassAsync(Ct);
+        var reports = new List<(bool Handoff, string Text)>();
+        var deps = FennenorUpdateService.BuildProductionDeps();
+        var service = new FennenorUpdateService(new Models.Configs.Config(), (handoff, text) =>
+        {
+            reports.Add((handoff, text));
+            return Task.CompletedTask;
+        }, deps with { Sources = new FennenorUpdateRoadSources(roads.Runtime, _ => Task.FromResult<IReadOnlyList<FennenorUpdateRoute>>([]), () => roads.Journal) });
+
+        Assert.Equal(FennenorUpdateRunOutcome.Downloaded, await service.CheckAsync(false, Ct));
+
+        using var direct = standIn.DirectClient();
+        var package = Uri.UnescapeDataString(reports[^1].Text);
+        Assert.True(reports[^1].Handoff);
+        Assert.Equal(await direct.GetByteArrayAsync("/m/DorbeTec-1.0.1.zip", Ct), File.ReadAllBytes(package));
+        Assert.Matches(@"path=/m/DorbeTec-1\.0\.1\.zip road=[IN]:.* decision=done", File.ReadAllText(roads.Journal.FilePath));
+        File.Delete(package);
+
+        (await direct.PostAsync("/test/update/package-off-by-one", null, Ct)).EnsureSuccessStatusCode();
+        Assert.Equal(FennenorUpdateRunOutcome.DownloadFailed, await service.CheckAsync(false, Ct));
+        Assert.Equal((false, Resx.ResUI.FennenorUpdateDownloadFailed), reports[^1]);
     }
 
     /// <summary>A note signed with a key of the test's own: a first road to the given port, then the stand-in.</summary>
