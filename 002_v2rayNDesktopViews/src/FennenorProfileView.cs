@@ -16,9 +16,12 @@ namespace v2rayN.Desktop.Views;
 /// </summary>
 public sealed class FennenorProfileView : UserControl, IFennenorModalHost
 {
-    private readonly FennenorAccountService _account = FennenorAccountPlane.Shared(Utils.GetConfigPath(""));
+    private readonly FennenorAccountService _account;
     private readonly FennenorProCard _card = new();
     private readonly Button _btnSeats = LinkButton("Добавить места для устройств");
+    private readonly TextBox _txtShareCode = new() { PlaceholderText = "Код подключения", FontSize = 14 };
+    private readonly Button _btnLinkCode = new() { Content = "Подключить", Padding = new Thickness(16, 8), CornerRadius = new CornerRadius(12) };
+    private readonly TextBlock _txtLinkResult = new() { IsVisible = false, FontSize = 13, TextWrapping = TextWrapping.Wrap };
     private readonly FennenorPurchaseDialog _purchase = new();
     private readonly FennenorPaymentsDialog _payments = new();
     private readonly FennenorTransactionsDialog _transactions = new();
@@ -27,8 +30,13 @@ public sealed class FennenorProfileView : UserControl, IFennenorModalHost
     private long? _planeBExpire;
     private bool _loading;
 
-    public FennenorProfileView()
+    public FennenorProfileView() : this(FennenorAccountPlane.Shared(Utils.GetConfigPath("")))
     {
+    }
+
+    internal FennenorProfileView(FennenorAccountService account)
+    {
+        _account = account;
         var title = new TextBlock
         {
             Text = ResUI.FennenorProfileTitle,
@@ -48,7 +56,7 @@ public sealed class FennenorProfileView : UserControl, IFennenorModalHost
             Margin = new Thickness(20),
             MaxWidth = 520,
             Spacing = 12,
-            Children = { title, _card, _btnSeats, btnPayments, btnHistory, btnSupport },
+            Children = { title, _card, _btnSeats, ShareCodeEntry(), btnPayments, btnHistory, btnSupport },
         };
 
         Content = new Panel
@@ -93,6 +101,7 @@ public sealed class FennenorProfileView : UserControl, IFennenorModalHost
         btnPayments.Click += (_, _) => _payments.Show(_state);
         btnHistory.Click += (_, _) => OpenTransactions();
         btnSupport.Click += (_, _) => OpenSupport();
+        _btnLinkCode.Click += async (_, _) => await LinkShareCodeAsync();
 
         AttachedToVisualTree += (_, _) => _ = LoadAsync();
     }
@@ -140,6 +149,43 @@ public sealed class FennenorProfileView : UserControl, IFennenorModalHost
         finally
         {
             _loading = false;
+        }
+    }
+
+    /// <summary>The connection code of another device's subscription: a field, a button and the answer.</summary>
+    private Control ShareCodeEntry()
+    {
+        var row = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), ColumnSpacing = 8 };
+        Grid.SetColumn(_btnLinkCode, 1);
+        row.Children.Add(_txtShareCode);
+        row.Children.Add(_btnLinkCode);
+        return new StackPanel { Spacing = 6, Children = { row, _txtLinkResult } };
+    }
+
+    /// <summary>Links this device by the pasted code; shows the refusal, or the account it now uses.</summary>
+    private async Task LinkShareCodeAsync()
+    {
+        var code = _txtShareCode.Text ?? string.Empty;
+        _btnLinkCode.IsEnabled = false;
+        try
+        {
+            var result = await Task.Run(() => _account.LinkShareCodeAsync(code));
+            _txtLinkResult.IsVisible = true;
+            if (!result.Ok)
+            {
+                _txtLinkResult.Text = result.ErrorText;
+                _txtLinkResult.Foreground = new SolidColorBrush(Color.Parse("#FF6B6B"));
+                return;
+            }
+
+            _txtShareCode.Text = string.Empty;
+            _txtLinkResult.Text = "Устройство подключено к подписке";
+            _txtLinkResult.Foreground = new SolidColorBrush(Color.Parse("#00FFA3"));
+            Render(result.State!, _planeBExpire);
+        }
+        finally
+        {
+            _btnLinkCode.IsEnabled = true;
         }
     }
 

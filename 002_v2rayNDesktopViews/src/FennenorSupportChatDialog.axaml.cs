@@ -128,8 +128,14 @@ public partial class FennenorSupportChatDialog : UserControl
         }
 
         var configPath = Utils.GetConfigPath("");
-        _session = FennenorSupportChatSession.CreateDefault(
-            configPath, new FennenorFileShownEffects(configPath));
+        UseSession(FennenorSupportChatSession.CreateDefault(
+            configPath, new FennenorFileShownEffects(configPath)));
+    }
+
+    /// <summary>The session the chat shows; the program's own is made on the first Show.</summary>
+    internal void UseSession(FennenorSupportChatSession session)
+    {
+        _session = session;
 
         // Состояние меняется в ядре — Render на UI-потоке.
         _session.StateChanged += state => Dispatcher.UIThread.Post(() => Render(state));
@@ -277,6 +283,10 @@ public partial class FennenorSupportChatDialog : UserControl
 
         pbSending.IsVisible = state.IsSending;
         sendIcon.IsVisible = !state.IsSending;
+
+        // Быстрые ответы — когда чат открылся; пока один отправляется, кнопки ждут
+        scrQuickCompact.IsVisible = !state.IsLoading && !state.ShowTelegramFallback;
+        pnlQuickCompact.IsEnabled = !state.IsSendingQuickReply;
 
         UpdateInputState();
 
@@ -857,8 +867,35 @@ public partial class FennenorSupportChatDialog : UserControl
         return null;
     }
 
+    /// <summary>Одна кнопка на каждый быстрый вопрос; нажатие отправляет его, ответ приходит в переписку.</summary>
     private void EnsureChips()
     {
+        if (pnlQuickCompact.Children.Count > 0)
+        {
+            return;
+        }
+
+        foreach (var (id, label) in FennenorSupportChatSession.QuickReplyOptions)
+        {
+            var chip = new Button
+            {
+                Content = label,
+                Padding = new Thickness(12, 8),
+                CornerRadius = new CornerRadius(16),
+                Background = new SolidColorBrush(Color.Parse("#0A140F")),
+                BorderBrush = new SolidColorBrush(Color.Parse("#3300FFA3")),
+                BorderThickness = new Thickness(1),
+                Foreground = Brushes.White,
+                FontSize = 13,
+            };
+            AutomationProperties.SetAutomationId(chip, "chat.quick:" + id);
+            chip.Click += (_, _) =>
+            {
+                _forceScrollToEnd = true;
+                _ = _session?.QuickReplyAsync(id);
+            };
+            pnlQuickCompact.Children.Add(chip);
+        }
     }
 
     private Canvas BuildIconCanvas(string geometryKey, string strokeHex)

@@ -182,7 +182,7 @@ public static class AccountRoutes
                 hasMore = older.Count > page.Count;
             }
 
-            return Results.Json(new { messages = page.Select(BackendState.MessageJson), has_more = hasMore, effects = Array.Empty<object>() });
+            return Results.Json(new { messages = page.Select(BackendState.MessageJson), has_more = hasMore, effects = user.Effects.Select(e => new { id = e.Id, kind = e.Kind }) });
         }));
 
         api.MapPost("/support/messages", (HttpRequest request, JsonElement body) => Authed(state, request, user =>
@@ -299,6 +299,18 @@ public static class AccountRoutes
                 if (!state.UsersByDevice.TryGetValue(deviceId, out var user)) return Results.NotFound();
                 user.ExpiresAt = DateTimeOffset.UtcNow.AddSeconds(-1);
                 return Results.Ok();
+            }
+        });
+
+        // A support answer with an effect of that kind; the effect's id is the answer's.
+        app.MapPost("/test/devices/{deviceId}/support-effect/{kind}", (string deviceId, string kind) =>
+        {
+            lock (state.Gate)
+            {
+                if (!state.UsersByDevice.TryGetValue(deviceId, out var user)) return Results.NotFound();
+                var answer = state.AddMessage(user, "support", "Рады помочь!");
+                user.Effects.Add((answer.Id, kind));
+                return Results.Json(new { id = answer.Id });
             }
         });
     }

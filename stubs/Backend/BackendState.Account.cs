@@ -21,6 +21,8 @@ public sealed class StandInUser
     public List<StandInCard> Cards { get; } = [];
     public List<StandInPayment> Payments { get; } = [];
     public List<StandInMessage> Messages { get; } = [];
+    /// <summary>Effects support attached to this chat (id, kind), sent with every page of messages.</summary>
+    public List<(long Id, string Kind)> Effects { get; } = [];
 }
 
 public sealed class StandInCard

@@ -22,7 +22,7 @@ namespace DorbeTec.Tests;
 /// <summary>The home screen, the trial-expired gate and the purchase sheet, as the app builds them.</summary>
 public sealed class HomeTests(BackendStandIn backend)
 {
-    private static void UseAppResources()
+    internal static void UseAppResources()
     {
         if (AppManager.Instance.Config is null)
         {
@@ -39,7 +39,7 @@ public sealed class HomeTests(BackendStandIn backend)
         }
     }
 
-    private static Window Show(Control content)
+    internal static Window Show(Control content)
     {
         UseAppResources();
         var window = new Window { Width = 480, Height = 820, Content = content };
@@ -48,7 +48,7 @@ public sealed class HomeTests(BackendStandIn backend)
         return window;
     }
 
-    private static async Task WaitUntil(Func<bool> done, int seconds, string what)
+    internal static async Task WaitUntil(Func<bool> done, int seconds, string what)
     {
         var until = DateTime.UtcNow.AddSeconds(seconds);
         while (!done())
@@ -59,7 +59,7 @@ public sealed class HomeTests(BackendStandIn backend)
         }
     }
 
-    private static T Named<T>(Control root, string name) where T : Control =>
+    internal static T Named<T>(Control root, string name) where T : Control =>
         root.FindControl<T>(name) ?? throw new InvalidOperationException(name + " not found");
 
     private static string Iso(DateTimeOffset at) => at.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ssZ");
