@@ -300,8 +300,13 @@ public partial class DorbeTecHomeView
         {
             _trialAsked = true;
             _trialAskedBefore = true;
-            var plans = FennenorPlansModel.MapPlans(new FennenorPlansCache(Utils.GetConfigPath("")).Get(), DateTimeOffset.UtcNow);
-            dlgTrialExpired.Show(FennenorTrialExpiredPolicy.Month(plans));
+            var cache = new FennenorPlansCache(Utils.GetConfigPath(""));
+            var month = FennenorTrialExpiredPolicy.Month(FennenorPlansModel.MapPlans(cache.Get(), DateTimeOffset.UtcNow));
+            dlgTrialExpired.Show(month);
+            if (month is null)
+            {
+                _ = LoadTrialPriceAsync(cache);
+            }
             return;
         }
 
@@ -309,6 +314,27 @@ public partial class DorbeTecHomeView
             && !FennenorTrialExpiredPolicy.IsVisible(_trialAsked, allowed, _lastAccountState, _lastPlaneBExpire))
         {
             CloseTrialExpired();
+        }
+    }
+
+    /// <summary>
+    /// Only the purchase sheet writes the plans cache; with no month plan in it the plans are
+    /// loaded here, and the modal's price is set once they come.
+    /// </summary>
+    private async Task LoadTrialPriceAsync(FennenorPlansCache cache)
+    {
+        try
+        {
+            var api = FennenorAccountPlane.Shared(Utils.GetConfigPath("")).Api;
+            var load = await Task.Run(() => new FennenorPlansLoader(api, cache).LoadAsync());
+            if (FennenorTrialExpiredPolicy.Month(FennenorPlansModel.MapPlans(load.Plans, DateTimeOffset.UtcNow)) is { } month)
+            {
+                Dispatcher.UIThread.Post(() => dlgTrialExpired.SetPrice(month));
+            }
+        }
+        catch (Exception ex)
+        {
+            Logging.SaveLog("Fennenor trial-expired plans load", ex);
         }
     }
 

@@ -154,6 +154,9 @@ public partial class DorbeTecHomeView : ReactiveUserControl<StatusBarViewModel>,
         }
 
         _ = LoadHomeProCardAsync();
+        // Home shown again (the shell swaps it back in): the card is read afresh, as the Profile
+        // tab is, so an account that changed meanwhile is not shown in its old state.
+        AttachedToVisualTree += (_, _) => _ = LoadHomeProCardAsync();
     }
 
     private async Task LoadHomeProCardAsync()

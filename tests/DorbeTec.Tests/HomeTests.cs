@@ -143,6 +143,45 @@ public sealed class HomeTests(BackendStandIn backend)
     }
 
     [AvaloniaFact]
+    public async Task HomeShownAgainAfterTheTrialEndsIsInactiveAndTheModalLoadsItsPrice()
+    {
+        UseAppResources();
+        File.Delete(Path.Combine(Utils.GetConfigPath(""), FennenorPlansCache.FileName));
+        var dir = Directory.CreateTempSubdirectory("fennenor-home").FullName;
+        var (id, tokens, api) = backend.NewApi(dir);
+        // The program's shared account, here a fresh device's on the stand-in; the home card loads with the profile on.
+        var shared = FennenorAccountPlane.Shared(Utils.GetConfigPath(""));
+        FennenorAccountPlane.ResetForTests(new FennenorAccountService(id, tokens, api, dir));
+        AppManager.Instance.Config.UiItem.FennenorUx.UseProfile = true;
+        try
+        {
+            var home = new DorbeTecHomeView(new FennenorShellView());
+            var window = Show(home);
+            await WaitUntil(() => Named<Border>(home, "periodSection").IsVisible, 20, "the trial's card");
+
+            // Another tab is shown while the trial ends, then home again.
+            window.Content = null;
+            using (var client = backend.DirectClient())
+            {
+                (await client.PostAsync($"/test/devices/{id.Get()}/trial-ends", null)).EnsureSuccessStatusCode();
+            }
+            window.Content = home;
+            await WaitUntil(() => Named<Border>(home, "inactiveBlock").IsVisible, 20, "the inactive card");
+
+            // The trial-expired modal asks, with the month's price although nothing was cached.
+            var modal = Named<FennenorTrialExpiredModal>(home, "dlgTrialExpired");
+            Assert.True(modal.IsVisible);
+            await WaitUntil(() => Named<TextBlock>(modal, "txtPrice").Text == "199 ₽ ", 20, "the month's price");
+            window.Close();
+        }
+        finally
+        {
+            FennenorAccountPlane.ResetForTests(shared);
+            AppManager.Instance.Config.UiItem.FennenorUx.UseProfile = false;
+        }
+    }
+
+    [AvaloniaFact]
     public async Task ConnectToggleDrivesTheStageThroughTheViewModel()
     {
         UseAppResources();
