@@ -118,6 +118,9 @@ public partial class FennenorPurchaseDialog
         btnCheckPayment.IsVisible = true;
     }
 
+    /// <summary>Whether the sheet is open on that very payment, and so shows its outcome itself.</summary>
+    internal bool Watches(string paymentId) => IsVisible && _paymentId == paymentId;
+
     /// <summary>Applies a watch result only while the dialog is still open and still
     /// watching that very payment (<c>_paymentId</c>); any other result is ignored.</summary>
     private void ApplyWatchOutcome(FennenorPaymentWatchState watch)

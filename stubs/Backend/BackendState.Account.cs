@@ -157,7 +157,9 @@ public sealed partial class BackendState
         else
         {
             var now = DateTimeOffset.UtcNow;
-            var from = user.Plan != "trial" && user.ExpiresAt > now ? user.ExpiresAt : now;
+            // Counted from the end of the access still running, a trial's included, as the purchase sheet
+            // promises (FennenorPurchaseFormat.EndDateLabel).
+            var from = user.ExpiresAt > now ? user.ExpiresAt : now;
             if (user.Plan == "trial" || user.ExpiresAt <= now) user.StartedAt = now;
             user.Plan = payment.Plan;
             user.ExpiresAt = from.AddDays(Plans[payment.Plan].Days);

@@ -198,6 +198,66 @@ public sealed class AccountTests(BackendStandIn backend) : IDisposable
     }
 
     [Fact]
+    public async Task APaymentPaidWhileNoWindowIsUpIsAnnouncedOnceAndNotAfterARestart()
+    {
+        var d = NewDevice();
+        var trial = (await d.Account.EnsureAuthAndLoadAsync()).Subscription!;
+        var purchase = new FennenorPurchaseService(d.Api, d.Account, _ => { });
+        var created = await purchase.CreatePaymentAsync("month", 1, FennenorPaymentType.Sbp);
+        var config = new Config { UiItem = new UiItem { FennenorUx = new FennenorUxItem { UsePaymentWatch = true } } };
+        var shown = new List<FennenorPaymentWatchState>();
+        void Show(FennenorPaymentWatchState s) { if (s.PaymentId == created.PaymentId) shown.Add(s); }
+
+        // The watch's first check waits until the test has marked the payment paid.
+        var paid = new TaskCompletionSource();
+        var watch = new FennenorPendingPaymentService(purchase, _ => Task.CompletedTask, (_, ct) => paid.Task.WaitAsync(ct));
+        var announcer = new FennenorPaymentAnnouncer(watch);
+        await watch.StartAsync(config);
+        await watch.WatchAsync(created.PaymentId, DateTimeOffset.UtcNow);
+        await TestCallAsync($"/test/payments/{created.PaymentId}/paid");
+        paid.SetResult();
+        await watch.WaitSettledAsync();
+        Assert.Empty(shown);
+        announcer.SurfaceReady(Show);
+        announcer.SurfaceReady(Show);
+        Assert.Equal(FennenorPaymentWatchOutcome.Activated, Assert.Single(shown).Outcome);
+        // Bought during the trial, the month counts from the trial's end, as the purchase sheet promises.
+        Assert.Equal(FennenorSubscriptionMath.ParseFlexibleUtc(trial.ExpiresAt)!.Value.AddDays(30),
+            FennenorSubscriptionMath.ParseFlexibleUtc(shown[0].State!.Subscription!.ExpiresAt));
+
+        // A restart over the same saved state has nothing to announce.
+        var again = new FennenorPendingPaymentService(purchase, _ => Task.CompletedTask);
+        new FennenorPaymentAnnouncer(again).SurfaceReady(Show);
+        await again.StartAsync(config);
+        await again.WaitSettledAsync();
+        Assert.Single(shown);
+    }
+
+    [Fact]
+    public async Task AnAnnouncedRecheckOutcomeIsAcknowledgedAndNotReplayed()
+    {
+        var d = NewDevice();
+        await d.Account.EnsureAuthAndLoadAsync();
+        var purchase = new FennenorPurchaseService(d.Api, d.Account, _ => { });
+        var noteId = "pay_unknown_" + Guid.NewGuid().ToString("N");
+        var config = new Config { UiItem = new UiItem { FennenorUx = new FennenorUxItem { UsePaymentWatch = true } } };
+        config.UiItem.FennenorUx.UnconfirmedPaymentId = noteId;
+        config.UiItem.FennenorUx.UnconfirmedPaymentCreatedAtUtcMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        var shown = new List<FennenorPaymentWatchState>();
+
+        // A saved note's recheck ends not found, a kept outcome; shown in the window, it is acknowledged.
+        for (var start = 0; start < 2; start++)
+        {
+            var watch = new FennenorPendingPaymentService(purchase, _ => Task.CompletedTask);
+            new FennenorPaymentAnnouncer(watch).SurfaceReady(s => { if (s.PaymentId == noteId) shown.Add(s); });
+            await watch.StartAsync(config);
+            await watch.WaitSettledAsync();
+            Assert.Equal(FennenorPaymentWatchOutcome.NotFound, Assert.Single(shown).Outcome);
+            Assert.Null(config.UiItem.FennenorUx.UndeliveredOutcomeId);
+        }
+    }
+
+    [Fact]
     public async Task SavedCardsAreMadePrimaryAndDeletedAndHistoryIsGrouped()
     {
         var d = NewDevice();

@@ -37,6 +37,8 @@ internal static class Program
         AppManager.Instance.InitApp(config);
         // With roads on, the note ladder runs, so a newer signed note replaces the shipped one.
         FennenorNoteRuntime.Start();
+        // Made before the watch starts, so an outcome it replays waits for the window.
+        Views.MainWindow.Payments = new FennenorPaymentAnnouncer(FennenorPendingPaymentService.Instance);
         // An unfinished payment is watched again; the watch checks UsePaymentWatch itself.
         _ = FennenorPendingPaymentService.Instance.StartAsync(config);
         // A kill switch left engaged by an earlier run is brought in line with the config.
