@@ -6,6 +6,7 @@ using Avalonia.Controls.Shapes;
 using ReactiveUI;
 using ReactiveUI.Avalonia;
 using ServiceLib.Handler;
+using ServiceLib.Handler.SysProxy;
 using ServiceLib.Models;
 using ServiceLib.Services;
 using ServiceLib.ViewModels;

@@ -14,7 +14,7 @@ using ServiceLib.Resx;
 using ServiceLib.Services;
 
 namespace ServiceLib.Fennenor.Freshness;
-public sealed partial class FennenorFreshnessService
+public sealed class FennenorFreshnessService
 {
     private readonly Config _config;
     private readonly FennenorAccountService _account;
@@ -695,6 +695,31 @@ public sealed partial class FennenorFreshnessService
         return false;
     }
 
+    public static string? TryParseSubUuid(string? url)
+    {
+        if (url.IsNullOrEmpty())
+        {
+            return null;
+        }
+
+        var u = Utils.TryUri(url);
+        if (u is null || !IsFennenorHost(u.IdnHost))
+        {
+            return null;
+        }
+
+        // The path must be /sub/{guid}[/...] on an own host. Example: "/sub/<guid>/x" splits to
+        // ["sub", "<guid>", "x"]. The uuid is normalised to lowercase hyphenated "D" form so
+        // comparisons with /Connection uuids match.
+        var segments = u.AbsolutePath.Trim('/').Split('/');
+        if (segments.Length < 2 || !segments[0].Equals("sub", StringComparison.OrdinalIgnoreCase))
+        {
+            return null;
+        }
+
+        return Guid.TryParse(segments[1], out var g) ? g.ToString("D") : null;
+    }
+
     private static readonly FennenorSubFetchResult DeadlineResult = new(null, null, FennenorRoadTrust.None, FennenorSubTransport.Deadline, null);
 
     /// <summary>
@@ -847,6 +872,9 @@ public sealed partial class FennenorFreshnessService
 
     private ISubBodyFetcher CurrentFetcher()
         => _fetcher is FennenorProgramSubFetcher witness ? witness.Resolve() : _fetcher;
+
+    internal static bool IsFennenorHost(string? host) =>
+        Roads.FennenorBaked.OwnHosts.Any(h => host.Equals(h, StringComparison.OrdinalIgnoreCase));
 
     private static async Task<SubItem?> FindFennenorSubItemAsync()
     {
