@@ -58,6 +58,8 @@ public sealed class FennenorServerPicker : UserControl
                 e.Handled = true;
             }
         };
+        // A pick rebuilds the rows and takes the focused one with it: the picker keeps the focus, so Esc still closes it.
+        AddHandler(Button.ClickEvent, (_, _) => Focus(), handledEventsToo: true);
     }
 
     public void Init(FennenorShellView shell)

@@ -33,6 +33,8 @@ public partial class FennenorServersView
     private List<FennenorServerRow> _rows = [];
     private bool _onScreen;
     private bool _retryPending;
+    private bool _fetchedShown;
+    private bool _readyWaits;
 
     public FennenorServersView()
     {
@@ -92,6 +94,11 @@ public partial class FennenorServersView
         var freshness = StatusBarViewModel.Instance.GetOrCreateFreshness();
         var servers = freshness is null ? null : await freshness.RefreshServerListAsync();
         RebuildRows();
+        _fetchedShown = true;
+        if (_readyWaits)
+        {
+            ReportReady();
+        }
         // One retry waits at a time, however often the view is shown again.
         if (servers is not { Servers.Count: > 0 } && !_retryPending)
         {
@@ -152,10 +159,17 @@ public partial class FennenorServersView
 
     private static string? RowCountryKey(FennenorServerRow row) => row.FlagKey ?? FennenorCountryFlags.KeyFor(row.Code);
 
-    /// <summary>The "screen ready" journal line, with how many rows show a flag and how many a globe.</summary>
+    /// <summary>
+    /// The "screen ready" journal line, with how many rows show a flag and how many a globe; it
+    /// waits for the first fetched list to be shown.
+    /// </summary>
     public void ReportReady()
     {
-        FennenorUiJournal.Ui("servers", "servers_ready", flags: _rows.Count(r => r.ShowFlag), globes: _rows.Count(r => r.ShowGlobe));
+        _readyWaits = !_fetchedShown;
+        if (!_readyWaits)
+        {
+            FennenorUiJournal.Ui("servers", "servers_ready", flags: _rows.Count(r => r.ShowFlag), globes: _rows.Count(r => r.ShowGlobe));
+        }
     }
 
     private partial class XamlClosure_6

@@ -95,7 +95,7 @@ public sealed class CyviroStage : CyviroCanvas
 
     private static void DrawBubble(DrawingContext dc, BubbleFrame b, Color acc, IslandEngine.TextSpec? text)
     {
-        if (b.A <= 0.003) return;
+        if (b.A <= 0.003 || text is null) return;
         using (SafeScope.Opacity(dc, b.A))
         using (dc.PushTransform(Mx.Chain(Mx.T(b.Cx, b.Cy), Mx.S(b.K), Mx.T(-b.Cx, -b.Cy))))
         {
@@ -110,7 +110,6 @@ public sealed class CyviroStage : CyviroCanvas
             Dc.Stroke(dc, tg, acc, 1.2, 0.8);
             Dc.RoundRect(dc, b.X, b.Y, w, h, 14, Svg.Rgb("#0b1a14"));
             Dc.RoundRectStroke(dc, b.X, b.Y, w, h, 14, acc, 1.2, 0.8);
-            if (text is null) return;
             var ft = Text(text.B is null ? text.A : text.A + " " + text.B, 12, Colors.White);
             ft.MaxTextWidth = w - 16;
             ft.TextAlignment = TextAlignment.Center;
