@@ -18,14 +18,16 @@ public sealed class FennenorKillSwitchBanner : UserControl
     }
 }
 
-/// <summary>The shell's top banner after a connection failed.</summary>
+/// <summary>The shell's top banner after a connection failed: the reason given, else the generic text.</summary>
 public sealed class FennenorFailureBanner : UserControl
 {
     public FennenorFailureBanner()
     {
-        Content = FennenorBannerRow.Build("Fennenor.Icon.Zap",
-            "Не удалось подключиться. Попробуйте другой сервер или повторите попытку");
+        ShowReason(null);
     }
+
+    public void ShowReason(string? reason) => Content = FennenorBannerRow.Build("Fennenor.Icon.Zap",
+        reason ?? "Не удалось подключиться. Попробуйте другой сервер или повторите попытку");
 }
 
 /// <summary>The row both banners share: an error-coloured strip with an icon and one line of text.</summary>

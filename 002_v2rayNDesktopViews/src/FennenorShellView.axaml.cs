@@ -111,6 +111,7 @@ public partial class FennenorShellView : UserControl
         }
         else if (FennenorTurbinePolicy.RendersFailed(pose))
         {
+            _bannerFailure.ShowReason(StatusBarViewModel.Instance.FailureText);
             target = _bannerFailure;
         }
 

@@ -7,6 +7,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.Threading;
@@ -19,6 +20,7 @@ using ServiceLib.Fennenor.Freshness;
 using ServiceLib.Fennenor.News;
 using ServiceLib.Manager;
 using ServiceLib.Models.Configs;
+using ServiceLib.Resx;
 using ServiceLib.Services;
 using ServiceLib.ViewModels;
 using v2rayN.Desktop.Views;
@@ -193,9 +195,16 @@ public class ShellTests
         raise.Invoke(shell, [FennenorTurbinePose.KillSwitchBlocking]);
         Assert.IsType<FennenorKillSwitchBanner>(slot.Content);
         raise.Invoke(shell, [FennenorTurbinePose.Failed]);
-        Assert.IsType<FennenorFailureBanner>(slot.Content);
+        Assert.StartsWith("Не удалось подключиться", BannerText(Assert.IsType<FennenorFailureBanner>(slot.Content)));
         raise.Invoke(shell, [FennenorTurbinePose.Connected]);
         Assert.Null(slot.Content);
+
+        // A failure the connect path gave a reason for shows that reason.
+        typeof(StatusBarViewModel).GetProperty(nameof(StatusBarViewModel.FailureText))!.SetValue(StatusBarViewModel.Instance, ResUI.MsgFennenorSubscriptionInactive);
+        raise.Invoke(shell, [FennenorTurbinePose.Failed]);
+        Assert.Equal(ResUI.MsgFennenorSubscriptionInactive, BannerText(slot.Content!));
+        typeof(StatusBarViewModel).GetProperty(nameof(StatusBarViewModel.FailureText))!.SetValue(StatusBarViewModel.Instance, null);
+        static string? BannerText(object banner) => ((Control)banner).GetLogicalDescendants().OfType<TextBlock>().Single().Text;
     }
 
     [AvaloniaFact]

@@ -67,7 +67,7 @@ public sealed class ConnectTests(BackendStandIn backend)
         Assert.NotNull(await freshness.RefreshServerListAsync());
         var vm = new StatusBarViewModel(CoreManager.Instance, TaskPoolScheduler.Default, config, freshness);
 
-        await vm.ToggleConnectCmd.Execute();
+        await await vm.ToggleConnectCmd.Execute();
 
         Assert.Equal((FennenorTurbinePose.Connected, true, ResUI.TbDisconnect), (vm.TurbinePose, vm.IsConnected, vm.ConnectButtonText));
         var profiles = await AppManager.Instance.ProfileItems(null);
@@ -78,11 +78,50 @@ public sealed class ConnectTests(BackendStandIn backend)
         // The inbound takes only this session's credential, not the one the subscription carried.
         await Assert.ThrowsAsync<HttpRequestException>(() => PingOverSocksAsync(port, new NetworkCredential("standin", "standin")));
 
-        await vm.ToggleConnectCmd.Execute();
+        await await vm.ToggleConnectCmd.Execute();
 
         Assert.Equal((FennenorTurbinePose.Disconnected, false, ResUI.TbConnect), (vm.TurbinePose, vm.IsConnected, vm.ConnectButtonText));
         Assert.False(CoreManager.Instance.IsRunning);
         await Assert.ThrowsAsync<SocketException>(() => new TcpClient().ConnectAsync(IPAddress.Loopback, port));
+    }
+
+    [Fact]
+    public async Task APressWhileConnectingStopsTheConnect()
+    {
+        var config = new Config { UiItem = new UiItem { FennenorUx = new FennenorUxItem { UseFreshConnect = true } } };
+        var vm = new StatusBarViewModel(CoreManager.Instance, TaskPoolScheduler.Default, config, Freshness(config));
+
+        // The press hands back the connect under way (the check before Connect asks the stand-in),
+        // and the button takes the second press.
+        var connect = await vm.ToggleConnectCmd.Execute();
+        Assert.False(connect.IsCompleted);
+        Assert.True(await vm.ToggleConnectCmd.CanExecute.FirstAsync());
+        await await vm.ToggleConnectCmd.Execute();
+        await connect;
+
+        Assert.Equal((FennenorTurbinePose.Disconnected, false, ResUI.TbConnect), (vm.TurbinePose, vm.IsConnected, vm.ConnectButtonText));
+        Assert.False(CoreManager.Instance.IsRunning);
+    }
+
+    [Fact]
+    public async Task AnInactiveAccountsConnectFailsWithItsReason()
+    {
+        var config = new Config { UiItem = new UiItem { FennenorUx = new FennenorUxItem { UseFreshConnect = true } } };
+        var dir = Directory.CreateTempSubdirectory("fennenor-connect").FullName;
+        var (id, tokens, api) = backend.NewApi(dir);
+        var account = new FennenorAccountService(id, tokens, api, dir);
+        await account.EnsureAuthAndLoadAsync();
+        using (var client = backend.DirectClient())
+        {
+            (await client.PostAsync($"/test/devices/{id.Get()}/trial-ends", null)).EnsureSuccessStatusCode();
+        }
+        var vm = new StatusBarViewModel(CoreManager.Instance, TaskPoolScheduler.Default, config,
+            new FennenorFreshnessService(config, account, api, new StandInSubFetcher(backend.DirectClient())));
+
+        await await vm.ToggleConnectCmd.Execute();
+
+        Assert.Equal((FennenorTurbinePose.Failed, ResUI.MsgFennenorSubscriptionInactive), (vm.TurbinePose, vm.FailureText));
+        Assert.False(CoreManager.Instance.IsRunning);
     }
 
     [Fact]
@@ -95,9 +134,9 @@ public sealed class ConnectTests(BackendStandIn backend)
         await ConfigHandler.SetDefaultServerIndex(config, (await AppManager.Instance.ProfileItems("connect-tests-broken")).Single().IndexId);
         var vm = new StatusBarViewModel(CoreManager.Instance, TaskPoolScheduler.Default, config);
 
-        await vm.ToggleConnectCmd.Execute();
+        await await vm.ToggleConnectCmd.Execute();
 
-        Assert.Equal((FennenorTurbinePose.Failed, false, ResUI.TbConnect), (vm.TurbinePose, vm.IsConnected, vm.ConnectButtonText));
+        Assert.Equal((FennenorTurbinePose.Failed, false, ResUI.TbConnect, null), (vm.TurbinePose, vm.IsConnected, vm.ConnectButtonText, vm.FailureText));
         Assert.False(CoreManager.Instance.IsRunning);
     }
 
@@ -110,7 +149,7 @@ public sealed class ConnectTests(BackendStandIn backend)
         var vm = new StatusBarViewModel(CoreManager.Instance, TaskPoolScheduler.Default, config);
         var poses = new List<FennenorTurbinePose>();
         vm.WhenAnyValue(x => x.TurbinePose).Subscribe(p => { lock (poses) poses.Add(p); });
-        await vm.ToggleConnectCmd.Execute();
+        await await vm.ToggleConnectCmd.Execute();
         var first = CoreManager.Instance.ProcessId!.Value;
 
         using (var core = System.Diagnostics.Process.GetProcessById(first))
@@ -125,7 +164,7 @@ public sealed class ConnectTests(BackendStandIn backend)
 
         Assert.True(CoreManager.Instance.IsRunning);
         lock (poses) Assert.Equal([FennenorTurbinePose.Connecting, FennenorTurbinePose.Connected, FennenorTurbinePose.Failed, FennenorTurbinePose.Connected], poses.Skip(1));
-        await vm.ToggleConnectCmd.Execute();
+        await await vm.ToggleConnectCmd.Execute();
         Assert.False(CoreManager.Instance.IsRunning);
     }
 

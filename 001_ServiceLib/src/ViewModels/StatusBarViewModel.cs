@@ -1,5 +1,6 @@
 using System.Reactive.Concurrency;
 using System.Reactive.Linq;
+using System.Runtime.InteropServices;
 using ReactiveUI;
 using RxVoid = ReactiveUI.Primitives.RxVoid;
 using ServiceLib.Base;
@@ -22,6 +23,8 @@ public class StatusBarViewModel : MyReactiveObject
     private readonly CoreManager _core;
     private readonly CoreLivenessWatchdog _watchdog;
     private readonly SemaphoreSlim _toggleGate = new(1, 1);
+    /// <summary>Held so the SIGTERM handler stays registered.</summary>
+    private readonly PosixSignalRegistration _sigterm;
     private FennenorFreshnessService? _freshness;
 
     /// <summary>The user asked to be connected and has not disconnected since.</summary>
@@ -67,9 +70,13 @@ public class StatusBarViewModel : MyReactiveObject
         private set => this.RaiseAndSetIfChanged(ref _isKillSwitchBlocking, value);
     }
 
+    /// <summary>Why the shown failure happened, as the connect path gave it; null when it gave no reason.</summary>
+    public string? FailureText { get; private set; }
+
     public IReadOnlyList<string> FennenorFavoriteServerCodes => _config.UiItem.FennenorUx.FavoriteServerCodes;
 
-    public ReactiveCommand<RxVoid, RxVoid> ToggleConnectCmd { get; }
+    /// <summary>The toggle as a press: it hands back the toggle under way, so a press while connecting gets through.</summary>
+    public ReactiveCommand<RxVoid, Task> ToggleConnectCmd { get; }
 
     public ReactiveCommand<RxVoid, RxVoid> EnableFullProtectionCmd { get; }
 
@@ -91,12 +98,13 @@ public class StatusBarViewModel : MyReactiveObject
             scheduler);
         _core.CoreExited += _watchdog.NotifyCoreExited;
 
-        ToggleConnectCmd = ReactiveCommand.CreateFromTask(ToggleConnectAsync);
+        ToggleConnectCmd = ReactiveCommand.Create(ToggleConnectAsync);
         EnableFullProtectionCmd = ReactiveCommand.CreateFromTask(EnableFullProtectionAsync);
 
-        // The core does not outlive the program.
+        // The core does not outlive the program, closed or ended (SIGTERM).
         AppEvents.AppExitRequested.AsObservable()
             .Subscribe(_ => DisconnectAsync(ExitSignal.AppExitRequested).GetAwaiter().GetResult());
+        _sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, _ => DisconnectAsync(ExitSignal.AppExitRequested).GetAwaiter().GetResult());
     }
 
     /// <summary>The check before Connect, made once and kept, as it caches the server list.</summary>
@@ -283,20 +291,26 @@ public class StatusBarViewModel : MyReactiveObject
 
     private void Fail(string? noticeText)
     {
+        if (!_wantConnected)
+        {
+            // Disconnected while connecting: the home stays disconnected.
+            return;
+        }
+
         _wantConnected = false;
         if (noticeText.IsNotEmpty())
         {
             FennenorUiJournal.Failed("home", "connect:Failed", noticeText);
         }
 
-        Show(FennenorTurbinePose.Failed, false, false);
+        Show(FennenorTurbinePose.Failed, false, false, noticeText);
     }
 
     /// <summary>
     /// The connect state as the views show it, set on the thread the view model was made on
     /// (the UI thread in the program), as the views bind it to controls.
     /// </summary>
-    private void Show(FennenorTurbinePose pose, bool connected, bool killSwitchBlocking)
+    private void Show(FennenorTurbinePose pose, bool connected, bool killSwitchBlocking, string? failureText = null)
     {
         var text = _wantConnected ? ResUI.TbDisconnect : ResUI.TbConnect;
         FennenorUiJournal.ConnectPose(pose);
@@ -304,6 +318,7 @@ public class StatusBarViewModel : MyReactiveObject
         {
             IsConnected = connected;
             IsKillSwitchBlocking = killSwitchBlocking;
+            FailureText = failureText;
             TurbinePose = pose;
             ConnectButtonText = text;
         }
