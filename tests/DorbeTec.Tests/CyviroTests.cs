@@ -1,11 +1,8 @@
 using Avalonia;
-using Avalonia.Controls;
-using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
-using Avalonia.Threading;
 using ServiceLib.Handler;
 using v2rayN.Desktop.Views;
 using v2rayN.Desktop.Views.Cyviro;
@@ -21,14 +18,26 @@ public class CyviroTests
         for (var s = 0.0; s < seconds && until?.Invoke() != true; s += 1.0 / 60) keep.Step(1.0 / 60, Lay);
     }
 
-    private static int Spread(Bitmap bmp)
+    private static int[] Pixels(Bitmap bmp)
     {
         var (w, h) = (bmp.PixelSize.Width, bmp.PixelSize.Height);
         var px = new int[w * h];
         var pin = System.Runtime.InteropServices.GCHandle.Alloc(px, System.Runtime.InteropServices.GCHandleType.Pinned);
         try { bmp.CopyPixels(new PixelRect(0, 0, w, h), pin.AddrOfPinnedObject(), px.Length * 4, w * 4); }
         finally { pin.Free(); }
-        return px.Distinct().Count();
+        return px;
+    }
+
+    private static int Spread(Bitmap bmp) => Pixels(bmp).Distinct().Count();
+
+    /// <summary>The pixels a drawing leaves on a clear bitmap.</summary>
+    private static int[] Paint(Action<DrawingContext> draw, int w = 200, int h = 200, Matrix? at = null)
+    {
+        using var rtb = new RenderTargetBitmap(new PixelSize(w, h));
+        using (var dc = rtb.CreateDrawingContext())
+        using (dc.PushTransform(at ?? Mx.Chain(Mx.T(100, 100), Mx.S(0.4))))
+            draw(dc);
+        return Pixels(rtb);
     }
 
     [Fact]
@@ -85,47 +94,45 @@ public class CyviroTests
     }
 
     [AvaloniaFact]
-    public void TheStageRendersTheWorldAndFigureIntoABitmap()
+    public void TheStageShowsTheFigureOverTheWorld()
     {
         var keep = new CyviroHomeKeep();
         keep.SetServer("fi");
         keep.SetPose(FennenorTurbinePose.Connected);
-        var stage = new CyviroStage { Keep = keep };
-        var win = new Window { Width = 400, Height = 300, Content = stage };
-        win.Show();
-        Dispatcher.UIThread.RunJobs();
-        for (var i = 0; i < 240; i++) keep.Step(1.0 / 60, CyviroStage.LayoutOf(stage.Bounds.Size));
-        stage.InvalidateVisual();
-        var frame = win.CaptureRenderedFrame();
-        Assert.NotNull(frame);
-        Assert.True(Spread(frame!) > 200, "the rendered stage is blank");
-        win.Close();
+        for (var i = 0; i < 240; i++) keep.Step(1.0 / 60, CyviroStage.LayoutOf(new Size(400, 300)));
+        var shown = Paint(new CyviroStage { Keep = keep }.Render, 400, 300, Matrix.Identity);
+        Assert.True(shown.Distinct().Count() > 200, "the stage paints nothing");
+
+        // The figure drawn alone where the stage stands it: the stage shows most of its solid pixels.
+        var (f, xf) = (keep.Frame!, keep.Frame!.Frame);
+        var figure = Paint(dc => CyviroFigure.Draw(dc, f.Pose, f.Col, new CyviroArt(), new FxArt(),
+            new FxHooks { Flag = f.Flag, FlagDrawer = (dc, id) => Flags.Island(dc, id) }), 400, 300,
+            Mx.Chain(Mx.T(xf.X0, xf.Y0), Mx.S(xf.Sx, xf.Sy), Mx.T(-32, -xf.AnchorY)));
+        var solid = Enumerable.Range(0, figure.Length).Where(i => (uint)figure[i] >> 24 == 255).ToList();
+        Assert.True(solid.Count > 500, "the figure paints nothing");
+        Assert.True(solid.Count(i => shown[i] == figure[i]) > solid.Count / 2, "the stage does not show the figure");
     }
 
     [AvaloniaFact]
-    public void EveryWorldSceneAndFlagPaints()
+    public void EveryWorldSceneFlagAndPlugPaints()
     {
-        var ids = CyviroEngine.Servers.ToList();
-        var one = ids.ToDictionary(id => id, _ => 1.0);
-        var w = new WorldFrame(ids.Select(id => new SceneOut(id, 1)).ToList(), 3, false, 0.5, "fi", 0.5,
-            new double[] { 1, 1, 1, 1, 1, 1 }, one, one, one, one, one, "fi");
-        using var rtb = new RenderTargetBitmap(new PixelSize(200, 200));
-        using (var dc = rtb.CreateDrawingContext())
-        using (dc.PushTransform(Mx.Chain(Mx.T(100, 100), Mx.S(0.4))))
+        var one = CyviroEngine.Servers.ToDictionary(id => id, _ => 1.0);
+        int[] World(params SceneOut[] scenes) => Paint(dc => WorldPaint.DrawWorld(dc,
+            new WorldFrame(scenes, 3, false, 0.5, "fi", 0.5, [1, 1, 1, 1, 1, 1], one, one, one, one, one, "fi"), new PlugArt()));
+        var home = World();
+        Assert.True(home.Distinct().Count() > 50, "the home world paints nothing");
+        foreach (var id in CyviroEngine.Servers)
         {
-            WorldPaint.DrawWorld(dc, w, new PlugArt());
-            foreach (var id in ids)
-            {
-                Flags.World(dc, id);
-                Flags.Island(dc, id);
-                foreach (var type in new[] { "F", "B", "C", "E", "L", "U" })
-                {
-                    PlugDraw.DrawSocket(dc, new PlugArt(), type, Colors.Lime, 1);
-                    PlugDraw.DrawPlugHouse(dc, new PlugArt(), Colors.Lime, 1, 1, type, "F", 0.3);
-                }
-            }
+            Assert.False(home.SequenceEqual(World(new SceneOut(id, 1))), id + "'s scene paints nothing over home");
+            Assert.True(Paint(dc => Flags.World(dc, id)).Distinct().Count() > 2, id + "'s pole flag paints nothing");
+            Assert.True(Paint(dc => Flags.Island(dc, id)).Distinct().Count() > 2, id + "'s island flag paints nothing");
         }
-        Assert.True(Spread(rtb) > 50);
+        foreach (var type in new[] { "F", "B", "C", "E", "L", "U" })
+        {
+            Assert.True(Paint(dc => PlugDraw.DrawSocket(dc, new PlugArt(), type, Colors.Lime, 1)).Distinct().Count() > 2, type + " socket paints nothing");
+            Assert.True(Paint(dc => PlugDraw.DrawPlugHouse(dc, new PlugArt(), Colors.Lime, 1, 1, type, "F", 0.3)).Distinct().Count() > 2,
+                type + " plug paints nothing");
+        }
     }
 
     [AvaloniaFact]

@@ -1,6 +1,12 @@
 using System.Security.Cryptography;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using ServiceLib.Common;
 using ServiceLib.Fennenor;
+using ServiceLib.Fennenor.Roads;
+using ServiceLib.Manager;
+using v2rayN.Desktop.Views;
 
 namespace DorbeTec.Tests;
 
@@ -32,5 +38,25 @@ public class ProgramStartTests
             File.Delete(manifest);
             Directory.Delete(Path.Combine(Utils.StartupPath(), "bin"), true);
         }
+    }
+
+    [AvaloniaFact]
+    public async Task TheWindowOpensOverThePartsMainStarts()
+    {
+        // The run's config, as the other window tests share it.
+        var config = AppManager.Instance.Config ?? ServiceLib.Handler.ConfigHandler.LoadConfig()!;
+        v2rayN.Desktop.Program.StartParts(config);
+        // The program's App, as its desktop lifetime builds the window (the run's App stands for the resources).
+        using var desktop = new ClassicDesktopStyleApplicationLifetime { ShutdownMode = Avalonia.Controls.ShutdownMode.OnExplicitShutdown };
+        new v2rayN.Desktop.App { ApplicationLifetime = desktop }.OnFrameworkInitializationCompleted();
+        var window = Assert.IsType<MainWindow>(desktop.MainWindow);
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        Assert.IsType<FennenorShellView>(window.Content);
+
+        // With roads on, the note ladder has made its first pass, whatever the shipped roads answered.
+        for (var i = 0; i < 200 && FennenorNoteRuntime.Current?.Ladder.LastPass is null; i++) await Task.Delay(50);
+        Assert.NotNull(FennenorNoteRuntime.Current?.Ladder.LastPass);
+        window.Close();
     }
 }

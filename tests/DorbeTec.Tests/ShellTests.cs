@@ -1,7 +1,4 @@
-using System.Net;
 using System.Reflection;
-using System.Text;
-using System.Text.Json;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
@@ -11,13 +8,12 @@ using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using ServiceLib.Common;
 using ServiceLib.Handler;
 using ServiceLib.Fennenor.Account;
-using ServiceLib.Fennenor.Account.Models;
 using ServiceLib.Fennenor.Freshness;
 using ServiceLib.Fennenor.News;
 using ServiceLib.Manager;
+using ServiceLib.Tests;
 using ServiceLib.Models.Configs;
 using ServiceLib.Services;
 using ServiceLib.ViewModels;
@@ -25,7 +21,7 @@ using v2rayN.Desktop.Views;
 
 namespace DorbeTec.Tests;
 
-public class ShellTests
+public class ShellTests(BackendStandIn backend)
 {
     private static readonly object Gate = new();
     private static bool s_ready;
@@ -33,9 +29,9 @@ public class ShellTests
     /// <summary>
     /// The run's config (the one all view models share, whichever test made one first) with the Fennenor
     /// screens on but the legacy connect tab (the home view has tests of its own). The status bar's freshness
-    /// service asks a local answer for the server list instead of the backend.
+    /// service fetches the server list from the backend stand-in, as the connect tests build it.
     /// </summary>
-    private static void Setup()
+    private static void Setup(BackendStandIn backend)
     {
         lock (Gate)
         {
@@ -47,29 +43,16 @@ public class ShellTests
             var ux = config.UiItem.FennenorUx;
             (ux.UseConnect, ux.UseServers, ux.UseSettings, ux.UseFreshConnect) = (false, true, true, true);
             ux.FavoriteServerCodes = ["DE-1"];
-            ux.RecentServerCodes = ["FR-1"];
+            ux.RecentServerCodes = ["LV-1"];
             ux.SelectedServerCode = null; // Auto, whatever an earlier run saved.
-            var json = JsonSerializer.Serialize(new ServerListResponse
-            {
-                Servers =
-                [
-                    new() { Code = "DE-1", LoadPercent = 30 }, new() { Code = "FR-1", LoadPercent = 90 }, new() { Code = "NL-2" },
-                    new() { Code = "ZZ-1" }, new() { Code = "MD-1" }, new() { Code = "LV-1" }, new() { Code = "NL-1" },
-                ],
-            }, FennenorApiClient.JsonOptions);
-            var api = new FennenorApiClient(new HttpClient(new Answer(json)) { BaseAddress = new Uri("https://backend.test") });
-            var freshness = new FennenorFreshnessService(config, FennenorAccountPlane.Shared(Utils.GetConfigPath("")), api,
+            var dir = Directory.CreateTempSubdirectory("fennenor-shell").FullName;
+            var (id, tokens, api) = backend.NewApi(dir);
+            var freshness = new FennenorFreshnessService(config, new FennenorAccountService(id, tokens, api, dir), api,
                 FennenorSubFetchers.ForProgram());
             typeof(StatusBarViewModel).GetField("_freshness", BindingFlags.NonPublic | BindingFlags.Instance)!
                 .SetValue(StatusBarViewModel.Instance, freshness);
             s_ready = true;
         }
-    }
-
-    private sealed class Answer(string json) : HttpMessageHandler
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
-            Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(json, Encoding.UTF8, "application/json") });
     }
 
     private static void WaitFor(Func<bool> done)
@@ -82,9 +65,9 @@ public class ShellTests
         Assert.True(done());
     }
 
-    private static FennenorShellView OpenShell()
+    private FennenorShellView OpenShell()
     {
-        Setup();
+        Setup(backend);
         var window = new MainWindow();
         window.Show();
         Dispatcher.UIThread.RunJobs();
@@ -137,11 +120,10 @@ public class ShellTests
         var view = Assert.IsType<FennenorServersView>(shell.FindControl<ContentControl>("conShellContent")!.Content);
 
         WaitFor(() => Groups(view).Count > 1);
-        // NL, DE, LV, MD first; the other countries keep the list's order, unknown codes last.
-        Assert.Equal(":auto | NL:NL-2,NL-1 | DE:DE-1 | LV:LV-1 | MD:MD-1 | FR:FR-1 | Другие:ZZ-1", Layout(view));
-        Assert.Equal(8, view.GetVisualDescendants().OfType<Button>().Count(b => b.Classes.Contains("fennenor-server-row")));
-        // The live list carries each server's load.
-        Assert.Equal("90%", Groups(view).Single(g => g.CountryKey == "FR").Rows[0].LoadText);
+        // The stand-in's list, grouped by country after the auto row; each server shows its load.
+        Assert.Equal(":auto | NL:NL-1 | DE:DE-1 | LV:LV-1", Layout(view));
+        Assert.Equal(4, view.GetVisualDescendants().OfType<Button>().Count(b => b.Classes.Contains("fennenor-server-row")));
+        Assert.Equal("75%", Groups(view).Single(g => g.CountryKey == "LV").Rows[0].LoadText);
 
         // A header folds its country's rows; a second click unfolds them.
         var nlHeader = view.GetVisualDescendants().OfType<Button>().First(b => b.Classes.Contains("fennenor-group-header") && b.IsVisible);
@@ -154,15 +136,15 @@ public class ShellTests
         Click(filters[1]);
         Assert.Equal("DE:DE-1", Layout(view));
         Click(filters[2]);
-        Assert.Equal("FR:FR-1", Layout(view));
+        Assert.Equal("LV:LV-1", Layout(view));
         Click(filters[0]);
         Assert.StartsWith(":auto | NL:", Layout(view));
 
         // Picking a row saves its code, puts it first among the recent ones and marks it selected.
-        Click(view.GetVisualDescendants().OfType<Button>().First(b => (b.DataContext as FennenorServerRow)?.Code == "MD-1"));
-        WaitFor(() => Groups(view).Single(g => g.CountryKey == "MD").Rows[0].IsSelected);
-        Assert.Equal("MD-1", AppManager.Instance.Config.UiItem.FennenorUx.SelectedServerCode);
-        Assert.Equal("MD-1", AppManager.Instance.Config.UiItem.FennenorUx.RecentServerCodes[0]);
+        Click(view.GetVisualDescendants().OfType<Button>().First(b => (b.DataContext as FennenorServerRow)?.Code == "DE-1"));
+        WaitFor(() => Groups(view).Single(g => g.CountryKey == "DE").Rows[0].IsSelected);
+        Assert.Equal("DE-1", AppManager.Instance.Config.UiItem.FennenorUx.SelectedServerCode);
+        Assert.Equal("DE-1", AppManager.Instance.Config.UiItem.FennenorUx.RecentServerCodes[0]);
         Assert.False(Groups(view)[0].Rows[0].IsSelected);
     }
 
@@ -201,7 +183,7 @@ public class ShellTests
     [AvaloniaFact]
     public void AppResourcesResolveWithTheTypesTheViewsExpect()
     {
-        Setup();
+        Setup(backend);
         var expected = new Dictionary<string, Type>
         {
             ["Brush"] = typeof(IBrush), ["Font"] = typeof(FontFamily), ["Icon"] = typeof(StreamGeometry), ["Logo"] = typeof(IImage),

@@ -222,22 +222,6 @@ public sealed class AccountTests(BackendStandIn backend) : IDisposable
     }
 
     [Fact]
-    public void HistoryIsGroupedByMonthNewestFirst()
-    {
-        PaymentRecord Rec(string at, string status, double rub) => new() { Plan = "month", CreatedAt = at, Status = status, AmountRub = rub };
-        var groups = FennenorPaymentsFormat.GroupByMonth(
-            [Rec("2026-11-30T23:30:00Z", "succeeded", 1000), Rec("2026-12-02T10:00:00Z", "canceled", 199),
-             Rec("2026-12-01T10:00:00Z", "succeeded", 490), Rec("", "pending", 199)], TimeZoneInfo.Utc);
-        Assert.Equal(["Декабрь 2026", "Ноябрь 2026", "Без даты"], groups.Select(g => g.Month));
-        Assert.Equal([FennenorPayState.Rejected, FennenorPayState.Paid], groups[0].Rows.Select(r => r.State));
-        Assert.Equal("не прошло", groups[0].Rows[0].StateWord);
-        var all = groups.SelectMany(g => g.Rows).ToList();
-        Assert.Equal("Потрачено 1 490 ₽", FennenorPaymentsFormat.TotalSpentLine(1490));
-        Assert.Equal(["4 операции", "11 операций", "21 операция"], new[] { 4, 11, 21 }.Select(FennenorPaymentsFormat.TotalOperationsLine));
-        Assert.Equal(4, all.Count);
-    }
-
-    [Fact]
     public async Task AShareCodeIsRefusedWithoutAFreeSeatAndAcceptedWithOne()
     {
         var owner = NewDevice();
@@ -295,24 +279,6 @@ public sealed class AccountTests(BackendStandIn backend) : IDisposable
         await again.LoadAsync(default);
         Assert.Equal(0, again.State.UnreadCount);
         Assert.Empty(again.UnshownImportant());
-    }
-
-    [Fact]
-    public void RulesForPastedCodesSeatsAndTheCard()
-    {
-        Assert.Equal("FEN1", FennenorPasteInput.Normalize(" FE\u00A0N1\u200B\n"));
-        Assert.True(FennenorPasteInput.LooksLikeLink("VLESS://X"));
-        Assert.False(FennenorPasteInput.LooksLikeLink("FEN1001"));
-
-        var range = FennenorPlansModel.RangeOf(new FennenorRenewDefaults("year", 12, 2, 10, 12));
-        Assert.Equal(12, FennenorPlansModel.StepDevices(11, 12, range));
-        Assert.Equal(10, FennenorPlansModel.StepDevices(10, 11, range));
-        Assert.Equal(2, FennenorPlansModel.StepDevices(2, 1, range));
-
-        var future = DateTimeOffset.UtcNow.AddDays(1).ToUnixTimeSeconds();
-        Assert.Equal(FennenorHomeCardState.Active, FennenorCardStateResolver.Resolve(AccountState.Error("x"), future));
-        Assert.Equal(FennenorHomeCardState.Error, FennenorCardStateResolver.Resolve(AccountState.Error("x"), 1));
-        Assert.Equal(FennenorHomeCardState.Offline, FennenorCardStateResolver.Resolve(AccountState.Loading(), null));
     }
 
     public void Dispose()

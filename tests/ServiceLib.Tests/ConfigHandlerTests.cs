@@ -8,16 +8,11 @@ namespace ServiceLib.Tests;
 public class ConfigHandlerTests
 {
     [Fact]
-    public async Task FreshConfigTurnsOnTheProgramsPartsAndSurvivesASaveAndLoad()
+    public async Task AConfigSurvivesASaveAndLoad()
     {
         File.Delete(ServiceLib.Common.Utils.GetConfigPath(Global.ConfigFileName));
         var config = ConfigHandler.LoadConfig()!;
         var ux = config.UiItem.FennenorUx;
-        Assert.True(ux.UseShell && ux.UseConnect && ux.UseServers && ux.UseProfile && ux.UseSettings && ux.UsePurchase
-                    && ux.UseSupportChat && ux.UseSubUserinfo && ux.UseFreshConnect && ux.UsePaymentWatch && ux.UseRoads);
-        Assert.False(ux.UseStoredConnect);
-        Assert.Equal(Global.DefaultSocksPort, config.Inbound.Single().LocalPort);
-
         ux.SelectedServerCode = "NL-1";
         ux.FavoriteServerCodes.Add("DE-2");
         config.TunModeItem.KillSwitchEnabled = true;

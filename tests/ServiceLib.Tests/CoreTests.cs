@@ -279,6 +279,28 @@ public class CoreTests
     }
 
     [Fact]
+    public async Task StallWatchReportsAFrozenUiThreadOnceAndAPulseByItsLateness()
+    {
+        var posted = new System.Collections.Concurrent.ConcurrentQueue<Action>();
+        var reports = new System.Collections.Concurrent.ConcurrentQueue<long>();
+        using var watch = new FennenorUiStallWatch(posted.Enqueue, null, reports.Enqueue);
+        watch.SetActive(true);
+        // The UI thread runs nothing: its missing pulse is reported once as a hang, not on every tick.
+        for (var i = 0; i < 100 && reports.IsEmpty; i++) await Task.Delay(50);
+        await Task.Delay(3 * FennenorUiStallWatch.PulseMs);
+        Assert.InRange(Assert.Single(reports), FennenorUiStallWatch.HangMs, 10_000);
+        // Run at last, the one pulse queued reports how late it ran; the next, run at once, is on time.
+        Assert.True(posted.TryDequeue(out var pulse) && posted.IsEmpty);
+        pulse();
+        Assert.InRange(reports.Last(), FennenorUiStallWatch.HangMs, 10_000);
+        for (var i = 0; i < 40 && posted.IsEmpty; i++) await Task.Delay(25);
+        Assert.True(posted.TryDequeue(out pulse));
+        pulse();
+        Assert.Equal(2, reports.Count);
+        watch.SetActive(false);
+    }
+
+    [Fact]
     public async Task SubOriginGuardsTheStoredProfiles()
     {
         var origin = new FennenorSubOrigin(Path.Combine(Directory.CreateTempSubdirectory().FullName, FennenorSubOrigin.FileName));

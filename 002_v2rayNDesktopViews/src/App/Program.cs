@@ -34,6 +34,17 @@ internal static class Program
         }
 
         var config = ConfigHandler.LoadConfig() ?? new ServiceLib.Models.Configs.Config();
+        StartParts(config);
+
+        BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
+        // The stop keeps the pending payment's id, so the next start resumes it.
+        FennenorPendingPaymentService.Instance.StopAsync().GetAwaiter().GetResult();
+        return 0;
+    }
+
+    /// <summary>The parts that run beside the window, started over the loaded config before it opens.</summary>
+    internal static void StartParts(ServiceLib.Models.Configs.Config config)
+    {
         AppManager.Instance.InitApp(config);
         // With roads on, the note ladder runs, so a newer signed note replaces the shipped one.
         FennenorNoteRuntime.Start();
@@ -42,11 +53,6 @@ internal static class Program
         // A kill switch left engaged by an earlier run is brought in line with the config.
         _ = KillSwitchService.Instance.ReconcileAsync(config);
         FennenorUpdateWatcher.Instance.Start(config);
-
-        BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
-        // The stop keeps the pending payment's id, so the next start resumes it.
-        FennenorPendingPaymentService.Instance.StopAsync().GetAwaiter().GetResult();
-        return 0;
     }
 
     public static AppBuilder BuildAvaloniaApp()
