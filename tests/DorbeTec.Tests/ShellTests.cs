@@ -91,7 +91,7 @@ public class ShellTests(BackendStandIn backend)
     [AvaloniaFact]
     public async Task SettingsFollowTheUpdateWatcherAndSaveTheKillSwitch()
     {
-        Setup();
+        Setup(backend);
         var config = AppManager.Instance.Config;
         var settings = new FennenorSettingsView();
         new Window { Content = settings }.Show();

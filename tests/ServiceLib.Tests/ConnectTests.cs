@@ -157,8 +157,8 @@ public sealed class ConnectTests(BackendStandIn backend)
             await ConfigHandler.SetDefaultServerIndex(config, (await AppManager.Instance.ProfileItems("connect-tests-kill-switch")).Single().IndexId);
             var vm = new StatusBarViewModel(CoreManager.Instance, TaskPoolScheduler.Default, config);
 
-            await vm.ToggleConnectCmd.Execute();
-            await vm.ToggleConnectCmd.Execute();
+            await await vm.ToggleConnectCmd.Execute();
+            await await vm.ToggleConnectCmd.Execute();
         }
         finally
         {
