@@ -283,11 +283,13 @@ public static class AccountRoutes
             return Results.Ok();
         });
 
-        app.MapPost("/test/tokens/expire", () =>
+        // Only that device's user's tokens, so a test does not sign out the devices of tests running beside it.
+        app.MapPost("/test/devices/{deviceId}/tokens/expire", (string deviceId) =>
         {
             lock (state.Gate)
             {
-                foreach (var key in state.Tokens.Keys.ToList()) state.Tokens[key] = (state.Tokens[key].User, DateTimeOffset.UtcNow.AddSeconds(-1));
+                if (!state.UsersByDevice.TryGetValue(deviceId, out var user)) return Results.NotFound();
+                foreach (var (key, t) in state.Tokens.Where(t => t.Value.User == user).ToList()) state.Tokens[key] = (user, DateTimeOffset.UtcNow.AddSeconds(-1));
             }
             return Results.Ok();
         });

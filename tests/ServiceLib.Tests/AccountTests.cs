@@ -69,7 +69,7 @@ public sealed class AccountTests(BackendStandIn backend) : IDisposable
         var d = NewDevice();
         await d.Account.EnsureAuthAndLoadAsync();
         var before = await d.Tokens.GetTokenAsync();
-        await TestCallAsync("/test/tokens/expire");
+        await TestCallAsync($"/test/devices/{d.Id.Get()}/tokens/expire");
         var state = await d.Account.RefreshMeAsync();
         Assert.Equal(AccountPhase.Loaded, state.Phase);
         Assert.NotEqual(before, await d.Tokens.GetTokenAsync());

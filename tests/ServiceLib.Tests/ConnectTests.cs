@@ -95,8 +95,8 @@ public sealed class ConnectTests(BackendStandIn backend)
         // The press hands back the connect under way (the check before Connect asks the stand-in),
         // and the button takes the second press.
         var connect = await vm.ToggleConnectCmd.Execute();
+        Assert.True(await vm.ToggleConnectCmd.CanExecute.FirstAsync(can => can).Timeout(TimeSpan.FromSeconds(5)));
         Assert.False(connect.IsCompleted);
-        Assert.True(await vm.ToggleConnectCmd.CanExecute.FirstAsync());
         await await vm.ToggleConnectCmd.Execute();
         await connect;
 
