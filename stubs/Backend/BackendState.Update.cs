@@ -17,17 +17,16 @@ public sealed partial class BackendState
     public bool PackageOffByOne { get; set; }
 
     private byte[]? _package;
-    private string? _packageVersion;
 
     /// <summary>The package's path under /m/, the only paths the program fetches over its roads.</summary>
     public string PackagePath => $"/m/DorbeTec-{UpdateVersion}.zip";
 
-    /// <summary>The package as the manifest describes it: a zip holding one text file, built on first use.</summary>
+    /// <summary>The package as the manifest describes it: a zip holding one text file, built on first use (the version is set at start).</summary>
     public byte[] Package()
     {
         lock (Gate)
         {
-            if (_package is null || _packageVersion != UpdateVersion)
+            if (_package is null)
             {
                 using var zip = new MemoryStream();
                 using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, leaveOpen: true))
@@ -36,7 +35,6 @@ public sealed partial class BackendState
                     entry.Write($"DorbeTec {UpdateVersion}, a package of the backend stand-in.");
                 }
                 _package = zip.ToArray();
-                _packageVersion = UpdateVersion;
             }
             return _package;
         }
