@@ -51,6 +51,13 @@ public partial class FennenorPurchaseDialog
 
     private void OnPurchaseSucceeded(AccountState state, FennenorPlanDisplay plan, int devices)
     {
+        // Once the sheet is hidden, its payment is the watch's to settle and announce: the wait is
+        // not discarded, and the sheet does not close itself later.
+        if (!IsVisible)
+        {
+            _onPurchased?.Invoke(state);
+            return;
+        }
         // The returned task is not awaited, so the success screen appears without waiting for the
         // pending wait to be discarded.
         FennenorPendingPaymentService.Instance.DiscardOutstandingWaitAsync();

@@ -94,7 +94,8 @@ public partial class FennenorServersView
         var freshness = StatusBarViewModel.Instance.GetOrCreateFreshness();
         var servers = freshness is null ? null : await freshness.RefreshServerListAsync();
         RebuildRows();
-        _fetchedShown = true;
+        // A list served without a fetch (as while a connect round runs) is not the fetched one.
+        _fetchedShown = freshness?.LastServersAreLive == true;
         if (_readyWaits)
         {
             ReportReady();

@@ -62,9 +62,11 @@ public static class FennenorToastHost
         };
         toast.Width = double.NaN;
         layer.Children.Add(toast);
-        toast.Measure(layer.Bounds.Size);
-        Canvas.SetLeft(toast, Math.Max(0, (layer.Bounds.Width - toast.DesiredSize.Width) / 2));
-        Canvas.SetTop(toast, Math.Max(0, layer.Bounds.Height - toast.DesiredSize.Height));
+        // The window's client size, as the layer has no size before its first layout.
+        var size = window.ClientSize;
+        toast.Measure(size);
+        Canvas.SetLeft(toast, Math.Max(0, (size.Width - toast.DesiredSize.Width) / 2));
+        Canvas.SetTop(toast, Math.Max(0, size.Height - toast.DesiredSize.Height));
         _current = toast;
         _timer = new DispatcherTimer { Interval = ShowFor };
         _timer.Tick += (_, _) => Hide();

@@ -250,4 +250,54 @@ public sealed class HomeTests(BackendStandIn backend)
         Assert.True(purchased!.IsActive);
         Assert.NotEqual("trial", purchased.Subscription!.Plan);
     }
+
+    [AvaloniaFact]
+    public async Task APaymentPaidAfterItsSheetWasHiddenIsAnnouncedOnce()
+    {
+        UseAppResources();
+        var dir = Directory.CreateTempSubdirectory("fennenor-home").FullName;
+        var (id, tokens, api) = backend.NewApi(dir);
+        var account = new FennenorAccountService(id, tokens, api, dir);
+        var state = await account.EnsureAuthAndLoadAsync();
+        // The program's watch and announcer over this device; the watch's checks wait until the
+        // hidden sheet's own poll has seen the payment paid, the order that lost the announcement.
+        var sheetSawPaid = new TaskCompletionSource();
+        var watch = new FennenorPendingPaymentService(new FennenorPurchaseService(api, account, _ => { }),
+            _ => Task.CompletedTask, (_, ct) => sheetSawPaid.Task.WaitAsync(ct));
+        var announced = new System.Collections.Concurrent.ConcurrentQueue<FennenorPaymentWatchState>();
+        new FennenorPaymentAnnouncer(watch).SurfaceReady(announced.Enqueue);
+        var shared = FennenorPendingPaymentService.Instance;
+        FennenorPendingPaymentService.ResetForTests(watch);
+        try
+        {
+            var sheet = new FennenorPurchaseDialog();
+            AccountState? purchased = null;
+            sheet.Init(account, s => purchased = s);
+            Show(sheet);
+            sheet.Show(state);
+            await WaitUntil(() => Named<TextBlock>(sheet, "txtRenewPrice").IsVisible, 20, "the plans");
+            Named<Button>(sheet, "btnProceed").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Named<Button>(sheet, "btnPay").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await WaitUntil(() => watch.PendingPaymentId is not null, 20, "the watched payment");
+            var paymentId = watch.PendingPaymentId!;
+
+            sheet.Hide();
+            using (var client = backend.DirectClient())
+            {
+                (await client.PostAsync($"/test/payments/{paymentId}/paid", null)).EnsureSuccessStatusCode();
+            }
+            await WaitUntil(() => purchased is not null, 20, "the hidden sheet's poll");
+            sheetSawPaid.SetResult();
+
+            await WaitUntil(() => announced.Any(a => a.PaymentId == paymentId), 20, "the announcement");
+            await watch.WaitSettledAsync();
+            var shown = Assert.Single(announced, a => a.PaymentId == paymentId);
+            Assert.Equal(FennenorPaymentWatchOutcome.Activated, shown.Outcome);
+            Assert.False(sheet.IsVisible);
+        }
+        finally
+        {
+            FennenorPendingPaymentService.ResetForTests(shared);
+        }
+    }
 }
