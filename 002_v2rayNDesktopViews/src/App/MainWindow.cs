@@ -22,10 +22,15 @@ public class MainWindow : ReactiveWindow<MainWindowViewModel>
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
         Content = new FennenorShellView(this);
 
-        AppEvents.ShowHideWindowRequested.AsObservable().Subscribe(show => Dispatcher.UIThread.Post(() => ShowHide(show)));
+        // A closed window cannot be shown again, so it stops following the requests.
+        var showHide = AppEvents.ShowHideWindowRequested.AsObservable().Subscribe(show => Dispatcher.UIThread.Post(() => ShowHide(show)));
         // While the window is up the payment announcements are shown in it; before, they wait.
         Opened += (_, _) => Payments?.SurfaceReady(state => Dispatcher.UIThread.Post(() => Announce(state)));
-        Closed += (_, _) => Payments?.SurfaceLost();
+        Closed += (_, _) =>
+        {
+            showHide.Dispose();
+            Payments?.SurfaceLost();
+        };
     }
 
     /// <summary>The payment announcements, made at start before the payment watch; none where
