@@ -28,23 +28,25 @@ public sealed class ConnectTests(BackendStandIn backend)
     private const string CoreConfig =
         """{"inbounds":[{"listen":"127.0.0.1","port":10808,"protocol":"socks","settings":{}}],"outbounds":[{"protocol":"freedom"}],"routing":{"rules":[]}}""";
 
-    /// <summary>Fetches the program's /sub address from the stand-in (the host is the shipped profile's).</summary>
-    private sealed class StandInSubFetcher(HttpClient client) : ISubBodyFetcher
+    /// <summary>Fetches the program's /sub address from the stand-in (the host is the shipped profile's),
+    /// once <paramref name="held"/> lets it.</summary>
+    private sealed class StandInSubFetcher(HttpClient client, Task? held = null) : ISubBodyFetcher
     {
         public Task<string> FetchAsync(string url, bool blProxy = false) => client.GetStringAsync(new Uri(url).PathAndQuery);
 
         public async Task<FennenorSubFetch> FetchWithUserinfoAsync(string url, bool blProxy = false)
         {
+            await (held ?? Task.CompletedTask);
             using var answer = await client.GetAsync(new Uri(url).PathAndQuery);
             return new(await answer.Content.ReadAsStringAsync(), answer.Headers.TryGetValues("Subscription-Userinfo", out var v) ? v.First() : null);
         }
     }
 
-    private FennenorFreshnessService Freshness(Config config)
+    private FennenorFreshnessService Freshness(Config config, Task? held = null)
     {
         var dir = Directory.CreateTempSubdirectory("fennenor-connect").FullName;
         var (id, tokens, api) = backend.NewApi(dir);
-        return new FennenorFreshnessService(config, new FennenorAccountService(id, tokens, api, dir), api, new StandInSubFetcher(backend.DirectClient()));
+        return new FennenorFreshnessService(config, new FennenorAccountService(id, tokens, api, dir), api, new StandInSubFetcher(backend.DirectClient(), held));
     }
 
     /// <summary>The stand-in's ping, asked over the core's SOCKS port.</summary>
@@ -90,14 +92,16 @@ public sealed class ConnectTests(BackendStandIn backend)
     public async Task APressWhileConnectingStopsTheConnect()
     {
         var config = new Config { UiItem = new UiItem { FennenorUx = new FennenorUxItem { UseFreshConnect = true } } };
-        var vm = new StatusBarViewModel(CoreManager.Instance, TaskPoolScheduler.Default, config, Freshness(config));
+        // The check before Connect waits at the subscription's fetch until the second press is in.
+        var held = new TaskCompletionSource();
+        var vm = new StatusBarViewModel(CoreManager.Instance, TaskPoolScheduler.Default, config, Freshness(config, held.Task));
 
-        // The press hands back the connect under way (the check before Connect asks the stand-in),
-        // and the button takes the second press.
+        // The press hands back the connect under way, and the button takes the second press.
         var connect = await vm.ToggleConnectCmd.Execute();
         Assert.True(await vm.ToggleConnectCmd.CanExecute.FirstAsync(can => can).Timeout(TimeSpan.FromSeconds(5)));
         Assert.False(connect.IsCompleted);
         await await vm.ToggleConnectCmd.Execute();
+        held.SetResult();
         await connect;
 
         Assert.Equal((FennenorTurbinePose.Disconnected, false, ResUI.TbConnect), (vm.TurbinePose, vm.IsConnected, vm.ConnectButtonText));
