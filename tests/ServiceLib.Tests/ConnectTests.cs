@@ -25,6 +25,10 @@ namespace ServiceLib.Tests;
 [Collection("Subscription store")]
 public sealed class ConnectTests(BackendStandIn backend)
 {
+    // No UI thread here: ReactiveUI's default task-pool sequencer runs a command's begin and end as two
+    // tasks that may run out of order, leaving the button disabled for good. Deliver them in order.
+    static ConnectTests() => RxSchedulers.MainThreadScheduler = ReactiveUI.Primitives.Concurrency.Sequencer.Immediate;
+
     private const string CoreConfig =
         """{"inbounds":[{"listen":"127.0.0.1","port":10808,"protocol":"socks","settings":{}}],"outbounds":[{"protocol":"freedom"}],"routing":{"rules":[]}}""";
 
