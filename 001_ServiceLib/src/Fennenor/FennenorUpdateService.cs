@@ -410,7 +410,7 @@ public sealed class FennenorUpdateService
             var okDl = false;
             try
             {
-                okDl = await _deps.DownloadFile(verified, dest, DownloadProgress, CancellationToken.None);
+                okDl = await _deps.DownloadFile(verified, dest, DownloadProgress, ct);
             }
             catch (Exception ex)
             {
@@ -420,6 +420,10 @@ public sealed class FennenorUpdateService
             if (!okDl || !File.Exists(dest))
             {
                 TryDelete(dest);
+                if (ct.IsCancellationRequested)
+                {
+                    break;
+                }
                 continue; // this mirror failed — advance to the next signed URL
             }
 
