@@ -119,13 +119,13 @@ public sealed class FennenorUpdateWatcher
             pass = _launchPass;
         }
 
-        // If the launch pass faults, the last published offer is returned instead, which may be
-        // null.
+        // If the launch pass faults or returns nothing, the last published offer is returned
+        // instead, which may be null.
         if (pass != null)
         {
             try
             {
-                return await pass;
+                return await pass ?? Current;
             }
             catch (Exception ex)
             {
