@@ -409,6 +409,7 @@ public sealed class FennenorFreshnessService
         try
         {
             _lastState = await _account.EnsureAuthAndLoadAsync(cancellationToken).ConfigureAwait(false);
+            _cachedUuid = null;
             var hasSub = _lastState?.Me?.Subscription is not null;
             var row = await FindFennenorSubItemAsync().ConfigureAwait(false);
             _ = await ResolveAccountUuidAsync(hasSub, TryParseSubUuid(row?.Url), cancellationToken).ConfigureAwait(false);
