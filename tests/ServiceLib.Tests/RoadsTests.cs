@@ -146,6 +146,24 @@ public class RoadsTests(BackendStandIn standIn)
         Assert.Equal((false, Resx.ResUI.FennenorUpdateDownloadFailed), reports[^1]);
     }
 
+    [Fact]
+    public void APinnedAddressOfANoteOnlyNameCarriesNoPersonalCall()
+    {
+        var note = FennenorNote.TryParse(Encoding.UTF8.GetBytes("""
+            {"schema_version":1,"version":5,"issued_at":"2026-12-01T00:00:00Z","soft_expires_at":"2027-01-01T00:00:00Z",
+             "hard_expires_at":"2027-03-01T00:00:00Z","key_id":"t","servers":[{"code":"lo","ip":"127.0.0.1","port":443}],
+             "control_planes":[{"host":"api.fennenor.test"}],"domain_pool":[],
+             "roads":[{"id":"notes","kind":"name","host":"notes.fennenor.test","ip_pin":"127.0.0.2"}]}
+            """), out _);
+        Assert.NotNull(note);
+
+        var book = FennenorRoadBook.FromInForce(new FennenorNoteInForce(note, "", FennenorNoteSource.Network), FennenorBaked.MainHost);
+
+        var pinned = FennenorRoad.MakeId(FennenorRoadKind.P, "notes.fennenor.test", "127.0.0.2", FennenorRoad.DefaultPort);
+        Assert.NotNull(book.Find(pinned, FennenorRoadUse.SignedOrPublic));
+        Assert.Null(book.Find(pinned, FennenorRoadUse.All));
+    }
+
     /// <summary>A note signed with a key of the test's own: a first road to the given port, then the stand-in.</summary>
     private (Dictionary<string, string> Keys, string Envelope) Note(int firstPort)
     {

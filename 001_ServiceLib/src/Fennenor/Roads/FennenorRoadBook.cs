@@ -277,7 +277,7 @@ public sealed class FennenorRoadBook
             if (string.IsNullOrEmpty(ipPin)) return;
             if (!FennenorHostForm.IsCanonicalIpv4(ipPin)) { dropped++; return; }
             Upsert(new FennenorRoad(FennenorRoadKind.P, host, ipPin, port,
-                pins: [], weight: weight, origin: origin, scope: FennenorRoadScope.Full));
+                pins: [], weight: weight, origin: origin, scope: scope, tier: tier));
         }
     }
 
