@@ -255,10 +255,10 @@ namespace ServiceLib.Services.KillSwitch
                 return false;
             }
 
-            // An exact, case-insensitive name match is preferred. The hint match applies only when
-            // no interface has that name.
+            // An exact, case-insensitive name match is required when an alias is given. The hint
+            // match applies only when no alias is given.
             var candidate = global::System.Array.Find(interfaces, nic => string.Equals(nic.Name, tunAlias, StringComparison.OrdinalIgnoreCase));
-            if (candidate == null)
+            if (candidate == null && string.IsNullOrEmpty(tunAlias))
             {
                 candidate = global::System.Array.Find(interfaces, KillSwitchWfpEngine.IsTunByHint);
             }
