@@ -140,10 +140,12 @@ public sealed class FxPose
     {
         double ag = CyviroMath.Clamp01(f.Anger);
         var p = f.P;
-        // Anger raises Focus and Squint on the shared PoseInput itself, so with a non-zero Anger
-        // each call adds again to the values left by the last one, capped at 1.
+        // Anger raises Focus and Squint on the shared PoseInput for this call only, capped at 1;
+        // the original values are put back once the pose is built.
+        var focus0 = p.Focus; var squint0 = p.Squint;
         if (ag > 0) { p.Focus = System.Math.Min(1, p.Focus + 0.55 * ag); p.Squint = System.Math.Min(1, p.Squint + 0.45 * ag); }
         var r = CyviroPoser.ApplyPose(p);
+        p.Focus = focus0; p.Squint = squint0;
         // With no anger the base result is returned as is, and the eye overrides below are
         // skipped.
         if (ag <= 0) return r;
