@@ -65,7 +65,7 @@ public sealed class CoreLivenessWatchdog : IDisposable
         get { lock (_sync) { return _timer != null; } }
     }
 
-    public bool WasEverStarted
+    public bool HasEverTicked
     {
         get { lock (_sync) { return _everTicked; } }
     }
