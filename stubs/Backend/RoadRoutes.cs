@@ -17,7 +17,7 @@ public static class RoadRoutes
             {
                 if (!state.Subscriptions.TryGetValue(id, out var sub)) return Results.NotFound();
                 response.Headers["Subscription-Userinfo"] = sub.Userinfo();
-                body = new System.Text.Json.Nodes.JsonArray(sub.Configs.Select(c => (System.Text.Json.Nodes.JsonNode)c.DeepClone()).ToArray()).ToJsonString();
+                body = new System.Text.Json.Nodes.JsonArray(sub.Configs.Select(c => c.DeepClone()).ToArray()).ToJsonString();
             }
             return Results.Text(body, "application/json");
         });

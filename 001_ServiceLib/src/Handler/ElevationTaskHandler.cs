@@ -125,15 +125,13 @@ public static class ElevationTaskHandler
     /// </summary>
     public static string? ForwardedUiArg(IEnumerable<string>? args)
     {
-        var list = args?.ToList() ?? [];
-        return list.Contains("rebootas") ? "rebootas" : null;
+        return args?.Contains("rebootas") == true ? "rebootas" : null;
     }
 
     /// <summary>True when the arguments carry the rebootas resume marker.</summary>
     public static bool IsElevatedRelaunchResume(IEnumerable<string>? args)
     {
-        var list = args?.ToList() ?? [];
-        return list.Contains("rebootas");
+        return args?.Contains("rebootas") == true;
     }
 
     /// <summary>
@@ -439,10 +437,9 @@ public static class ElevationTaskHandler
     /// </summary>
     public static bool ShouldBypassSingleInstance(IEnumerable<string>? args)
     {
-        var list = args?.ToList() ?? [];
         // The `a == "rebootas"` test is exact and case-sensitive, matching the case-sensitive
         // Contains used elsewhere for this marker.
-        return list.Any(a => IsAcceptedForwardedArg(a) && a == "rebootas");
+        return args?.Any(a => IsAcceptedForwardedArg(a) && a == "rebootas") == true;
     }
 
     /// <summary>

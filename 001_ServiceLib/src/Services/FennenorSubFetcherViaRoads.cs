@@ -274,8 +274,7 @@ public sealed class FennenorSubFetcherViaRoads : ISubBodyFetcher, ISubUserinfoFe
             var status = (int)response.StatusCode;
             // The header is ignored on non-2xx answers, so only a successful answer can carry
             // userinfo.
-            var userinfoHeaders = status is >= 200 and < 300 && response.Headers.TryGetValues(UserinfoHeaderName, out var hv) ? hv : null;
-            var userinfo = userinfoHeaders?.FirstOrDefault();
+            var userinfo = status is >= 200 and < 300 && response.Headers.TryGetValues(UserinfoHeaderName, out var values) ? values.FirstOrDefault() : null;
             // An answer past the deadline reports the transport, not a content that
             // happened to arrive.
             if (Stopwatch.GetElapsedTime(sentAt) > deadline)

@@ -404,9 +404,7 @@ namespace ServiceLib.Services.KillSwitch
         public bool OwnFiltersExist()
         {
             this.EnsureOpen();
-            var ids = EnumerateOwnFilterIds(this._engine);
-
-            return ids.Count > 0;
+            return EnumerateOwnFilterIds(this._engine).Count > 0;
         }
 
         /// <summary>
@@ -482,15 +480,13 @@ namespace ServiceLib.Services.KillSwitch
                     }
                 }
 
-                var subKey = WfpGuids.FENNENOR_KS_SUBLAYER_GUID;
-                var s = WfpNative.FwpmSubLayerDeleteByKey0(engine, in subKey);
+                var s = WfpNative.FwpmSubLayerDeleteByKey0(engine, in WfpGuids.FENNENOR_KS_SUBLAYER_GUID);
                 if (s != 0 && s != WfpNative.FWP_E_SUBLAYER_NOT_FOUND)
                 {
                     throw new WfpException("FwpmSubLayerDeleteByKey0", s);
                 }
 
-                var provKey = WfpGuids.FENNENOR_KS_PROVIDER_GUID;
-                var p = WfpNative.FwpmProviderDeleteByKey0(engine, in provKey);
+                var p = WfpNative.FwpmProviderDeleteByKey0(engine, in WfpGuids.FENNENOR_KS_PROVIDER_GUID);
                 if (p != 0 && p != WfpNative.FWP_E_PROVIDER_NOT_FOUND)
                 {
                     throw new WfpException("FwpmProviderDeleteByKey0", p);
@@ -725,11 +721,10 @@ namespace ServiceLib.Services.KillSwitch
             uint actionType,
             params FWPM_FILTER_CONDITION0[] conditions)
         {
-            var fk = filterKey;
             // Deleting by key before adding lets the same rule be added again. The replacement is
             // only visible when the transaction commits, so outside observers never see a moment
             // with the rule missing. Not-found is the normal case on first add.
-            var del = WfpNative.FwpmFilterDeleteByKey0(this._engine, in fk);
+            var del = WfpNative.FwpmFilterDeleteByKey0(this._engine, in filterKey);
             if (del != 0 && del != WfpNative.FWP_E_FILTER_NOT_FOUND)
             {
                 throw new WfpException("FwpmFilterDeleteByKey0", del);
@@ -760,8 +755,7 @@ namespace ServiceLib.Services.KillSwitch
                     filterType = global::System.Guid.Empty,
                 },
             };
-            var r = WfpNative.FwpmFilterAdd0(this._engine, in f, global::System.IntPtr.Zero, out _);
-            WfpNative.Check("FwpmFilterAdd0", r);
+            WfpNative.Check("FwpmFilterAdd0", WfpNative.FwpmFilterAdd0(this._engine, in f, global::System.IntPtr.Zero, out _));
         }
 
         private static FWPM_FILTER_CONDITION0 RemoteCond(KsLayer layer, string cidrOrIp, KillSwitchWfpEngine.NativeScope scope)
