@@ -24,9 +24,8 @@ public sealed class DefaultSubUserinfoFetcher : ISubUserinfoFetcher
             // Only headers are awaited and the body is never read, so the timeout bounds the
             // response start alone.
             using var response = await client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, cts.Token);
-            // This literal must match DefaultSubBodyFetcher.FennenorSubUserinfoHeaderName.
             return response.IsSuccessStatusCode
-                ? DefaultSubBodyFetcher.HeaderOf(response, "Subscription-Userinfo")
+                ? DefaultSubBodyFetcher.HeaderOf(response, DefaultSubBodyFetcher.FennenorSubUserinfoHeaderName)
                 : null;
         }
         catch (Exception ex)
