@@ -56,7 +56,7 @@ public sealed class FennenorProgramSubFetcher : ISubBodyFetcher
 }
 
 /// <summary>
-/// Which update fetcher this program serves: the fetcher bound to the running roads, or
+/// Which subscription fetcher this program serves: the fetcher bound to the running roads, or
 /// none before those roads stand.
 /// </summary>
 /// <remarks>

@@ -49,7 +49,7 @@ public sealed class KillSwitchService
     public const string DefaultTunAlias = "singbox_tun";
 
     /// <summary>
-    /// Ceiling for the TUN-permit (W14) wait. Wall-clock (TickCount64), not attempt count.
+    /// Ceiling for the TUN-permit wait. Wall-clock (TickCount64), not attempt count.
     /// </summary>
     public const int TunPermitMaxWaitMs = 15000;
 
@@ -168,7 +168,7 @@ public sealed class KillSwitchService
             // attempt takes.
             if (Environment.TickCount64 >= deadline)
             {
-                Logging.SaveLog($"{nameof(KillSwitchService)}.{nameof(AddTunPermitAsync)}: TUN permit (W14) for '{tunAlias}' did not land within {TunPermitMaxWaitMs}ms — the tunnel is SEALED until the watchdog re-asserts it.");
+                Logging.SaveLog($"{nameof(KillSwitchService)}.{nameof(AddTunPermitAsync)}: TUN permit for '{tunAlias}' did not land within {TunPermitMaxWaitMs}ms — the tunnel is SEALED until the watchdog re-asserts it.");
                 return false;
             }
 
