@@ -240,7 +240,7 @@ public sealed class CyviroEngine
     private void StepGait(double dt)
     {
         var g = GaitS;
-        var pulse = Calm ? 0.44 : Hurry ? DurSpark : DurPulse;
+        var pulse = Calm ? 0.44 : Hurry ? 0.22 : 0.28;
         // Skate mode glides the body at up to 28 units per second with both feet locked 8 units to
         // each side, bypassing steps.
         if (Inject == "skate")
@@ -265,7 +265,7 @@ public sealed class CyviroEngine
             var idx = -1;
             double tx = 0, bx = g.X;
             var push = false;
-            // Walking: the lead foot on the travel side steps up to XBack ahead, or if the other
+            // Walking: the lead foot on the travel side steps up to 10 units ahead, or if the other
             // foot moved last the trailing foot closes up to it; a direction change always leads
             // with the travel-side foot.
             if (Math.Abs(f) > 0.5)
@@ -275,7 +275,7 @@ public sealed class CyviroEngine
                 idx = g.Dir != sg ? R : g.Last == L ? R : L;
                 if (idx == R)
                 {
-                    var step = Math.Min(XBack, Math.Abs(f));
+                    var step = Math.Min(10, Math.Abs(f));
                     tx = g.F[R] + sg * step;
                     bx = (tx + g.F[L]) / 2;
                 }
@@ -293,7 +293,7 @@ public sealed class CyviroEngine
                 tx = g.X + (idx == 1 ? 8.0 : -8.0);
                 bx = (tx + g.F[1 - idx]) / 2;
             }
-            else if (InPlace && T - g.EndT > DurPush)
+            else if (InPlace && T - g.EndT > 0.1)
             {
                 idx = g.Last == 0 ? 1 : 0;
                 tx = g.F[idx];
@@ -317,11 +317,11 @@ public sealed class CyviroEngine
             g.F[s.I] = CyviroMath.Lerp(s.From, s.To, CyviroAnim.EaseIO(u));
             g.Up[s.I] = s.Up * Math.Sin(Math.PI * u);
             g.Rot[s.I] = (s.To - s.From) * -0.9 * Math.Sin(Math.PI * u);
-            // The body follows the foot with a DurPush delay and takes SymOpenS of the step time
+            // The body follows the foot with a 0.1 delay and takes 0.9 of the step time
             // to get there.
-            g.X = CyviroMath.Lerp(s.Bx0, s.Bx1, CyviroAnim.EaseIO(CyviroMath.Clamp((tm - DurPush) / SymOpenS, 0, 1)));
+            g.X = CyviroMath.Lerp(s.Bx0, s.Bx1, CyviroAnim.EaseIO(CyviroMath.Clamp((tm - 0.1) / 0.9, 0, 1)));
             var sgn = s.I == 0 ? 1.0 : -1.0;
-            g.Shift = sgn * SymOpenS * Math.Sin(Math.PI * CyviroMath.Clamp(tm * 1.1, 0, 1));
+            g.Shift = sgn * 0.9 * Math.Sin(Math.PI * CyviroMath.Clamp(tm * 1.1, 0, 1));
             g.Bob = 0.8 * Math.Sin(Math.PI * u) - 0.6 * settle;
             // At the end snap the foot exactly to its target so rounding never leaves it short.
             if (tm >= 1)
@@ -347,7 +347,7 @@ public sealed class CyviroEngine
         if (T < Bk.Next) return;
         var r = Rng.Next();
         // While off, blinks are mostly slow; otherwise 68% normal, 12% slow, 8% half, 12% double.
-        Bk.Kind = off ? (r < OutTau ? "slow" : "normal")
+        Bk.Kind = off ? (r < 0.7 ? "slow" : "normal")
             : r < 0.68 ? "normal" : r < 0.8 ? "slow" : r < 0.88 ? "half" : "double";
         Bk.T0 = T;
         // Next blink waits for this one to finish, then a gap: 2.8 s off or 1.8 s on, plus up to
@@ -621,9 +621,9 @@ public sealed class CyviroEngine
         if (T >= SacAt)
         {
             SacX = (Rng.Next() * 2 - 1) * 1.7;
-            // Saccade targets span ±1.7 horizontally and 0.3 ± SymOpenS vertically, held for
+            // Saccade targets span ±1.7 horizontally and 0.3 ± 0.9 vertically, held for
             // OutTau plus up to 2.2 s.
-            SacY = 0.3 + (Rng.Next() * 2 - 1) * SymOpenS;
+            SacY = 0.3 + (Rng.Next() * 2 - 1) * 0.9;
             SacAt = T + OutTau + Rng.Next() * 2.2;
         }
 
@@ -634,14 +634,14 @@ public sealed class CyviroEngine
         // WShy and WFlirt speeds are forced each tick and override the values they were built
         // with.
         WShy.W = 3.2;
-        WFlirt.W = XBack;
+        WFlirt.W = 10;
         foreach (var f in _feelings) f.Step(dt);
     }
 
     private void PlanFace(App s, double since, bool off, bool home, bool clicking, bool proudNow, bool welcoming, double wel,
         double sinceClick, Act? actObj, string? actK, double ap, double asd, out double? slide)
     {
-        var neckT = off ? 0.36 + 0.05 * CyviroMath.Noise(T * OutTau, 3) : 0.5 + 0.08 * CyviroMath.Noise(T, 3);
+        var neckT = off ? 0.36 + 0.05 * CyviroMath.Noise(T * 0.7, 3) : 0.5 + 0.08 * CyviroMath.Noise(T, 3);
         var lift = 0.0;
         var tilt = 4 * CyviroMath.Noise(T * 0.8, 5);
         var curious = 0.0;
@@ -667,7 +667,7 @@ public sealed class CyviroEngine
         {
             var m = (T - PlugT0) / DurShow;
             neckT = 0.42;
-            tilt = -7 + XBack * CyviroMath.Smooth(0.6, 1, m);
+            tilt = -7 + 10 * CyviroMath.Smooth(0.6, 1, m);
             zoom = 1 - CyviroMath.Smooth(0.75, 1, m) * 0.6;
             curious = 0.3 * CyviroMath.Bump(m);
         }
@@ -675,22 +675,22 @@ public sealed class CyviroEngine
         if (PlugPh == PlugPhase.Aim || PlugPh == PlugPhase.Push)
         {
             neckT = 0.55;
-            zoom = OutTau;
+            zoom = 0.7;
             tilt = -5;
             lean = 2.5;
         }
 
         if (clicking)
         {
-            // The click nods the neck up to DurShow plus DurPush over its first 0.4 s.
-            neckT = DurShow + DurPush * CyviroMath.Bump(CyviroMath.Clamp(sinceClick / 0.4, 0, 1));
+            // The click nods the neck up to 0.62 plus 0.1 over its first 0.4 s.
+            neckT = 0.62 + 0.1 * CyviroMath.Bump(CyviroMath.Clamp(sinceClick / 0.4, 0, 1));
             zoom = 0;
         }
 
         if (proudNow) { neckT = 0.8; zoom = 0.2; }
-        if (s == App.NetLost) { neckT = SymOpenS; lift = 0.4; zoom = 0.4; }
+        if (s == App.NetLost) { neckT = 0.9; lift = 0.4; zoom = 0.4; }
         if (s == App.Error) { neckT = 0.12; hide = 0.4; tilt = 7; }
-        if (welcoming) { neckT = OutTau; tilt = 7 * Math.Sin(wel * 5) * (1 - CyviroMath.Smooth(1.2, 1.8, wel)); }
+        if (welcoming) { neckT = 0.7; tilt = 7 * Math.Sin(wel * 5) * (1 - CyviroMath.Smooth(1.2, 1.8, wel)); }
 
         if (actK == "curious") { curious = asd * CyviroMath.Bump(ap); neckT = 0.72; }
         if (actK == "wink") wink = CyviroMath.Bump(ap);
@@ -720,7 +720,7 @@ public sealed class CyviroEngine
         if (actK == "shy")
         {
             var m = CyviroMath.Smooth(0, 0.25, ap) * (1 - CyviroMath.Smooth(0.8, 1, ap));
-            neckT = CyviroMath.Lerp(neckT, DurSpark, m);
+            neckT = CyviroMath.Lerp(neckT, 0.22, m);
             tilt += 6 * m * -asd;
             lean = -2 * m * asd;
         }
@@ -749,7 +749,7 @@ public sealed class CyviroEngine
             var gf = CyviroMath.Smooth(0, 0.2, peek) * (1 - CyviroMath.Smooth(0.85, 1, peek)) * (go ? 1 : 0);
             lean = -7 * gf;
             curious = -0.6 * gf;
-            neckT = CyviroMath.Lerp(neckT, SymOpenS, gf);
+            neckT = CyviroMath.Lerp(neckT, 0.9, gf);
             if (peek is > 0.45 and < 0.65) wink = CyviroMath.Bump((peek - 0.45) / 0.2);
             if (go && peek >= 1) actObj.Until = Math.Min(actObj.Until, T + 0.01);
             if (!go || peek >= 1) slide = RestX;
@@ -788,13 +788,13 @@ public sealed class CyviroEngine
     private void PlanArms(App s, double since, bool live, bool off, bool home, bool holding, bool plugIn,
         bool clicking, double sinceClick, bool proudNow, bool welcoming, bool waiting, double wel, Pt? fs, string? actK, double ap)
     {
-        var rest = (s == App.Error ? 5 : s == App.NetLost ? 8 : 12) + 5 * CyviroMath.Noise(T * OutTau, 7);
+        var rest = (s == App.Error ? 5 : s == App.NetLost ? 8 : 12) + 5 * CyviroMath.Noise(T * 0.7, 7);
         var tR = rest;
-        var tL = rest + 4 * CyviroMath.Noise(T * OutTau, 8);
+        var tL = rest + 4 * CyviroMath.Noise(T * 0.7, 8);
         var xR = 0.0;
         var xL = 0.0;
-        var gR = 0.3 + DurPush * CyviroMath.Noise(T, 9);
-        var gL = 0.3 + DurPush * CyviroMath.Noise(T, 10);
+        var gR = 0.3 + 0.1 * CyviroMath.Noise(T, 9);
+        var gL = 0.3 + 0.1 * CyviroMath.Noise(T, 10);
 
         var sock = SockScr();
         // The hand holds the plug PlugHang units above its tip, so reaching this point places the
@@ -807,12 +807,12 @@ public sealed class CyviroEngine
             {
                 if (live)
                 {
-                    tR = 36 + 5 * CyviroMath.Noise(T * SymOpenS, 12);
+                    tR = 36 + 5 * CyviroMath.Noise(T * 0.9, 12);
                     xR = 0.05;
                 }
                 else
                 {
-                    tR = off && home ? FlagH : 24;
+                    tR = off && home ? 16 : 24;
                 }
             }
 
@@ -845,7 +845,7 @@ public sealed class CyviroEngine
         else if (Calm && holding)
         {
             gR = 0.95;
-            tR = off ? FlagH : 30;
+            tR = off ? 16 : 30;
         }
 
         if (plugIn && !Calm)
@@ -871,7 +871,7 @@ public sealed class CyviroEngine
                 xL = s0.Ext;
             }
         }
-        else if (s == App.Connecting && live) tL = CyviroMath.Lerp(rest, SockY, CyviroMath.Smooth(DurPush, 0.6, since));
+        else if (s == App.Connecting && live) tL = CyviroMath.Lerp(rest, 34, CyviroMath.Smooth(DurPush, 0.6, since));
 
 
         if (s == App.Error)
@@ -919,14 +919,14 @@ public sealed class CyviroEngine
 
         if (actK == "sway")
         {
-            tR += XBack * Math.Sin(ap * CyviroMath.Tau * 1.5 + 0.8) * CyviroMath.Bump(ap);
-            tL -= XBack * Math.Sin(ap * CyviroMath.Tau * 1.5 + 0.8) * CyviroMath.Bump(ap);
+            tR += 10 * Math.Sin(ap * CyviroMath.Tau * 1.5 + 0.8) * CyviroMath.Bump(ap);
+            tL -= 10 * Math.Sin(ap * CyviroMath.Tau * 1.5 + 0.8) * CyviroMath.Bump(ap);
         }
 
         if (actK == "shy")
         {
             var m = CyviroMath.Smooth(0, 0.3, ap) * (1 - CyviroMath.Smooth(0.8, 1, ap));
-            var cup = CupArms(32, HomeSockY + 5, 5.5);
+            var cup = CupArms(32, 49, 5.5);
             tR = CyviroMath.Lerp(tR, cup.AR, m);
             tL = CyviroMath.Lerp(tL, cup.AL, m);
             xR = CyviroMath.Lerp(xR, cup.ER, m);
@@ -955,8 +955,8 @@ public sealed class CyviroEngine
         if (actK == "plugLook")
         {
             var m = CyviroMath.Bump(ap);
-            tR = CyviroMath.Lerp(tR, RelaxAfter, m);
-            xR = DurPush * m;
+            tR = CyviroMath.Lerp(tR, 40, m);
+            xR = 0.1 * m;
         }
 
         // The hop lifts both arms with the jump and drops them in the crouch; the right arm is
@@ -1007,15 +1007,15 @@ public sealed class CyviroEngine
 
         if (s == App.Connected)
         {
-            WCheeks.T = Math.Max(WCheeks.T, wel < 2.6 ? SymOpenS : 0.3);
+            WCheeks.T = Math.Max(WCheeks.T, wel < 2.6 ? 0.9 : 0.3);
             if (since > RelaxAfter) WCalm.T = 0.3;
         }
 
         if (T < ReliefUntil)
         {
-            // Relief runs PlugK seconds after net loss recovers; u goes 0 to 1 across it and
+            // Relief runs 1.4 seconds after net loss recovers; u goes 0 to 1 across it and
             // happiness fades in between 35% and 60%.
-            var u = 1 - (ReliefUntil - T) / PlugK;
+            var u = 1 - (ReliefUntil - T) / 1.4;
             WRelief.T = 1;
             WHappy.T = CyviroMath.Smooth(0.35, 0.6, u);
         }
@@ -1049,7 +1049,7 @@ public sealed class CyviroEngine
         BumpH.T = 0;
         BumpH.Step(dt);
         Stand.Z = Calm ? 1 : 0.5;
-        ArmR.Z = Calm ? 1 : DurShow;
+        ArmR.Z = Calm ? 1 : 0.62;
         ArmL.Z = ArmR.Z;
         // Pushing, pulling and the first OutTau after returning to hand make the right arm
         // critically damped so it does not overshoot the socket.
@@ -1061,11 +1061,11 @@ public sealed class CyviroEngine
         var hop = Calm ? CyviroAnim.Hop.None : CyviroAnim.HopCurve(T - HopT);
         var ty = CyviroGeom.BodyTy(CyviroMath.Clamp(Stand.X, 0, 1), Lift.X, hop.Up, hop.Crouch, GaitS.Bob);
         LagY.T = ty;
-        LagY.Z = Calm ? 1 : DurPulse;
+        LagY.Z = Calm ? 1 : 0.28;
         LagY.Step(dt);
-        // Body sway is the face shift plus gait shift scaled by SymOpenS, on top of the walk
+        // Body sway is the face shift plus gait shift scaled by 0.9, on top of the walk
         // position.
-        LagX.T = (Shift.X + GaitS.Shift) * SymOpenS + GaitS.X;
+        LagX.T = (Shift.X + GaitS.Shift) * 0.9 + GaitS.X;
         LagX.Z = Calm ? 1 : 0.3;
         LagX.Step(dt);
         Hc = hop;
@@ -1079,11 +1079,11 @@ public sealed class CyviroEngine
             App.Checking => 1.0,
             App.Switching => 0.95,
             App.Connected => 1.0,
-            App.NetLost => OutTau,
+            App.NetLost => 0.7,
             _ => 0.45,
         };
         var hpulse = Math.Exp(-Math.Max(0, T - HPulseT) / DurPulse) * (T >= HPulseT ? 1 : 0);
-        HGlow.T = (s == App.Off ? 0.15 : s == App.Connecting ? 1.0 : s == App.Switching ? SymOpenS :
+        HGlow.T = (s == App.Off ? 0.15 : s == App.Connecting ? 1.0 : s == App.Switching ? 0.9 :
                    s == App.Checking ? 0.8 : s == App.Connected ? 0.55 : s == App.NetLost ? 0.45 : 0.2) + 0.4 * hpulse;
         HfA.Step(dt);
         HOpen.Step(dt);
@@ -1098,16 +1098,16 @@ public sealed class CyviroEngine
             : s == App.Switching ? 0.60
             : s == App.Checking ? 0.66
             : s == App.NetLost ? 0.82
-            : s == App.Error ? PlugK
+            : s == App.Error ? 1.4
             : WCalm.X > 0.2 ? 1.30 : 1 - 0.3 * welU;
         BeatPh += dt / iv;
         var ph = BeatPh % 1.0;
-        // Each beat is two Gaussian pulses of width 0.05 phase, at 0.04 and at DurSpark.
+        // Each beat is two Gaussian pulses of width 0.05 phase, at 0.04 and at 0.22.
         double Gauss(double r) { var d = (ph - r) / 0.05; return Math.Exp(-d * d); }
-        Beat = Calm ? 0 : (Gauss(0.04) + 0.6 * Gauss(DurSpark)) * HeartA.X;
+        Beat = Calm ? 0 : (Gauss(0.04) + 0.6 * Gauss(0.22)) * HeartA.X;
         BeatAmp = (s is App.Connecting or App.Switching ? 0.16 : 0.11) + 0.12 * welU;
         GearW.T = GearTarget(since);
-        GearW.W = s == App.Error ? FlagH : 2.4;
+        GearW.W = s == App.Error ? 16 : 2.4;
         GearW.Step(dt);
         // GearW is in turns per second; Gear accumulates degrees.
         Gear += GearW.X * 360 * dt;
@@ -1131,11 +1131,11 @@ public sealed class CyviroEngine
         var want = BubWanted();
         if (Inject == "bubjump")
         {
-            var old = BubOld ??= new Bouncy(OutTau, FlagH, 0.55);
+            var old = BubOld ??= new Bouncy(0.7, 16, 0.55);
             if (want && BubA.T == 0) { old.X = 0.72; old.V = 0; BubShownAt = T; }
             BubA.T = want ? 1 : 0;
             BubA.W = want ? 12 : 20;
-            old.T = want ? 1 : SymOpenS;
+            old.T = want ? 1 : 0.9;
             old.Step(dt);
             BubA.Step(dt);
             CyviroAnim.Snap(BubTx, BubTip());
@@ -1358,8 +1358,8 @@ public sealed class CyviroEngine
             }
         }
         else Dest = null;
-        // Recovering from a lost network triggers the relief look for PlugK seconds.
-        if (s == App.Connected && prev == App.NetLost) ReliefUntil = T + PlugK;
+        // Recovering from a lost network triggers the relief look for 1.4 seconds.
+        if (s == App.Connected && prev == App.NetLost) ReliefUntil = T + 1.4;
 
         if (s == App.Connected)
         {
@@ -1623,7 +1623,7 @@ public sealed class CyviroEngine
         if (SymLeaving)
         {
             SymK.Z = 1;
-            SymK.W = FlagH;
+            SymK.W = 16;
             // The flag is dropped only once its fade is nearly gone, so it never vanishes
             // mid-animation.
             if (HfA.X < 0.08)
@@ -1649,7 +1649,7 @@ public sealed class CyviroEngine
             if (Calm) { SymK.Snap(1); SymA.T = 1; }
             else
             {
-                SymK.Z = 0.5; SymK.W = XAt; SymK.X = DurSpark; SymK.V = 0; SymK.T = 1; CyviroAnim.Snap(SymA, 1);
+                SymK.Z = 0.5; SymK.W = 15; SymK.X = 0.22; SymK.V = 0; SymK.T = 1; CyviroAnim.Snap(SymA, 1);
             }
 
             if (AppState == App.Connected) WelcomeT = T + 0.4;
@@ -1751,7 +1751,7 @@ public sealed class CyviroEngine
         PlugInA.Step(dt);
         var lit = PlugPh == PlugPhase.In && PlugId is not null;
         PlugCur.T = lit ? (s == App.Connected ? 1 : 0.12) : 0;
-        PlugCur.W = lit ? 5 : BubWIn;
+        PlugCur.W = lit ? 5 : 14;
         PlugCur.Step(dt);
         foreach (var c in Servers)
         {
@@ -1770,7 +1770,7 @@ public sealed class CyviroEngine
                     Planted[c] = false;
             if (!PlugRise.TryGetValue(c, out var rise))
             {
-                rise = new Bouncy(0, 9, DurShow);
+                rise = new Bouncy(0, 9, 0.62);
                 PlugRise[c] = rise;
             }
 
@@ -1778,7 +1778,7 @@ public sealed class CyviroEngine
             rise.Step(dt);
             var inn = FlagIn[c];
             inn.T = rise.X > 0.02 || Planted[c] ? 1 : 0;
-            inn.W = BubWIn;
+            inn.W = 14;
             inn.Step(dt);
             // Socket light fades over 0.5 s and land flash over OutTau after each click.
             PlugLit[c] = Math.Max(0, PlugLit.GetValueOrDefault(c) - dt / 0.5);

@@ -235,7 +235,7 @@ public static class CyviroGeom
         double a = System.Math.Sin(u * 2 * System.Math.PI * 2.3) * env, b = System.Math.Sin(u * 2 * System.Math.PI * 2.3 - 1.1) * env;
         return new Wave(
             CyviroMath.Lerp(rest, 110, s) + 5 * a * s,
-            s * (ShoulderY + 30 * a),
+            s * (52 + 30 * a),
             s * 26 * b,
             CyviroMath.Lerp(0.35, 1, s));
     }
