@@ -639,7 +639,7 @@ public sealed class CyviroEngine
     }
 
     private void PlanFace(App s, double since, bool off, bool home, bool clicking, bool proudNow, bool welcoming, double wel,
-        double sinceClick, Act? actObj, string? actK, double ap, double asd, out double? slide)
+        double sinceClick, Act? actObj, string? actK, double ap, double side, out double? slide)
     {
         var neckT = off ? 0.36 + 0.05 * CyviroMath.Noise(T * 0.7, 3) : 0.5 + 0.08 * CyviroMath.Noise(T, 3);
         var lift = 0.0;
@@ -692,7 +692,7 @@ public sealed class CyviroEngine
         if (s == App.Error) { neckT = 0.12; hide = 0.4; tilt = 7; }
         if (welcoming) { neckT = 0.7; tilt = 7 * Math.Sin(wel * 5) * (1 - CyviroMath.Smooth(1.2, 1.8, wel)); }
 
-        if (actK == "curious") { curious = asd * CyviroMath.Bump(ap); neckT = 0.72; }
+        if (actK == "curious") { curious = side * CyviroMath.Bump(ap); neckT = 0.72; }
         if (actK == "wink") wink = CyviroMath.Bump(ap);
         if (actK == "shuffle") circle = ap > 0.05 && ap < 0.85;
         if (actK == "island") { neckT = 0.95; lift = 0.6 * CyviroMath.Bump(ap); zoom = 0.5; }
@@ -704,7 +704,7 @@ public sealed class CyviroEngine
             var c = CyviroMath.Bump(ap);
             lLx = 0;
             lLy = -2.2 * c;
-            lRx = 2.4 * c * asd;
+            lRx = 2.4 * c * side;
             lRy = 0.6 * c;
             tilt += 6 * c;
         }
@@ -721,8 +721,8 @@ public sealed class CyviroEngine
         {
             var m = CyviroMath.Smooth(0, 0.25, ap) * (1 - CyviroMath.Smooth(0.8, 1, ap));
             neckT = CyviroMath.Lerp(neckT, 0.22, m);
-            tilt += 6 * m * -asd;
-            lean = -2 * m * asd;
+            tilt += 6 * m * -side;
+            lean = -2 * m * side;
         }
 
         if ((actK == "flirt"))

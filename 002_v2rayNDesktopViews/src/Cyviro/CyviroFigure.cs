@@ -19,7 +19,7 @@ public static class CyviroFigure {
         // The head transform scales about the centre (32, ccy+1) and is shared by the neck and
         // head passes so both grow in step; the .001 floor keeps the matrix invertible when an
         // emerge factor is zero.
-        Matrix headX = Mx.Chain(Mx.T(32, ccy + 1), Mx.S(Math.Max(.001, em.HeadX), Math.Max(.001, em.HeadY)), Mx.T(-32, -ccy - 1));
+        Matrix headXf = Mx.Chain(Mx.T(32, ccy + 1), Mx.S(Math.Max(.001, em.HeadX), Math.Max(.001, em.HeadY)), Mx.T(-32, -ccy - 1));
 
         // Legs scale about the hip line (32, 68+ty), with width kept at least .6 of full while
         // height follows em.Legs, so at Legs = 0 they collapse vertically but stay visibly wide.
@@ -39,7 +39,7 @@ public static class CyviroFigure {
             DrawArm(dc, p.ArmL, -1, em.ArmL, ty, acc, art, fx, h.FistsOnTop ? null : h.FistL, h);
         }
 
-        using (dc.PushTransform(headX)) {
+        using (dc.PushTransform(headXf)) {
             DrawNeck(dc, p, acc, art);
         }
         // Opacity scopes are only pushed below .995, so a fully opaque torso skips the extra
@@ -60,7 +60,7 @@ public static class CyviroFigure {
             DrawArm(dc, p.ArmL, -1, em.ArmL, ty, acc, art, fx, h.FistsOnTop ? null : h.FistL, h);
         }
 
-        using (dc.PushTransform(headX)) {
+        using (dc.PushTransform(headXf)) {
             DrawHead(dc, p, acc, art);
         }
     }
@@ -125,16 +125,16 @@ public static class CyviroFigure {
             double kf = CyviroMath.Clamp01(fist?.K ?? 0);
             // In Edge style the open hand fades out as the fist for that side grows, e.g. K = .7
             // gives hand opacity .3. Other styles keep the hand fully opaque.
-            double hop = h.FistStyle == FistStyle.Edge ? 1 - CyviroMath.Clamp01(h.FistOf(sg)?.K ?? 0) : 1;
+            double handA = h.FistStyle == FistStyle.Edge ? 1 - CyviroMath.Clamp01(h.FistOf(sg)?.K ?? 0) : 1;
             using (dc.PushTransform(Mx.Chain(Mx.T(a.Hx, a.Hy), Mx.R(a.Ang)))) {
-                Dc.Circle(dc, 0, 0, 1.9, CyviroArt.Hand, hop);
-                Dc.CircleStroke(dc, 0, 0, 1.9, acc, .6, hop);
+                Dc.Circle(dc, 0, 0, 1.9, CyviroArt.Hand, handA);
+                Dc.CircleStroke(dc, 0, 0, 1.9, acc, .6, handA);
                 // Fingers shrink as the fist closes and reach the .001 floor at kf = 1, so they
                 // vanish without a singular matrix.
                 double fs = Math.Max(.001, 1 - kf);
-                using (dc.PushTransform(Mx.Chain(Mx.R(a.F1), Mx.S(fs)))) { Dc.Stroke(dc, art.Finger1, acc, 1.8, hop, PenLineCap.Round, PenLineJoin.Miter); }
+                using (dc.PushTransform(Mx.Chain(Mx.R(a.F1), Mx.S(fs)))) { Dc.Stroke(dc, art.Finger1, acc, 1.8, handA, PenLineCap.Round, PenLineJoin.Miter); }
 
-                using (dc.PushTransform(Mx.Chain(Mx.R(a.F2), Mx.S(fs)))) { Dc.Stroke(dc, art.Finger2, acc, 1.8, hop, PenLineCap.Round, PenLineJoin.Miter); }
+                using (dc.PushTransform(Mx.Chain(Mx.R(a.F2), Mx.S(fs)))) { Dc.Stroke(dc, art.Finger2, acc, 1.8, handA, PenLineCap.Round, PenLineJoin.Miter); }
 
                 // The camera fist only appears from K = .01 and only in Camera style.
                 if (fist is not null && fist.K >= .01 && h.FistStyle == FistStyle.Camera) {
@@ -177,23 +177,23 @@ public static class CyviroFigure {
             const double y = 1.12;
             // The extended edge runs from x = 2.4 to 9.4 as Fin goes from 0 to 1; the crease line
             // moves from 2.4 to 6.3.
-            double x0 = 2.4 + 7 * fin, psw = 2.4 + 3.9 * fin;
-            PathRec pg = new();
-            pg.MoveTo(1.3, -y);
-            pg.LineTo(x0, -y);
+            double x0 = 2.4 + 7 * fin, creaseX = 2.4 + 3.9 * fin;
+            PathRec edge = new();
+            edge.MoveTo(1.3, -y);
+            edge.LineTo(x0, -y);
             // The arc of radius y closes the rounded tip between ±y.
-            pg.ArcCwTo(x0, y, y);
-            pg.LineTo(1.3, y);
-            pg.Close();
-            Geometry g = pg.ToGeometry();
+            edge.ArcCwTo(x0, y, y);
+            edge.LineTo(1.3, y);
+            edge.Close();
+            Geometry g = edge.ToGeometry();
             Dc.Fill(dc, g, CyviroArt.Hand, hg);
             Dc.Stroke(dc, g, angry, .6, hg, PenLineCap.Flat, PenLineJoin.Round);
             // Crease and highlight only show once the edge is partly out, so they don't float on a
             // stub.
             if (fin > .3) {
                 PathRec b = new();
-                b.MoveTo(psw, -1.05);
-                b.QuadTo(psw + .28, 0, psw, 1.05);
+                b.MoveTo(creaseX, -1.05);
+                b.QuadTo(creaseX + .28, 0, creaseX, 1.05);
                 Dc.Stroke(dc, b.ToGeometry(), Svg.Rgb("#0b120e"), .38, hg, PenLineCap.Round, PenLineJoin.Miter);
             }
 
@@ -207,9 +207,9 @@ public static class CyviroFigure {
             Dc.RoundRect(dc, -1.9, -2.9, 5.1, 5.8, 1.8, CyviroArt.Hand, hg);
             Dc.RoundRectStroke(dc, -1.9, -2.9, 5.1, 5.8, 1.8, angry, .6, hg);
             Dc.Stroke(dc, fx.EdgeLines, Svg.Rgb("#0b120e"), .42, .9 * hg, PenLineCap.Round, PenLineJoin.Miter);
-            foreach (double njx in new[] { -1.95, 1.95 }) {
-                Dc.Circle(dc, 3, njx, 1.05, Svg.Rgb("#2a352f"), hg);
-                Dc.CircleStroke(dc, 3, njx, 1.05, angry, .5, hg);
+            foreach (double knuckleY in new[] { -1.95, 1.95 }) {
+                Dc.Circle(dc, 3, knuckleY, 1.05, Svg.Rgb("#2a352f"), hg);
+                Dc.CircleStroke(dc, 3, knuckleY, 1.05, angry, .5, hg);
             }
 
             Dc.Stroke(dc, fx.EdgeHi, Colors.White, .4, .18 * hg, PenLineCap.Round, PenLineJoin.Miter);
@@ -221,9 +221,9 @@ public static class CyviroFigure {
         st.MoveTo(p.Cx0, p.Cy0);
         st.LineTo(p.JointX, p.JointY);
         st.LineTo(p.HeadX, p.KnobY);
-        Geometry sg = st.ToGeometry();
-        Dc.Stroke(dc, sg, CyviroArt.NeckC, 2.4, 1, PenLineCap.Round);
-        Dc.Stroke(dc, sg, Svg.Rgb("#9fb3a8", .45), .6, 1, PenLineCap.Round);
+        Geometry neck = st.ToGeometry();
+        Dc.Stroke(dc, neck, CyviroArt.NeckC, 2.4, 1, PenLineCap.Round);
+        Dc.Stroke(dc, neck, Svg.Rgb("#9fb3a8", .45), .6, 1, PenLineCap.Round);
         Dc.Circle(dc, p.JointX, p.JointY, 1.7, CyviroArt.Joint);
         Dc.CircleStroke(dc, p.JointX, p.JointY, 1.7, acc, .6);
         PathRec q = new();

@@ -41,8 +41,8 @@ public static class CyviroPoser
         var breath = p.Breath;
         var proud = C(p.Proud);
 
-        var bobs = 1 + 0.018 * breath - 0.07 * C(p.Crouch) + 0.03 * proud;
-        var sxs = (1 - Math.Abs(turn) * 0.07) * (1 - 0.01 * breath + 0.05 * C(p.Crouch));
+        var scaleY = 1 + 0.018 * breath - 0.07 * C(p.Crouch) + 0.03 * proud;
+        var scaleX = (1 - Math.Abs(turn) * 0.07) * (1 - 0.01 * breath + 0.05 * C(p.Crouch));
         var sh = shift * 0.7;
         var rot = shift * 2.2 + p.Lean;
 
@@ -55,16 +55,16 @@ public static class CyviroPoser
             var side = i == 0 ? -1.0 : 1.0;
             var fox = p.FeetX[i];
             // Only upward hop raises the foot; a negative hop leaves the foot at rest height.
-            var foy = 79.5 - Math.Max(0, hop) - p.FeetUp[i];
+            var tarY = 79.5 - Math.Max(0, hop) - p.FeetUp[i];
             var hx = 32 + side * 5.6 + sh;
             var hy = 69 + ty;
-            var rawKy = (foy - 4.2) + lift * 1.1;
+            var rawFootY = (tarY - 4.2) + lift * 1.1;
             // Keeps the foot point at least 0.5 below the hip so the leg never folds above its own
             // hip. With ty 0 the hip sits at 69, so the floor is 69.5.
-            var kyv = Math.Max(rawKy, hy + 0.5);
+            var footY = Math.Max(rawFootY, hy + 0.5);
             var kx = (hx + fox) / 2 + side * 0.8;
             // The knee sits halfway between hip and foot, pushed 0.8 outward per side.
-            var ky = (hy + kyv) / 2;
+            var ky = (hy + footY) / 2;
 
             legs.Add(new LegPose(
                 HipX: hx,
@@ -72,9 +72,9 @@ public static class CyviroPoser
                 KneeX: kx,
                 KneeY: ky,
                 FootX: fox,
-                FootY: kyv,
+                FootY: footY,
                 TarX: fox,
-                TarY: foy,
+                TarY: tarY,
                 Rot: p.FeetRot[i],
                 Bulge: 1 + 0.08 * C(p.Crouch),
                 FSq: 1 - 0.25 * lift));
@@ -133,7 +133,7 @@ public static class CyviroPoser
 
         // Product of the expression factors, so any one can only narrow the eye; full sleep zeroes
         // it.
-        var baseL3 = (1 - 0.3 * calm) * (1 - 0.6 * squint) * (1 - 0.3 * sad) * (1 - 0.38 * shy)
+        var openBase = (1 - 0.3 * calm) * (1 - 0.6 * squint) * (1 - 0.3 * sad) * (1 - 0.38 * shy)
                      * (1 - 0.45 * proud) * (1 - 0.22 * happy) * (1 - 0.22 * focus) * (1 - 0.3 * flirt) * (1 - sleep);
 
         EyePose Eye(double sg, double ox, double oy, double wk0)
@@ -147,7 +147,7 @@ public static class CyviroPoser
             var pupil = 1.55 + 0.7 * zoom + 0.75 * aha - 0.55 * surprise - 0.35 * focus - 0.3 * squint
                         + 0.2 * happy + 0.35 * flirt + 0.25 * shy;
 
-            var open = baseL3 * (1 - bkU) * (1 - wink);
+            var open = openBase * (1 - bkU) * (1 - wink);
             // Surprise and aha may open past fully open, capped at 1.14.
             open = Math.Min(1.14, open + 0.12 * surprise + 0.1 * aha);
             var shut = 1 - open;
@@ -210,10 +210,10 @@ public static class CyviroPoser
         var hG = C(p.HGlow);
         var hfA = C(p.HfA);
         var hO = C(p.HOpen);
-        var hcR = Math.Cos(0.64 * Math.PI * hO);
+        var cosOpen = Math.Cos(0.64 * Math.PI * hO);
         // Keeps the magnitude at least 0.04 while preserving the sign, so the heart never scales
         // to zero width.
-        var hAbs = Math.Abs(hcR) < 0.04 ? 0.04 * (hcR < 0 ? -1 : 1) : hcR;
+        var heartSw = Math.Abs(cosOpen) < 0.04 ? 0.04 * (cosOpen < 0 ? -1 : 1) : cosOpen;
         var hSx = 1 - 0.58 * hfA * (1 - hO);
 
         var arms = new[]
@@ -226,7 +226,7 @@ public static class CyviroPoser
         {
             // Normalises the angle to -180..180; below -4 marks the arm as small. For example, 350
             // becomes -10, so it is small.
-            var ms = (((deg % 360) + 540) % 360) - 180 < -4;
+            var front = (((deg % 360) + 540) % 360) - 180 < -4;
             var a = CyviroGeom.ArmGeom(sg, deg, ext, ty, elb);
             var sx = a.Sx + sh; var sy = a.Sy;
             var ex = a.Ex + sh; var ey = a.Ey;
@@ -236,7 +236,7 @@ public static class CyviroPoser
             var gr = C(grip);
             var rr = rotD * Math.PI / 180;
             return new ArmPose(
-                Front: ms,
+                Front: front,
                 Sx: sx, Sy: sy, Ex: ex, Ey: ey, Hx: hxA, Hy: hyA,
                 Ang: rotD,
                 F1: -8 - 30 * gr,
@@ -248,8 +248,8 @@ public static class CyviroPoser
         var pose = new Pose(
             sh,
             ty,
-            sxs,
-            bobs,
+            scaleX,
+            scaleY,
             rot,
             turn * 2,
             legs,
@@ -272,9 +272,9 @@ public static class CyviroPoser
             0.3 + 0.5 * hG,
             hfA,
             hO,
-            hAbs,
+            heartSw,
             hSx,
-            hAbs < 0,
+            heartSw < 0,
             0.25 * hfA + 0.7 * hO,
             1 - hO,
             (1 - heart) * 0.4,

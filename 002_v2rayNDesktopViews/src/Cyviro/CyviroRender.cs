@@ -35,48 +35,48 @@ public static class CyviroRender
         // and RenderBubble run after the pose is stored.
         var world = RenderWorld(e);
         var dust = RenderDust(e);
-        var em = RenderCyviro(e);
+        var pose = RenderCyviro(e);
         var xf = e.FrameNow;
         // Off draws at 0.35 and every other state at 0.9; Probe repeats this rule, so the two must
         // change together.
-        var pg = e.AppState == CyviroEngine.App.Off ? 0.35 : 0.9;
+        var ringA = e.AppState == CyviroEngine.App.Off ? 0.35 : 0.9;
         var plug = RenderPlug(e);
-        var bb = RenderBubble(e);
+        var bubble = RenderBubble(e);
 
         var h = e.Hc;
-        return new CyviroFrame(world, dust, em, e.HflagId ?? "", xf, e.Col.Color, pg, plug, bb, xf.X0, xf.Y0 + 1, 22.0 * xf.Sx * (1 - 0.06 * h.Up), 2.8 * xf.Sy, e.G, e.Col.Color);
+        return new CyviroFrame(world, dust, pose, e.HflagId ?? "", xf, e.Col.Color, ringA, plug, bubble, xf.X0, xf.Y0 + 1, 22.0 * xf.Sx * (1 - 0.06 * h.Up), 2.8 * xf.Sy, e.G, e.Col.Color);
     }
 
     private static WorldFrame RenderWorld(CyviroEngine e)
     {
         // Scene weights are clamped to [0,1], and servers at or below 0.002 are dropped so
         // faded-out scenes cost nothing to draw.
-        var xq = CyviroEngine.Servers.ToDictionary(id => id, id => CyviroMath.Clamp(e.SceneW[id].X, 0, 1));
+        var sceneW = CyviroEngine.Servers.ToDictionary(id => id, id => CyviroMath.Clamp(e.SceneW[id].X, 0, 1));
         // Sorting by last-use time makes the most recently used scene come last in the list.
-        var avc = CyviroEngine.Servers.Where(id => xq[id] > 0.002).OrderBy(id => e.SceneLast[id]).ToList();
+        var active = CyviroEngine.Servers.Where(id => sceneW[id] > 0.002).OrderBy(id => e.SceneLast[id]).ToList();
 
-        // The arrival runs for 1.6 seconds; with no arrival, 9 keeps fu well past 1, so no arrival
-        // id is shown.
-        var fu = e.ArriveId != null ? (e.T - e.ArriveT) / 1.6 : 9;
-        string pid = null;
-        if (fu < 1)
+        // The arrival runs for 1.6 seconds; with no arrival, 9 keeps arriveK well past 1, so no
+        // arrival id is shown.
+        var arriveK = e.ArriveId != null ? (e.T - e.ArriveT) / 1.6 : 9;
+        string arriveId = null;
+        if (arriveK < 1)
         {
             var id = e.ArriveId;
             if (id != null)
             {
                 var at = id.IndexOf('@');
                 // Only the part before '@' is passed on; an id without '@' is used whole.
-                pid = at >= 0 ? id.Substring(0, at) : id;
+                arriveId = at >= 0 ? id.Substring(0, at) : id;
             }
         }
 
         return new WorldFrame(
-            avc.Select(id => new SceneOut(id, xq[id])).ToList(),
+            active.Select(id => new SceneOut(id, sceneW[id])).ToList(),
             e.T,
             e.Calm,
             e.Fog.X,
-            pid,
-            fu,
+            arriveId,
+            arriveK,
             e.LifeS.Select(s => s.X).ToArray(),
             CyviroEngine.Servers.ToDictionary(id => id, id => e.FlagIn[id].X),
             new Dictionary<string, double>(e.Land),
@@ -91,8 +91,8 @@ public static class CyviroRender
     {
         var g = e.G;
         // Rising dust motes resetting from the bottom.
-        var t = e.SunW;
-        t.T = e.AppState switch
+        var sun = e.SunW;
+        sun.T = e.AppState switch
         {
             CyviroEngine.App.Off => 0.25,
             CyviroEngine.App.Connecting => 0.5,
@@ -107,21 +107,21 @@ public static class CyviroRender
         var sw = e.SunW.X;
         // In calm mode time is frozen at zero, so the motes hold still.
         var tt = e.Calm ? 0 : e.T;
-        var li = DustSeed.Value.Select(d =>
+        var dots = DustSeed.Value.Select(d =>
        {
            // The phase wraps through [0,1). For example, phase 0.9 at speed 0.05 gives (0.9 +
            // 4·0.05) % 1 = 0.1 after 4 s.
            var p = (d[1] + tt * d[2]) % 1d;
-           var x = g.Hy - p * 1.25 * g.R;
-           var x0 = g.Cx + d[0] * 0.85 * g.R + Math.Sin(tt * 0.5 + d[4]) * 0.05 * g.R;
-           var w = CyviroGeom.Hypot(x0 - g.Cx, x - g.Cy) / g.R;
+           var y = g.Hy - p * 1.25 * g.R;
+           var x = g.Cx + d[0] * 0.85 * g.R + Math.Sin(tt * 0.5 + d[4]) * 0.05 * g.R;
+           var w = CyviroGeom.Hypot(x - g.Cx, y - g.Cy) / g.R;
            // Motes fade in over the first 15% of their rise and fade out between 0.78R and 0.95R
            // from the centre.
            var a = CyviroMath.Smooth(0, 0.15, p) * (1 - CyviroMath.Smooth(0.78, 0.95, w)) * (0.25 + 0.4 * sw);
-           return new[] { x0, x, d[3] * g.U, a };
+           return new[] { x, y, d[3] * g.U, a };
        }).ToList();
 
-        return new DustFrame(g.Cx - 0.42 * g.R, g.Hy - 0.1 * g.R, 0.95 * g.R, 0.55 * g.R, 0.22 + 0.38 * sw, li);
+        return new DustFrame(g.Cx - 0.42 * g.R, g.Hy - 0.1 * g.R, 0.95 * g.R, 0.55 * g.R, 0.22 + 0.38 * sw, dots);
     }
 
     private static Pose RenderCyviro(CyviroEngine e)
@@ -150,8 +150,8 @@ public static class CyviroRender
         var es = e.AppState == CyviroEngine.App.NetLost ? 0.8 + 0.2 * Math.Sin(u * 10) : 1;
         var wk = e.WRelief.X;
         e.BlinkNowV = bn;
-        var ih = e.GaitS;
-        var i = CyviroPoser.ApplyPose(new PoseInput
+        var gait = e.GaitS;
+        var res = CyviroPoser.ApplyPose(new PoseInput
         {
             T = u,
             Gx = e.Gx.X,
@@ -195,13 +195,13 @@ public static class CyviroRender
             Zoom = e.Zoom.X,
             Hide = e.Hide.X,
 
-            Shift = e.Shift.X + ih.Shift,
+            Shift = e.Shift.X + gait.Shift,
             Lean = e.Lean.X,
 
-            FeetX = new[] { 32 + ih.F[0] - ih.X, 32 + ih.F[1] - ih.X },
-            FeetUp = (double[])ih.Up.Clone(),
-            FeetRot = (double[])ih.Rot.Clone(),
-            Bob = ih.Bob,
+            FeetX = new[] { 32 + gait.F[0] - gait.X, 32 + gait.F[1] - gait.X },
+            FeetUp = (double[])gait.Up.Clone(),
+            FeetRot = (double[])gait.Rot.Clone(),
+            Bob = gait.Bob,
             ElbowR = e.ElbowR.X,
             ElbowL = e.ElbowL.X,
             WristR = e.WristR.X,
@@ -220,17 +220,17 @@ public static class CyviroRender
             Breath = e.Calm ? 0 : Math.Sin(e.BrPh * 6.283185307179586) * (1 + 0.6 * e.WSleep.X),
 
             LagY = CyviroMath.Clamp(e.LagY.X - e.TyNow, -3, 3),
-            LagX = CyviroMath.Clamp(e.LagX.X - (e.Shift.X + ih.Shift) * 0.9 - ih.X, -2.5, 2.5),
+            LagX = CyviroMath.Clamp(e.LagX.X - (e.Shift.X + gait.Shift) * 0.9 - gait.X, -2.5, 2.5),
             Gear = e.Gear,
             Ping = CyviroMath.Clamp((u - e.PingT) / 0.42, 0, 1),
         });
-        var p = i.Pose;
-        e.LastP = i.Last;
+        var p = res.Pose;
+        e.LastP = res.Last;
         e.LidsL = p.EyeL;
         e.LidsR = p.EyeR;
-        var td = e.Local(p.ArmR.TipX, p.ArmR.TipY);
-        var te = e.Local(p.ArmL.TipX, p.ArmL.TipY);
-        e.HandsScr = (td, te);
+        var handR = e.Local(p.ArmR.TipX, p.ArmR.TipY);
+        var handL = e.Local(p.ArmL.TipX, p.ArmL.TipY);
+        e.HandsScr = (handR, handL);
         e.HeadScr = e.Local(p.HeadX, p.HeadY);
         e.LastPose = p;
         return p;
@@ -331,17 +331,17 @@ public static class CyviroRender
     {
         var g = e.BubGeomOf();
 
-        var n = e.G.Cx + e.BubTx.X;
-        var k = CyviroMath.Clamp(e.BubA.X, 0, 1);
-        // For the "bubjump" injection the old bubble's spring supplies the radius, and the origin
+        var tipX = e.G.Cx + e.BubTx.X;
+        var alpha = CyviroMath.Clamp(e.BubA.X, 0, 1);
+        // For the "bubjump" injection the old bubble's spring supplies the scale, and the origin
         // moves to the tail tip.
-        Bouncy? ob = e.Inject == "bubjump" ? e.BubOld : null;
-        var r = ob?.X ?? e.BubK.X;
-        var ocx = ob != null ? n : g.Cx;
-        var ocy = ob != null ? g.TipY : g.Cy;
+        Bouncy? old = e.Inject == "bubjump" ? e.BubOld : null;
+        var scale = old?.X ?? e.BubK.X;
+        var ocx = old != null ? tipX : g.Cx;
+        var ocy = old != null ? g.TipY : g.Cy;
 
-        e.BubOp = new CyviroEngine.BubOut(k, r, g.X, g.Y, g.Cx, g.Cy, n);
-        return new BubbleFrame(k, r, g.X, g.Y, n, g.TipY, ocx, ocy);
+        e.BubOp = new CyviroEngine.BubOut(alpha, scale, g.X, g.Y, g.Cx, g.Cy, tipX);
+        return new BubbleFrame(alpha, scale, g.X, g.Y, tipX, g.TipY, ocx, ocy);
 
     }
 

@@ -28,7 +28,7 @@ public sealed class CyviroStage : CyviroCanvas
     /// </summary>
     public static CyviroHomeKeep.StageLayout LayoutOf(Size s)
     {
-        var top = IslandGap + IslandEngine.Normal.HErr + 8;
+        var top = IslandGap + IslandEngine.Normal.HTall + 8;
         var b = System.Math.Max(0, System.Math.Min(s.Width * 1.1, (s.Height - top) / (0.46 + 0.3614) * 0.98));
         return new CyviroHomeKeep.StageLayout(s.Width, s.Height, b, s.Width / 2, top + 0.46 * b, s.Height, IslandGap);
     }

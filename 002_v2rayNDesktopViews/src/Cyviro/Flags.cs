@@ -32,7 +32,7 @@ public static class Flags
     public static void World(DrawingContext dc, string id, Func<Color, Color>? filter = null)
     {
         filter ??= Id;
-        void R(double x, double y, double w, double d, Color c) => Dc.RectFill(dc, x, y, w, d, filter(c));
+        void R(double x, double y, double w, double h, Color c) => Dc.RectFill(dc, x, y, w, h, filter(c));
         var white = Colors.White;
         switch (id)
         {
@@ -77,7 +77,7 @@ public static class Flags
     public static void Island(DrawingContext dc, string id, Func<Color, Color>? filter = null)
     {
         filter ??= Id;
-        void R(double x, double y, double w, double d, Color c, double a = 1) => Dc.RectFill(dc, x, y, w, d, filter(c), a);
+        void R(double x, double y, double w, double h, Color c, double a = 1) => Dc.RectFill(dc, x, y, w, h, filter(c), a);
         var white = Colors.White;
         switch (id)
         {

@@ -29,7 +29,7 @@ public sealed class IslandEngine
     public static class Normal
     {
         public const double H = 36;
-        public const double HErr = 44;
+        public const double HTall = 44;
         public const double Min = 36;
         public const double CharW = 8;
     }
@@ -94,7 +94,7 @@ public sealed class IslandEngine
         }
         var tall = _shownText?.B is not null;
         _a.T = on ? 1 : 0;
-        _h.T = on ? (tall ? Normal.HErr : Normal.H) : 0;
+        _h.T = on ? (tall ? Normal.HTall : Normal.H) : 0;
         _w.T = on && _shownText is not null ? TargetW(_shownText) : Normal.Min;
         _text.T = on && _shownText == AppText ? 1 : 0;
         var look = LookHook?.Invoke();

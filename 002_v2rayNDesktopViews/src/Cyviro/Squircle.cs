@@ -22,9 +22,9 @@ public static class Squircle
 		double arcLen = Math.Sin(sweep / 2 * Deg) * r * Math.Sqrt(2);
 		double alpha = (90 - sweep) / 2;
 		double l = r * Math.Tan(alpha / 2 * Deg);
-		double ig = 45 * xi;
-		double c = l * Math.Cos(ig * Deg);
-		double d = c * Math.Tan(ig * Deg);
+		double beta = 45 * xi;
+		double c = l * Math.Cos(beta * Deg);
+		double d = c * Math.Tan(beta * Deg);
 		// Splits what is left of p after the arc, c and d into a Bézier handle pair with A twice
 		// B; with xi=0 this gives b=0.
 		double b = (p - arcLen - c - d) / 3;
@@ -33,11 +33,11 @@ public static class Squircle
 		// corners on that side end up no more than half the side from each edge.
 		if (p > budget)
 		{
-			double xa = budget - d - arcLen - c;
-			double iw = xa / 6;
-			double g = xa - iw;
-			b = Math.Min(b, g);
-			a = xa - b;
+			double p1ToP3Max = budget - d - arcLen - c;
+			double minA = p1ToP3Max / 6;
+			double maxB = p1ToP3Max - minA;
+			b = Math.Min(b, maxB);
+			a = p1ToP3Max - b;
 			p = Math.Min(p, budget);
 		}
 		return new(A:a, B:b, C:c, D:d, P:p, ArcLen:arcLen, R:r, Sweep:sweep, Alpha:alpha);

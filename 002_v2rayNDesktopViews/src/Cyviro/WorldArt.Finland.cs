@@ -64,7 +64,7 @@ public static partial class WorldArt
         var near = snow.Build();
         var hills = Svg.Path("F1 M-240 56V36Q-170 20 -110 34T20 30T150 26T240 34V56Z");
         var ribbons = new[] { Ribbon(-118, 16, .4, 70, true), Ribbon(-168, 12, 2.1, 56, false), Ribbon(-84, 9, 4, 36, true) };
-        var aacc = new[] { new Stop(0, Svg.Rgb("#9a6bff", 0)), new Stop(.45, Svg.Rgb("#3bd6a8", .22)), new Stop(1, Svg.Rgb("#59FFC8", .55)) };
+        var auroraStops = new[] { new Stop(0, Svg.Rgb("#9a6bff", 0)), new Stop(.45, Svg.Rgb("#3bd6a8", .22)), new Stop(1, Svg.Rgb("#59FFC8", .55)) };
         var hot = new[] { new Stop(0, Svg.Rgb("#b57cff", 0)), new Stop(.4, Svg.Rgb("#b57cff", .16)), new Stop(1, Svg.Rgb("#7affd9", .4)) };
         return new WScene("fi",
             Svg.Rgb("#020714"), Svg.Rgb("#05173a"), Svg.Rgb("#0b3550"), Svg.Rgb("#59FFC8"), acc, Svg.Rgb("#050c18"),
@@ -84,7 +84,7 @@ public static partial class WorldArt
                     // Translating to Base, scaling, then translating back keeps the base line
                     // fixed while the band stretches.
                     using (dc.PushTransform(Mx.Chain(Mx.T(0, r.Base), Mx.S(1, amp), Mx.T(0, -r.Base))))
-                        Dc.Fill(dc, r.Path, WorldKit.Vert(rect.Top, rect.Bottom, r.A ? aacc : hot, o));
+                        Dc.Fill(dc, r.Path, WorldKit.Vert(rect.Top, rect.Bottom, r.A ? auroraStops : hot, o));
                 }
             },
             hills, Svg.Rgb("#0a1e33"), _ => { },
@@ -166,15 +166,15 @@ public static partial class WorldArt
         foreach (var (ax, ay) in new[] { (-200, -40), (-130, -78), (-60, -52), (20, -62), (60, -98), (140, -70), (210, -50) })
             snowCaps.M(ax, ay).L(ax - 13, ay + 17).L(ax - 5, ay + 12).L(ax, ay + 19).L(ax + 6, ay + 12).L(ax + 14, ay + 17).Z();
         Geometry snow = snowCaps.Build();
-        var latitude = new SvgB();
+        var lattice = new SvgB();
         for (int i = 0; i < 9; i++)
         {
             // Nine tiers 13 units high, their half-width narrowing by 1.05 per tier from 10,
             // cross-braced up to the tower body near y = -61.
             double ty = HZ - i * 13, by = ty - 13, wt = 10 - i * 1.05, wb = 10 - (i + 1) * 1.05;
-            latitude.M(F1(62 - wt), ty).L(F1(62 + wb), by).M(F1(62 + wt), ty).L(F1(62 - wb), by);
+            lattice.M(F1(62 - wt), ty).L(F1(62 + wb), by).M(F1(62 + wt), ty).L(F1(62 - wb), by);
         }
-        Geometry latLines = latitude.Build();
+        Geometry latticeLines = lattice.Build();
         var near = BlocksP(bl).Add("M52 56L60.6 -66H63.4L72 56Z M60 -66H64V-72H60Z M61.3 -72V-104H62.7V-72Z").Build();
         var sun = new[] { new Stop(0, Svg.Rgb("#FEC50C", .45)), new Stop(1, Svg.Rgb("#FEC50C", 0)) };
         var sunLum = new WLum(-150, -128, 46, true, dc =>
@@ -189,7 +189,7 @@ public static partial class WorldArt
             (dc, t, calm) =>
             {
                 Rim(dc, near, Svg.Rgb("#03121a"), acc);
-                Dc.Stroke(dc, latLines, acc, .7, .55, PenLineCap.Flat, PenLineJoin.Miter);
+                Dc.Stroke(dc, latticeLines, acc, .7, .55, PenLineCap.Flat, PenLineJoin.Miter);
                 Dc.Circle(dc, 62, -106, 1.8, Svg.Rgb("#FF4A4A"), Blink(t, calm));
             },
             wins, Nothing, false, sunLum);

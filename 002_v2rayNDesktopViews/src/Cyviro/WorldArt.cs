@@ -234,9 +234,9 @@ public static partial class WorldArt
         var rnd = new Rng32(97);
         // These are the left edges of the riverside houses; the one at 228 gets width 12 instead
         // of 15 so it ends at 240.
-        var signedHs = new[] { -238, -222, -206, -190, -174, -158, -142, -126, -110, -94, -78, -40, 34, 150, 166, 182, 198, 214, 228 };
+        var houseXs = new[] { -238, -222, -206, -190, -174, -158, -142, -126, -110, -94, -78, -40, 34, 150, 166, 182, 198, 214, 228 };
         // Height is 26 + (i*5 % 4)*5, cycling 26, 31, 36, 41 and then repeating.
-        var hs = signedHs.Select((x, i) => new[] { (double)x, x == 228 ? 12.0 : 15.0, 26 + (i * 5 % 4) * 5.0 }).ToList();
+        var hs = houseXs.Select((x, i) => new[] { (double)x, x == 228 ? 12.0 : 15.0, 26 + (i * 5 % 4) * 5.0 }).ToList();
         var st = Stars(rnd, 24, -265, -100);
         // Windows are placed in blocks 8 units shorter than the houses, which keeps them out of
         // the stepped gable.
@@ -251,8 +251,8 @@ public static partial class WorldArt
         var houses = new SvgB();
         // The distant row reuses the same x positions shifted right by 7, with narrower, lower
         // gables.
-        for (int i = 0; i < signedHs.Length; i++)
-            GableP(signedHs[i] + 7, 13, 16 + (i * 3 % 4) * 4.0, houses);
+        for (int i = 0; i < houseXs.Length; i++)
+            GableP(houseXs[i] + 7, 13, 16 + (i * 3 % 4) * 4.0, houses);
         var miniSilhouettes = houses.Build();
         var moonClip = WorldKit.OutCircle(164, -186, 12);
         var moonLum = new WLum(156, -182, 13.5, false, dc =>
@@ -630,15 +630,15 @@ public static partial class WorldArt
     private static WScene Netherlands()
     {
         var rnd = new Rng32(31);
-        var signed = new[] { -238, -222, -206, -190, -174, -158, -142, -126, -110, -94, -78, -62, -46, 34, 150, 166, 182, 198, 214, 228 };
+        var houseXs = new[] { -238, -222, -206, -190, -174, -158, -142, -126, -110, -94, -78, -62, -46, 34, 150, 166, 182, 198, 214, 228 };
         // Height is 30 + (i*7 % 5)*4; x = 228 gets width 12 so the last house ends at 240.
-        var hs = signed.Select((x, i) => new[] { (double)x, x == 228 ? 12.0 : 15.0, 30 + (i * 7 % 5) * 4.0 }).ToList();
+        var hs = houseXs.Select((x, i) => new[] { (double)x, x == 228 ? 12.0 : 15.0, 30 + (i * 7 % 5) * 4.0 }).ToList();
         var st = Stars(rnd, 22, -265, -90);
         var wins = WindowsIn(hs.Select(h => new[] { h[0], h[1], h[2] - 8 }), rnd, .55);
         var ripples = Ripples(rnd, 26, 4, 10, .15, .35);
         var acc = Svg.Rgb("#FF9B3D");
         var houses = new SvgB();
-        for (int i = 0; i < signed.Length; i++) GableP(signed[i] + 7, 13, 18 + (i * 3 % 4) * 4.0, houses);
+        for (int i = 0; i < houseXs.Length; i++) GableP(houseXs[i] + 7, 13, 18 + (i * 3 % 4) * 4.0, houses);
         Geometry sil = houses.Build();
         var nearSil = new SvgB();
         foreach (var h in hs) GableP(h[0], h[1], h[2], nearSil);

@@ -33,7 +33,7 @@ public static class WorldSky
         // The island's half width is half of the view width less 20, capped at 256 pixels, in
         // world units.
         double right = Math.Min(256, g.W - 20) / 2 / k;
-        double yGuardedFar = (Margin + IslandEngine.Normal.HErr + 8 - g.Cy) / k;
+        double yGuardedFar = (Margin + IslandEngine.Normal.HTall + 8 - g.Cy) / k;
         return new SkyFit(
             new Rect(xLeft, yNear, Math.Max(0, xRight - xLeft), Math.Max(0, yFar - yNear)),
             new Rect(-right, -g.Cy / k - 1, 2 * right, Math.Max(0, yGuardedFar + g.Cy / k + 1)));
