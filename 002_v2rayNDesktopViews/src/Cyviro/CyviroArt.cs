@@ -132,7 +132,7 @@ public sealed class CyviroArt
   /// Builds a closed gear outline centred on the origin from z teeth of module m; z must be
   /// positive, since it divides both the angle step and the half pitch.
   /// </summary>
-  private static Geometry GearPath(int z, double m = 0.52)
+  private static Geometry GearPath(int z, double m = CyviroGeom.GearM)
   {
     // With the default m = 0.52 and z = 10: pitch radius 2.6, tip 2.6 + 0.3224 = 2.9224, root 2.6
     // - 0.39 = 2.21.

@@ -375,7 +375,7 @@ public sealed class CyviroEngine
         if (kind != "double") return first;
         // A double blink plays a normal blink, then the second one starts after the first has
         // fully closed, held and opened plus 0.09 s.
-        var gap = k.Close + k.Hold + k.Open + 0.09;
+        var gap = k.Close + k.Hold + k.Open + CyviroGeom.DoubleGap;
         var second = CyviroAnim.BlinkOne(t - gap, CyviroGeom.BlinkSecond, snap);
         return new CyviroGeom.BlinkNow(
             first.Up + second.Up,
@@ -398,7 +398,7 @@ public sealed class CyviroEngine
         // Gaze strength ramps up to full at a distance of 20% of G.B, so near targets get a small
         // eye offset.
         var m = CyviroMath.Clamp(d / (G.B * 0.2), 0, 1);
-        return (dx / d * 2.6 * m, dy / d * 2.0 * m);
+        return (dx / d * CyviroGeom.GazeMaxX * m, dy / d * CyviroGeom.GazeMaxY * m);
     }
 
     /// <summary>
@@ -1408,7 +1408,7 @@ public sealed class CyviroEngine
             : s is App.Error or App.NetLost ? "error" : Name(s);
         if (ToastText != key) { ToastText = key; SayT = T; }
         ToastVisible = true;
-        _toastHideAt = s == App.Connected ? T + 2.0 : null;
+        _toastHideAt = s == App.Connected ? T + ShowConnectedS : null;
     }
 
     /// <summary>Manual control from the UI: force the speech bubble on/off.</summary>
@@ -1522,7 +1522,7 @@ public sealed class CyviroEngine
     {
         var sq = Squash.X;
         var sy = G.SF * (1 - 0.08 * sq);
-        return new FrameXf(G.SF, sy, 79.5,
+        return new FrameXf(G.SF, sy, CyviroGeom.FootY,
             G.Cx + GaitS.X * G.SF,
             G.Hy);
     }
@@ -1540,10 +1540,10 @@ public sealed class CyviroEngine
     private (double, double) ToGrid(Pt p)
     {
         var f = FrameOrNow();
-        return (32 + (p.X - f.X0) / f.Sx, 79.5 + (p.Y - f.Y0) / f.Sy);
+        return (32 + (p.X - f.X0) / f.Sx, CyviroGeom.FootY + (p.Y - f.Y0) / f.Sy);
     }
 
-    public Pt HeartPt() => Local(32, 55.2);
+    public Pt HeartPt() => Local(CyviroGeom.HeartCx, CyviroGeom.HeartCy);
 
     private Pt HandPt(double side)
     {

@@ -13,7 +13,7 @@ public static class CyviroFigure {
     public static void Draw(DrawingContext dc, Pose p, Color acc, CyviroArt art, FxArt fx, FxHooks h) {
         Emerge em = h.Emerge;
         double ty = p.Ty;
-        double ccy = 45.6 + ty;
+        double ccy = CyviroGeom.CollarY + ty;
         bool frontR = p.ArmR.Front || h.FrontR;
         bool frontL = p.ArmL.Front || h.FrontL;
         // The head transform scales about the centre (32, ccy+1) and is shared by the neck and
@@ -208,7 +208,7 @@ public static class CyviroFigure {
             Dc.RoundRectStroke(dc, -1.9, -2.9, 5.1, 5.8, 1.8, angry, .6, hg);
             Dc.Stroke(dc, fx.EdgeLines, Svg.Rgb("#0b120e"), .42, .9 * hg, PenLineCap.Round, PenLineJoin.Miter);
             foreach (double knuckleY in new[] { -1.95, 1.95 }) {
-                Dc.Circle(dc, 3, knuckleY, 1.05, Svg.Rgb("#2a352f"), hg);
+                Dc.Circle(dc, 3, knuckleY, 1.05, CyviroArt.Joint, hg);
                 Dc.CircleStroke(dc, 3, knuckleY, 1.05, angry, .5, hg);
             }
 
@@ -283,7 +283,7 @@ public static class CyviroFigure {
                     // The middle gear turns by Gear, and the outer two turn the other way at 1.5×
                     // its rate from a 22.5° offset, so the teeth look meshed.
                     double a = j == 1 ? p.Gear : 22.5 - p.Gear * 1.5;
-                    using (dc.PushTransform(Mx.Chain(Mx.T(CyviroGeom.GearX[j], 66.6), Mx.R(a)))) {
+                    using (dc.PushTransform(Mx.Chain(Mx.T(CyviroGeom.GearX[j], CyviroGeom.GearY), Mx.R(a)))) {
                         Dc.Fill(dc, art.Gears[j], j == 1 ? Svg.Rgb("#c9a35c") : Svg.Rgb("#8f9c94"));
                         Dc.Stroke(dc, art.Gears[j], Svg.Rgb("#2a2216"), .25, 1, PenLineCap.Flat, PenLineJoin.Miter);
                         Dc.Circle(dc, 0, 0, j == 1 ? 1.3 : .9, Svg.Rgb("#1a1f1c"));
@@ -323,7 +323,7 @@ public static class CyviroFigure {
 
     static void DrawHeart(DrawingContext dc, Pose p, Color acc, CyviroArt art, FxHooks h) {
         // The heart art is centred at (32, 50); this maps it to (32, 55.2) at .6 scale.
-        using (dc.PushTransform(Mx.Chain(Mx.T(32, 55.2), Mx.S(.6), Mx.T(-32, -50)))) {
+        using (dc.PushTransform(Mx.Chain(Mx.T(CyviroGeom.HeartCx, CyviroGeom.HeartCy), Mx.S(CyviroGeom.HeartK), Mx.T(-32, -50)))) {
             // The dashed slot outline is drawn even when the heart opacity is zero.
             if (p.SlotA > .001) {
                 Dc.Stroke(dc, art.Heart, acc, 1.2, p.SlotA, PenLineCap.Flat, PenLineJoin.Miter, new double[] { 2, 2 },

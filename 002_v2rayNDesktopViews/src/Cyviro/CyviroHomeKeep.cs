@@ -122,7 +122,7 @@ namespace v2rayN.Desktop.Views.Cyviro
             // A fixed 1/120 s step keeps the bubble physics independent of frame rate, and any
             // remainder below one step carries over. For example, a dt of 0.02 runs two updates
             // and leaves about 0.0033 s.
-            while (_islandAcc >= 1.0 / 120) { isl.Update(1.0 / 120); _islandAcc -= 1.0 / 120; }
+            while (_islandAcc >= CyviroMath.Dt) { isl.Update(CyviroMath.Dt); _islandAcc -= CyviroMath.Dt; }
             // "Connected" melts away 2 s after it appears, counted in bubble time Vt.
             if (!double.IsNaN(_greenAt) && isl.Vt - _greenAt >= 2.0) { _greenAt = double.NaN; IslandShown = null; isl.AppStage = null; }
 

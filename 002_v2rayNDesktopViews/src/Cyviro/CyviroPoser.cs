@@ -55,7 +55,7 @@ public static class CyviroPoser
             var side = i == 0 ? -1.0 : 1.0;
             var fox = p.FeetX[i];
             // Only upward hop raises the foot; a negative hop leaves the foot at rest height.
-            var tarY = 79.5 - Math.Max(0, hop) - p.FeetUp[i];
+            var tarY = CyviroGeom.FootY - Math.Max(0, hop) - p.FeetUp[i];
             var hx = 32 + side * 5.6 + sh;
             var hy = 69 + ty;
             var rawFootY = (tarY - 4.2) + lift * 1.1;
@@ -81,7 +81,7 @@ public static class CyviroPoser
         }
 
         var bxBase = 32 + sh;
-        var byBase = 45.6 + ty;
+        var byBase = CyviroGeom.CollarY + ty;
         var headY = g.Y + 5.4;
 
         // 両目
@@ -113,7 +113,7 @@ public static class CyviroPoser
         {
             // Each eye line reaches 62% of the 8.6 eye spacing, about 5.33 units, rotated by the
             // head tilt.
-            var reach = side * 8.6 * 0.62;
+            var reach = side * CyviroGeom.EyeX * 0.62;
             eyeLines.Add(new[]
             {
                 g.X,
@@ -142,7 +142,7 @@ public static class CyviroPoser
             var eyeRot = 5 * sad + 3 * worry - 4 * happy - sg * curious * 5 + 2 * shy;
             var eyeY = -1.2 * worry + sad - 0.8 * happy - sg * curious * 1.2 + sleep - 1.1 * surprise
                        + laugh * 0.8 * Math.Sin(t * 22 + sg);
-            var eyeX = sg * (8.6 + 0.5 * zoom + 0.6 * surprise - 0.6 * worry);
+            var eyeX = sg * (CyviroGeom.EyeX + 0.5 * zoom + 0.6 * surprise - 0.6 * worry);
             var scale = 1 + 0.05 * zoom + 0.1 * surprise + 0.06 * aha;
             var pupil = 1.55 + 0.7 * zoom + 0.75 * aha - 0.55 * surprise - 0.35 * focus - 0.3 * squint
                         + 0.2 * happy + 0.35 * flirt + 0.25 * shy;
@@ -192,7 +192,7 @@ public static class CyviroPoser
                 lidCurve,
                 5 + 4 * ping,
                 ping > 0 && ping < 1 ? 0.6 * (1 - ping) : 0,
-                -8.5 + brow.Y + 0.55 * bkB,
+                CyviroGeom.BrowY + brow.Y + 0.55 * bkB,
                 brow.A,
                 brow.Arch,
                 shutC,

@@ -20,7 +20,7 @@ public static class CyviroRender
         {
             // Each mote holds five values: horizontal offset in [-1,1), starting phase in [0,1),
             // rise speed 0.035–0.085 per second, size factor 0.45–1.35 and a sway phase in [0,2π).
-            s[i] = new[] { r.Next() * 2 - 1, r.Next(), 0.035 + r.Next() * 0.05, 0.45 + r.Next() * 0.9, r.Next() * 6.283185307179586 };
+            s[i] = new[] { r.Next() * 2 - 1, r.Next(), 0.035 + r.Next() * 0.05, 0.45 + r.Next() * 0.9, r.Next() * CyviroMath.Tau };
         }
 
         return s;
@@ -81,7 +81,7 @@ public static class CyviroRender
             CyviroEngine.Servers.ToDictionary(id => id, id => e.FlagIn[id].X),
             new Dictionary<string, double>(e.Land),
             CyviroEngine.Servers.ToDictionary(id => id, id => e.PlugRise.TryGetValue(id, out var o) ? o.X : 0d),
-            CyviroEngine.Servers.ToDictionary(id => id, id => e.PlugId == id && !e.Calm ? (e.T - e.PlugSparkT) / 0.22 : -1d),
+            CyviroEngine.Servers.ToDictionary(id => id, id => e.PlugId == id && !e.Calm ? (e.T - e.PlugSparkT) / CyviroEngine.DurSpark : -1d),
             CyviroEngine.Servers.ToDictionary(id => id, id => e.PlugLit.TryGetValue(id, out var v) ? v : 0),
             e.Dest
         );
@@ -217,7 +217,7 @@ public static class CyviroRender
             LookRY = e.LRy.X,
             Hop = e.Hc.Up,
             Crouch = e.Hc.Crouch + 0.5 * wk * CyviroMath.Bump(CyviroMath.Clamp(db / 0.6, 0, 1)),
-            Breath = e.Calm ? 0 : Math.Sin(e.BrPh * 6.283185307179586) * (1 + 0.6 * e.WSleep.X),
+            Breath = e.Calm ? 0 : Math.Sin(e.BrPh * CyviroMath.Tau) * (1 + 0.6 * e.WSleep.X),
 
             LagY = CyviroMath.Clamp(e.LagY.X - e.TyNow, -3, 3),
             LagX = CyviroMath.Clamp(e.LagX.X - (e.Shift.X + gait.Shift) * 0.9 - gait.X, -2.5, 2.5),
@@ -265,18 +265,18 @@ public static class CyviroRender
             }
             case CyviroEngine.PlugPhase.Push:
             {
-                var k = CyviroAnim.EaseIO(dt / 0.1);
+                var k = CyviroAnim.EaseIO(dt / CyviroEngine.DurPush);
                 return new PlugOut(CyviroMath.Lerp(hand.X, sock.X, k), CyviroMath.Lerp(hand.Y, sock.Y, k), -1, 1, CyviroMath.Lerp(1.06, 0.92, k), 0);
             }
             case CyviroEngine.PlugPhase.Pull:
             {
-                var k = CyviroAnim.EaseIO(dt / 0.34);
-                var lift = 1.3 * e.G.U * CyviroMath.Bump(CyviroMath.Clamp(dt / 0.34, 0, 1));
+                var k = CyviroAnim.EaseIO(dt / CyviroEngine.DurPull);
+                var lift = 1.3 * e.G.U * CyviroMath.Bump(CyviroMath.Clamp(dt / CyviroEngine.DurPull, 0, 1));
                 return new PlugOut(CyviroMath.Lerp(sock.X, hand.X, k) - lift * 0.6, CyviroMath.Lerp(sock.Y, hand.Y, k) - lift, -1, 1, CyviroMath.Lerp(0.94, 1, k) + 0.1 * CyviroMath.Bump(k), 0);
             }
             case CyviroEngine.PlugPhase.Show:
             {
-                var k = CyviroMath.Clamp(dt / 0.62, 0, 1);
+                var k = CyviroMath.Clamp(dt / CyviroEngine.DurShow, 0, 1);
                 // The flip goes 1 → -1 over the first 30% and back to 1 after 72%; the side is
                 // mirrored while flip is negative, and the scale never drops below 0.05 so the
                 // plug never vanishes.
@@ -313,10 +313,10 @@ public static class CyviroRender
         e.PlugPos = new CyviroEngine.Pt(n.X, n.Y);
         var c = CordPath(e, n);
 
-        var timed = (e.T - e.PlugPulseT) / 0.28;
+        var timed = (e.T - e.PlugPulseT) / CyviroEngine.DurPulse;
         var sck = e.T - e.PlugClickT;
         // -1 means no click flash; otherwise the value is the progress through its 0.22 s run.
-        var cf = (e.PlugPh == CyviroEngine.PlugPhase.In) && sck < 0.22 && !e.Calm ? sck / 0.22 : -1;
+        var cf = (e.PlugPh == CyviroEngine.PlugPhase.In) && sck < CyviroEngine.DurSpark && !e.Calm ? sck / CyviroEngine.DurSpark : -1;
         return new PlugFrame(
             n, c, e.PlugCur.X, e.PlugType, e.PlugPh == CyviroEngine.PlugPhase.Show ? e.PlugType2 : e.PlugType, e.PlugPh,
             (timed >= 0 && timed < 1 && !e.Calm) ? CyviroAnim.EaseIO(timed) : -1, cf, 0.5 + 0.5 * e.PlugCur.X,

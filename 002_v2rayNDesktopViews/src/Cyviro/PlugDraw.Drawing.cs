@@ -19,7 +19,7 @@ public static partial class PlugDraw
         Dc.RoundRect(dc, -70.6, 32.6, 5.2, 4.2, 0.8, Svg.Rgb("#FFB25B"), homeWin);
 
         // 圆头插头
-        using ((dc.PushTransform(Mx.T(-68, 44))))
+        using ((dc.PushTransform(Mx.T(CyviroEngine.HomeSockX, CyviroEngine.HomeSockY))))
         {
             Dc.RoundRect(dc, -5, -5, 10, 10, 2, Svg.Rgb("#E8EDE9"), 1.0);
             Dc.RoundRectStroke(dc, -5, -5, 10, 10, 2, Svg.Rgb("#9aa59f"), 0.35);

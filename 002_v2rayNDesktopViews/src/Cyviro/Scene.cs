@@ -36,7 +36,7 @@ public sealed class WScene(string id, Color sky0, Color sky1, Color sky2, Color 
     /// Windows are grouped by their Bucket value into six lists, indexes 0 to 5. A window whose
     /// Bucket falls outside that range lands in no list.
     /// </summary>
-    public IReadOnlyList<IReadOnlyList<WWin>> Buckets { get; } = Enumerable.Range(0, 6).Select(b => (IReadOnlyList<WWin>)windows.Where(w => w.Bucket == b).ToList()).ToList();
+    public IReadOnlyList<IReadOnlyList<WWin>> Buckets { get; } = Enumerable.Range(0, CyviroEngine.WinBuckets).Select(b => (IReadOnlyList<WWin>)windows.Where(w => w.Bucket == b).ToList()).ToList();
     /// <summary>
     /// Keeps every second window, starting at index 0, so five windows yield the ones at indexes 0,
     /// 2 and 4.

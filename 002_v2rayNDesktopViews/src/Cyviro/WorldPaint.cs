@@ -58,7 +58,7 @@ public static class WorldPaint
                     WorldKit.Vert(-270, HZ, new[] { new Stop(0.0, sc.Sky0), new Stop(0.55, sc.Sky1), new Stop(1.0, sc.Sky2) }, sky_));
                 // Solid Sky0 block a thousand units tall above the gradient, so a tall window
                 // never shows an unpainted gap above the sky.
-                WorldKit.FillRect(dc, -260, -290 - 1000, 520, 1000, Svg.Solid(sc.Sky0, sky_));
+                WorldKit.FillRect(dc, -260, -290 - WorldArt.SkyReach, 520, WorldArt.SkyReach, Svg.Solid(sc.Sky0, sky_));
                 Stop[] glow = { new(0.0, Svg.WithAlpha(sc.Glow, 0.55)), new(1.0, Svg.WithAlpha(sc.Glow, 0)) };
                 WorldKit.FillRect(dc, -260, HZ - 96, 520, 96, WorldKit.RadAt(0, HZ, 230, 78.2, glow, sky_));
                 // arrival pulse: a scene waking as you land washes brighter for a beat
@@ -67,7 +67,7 @@ public static class WorldPaint
                 // The pulse is 0.9 * sin(pi * k), rising from zero to its peak at ArriveK 0.5 and
                 // back to zero at 1; k is capped at 1 so it never goes negative.
                 if (arrive > 0.002)
-                    WorldKit.FillRect(dc, -260, -80, 520, 80 + 56,
+                    WorldKit.FillRect(dc, -260, -80, 520, 80 + HZ,
                         WorldKit.RadAt(0, HZ, 230, 78.2, glow, arrive * sky_));
             }
 
@@ -105,7 +105,7 @@ public static class WorldPaint
                 {
                     WorldKit.FillRect(dc, -260, HZ, 520, 150,
                         WorldKit.Vert(HZ, 190,
-                            new[] { new Stop(0.0, sc.Fill), new Stop(1.0, Svg.Rgb("#04150f", 1)) }, 1.0));
+                            new[] { new Stop(0.0, sc.Fill), new Stop(1.0, WorldArt.GroundEnd) }, 1.0));
                     Mirrored(() =>
                     {
                         sc.Ground(dc, t, w.Calm);
@@ -136,7 +136,7 @@ public static class WorldPaint
             // window buckets (home uses its own life values)
             Mirrored(() =>
             {
-                for (int k = 0; k < 6; k++)
+                for (int k = 0; k < CyviroEngine.WinBuckets; k++)
                 {
                     // Window buckets switch on one after another: bucket k fades between weight
                     // 0.52 + 0.075k and 0.6 + 0.075k, so bucket 5 finishes at 0.975.
@@ -166,7 +166,7 @@ public static class WorldPaint
     private static void DrawPole(DrawingContext dc, WScene sc, string id, WorldFrame w,
         PlugArt plugArt, double wt, double fl)
     {
-        const double cx = 60, top = -40;
+        const double cx = CyviroEngine.PoleX, top = CyviroEngine.PoleTop;
         var rgb = Svg.Rgb("#D9F2EA");
         Dc.Line(dc, cx, HZ, cx, top, rgb, 1.6, 0.85);
         Dc.Circle(dc, cx, top - 1.6, 2.0, rgb);
@@ -179,12 +179,12 @@ public static class WorldPaint
         if (cs >= 0 && cs < 1)
         {
             // Spark path length: the pole path runs from y 34 to -40, which is 74 units.
-            const double sbH = 34 - top;
+            const double sbH = CyviroEngine.SockY - top;
             Dc.Stroke(dc, PoleSpark, Svg.Rgb("#FFE3A8"), 2.2, 1, PenLineCap.Round, PenLineJoin.Miter,
                 new[] { 0.14 * sbH, 1.0 * sbH }, Svg.DashPhase(0.14 * sbH, 1.0 * sbH, (cs - 0.14) * sbH));
         }
 
-        using (dc.PushTransform(Mx.T(cx, 34)))   // wall plate with the socket
+        using (dc.PushTransform(Mx.T(cx, CyviroEngine.SockY)))   // wall plate with the socket
         {
             Dc.RoundRect(dc, -3, -15, 6, 30, 1.5, Svg.Rgb("#1b2420"));
             Dc.RoundRectStroke(dc, -3, -15, 6, 30, 1.5, rgb, 0.6, 0.3);
@@ -196,14 +196,14 @@ public static class WorldPaint
         // The hoist is clamped to [0, 1] and scaled by the scene weight, raising the flag base
         // from y 6 to y -39.
         double rise = CyviroMath.Clamp(w.Rise.TryGetValue(id, out var rs) ? rs : 0, 0, 1) * CyviroEngine.HoistOf(wt);
-        double baseY = CyviroMath.Lerp(6, -39, rise);
+        double baseY = CyviroMath.Lerp(CyviroEngine.FlagStart, -39, rise);
         // A missing FlagIn entry means the flag is fully in.
         double fin = CyviroMath.Clamp(w.FlagIn.TryGetValue(id, out var fi) ? fi : 1, 0, 1);
         if (fin <= 0.002) return;
         // No waving when calm; otherwise the amplitude grows from 0.5 to 1.8 near full weight and
         // fog boosts it by up to 60%.
         double amp = (w.Calm ? 0 : (0.5 + 1.3 * Sm(0.85, 1, wt))) * (1 + 0.6 * fl);
-        const double flagH = 16d, stripW = 24d / 9d;
+        const double flagH = CyviroEngine.FlagH, stripW = CyviroEngine.FlagW / 9d;
         PlugDraw.DrawIntoLayer(dc, fin, () =>
         {
             using (dc.PushTransform(Mx.T(cx, baseY)))
