@@ -125,7 +125,7 @@ public sealed class CyviroArt
     Fibers = pathRec.ToGeometry();
     // Builds one gear outline per tooth count in CyviroGeom.GearZ, in the same order, so Gears[i]
     // matches GearZ[i].
-    Gears = CyviroGeom.GearZ.Select<int, Geometry>((int z) => CyviroArt.GearPath(z)).ToArray<Geometry>();
+    Gears = CyviroGeom.GearZ.Select(z => GearPath(z)).ToArray();
   }
 
   /// <summary>

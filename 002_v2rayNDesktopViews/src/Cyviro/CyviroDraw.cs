@@ -54,7 +54,7 @@ public static class Svg
         ImmutableDashStyle? ds = null;
         if (dash is { Length: > 0 } && width > 0)
             ds = new ImmutableDashStyle(dash.Select(d => d / width), phase / width);
-        return new ImmutablePen((IImmutableBrush)brush.ToImmutable(), width, ds, cap, join);
+        return new ImmutablePen(brush.ToImmutable(), width, ds, cap, join);
     }
 }
 

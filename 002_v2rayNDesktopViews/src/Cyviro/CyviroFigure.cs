@@ -335,12 +335,10 @@ public static class CyviroFigure {
                 return;
             }
 
-            double gk = p.GlowScale;
-            using (dc.PushTransform(Mx.Chain(Mx.T(32, 50), Mx.S(gk), Mx.T(-32, -50))))
+            using (dc.PushTransform(Mx.Chain(Mx.T(32, 50), Mx.S(p.GlowScale), Mx.T(-32, -50))))
                 Dc.Circle(dc, 32, 50, 11, Svg.Radial(.5, .5, .5, CyviroArt.CHGlow,
                     CyviroMath.Clamp01(p.GlowA * op)));
-            double cardS = p.HeartScale;
-            using (dc.PushTransform(Mx.Chain(Mx.T(32, 50), Mx.S(cardS), Mx.T(-32, -50)))) {
+            using (dc.PushTransform(Mx.Chain(Mx.T(32, 50), Mx.S(p.HeartScale), Mx.T(-32, -50)))) {
                 // body: base ink, the flag (if any) clipped to the real heart shape, then the heart-glow lift composited only over flag ink
                 using (SafeScope.Clip(dc, art.Heart)) {
                     Dc.Fill(dc, art.Heart, Svg.Rgb("#3a1c0c"), op);

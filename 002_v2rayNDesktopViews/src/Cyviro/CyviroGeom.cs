@@ -94,10 +94,9 @@ public static class CyviroGeom
         double hx = HeartCx + turn * 4.4 + gx * 0.5 + shift * 0.9 + lagX;
         double hy = CollarY + ty - (9 + ArmL * ah) + gy * 0.3 + lagY - 1.2 * C01(proud);
         double top = hy - 6.4;
-        double neck = ah;
         double jx = HeartCx + (hx - HeartCx) * 0.45 + turn * 1.2 + shift * 0.4;
         double jy = CollarY + ty - (4 + 6 * ah) + lagY * 0.4;
-        return new Head(ty, hx, hy, top, neck, jx, jy);
+        return new Head(ty, hx, hy, top, ah, jx, jy);
     }
 
     // ── 眉 ── browOf

@@ -51,7 +51,7 @@ namespace v2rayN.Desktop.Views.Cyviro
         {
             // All arithmetic wraps on purpose under unchecked, so the sequence is the same for a
             // given seed.
-            _a = unchecked(_a + (int)0x6D2B79F5);
+            _a = unchecked(_a + 0x6D2B79F5);
             int t = _a;
             t = unchecked((t ^ ((int)((uint)t >> 15))) * (t | 1));
             t ^= unchecked(t + ((t ^ ((int)((uint)t >> 7))) * (t | 61)));

@@ -236,7 +236,7 @@ public static partial class WorldArt
         // of 15 so it ends at 240.
         var houseXs = new[] { -238, -222, -206, -190, -174, -158, -142, -126, -110, -94, -78, -40, 34, 150, 166, 182, 198, 214, 228 };
         // Height is 26 + (i*5 % 4)*5, cycling 26, 31, 36, 41 and then repeating.
-        var hs = houseXs.Select((x, i) => new[] { (double)x, x == 228 ? 12.0 : 15.0, 26 + (i * 5 % 4) * 5.0 }).ToList();
+        var hs = houseXs.Select((x, i) => new[] { x, x == 228 ? 12.0 : 15.0, 26 + (i * 5 % 4) * 5.0 }).ToList();
         var st = Stars(rnd, 24, -265, -100);
         // Windows are placed in blocks 8 units shorter than the houses, which keeps them out of
         // the stepped gable.
@@ -632,7 +632,7 @@ public static partial class WorldArt
         var rnd = new Rng32(31);
         var houseXs = new[] { -238, -222, -206, -190, -174, -158, -142, -126, -110, -94, -78, -62, -46, 34, 150, 166, 182, 198, 214, 228 };
         // Height is 30 + (i*7 % 5)*4; x = 228 gets width 12 so the last house ends at 240.
-        var hs = houseXs.Select((x, i) => new[] { (double)x, x == 228 ? 12.0 : 15.0, 30 + (i * 7 % 5) * 4.0 }).ToList();
+        var hs = houseXs.Select((x, i) => new[] { x, x == 228 ? 12.0 : 15.0, 30 + (i * 7 % 5) * 4.0 }).ToList();
         var st = Stars(rnd, 22, -265, -90);
         var wins = WindowsIn(hs.Select(h => new[] { h[0], h[1], h[2] - 8 }), rnd, .55);
         var ripples = Ripples(rnd, 26, 4, 10, .15, .35);
