@@ -55,8 +55,8 @@ public sealed class CamK1 : CamVariant
         double by0 = cP0.MapY(q0c[0], q0c[1]);
         // The pen tip is converted back to gel space so gaze and arm aiming work in the mascot's
         // coordinates.
-        double brdgX = CamVariant.S2gX(l, 0, 1, bx0);
-        double brdgY = CamVariant.S2gY(l, 0, 1, by0);
+        double penGx = CamVariant.S2gX(l, 0, 1, bx0);
+        double penGy = CamVariant.S2gY(l, 0, 1, by0);
 
         CupArms cup = CupArms.Make();
 
@@ -82,33 +82,33 @@ public sealed class CamK1 : CamVariant
         CamVariant.Blink(k, t, emerge, (2.22, "normal"));
 
         // Взгляд — за кончиком пера, после 2.08 — на центр сердечка.
-        double ktyk = FxPose.BodyTyOf(kp);
-        CyviroGeom.Head kgeomk = FxPose.HeadGeomOf(kp);
+        double ty = FxPose.BodyTyOf(kp);
+        CyviroGeom.Head head = FxPose.HeadGeomOf(kp);
         // Gaze follows the pen until 2.08, then switches to the heart centre.
-        double kviewx = (t < 2.08) ? brdgX : CamVariant.S2gX(l, 0, 1, cP0.X);
-        double kviewy = (t < 2.08) ? brdgY : CamVariant.S2gY(l, 0, 1, cP0.Y);
-        double geomk = FxConst.Ch(0, t, FxConst.K(emerge.Wake + 0.05, 1, 0.8, 12));
-        kp.Gx = geomk * Math.Max(-5, Math.Min(5, (kviewx - kgeomk.X) * 0.3));
-        kp.Gy = geomk * Math.Max(-4, Math.Min(4, (kviewy - kgeomk.Y) * 0.22));
+        double kviewx = (t < 2.08) ? penGx : CamVariant.S2gX(l, 0, 1, cP0.X);
+        double kviewy = (t < 2.08) ? penGy : CamVariant.S2gY(l, 0, 1, cP0.Y);
+        double gazeK = FxConst.Ch(0, t, FxConst.K(emerge.Wake + 0.05, 1, 0.8, 12));
+        kp.Gx = gazeK * Math.Max(-5, Math.Min(5, (kviewx - head.X) * 0.3));
+        kp.Gy = gazeK * Math.Max(-4, Math.Min(4, (kviewy - head.Y) * 0.22));
         // Head tilt leans toward the pen x, clamped to ±6, only between about 0.88 and 2.05.
-        kp.Tilt = FxConst.Ch(0, t, FxConst.K(0.88, 1, 1, 10), FxConst.K(2.05, 0, 0.8, 9)) * Math.Max(-6, Math.Min(6, (brdgX - 34.0) * 0.2));
+        kp.Tilt = FxConst.Ch(0, t, FxConst.K(0.88, 1, 1, 10), FxConst.K(2.05, 0, 0.8, 9)) * Math.Max(-6, Math.Min(6, (penGx - 34.0) * 0.2));
 
-        ArmDegExt ah0 = new ArmDegExt(14.0, 0.0);
+        ArmDegExt rest = new ArmDegExt(14.0, 0.0);
         double g0 = FxConst.Ch(0, t, FxConst.K(0.82, 1, 0.78, 15), FxConst.K(2.02, 0, 0.72, 11));
-        ArmDegExt pH0 = CamVariant.PenArm(1, brdgX, brdgY, ktyk);
+        ArmDegExt pen = CamVariant.PenArm(1, penGx, penGy, ty);
         // g0 blends the right arm from rest (14°, 0) to the pen pose while it draws.
-        ArmDegExt ah0r = CamVariant.LerpArm(ah0, pH0, g0);
+        ArmDegExt armR = CamVariant.LerpArm(rest, pen, g0);
 
-        double t0 = FxConst.Ch(0, t, FxConst.K(2.66, 1, 0.55, 12), FxConst.K(3.00, 0, 0.9, 9));
+        double sendOffK = FxConst.Ch(0, t, FxConst.K(2.66, 1, 0.55, 12), FxConst.K(3.00, 0, 0.9, 9));
         double u = FxConst.Ch(0, t, FxConst.K(2.12, 1, 0.8, 10), FxConst.K(3.05, 0, 1, 9));
         // Scaling by (1 − g0) keeps the cup pose from taking over while the pen still holds the
-        // arm; t0 then swings both arms to 128° for the send-off.
-        kp.ArmR = FxConst.LerpD(FxConst.LerpD(ah0r.Deg, cup.R.Deg, u * (1.0 - g0)), 128.0, t0);
-        kp.ExtR = FxConst.LerpD(FxConst.LerpD(ah0r.Ext, cup.R.Ext, u * (1.0 - g0)), 0.45, t0);
-        kp.GripR = FxConst.LerpD(FxConst.Ch(0.35, t, FxConst.K(0.84, 0.0, 1, 14), FxConst.K(2.04, 0.35, 1, 10)), 1.0, t0);
-        kp.ArmL = FxConst.LerpD(FxConst.Ch(14.0, t, FxConst.K(2.12, cup.L.Deg, 0.8, 10), FxConst.K(3.05, 14, 1, 8)), 128.0, t0);
-        kp.ExtL = FxConst.LerpD(FxConst.Ch(0.0, t, FxConst.K(2.12, cup.L.Ext, 1, 10), FxConst.K(3.05, 0, 1, 8)), 0.45, t0);
-        kp.GripL = FxConst.LerpD(FxConst.Ch(0.35, t, FxConst.K(2.12, 1.0, 1, 12), FxConst.K(3.05, 0.35, 1, 8)), 1.0, t0);
+        // arm; sendOffK then swings both arms to 128° for the send-off.
+        kp.ArmR = FxConst.LerpD(FxConst.LerpD(armR.Deg, cup.R.Deg, u * (1.0 - g0)), 128.0, sendOffK);
+        kp.ExtR = FxConst.LerpD(FxConst.LerpD(armR.Ext, cup.R.Ext, u * (1.0 - g0)), 0.45, sendOffK);
+        kp.GripR = FxConst.LerpD(FxConst.Ch(0.35, t, FxConst.K(0.84, 0.0, 1, 14), FxConst.K(2.04, 0.35, 1, 10)), 1.0, sendOffK);
+        kp.ArmL = FxConst.LerpD(FxConst.Ch(14.0, t, FxConst.K(2.12, cup.L.Deg, 0.8, 10), FxConst.K(3.05, 14, 1, 8)), 128.0, sendOffK);
+        kp.ExtL = FxConst.LerpD(FxConst.Ch(0.0, t, FxConst.K(2.12, cup.L.Ext, 1, 10), FxConst.K(3.05, 0, 1, 8)), 0.45, sendOffK);
+        kp.GripL = FxConst.LerpD(FxConst.Ch(0.35, t, FxConst.K(2.12, 1.0, 1, 12), FxConst.K(3.05, 0.35, 1, 8)), 1.0, sendOffK);
 
         kp.Crouch = 0.30 * FxConst.Kick(t - 2.68, 15.0, 0.45);
 
@@ -121,7 +121,7 @@ public sealed class CamK1 : CamVariant
         // Ink beats are 0.13 against 0.18 on the pose heart, and both are multiplied by the travel
         // growth.
         double kBrS = (1.0 + (0.13 * FxConst.BeatFx(t - 2.36)) + (0.13 * FxConst.BeatFx(t - 2.58))) * kTravW;
-        Ink k0v = new Ink(cP0,
+        Ink ink = new Ink(cP0,
             new[]
             {
                 new InkRoute(r0, ic0, iT0, Math.Max(3, 0.032 * cP0.W)),
@@ -140,7 +140,7 @@ public sealed class CamK1 : CamVariant
             null,
             null);
 
-        return new CamFrame(F, k, Array.Empty<Part>(), emerge, k0v, null, null, 0,
+        return new CamFrame(F, k, Array.Empty<Part>(), emerge, ink, null, null, 0,
             g0 > 0.02, false);
     }
 }

@@ -30,8 +30,8 @@ public sealed class CamK3 : CamVariant
         double[] q0 = FxInk.RouteAt(r0, ic0);
         double bx0 = cP0.MapX(q0[0], q0[1]);
         double by0 = cP0.MapY(q0[0], q0[1]);
-        double brdgX = CamVariant.S2gX(l, 0, 1, bx0);
-        double brdgY = CamVariant.S2gY(l, 0, 1, by0);
+        double penGx = CamVariant.S2gX(l, 0, 1, bx0);
+        double penGy = CamVariant.S2gY(l, 0, 1, by0);
         double t1 = D0 + D;
 
         FxPose k = new FxPose();
@@ -48,19 +48,19 @@ public sealed class CamK3 : CamVariant
         CamVariant.Blink(k, t, emerge, (2.40, "normal"));
 
         // gaze follows the cord down from the camera, then the pen
-        double ktyk = FxPose.BodyTyOf(kp);
-        CyviroGeom.Head kgeomk = FxPose.HeadGeomOf(kp);
+        double ty = FxPose.BodyTyOf(kp);
+        CyviroGeom.Head head = FxPose.HeadGeomOf(kp);
         double srcGx = CamVariant.S2gX(l, 0, 1, l.Src.X), srcGy = CamVariant.S2gY(l, 0, 1, l.Src.Y);
         double pull = FxConst.Ss((t - 0.62) / 0.30);
-        double viewX = FxConst.LerpD(srcGx, brdgX, pull), viewY = FxConst.LerpD(srcGy, brdgY, pull);
-        double geomk = FxConst.Ch(0, t, FxConst.K(emerge.Wake + 0.05, 1, 0.8, 12));
-        kp.Gx = geomk * Math.Max(-5, Math.Min(5, (viewX - kgeomk.X) * 0.3));
-        kp.Gy = geomk * Math.Max(-4, Math.Min(4, (viewY - kgeomk.Y) * 0.22));
+        double viewX = FxConst.LerpD(srcGx, penGx, pull), viewY = FxConst.LerpD(srcGy, penGy, pull);
+        double gazeK = FxConst.Ch(0, t, FxConst.K(emerge.Wake + 0.05, 1, 0.8, 12));
+        kp.Gx = gazeK * Math.Max(-5, Math.Min(5, (viewX - head.X) * 0.3));
+        kp.Gy = gazeK * Math.Max(-4, Math.Min(4, (viewY - head.Y) * 0.22));
 
         // the right hand catches the cord at 0.70 and carries the pen along the route
         ArmDegExt rest = new ArmDegExt(14.0, 0.0);
         double g0 = FxConst.Ch(0, t, FxConst.K(0.66, 1, 0.78, 15), FxConst.K(t1 + 0.05, 0, 0.72, 11));
-        ArmDegExt pen = CamVariant.PenArm(1, brdgX, brdgY, ktyk);
+        ArmDegExt pen = CamVariant.PenArm(1, penGx, penGy, ty);
         ArmDegExt ah = CamVariant.LerpArm(rest, pen, g0);
         CupArms cup = CupArms.Make();
         double u = FxConst.Ch(0, t, FxConst.K(t1 + 0.1, 1, 0.8, 10), FxConst.K(3.0, 0, 1, 9));
@@ -84,20 +84,20 @@ public sealed class CamK3 : CamVariant
         InkCord cord = new InkCord(r0, t >= D0 ? ic0 : -1, camSeg, cordO, Math.Max(0, t - 0.80), curO);
 
         // the filled heart shrinks onto the chest after the beats
-        double bb = FxConst.Ch(0, t, FxConst.K(2.70, 1, 0.9, 10));
-        double er = CamVariant.G2sX(l, 0, 1, 32);
-        double bl = CamVariant.G2sY(l, 0, 1, 55.2);
-        double ch = FxConst.LerpD(1.0 + (0.12 * FxConst.BeatFx(t - 2.30)), 8.88 * l.S0 / cP0.W, bb);
+        double settle = FxConst.Ch(0, t, FxConst.K(2.70, 1, 0.9, 10));
+        double chestX = CamVariant.G2sX(l, 0, 1, 32);
+        double chestY = CamVariant.G2sY(l, 0, 1, 55.2);
+        double zoom = FxConst.LerpD(1.0 + (0.12 * FxConst.BeatFx(t - 2.30)), 8.88 * l.S0 / cP0.W, settle);
         double sw = Math.Max(3, 0.030 * cP0.W);
         Ink ink = new Ink(cP0,
             new[] { new InkRoute(r0, ic0, FxInk.RouteIdx(r0, (t - D0 - 0.05) / D), sw) },
             1.0 - FxConst.Ss((t - t1) / 0.25),
             1.0 - (FxConst.Ss((t - 2.3) / 0.3) * 0.6),
             new InkFill(FxConst.Ch(0, t, FxConst.K(t1 + 0.06, 1, 0.72, 9)), 8.0 * FxConst.Kick(t - t1 - 0.1, 9.0, 0.3), 1, 1),
-            ch,
-            (er - cP0.X) * bb,
-            ((bl + (ktyk * l.S0)) - cP0.Y) * bb - (0.05 * l.H * FxConst.BumpD(bb)),
-            ((t > 0.6) ? 1.0 : 0.0) * (1.0 - FxConst.Ss((bb - 0.86) / 0.14)),
+            zoom,
+            (chestX - cP0.X) * settle,
+            ((chestY + (ty * l.S0)) - cP0.Y) * settle - (0.05 * l.H * FxConst.BumpD(settle)),
+            ((t > 0.6) ? 1.0 : 0.0) * (1.0 - FxConst.Ss((settle - 0.86) / 0.14)),
             cord,
             null);
 

@@ -99,21 +99,21 @@ public abstract class CamVariant
     /// </summary>
     public static ArmDegExt PenArm(double sg, double gx, double gy, double ty)
     {
-        double hx2 = 32.0 + (sg * 13.600000000000001);
-        double hy2 = 52.0 + ty;
-        double vx2 = (gx - hx2) * sg;
-        double vy2 = gy - hy2;
-        double dist2 = CyviroGeom.Hypot(vx2, vy2);
+        double shX = 32.0 + (sg * 13.600000000000001);
+        double shY = 52.0 + ty;
+        double dx = (gx - shX) * sg;
+        double dy = gy - shY;
+        double dist = CyviroGeom.Hypot(dx, dy);
         // Reach is the distance minus the 5 px tip and the 5.6 px forearm, never shorter than the
         // 5.4 hand length.
-        double ext2 = Math.Max(5.4, dist2 - 5 - 5.6);
-        double deg2 = Math.Atan2(vx2, vy2) * 180.0 / Math.PI;
+        double ext = Math.Max(5.4, dist - 5 - 5.6);
+        double deg = Math.Atan2(dx, dy) * 180.0 / Math.PI;
         // Atan2 gives −180..180; this folds it into 0..360.
-        if (deg2 < 0)
-            deg2 += 360.0;
+        if (deg < 0)
+            deg += 360.0;
 
         // Ext is normalised so that 5.4 gives 0 and 5.4·2.6 = 14.04 gives 1.
-        return new ArmDegExt(deg2, ((ext2 / 5.4) - 1) / 1.6);
+        return new ArmDegExt(deg, ((ext / 5.4) - 1) / 1.6);
     }
 
     public static ArmDegExt LerpArm(ArmDegExt a, ArmDegExt b, double kk)

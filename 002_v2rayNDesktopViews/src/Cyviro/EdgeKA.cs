@@ -34,13 +34,13 @@ public sealed class EdgeKA : EdgeVariant {
 		double uTip = FxInk.UAtTime(st, tau);
 		Sample tip = FxInk.PtAt(st, uTip), tail = FxInk.PtAt(st, FxInk.UAtTime(st, tau + 0.07));   // 0.07s of ink ahead of the tip
 		// Right shoulder in scene px, the origin of the 15.5-unit aim toward the ink.
-		double bR = gT.G2sX(32 + 13.6, 52 + ty), bY = gT.G2sY(32 + 13.6, 52 + ty);
+		double shX = gT.G2sX(32 + 13.6, 52 + ty), shY = gT.G2sY(32 + 13.6, 52 + ty);
 		// Guards the unit vector against division by zero when the tail sits on the shoulder.
-		double bd = CyviroGeom.Hypot(tail.X - bR, tail.Y - bY); if (bd == 0) bd = 1;
+		double bd = CyviroGeom.Hypot(tail.X - shX, tail.Y - shY); if (bd == 0) bd = 1;
 		ArmIk sol = EdgeVariant.ArmTo(gT, 1, EdgeVariant.GrabX(t, 0.03), 0.92 * H - 33 * S0, ty);   // reach 33 up the wall
 		// From 0.6s over 0.2s the grip reach blends into pointing 15.5 scaled units along the
 		// shoulder-to-tail line.
-		sol = EdgeVariant.MixArm(sol, EdgeVariant.ArmTo(gT, 1, bR + (tail.X - bR) / bd * 15.5 * gT.S, bY + (tail.Y - bY) / bd * 15.5 * gT.S, ty), FxConst.Ss((t - 0.6) / 0.2));
+		sol = EdgeVariant.MixArm(sol, EdgeVariant.ArmTo(gT, 1, shX + (tail.X - shX) / bd * 15.5 * gT.S, shY + (tail.Y - shY) / bd * 15.5 * gT.S, ty), FxConst.Ss((t - 0.6) / 0.2));
 		sol = EdgeVariant.MixArm(sol, EdgeVariant.Arm(40, -10), FxConst.Ss((t - 2.10) / 0.25));   // hand rises through the hold
 		// wave on the way out
 		var wv = t > 2.86 ? WaveFx.Of(t - 2.86, 40, 0.95) : null;
@@ -48,7 +48,7 @@ public sealed class EdgeKA : EdgeVariant {
 		double wk = wv?.K ?? 0;
 		double eyeF = FxConst.Ss((t - 0.70) / 0.15) * (1 - FxConst.Ss((t - 2.05) / 0.20));  // gaze weight
 		double[] look = EdgeVariant.GazeTo(gT, tip.X, tip.Y, W);
-		var hbn = FxConst.BlinksFx(t, (0.5, "normal"), (2.16, "slow"));
+		var blink = FxConst.BlinksFx(t, (0.5, "normal"), (2.16, "slow"));
 		// Ext fades with the wave, so a straightened reach doesn't stretch the waving arm.
 		p.ArmR = FxConst.LerpD(sol.Deg, wv?.Deg ?? 0, wk); p.ElbowR = FxConst.LerpD(sol.Elbow, wv?.Elbow ?? 0, wk); p.ExtR = sol.Ext * (1 - wk);
 		p.WristR = wv?.Wrist ?? 0;
@@ -62,7 +62,7 @@ public sealed class EdgeKA : EdgeVariant {
 		p.Gx = look[0] * eyeF; p.Gy = look[1] * eyeF;
 		p.Tilt = FxConst.Ch(0, t, FxConst.K(0.12, 9, 0.6, 9), FxConst.K(0.50, 0, 1, 7));
 		p.Neck = FxConst.Ch(0.45, t, FxConst.K(0.80, 0.62, 0.6, 8), FxConst.K(2.10, 0.45, 0.8, 8));
-		EdgeVariant.BlinkInto(o, hbn);
+		EdgeVariant.BlinkInto(o, blink);
 		p.HeartScale = 1 + 0.18 * FxConst.BeatFx(t - 2.32);
 		p.HGlow = FxConst.Ch(0.5, t, FxConst.K(2.10, 1, 1, 6));
 		// The frame's envelope fades out 0.18s after the drive ends.
@@ -77,33 +77,33 @@ public sealed class EdgeKA : EdgeVariant {
 				// drop start gently.
 				double yf = FxConst.C01((t - 2.86) / 0.40);
 				double fall = 1 - FxConst.Ss((t - 2.96) / 0.30);
-				double drbp = 1 + 0.07 * FxConst.BeatFx(t - 2.32);   // beat pulse
+				double beat = 1 + 0.07 * FxConst.BeatFx(t - 2.32);   // beat pulse
 				double hss = 1 + 1.1 * yf * yf;   // growth on the way out
 				double hdy = 0.05 * H * yf * yf;  // drop on the way out
 				// the filled shape, popping in from 2.08
 				if (t > 2.08) {
 					PathRec fp = ka.FillP;
-					double dpa = 0.92 * FxConst.Ss((t - 2.08) / 0.07) * fall;
+					double fillA = 0.92 * FxConst.Ss((t - 2.08) / 0.07) * fall;
 					// Fill pops in at a quarter of its size and settles toward full through a step
 					// response.
 					double dropGain = 0.25 + 0.75 * FxConst.StepResp(t - 2.08, 0.55, 13);
-					list.Add(new Prim(fp, null, true, null, 0, dpa, false, false, null, FxInk.TfAbout(ka.Cx, ka.Cy, dropGain * drbp * hss, 0, hdy), null));
+					list.Add(new Prim(fp, null, true, null, 0, fillA, false, false, null, FxInk.TfAbout(ka.Cx, ka.Cy, dropGain * beat * hss, 0, hdy), null));
 				}
-				list.AddRange(FxInk.InkPrims(st, 0, uTip, pool, fall, FxInk.TfAbout(ka.Cx, ka.Cy, drbp * hss, 0, hdy), FxConst.Ss(tau / 0.05) * (1 - FxConst.Ss((tau - st.D) / 0.18)),
+				list.AddRange(FxInk.InkPrims(st, 0, uTip, pool, fall, FxInk.TfAbout(ka.Cx, ka.Cy, beat * hss, 0, hdy), FxConst.Ss(tau / 0.05) * (1 - FxConst.Ss((tau - st.D) / 0.18)),
 					0.12, 0.97 - 0.12 * FxConst.Ss((t - 2.10) / 0.30)));
 				// a faint line from the hand's tip to the ink while she draws
-				double cga = FxConst.Ss((t - 0.78) / 0.08) * (1 - FxConst.Ss((t - 2.04) / 0.08));
+				double lineA = FxConst.Ss((t - 0.78) / 0.08) * (1 - FxConst.Ss((t - 2.04) / 0.08));
 				// Below 0.01 alpha the two strokes aren't built, sparing pool paths.
-				if (cga > 0.01) {
+				if (lineA > 0.01) {
 					// Before the ink starts the line aims at the stroke's start point, not a
 					// sampled tip.
 					Sample eHat = tau < 0 ? FxInk.PtAt(st, 0) : tip;
 					double we = FxConst.Ss((t - 0.78) / 0.10);
 					double ex = FxConst.LerpD(hs.RTipX, eHat.X, we), ey = FxConst.LerpD(hs.RTipY, eHat.Y, we);
 					// The pool path is shared by the halo and body prims drawn over it.
-					PathRec er = pool.Take(); er.MoveTo(hs.RTipX, hs.RTipY); er.LineTo(ex, ey);
-					list.Add(new Prim(er, null, false, FxInk.Halo, 3.4, 0.08 * cga, true, false, null));
-					list.Add(new Prim(er, null, false, FxInk.BodyC, 0.9, 0.50 * cga, true, false, null));
+					PathRec line = pool.Take(); line.MoveTo(hs.RTipX, hs.RTipY); line.LineTo(ex, ey);
+					list.Add(new Prim(line, null, false, FxInk.Halo, 3.4, 0.08 * lineA, true, false, null));
+					list.Add(new Prim(line, null, false, FxInk.BodyC, 0.9, 0.50 * lineA, true, false, null));
 				}
 				// the droplet at the stroke's end, drawn last, from 0.02s before the stroke parks
 				Sample d = FxInk.PtAt(st, 1);

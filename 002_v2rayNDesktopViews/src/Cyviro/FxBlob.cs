@@ -52,12 +52,12 @@ public static class FxBlob
         {
             // Neighbours wrap modulo N so the spline closes smoothly through point 0 with no
             // corner.
-            var p0 = ((i - 1 + N) % N);
-            var p3 = ((i + 1) % N);
-            var p4 = ((i + 2) % N);
+            var prev = ((i - 1 + N) % N);
+            var next = ((i + 1) % N);
+            var next2 = ((i + 2) % N);
             // Control points at ±(next − previous)/6 turn a uniform Catmull-Rom segment into an
             // exact cubic Bézier.
-            @out.CubicTo(px[i] + ((px[p3] - px[p0]) / 6), py[i] + ((py[p3] - py[p0]) / 6), px[p3] - ((px[p4] - px[i]) / 6), py[p3] - ((py[p4] - py[i]) / 6), px[p3], py[p3]);
+            @out.CubicTo(px[i] + ((px[next] - px[prev]) / 6), py[i] + ((py[next] - py[prev]) / 6), px[next] - ((px[next2] - px[i]) / 6), py[next] - ((py[next2] - py[i]) / 6), px[next], py[next]);
         }
         @out.Close();
         return @out;
@@ -242,10 +242,10 @@ public static class FxBlob
         }
 
         // —— 5 · RISE: back up to the hanging point
-        const double dip = 0.28;
-        if (t < Ts + dip)
+        const double riseDur = 0.28;
+        if (t < Ts + riseDur)
         {
-            var u = (t - Ts) / dip;
+            var u = (t - Ts) / riseDur;
             // The stretch grows toward 1.9 and then eases back to about 1.36 over the last quarter
             // of the rise.
             var s = 1 + (0.90 * u * (1 - (0.6 * Ss((u - 0.75) / 0.25))));
@@ -259,7 +259,7 @@ public static class FxBlob
         }
         // The gulp lasts 0.14s, after the 0.28s rise.
         const double tg = 0.14;
-        var tauG = ((t - Ts) - dip) / tg;
+        var tauG = ((t - Ts) - riseDur) / tg;
         if (tauG >= 1)
         {
             return Blob.None; // back in the cup
@@ -296,18 +296,18 @@ public static class FxBlob
     /// <summary>Eye openness: closes after time <paramref name="tw"/>.</summary>
     public static double EyesOpen(double t, double tw)
     {
-        const double dTb = 0.45, kEye = 19;
-        return 1 - StepResp(t - tw, dTb, kEye);
+        const double zEye = 0.45, wEye = 19;
+        return 1 - StepResp(t - tw, zEye, wEye);
     }
 
     /// <summary>Exit scrim — the stage's, not the world's.</summary>
     public static double ExitScrim(double t, double te)
     {
-        const double dSeg = 0.42, dHold = 0.02, dOut = 10, dIn = 8;
+        const double dSeg = 0.42, tIn = 0.02, wIn = 10, wOut = 8;
         var segX = te + dSeg;
         // The first key appears to sit at a time, not relative to te; the scrim stays up until the
         // second key at te + 0.42.
-        return Ch(0, t, [K(dHold, 1, 1, dOut), K(segX, 0, 1, dIn)]);
+        return Ch(0, t, [K(tIn, 1, 1, wIn), K(segX, 0, 1, wOut)]);
     }
 }
 /// <summary>Ocular-shell per-frame result (scrim + pan).</summary>

@@ -181,10 +181,10 @@ public static class FxDraw
     {
         var a = FxConst.C01(bl.Op);
         var path = FxBlob.BlobPath(bl, fx.Blob).ToGeometry();
-        var nk = FxBlob.NeckPath(l.Src, bl, bl.Neck, fx.Neck);
+        var hasNeck = FxBlob.NeckPath(l.Src, bl, bl.Neck, fx.Neck);
         var cyP = bl.Cy - bl.B;
 
-        if (nk)
+        if (hasNeck)
         {
             var ng = fx.Neck.ToGeometry();
             var box = ng.Bounds;
@@ -369,7 +369,7 @@ public static class FxDraw
 
         var res = FxPose.Apply(frame.Pose);
         var pose = res.Pose;
-        var tt = frame.T;
+        var place = frame.T;
 
         hk.Emerge = Emerge.Full;
         hk.TorsoA = 1;
@@ -384,7 +384,7 @@ public static class FxDraw
         // The figure and the fists are drawn before the paper prims, so the props held in the
         // hands appear on top of both.
         fx.Pool.Begin();
-        var mt = Mx.Chain(Mx.T(tt.X, tt.Y), Mx.R(tt.Er), Mx.S(tt.S), Mx.T(-32, -79.5));
+        var mt = Mx.Chain(Mx.T(place.X, place.Y), Mx.R(place.Er), Mx.S(place.S), Mx.T(-32, -79.5));
         using (dc.PushTransform(mt))
         {
             CyviroFigure.Draw(dc, pose, acc, art, fx, hk);
@@ -392,18 +392,18 @@ public static class FxDraw
         }
 
         // 稿纸原语，按 DrawPrims 给出的顺序绘制
-        var gs = HandsOf(tt, pose, res.Last);
-        foreach (var p in frame.DrawPrims(gs, fx.Pool))
+        var hands = HandsOf(place, pose, res.Last);
+        foreach (var p in frame.DrawPrims(hands, fx.Pool))
             DrawPrim(dc, p);
     }
 
     /// <summary>姿势坐标→舞台坐标：双手指尖、手位与头部偏移点。</summary>
-    public static Hands HandsOf(EdgeT tt, Pose pose, CyviroPoser.Last last) =>
-        new(tt.G2sX(pose.ArmR.TipX, pose.ArmR.TipY), tt.G2sY(pose.ArmR.TipX, pose.ArmR.TipY),
-            tt.G2sX(pose.ArmR.Hx, pose.ArmR.Hy), tt.G2sY(pose.ArmR.Hx, pose.ArmR.Hy),
-            tt.G2sX(pose.ArmL.TipX, pose.ArmL.TipY), tt.G2sY(pose.ArmL.TipX, pose.ArmL.TipY),
-            tt.G2sX(pose.ArmL.Hx, pose.ArmL.Hy), tt.G2sY(pose.ArmL.Hx, pose.ArmL.Hy),
-            tt.G2sX(last.HeadX + 11.5, last.HeadY - 10.5), tt.G2sY(last.HeadX + 11.5, last.HeadY - 10.5));
+    public static Hands HandsOf(EdgeT place, Pose pose, CyviroPoser.Last last) =>
+        new(place.G2sX(pose.ArmR.TipX, pose.ArmR.TipY), place.G2sY(pose.ArmR.TipX, pose.ArmR.TipY),
+            place.G2sX(pose.ArmR.Hx, pose.ArmR.Hy), place.G2sY(pose.ArmR.Hx, pose.ArmR.Hy),
+            place.G2sX(pose.ArmL.TipX, pose.ArmL.TipY), place.G2sY(pose.ArmL.TipX, pose.ArmL.TipY),
+            place.G2sX(pose.ArmL.Hx, pose.ArmL.Hy), place.G2sY(pose.ArmL.Hx, pose.ArmL.Hy),
+            place.G2sX(last.HeadX + 11.5, last.HeadY - 10.5), place.G2sY(last.HeadX + 11.5, last.HeadY - 10.5));
 
     /// <summary>一条舞台原语：仿射变换 → 可选剪裁 → 填充 + 描边。</summary>
     private static void DrawPrim(DrawingContext dc, Prim p)

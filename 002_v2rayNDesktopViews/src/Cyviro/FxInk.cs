@@ -52,7 +52,7 @@ public static class FxInk
             if (raw.Count > 0) pts.RemoveAt(0);
             raw.AddRange(pts);
         }
-        int bn = raw.Count;
+        int heartN = raw.Count;
         if (flick is { } fl)
         {
             var end = raw[^1];
@@ -63,14 +63,14 @@ public static class FxInk
                                 u * u * end[1] + 2 * u * t * fl.C1[1] + t * t * fl.C2[1] });
             }
         }
-        var rawz = raw.Select(p => Hu(p[0], p[1])).ToList();
-        var cum = new double[rawz.Count];
-        for (int i = 1; i < rawz.Count; i++)
-            cum[i] = cum[i - 1] + CyviroGeom.Hypot(rawz[i][0] - rawz[i - 1][0], rawz[i][1] - rawz[i - 1][1]);
+        var unitPts = raw.Select(p => Hu(p[0], p[1])).ToList();
+        var cum = new double[unitPts.Count];
+        for (int i = 1; i < unitPts.Count; i++)
+            cum[i] = cum[i - 1] + CyviroGeom.Hypot(unitPts[i][0] - unitPts[i - 1][0], unitPts[i][1] - unitPts[i - 1][1]);
         double total = cum[^1];
         // Fraction of total route length where the heart ends and the flick starts; with no flick
         // it is 1, so the speed boost and flick taper below never apply.
-        double f1 = flick is null ? 1.0 : cum[bn - 1] / total;
+        double f1 = flick is null ? 1.0 : cum[heartN - 1] / total;
         var sx = new double[n];
         var sy = new double[n];
         int p = 1;
@@ -83,8 +83,8 @@ public static class FxInk
             // The 1e-9 floor guards against coincident raw points, where a segment has zero
             // length.
             double f = (target - cum[p - 1]) / Math.Max(1e-9, cum[p] - cum[p - 1]);
-            sx[i] = FxConst.LerpD(rawz[p - 1][0], rawz[p][0], f);
-            sy[i] = FxConst.LerpD(rawz[p - 1][1], rawz[p][1], f);
+            sx[i] = FxConst.LerpD(unitPts[p - 1][0], unitPts[p][0], f);
+            sy[i] = FxConst.LerpD(unitPts[p - 1][1], unitPts[p][1], f);
         }
         var nx = new double[n];
         var ny = new double[n];
@@ -104,7 +104,7 @@ public static class FxInk
             ny[i] = sy[i] + (dx / len) * delta + drift[1] * t * t;
         }
         double dtau = total / (n - 1);
-        var kap = new double[n];
+        var radius = new double[n];
         for (int i = 0; i < n; i++)
         {
             int i0 = Math.Max(0, i - 3), i1 = Math.Min(n - 1, i + 3);
@@ -117,10 +117,10 @@ public static class FxInk
             double kv = Math.Abs(2 * cr) / Math.Max(1e-9, l1 * l2 * l3);
             // Stores the radius of curvature (1/curvature), clamped to [0.012, 1.2]. Straight runs
             // hit the 1.2 cap and tight turns the 0.012 floor.
-            kap[i] = Math.Max(0.012, Math.Min(1.2, 1 / Math.Max(1e-6, kv)));
+            radius[i] = Math.Max(0.012, Math.Min(1.2, 1 / Math.Max(1e-6, kv)));
         }
         const int R = 4;
-        var kap2 = new double[n];
+        var radiusAvg = new double[n];
         for (int i = 0; i < n; i++)
         {
             double s = 0;
@@ -129,10 +129,10 @@ public static class FxInk
             {
                 // Indices are clamped at the ends, so edge samples repeat and the window always
                 // averages 2R+1 = 9 values.
-                s += kap[Math.Min(n - 1, Math.Max(0, i + k))];
+                s += radius[Math.Min(n - 1, Math.Max(0, i + k))];
                 c++;
             }
-            kap2[i] = s / c;
+            radiusAvg[i] = s / c;
         }
         var speed = new double[n];
         const double w = 0.08;
@@ -141,7 +141,7 @@ public static class FxInk
             double t = (double)i / (n - 1);
             // Speed grows with the cube root of the radius, so tight turns draw slower. Ss over
             // the first 8% ramps speed up from 0.35 of the full value.
-            double v = Math.Cbrt(kap2[i]) * (0.35 + 0.65 * FxConst.Ss(t / w));
+            double v = Math.Cbrt(radiusAvg[i]) * (0.35 + 0.65 * FxConst.Ss(t / w));
             // The flick portion is drawn 1.6 times faster.
             if (t > f1) v *= 1.6;
             speed[i] = v;
@@ -253,8 +253,8 @@ public static class FxInk
         for (int i = (int)Math.Floor(f0) + 1; i < f1; i++) Push(i);
         Push(f1);
         int n = px.Count;
-        var nx = new double[n];
-        var ny = new double[n];
+        var tanX = new double[n];
+        var tanY = new double[n];
         for (int i = 0; i < n; i++)
         {
             int i0 = Math.Max(0, i - 1), i1 = Math.Min(n - 1, i + 1);
@@ -262,7 +262,7 @@ public static class FxInk
             double len = CyviroGeom.Hypot(tx, ty);
             if (len == 0) len = 1;
             tx /= len; ty /= len;
-            nx[i] = tx; ny[i] = ty;
+            tanX[i] = tx; tanY[i] = ty;
         }
         var lx = new double[n];
         var ly = new double[n];
@@ -271,10 +271,10 @@ public static class FxInk
         for (int i = 0; i < n; i++)
         {
             double half = wd[i] / 2;
-            lx[i] = px[i] - ny[i] * half;
-            ly[i] = py[i] + nx[i] * half;
-            rx[i] = px[i] + ny[i] * half;
-            ry[i] = py[i] - nx[i] * half;
+            lx[i] = px[i] - tanY[i] * half;
+            ly[i] = py[i] + tanX[i] * half;
+            rx[i] = px[i] + tanY[i] * half;
+            ry[i] = py[i] - tanX[i] * half;
         }
         // The outline runs along the left edge, around the end cap, back along the right edge,
         // then around the start cap.
@@ -282,14 +282,14 @@ public static class FxInk
         for (int i = 1; i < n; i++) @out.LineTo(lx[i], ly[i]);
         void Cap(int v, double dir)
         {
-            double nxv = nx[v], nyv = ny[v], half = wd[v] / 2;
+            double txv = tanX[v], tyv = tanY[v], half = wd[v] / 2;
             foreach (double ang in new[] { 0.25, 0.5, 0.75 })
             {
                 // Three intermediate points at 45°, 90° and 135° approximate a semicircle. dir
                 // flips the cap's side for the start end.
                 double th = Math.PI * ang, c = Math.Cos(th), s = Math.Sin(th) * dir;
-                @out.LineTo(px[v] + half * (-nyv * c * dir + nxv * s),
-                            py[v] + half * (nxv * c * dir + nyv * s));
+                @out.LineTo(px[v] + half * (-tyv * c * dir + txv * s),
+                            py[v] + half * (txv * c * dir + tyv * s));
             }
         }
         Cap(n - 1, 1);
@@ -325,17 +325,17 @@ public static class FxInk
 
     public static double CuspTime(Route r, double t0, double d, bool tip)
     {
-        int unc = 0;
-        double bv = -1e9;
+        int best = 0;
+        double bestV = -1e9;
         for (int i = 0; i < r.N; i++)
         {
             // With tip set, it finds the sample with the largest y. Otherwise it finds the sample
             // nearest the dip point by L1 distance, using |x| because the dip lies at x = 0.
             double v = tip ? r.Ys[i] : -Math.Abs(r.Xs[i]) - Math.Abs(r.Ys[i] - Dip[1]);
-            if (v > bv) { bv = v; unc = i; }
+            if (v > bestV) { bestV = v; best = i; }
         }
         // Result is t0 + d·T at that sample, rounded to hundredths away from zero.
-        return Math.Round((t0 + d * r.T[unc]) * 100, MidpointRounding.AwayFromZero) / 100;
+        return Math.Round((t0 + d * r.T[best]) * 100, MidpointRounding.AwayFromZero) / 100;
     }
 
     public static double[] HeartXY(double th, double dir)

@@ -65,13 +65,13 @@ namespace v2rayN.Desktop.Views.Cyviro
             // difference gives the end direction the tail continues along.
             var l0 = baseLoop[300];
             var l1 = baseLoop[297];
-            var dl = l0[0] - l1[0];
-            var dh = l0[1] - l1[1];
-            var dn = CyviroGeom.Hypot(dl, dh);
+            var dx = l0[0] - l1[0];
+            var dy = l0[1] - l1[1];
+            var len = CyviroGeom.Hypot(dx, dy);
             // Guards the division below when the two points coincide; the direction then becomes
             // the raw difference, which is zero.
-            if (dn == 0) dn = 1;
-            double fx = dl / dn, fy = dh / dn;
+            if (len == 0) len = 1;
+            double fx = dx / len, fy = dy / len;
             const int TAIL = 18;
             for (int k = 1; k <= TAIL; k++)
             {
@@ -126,8 +126,8 @@ namespace v2rayN.Desktop.Views.Cyviro
             // The local function captures w0, so w0 must be assigned before the first call to Mk.
             StrokeT Mk(double dir, double ph, double sx)
             {
-                var ptsLeft = FxInk.HeartPts(Cx, Cy, Hw, 0, Math.PI, dir, 160, (th, x, y) => new[] { x * sx, y });
-                var st = FxInk.MkStroke(ptsLeft,
+                var pts = FxInk.HeartPts(Cx, Cy, Hw, 0, Math.PI, dir, 160, (th, x, y) => new[] { x * sx, y });
+                var st = FxInk.MkStroke(pts,
                     vf: (u, v) => Math.Max(0.15, Math.Min(1, v * (1 - 0.6 * GeoKA.Gss(u, 0, 0.06)))),
                     wf: (u, v) => w0 * (0.18 + 1.2 * Math.Pow(1 - Math.Min(1, v), 1.3)) * (0.35 + 0.65 * FxConst.Ss(u / 0.04)) * (1 + 0.08 * Math.Sin(u * 29 + ph)), d: 0.85);
                 st.W0 = w0;
