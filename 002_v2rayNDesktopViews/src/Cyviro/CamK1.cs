@@ -46,10 +46,10 @@ public sealed class CamK1 : CamVariant
 
         HeartAt cP0 = new HeartAt(cuspHx, cuspHy, cuspRr, -6.0);
         Route r0 = FxInk.CamRoutes.K1;
-        double lag0 = (t - D0) / 1.0;
+        double lag0 = (t - D0) / D;
         double ic0 = FxInk.RouteIdx(r0, lag0);
         // Trailing index 0.05 s behind the pen tip; the stroke drawn lies between iT0 and ic0.
-        double iT0 = FxInk.RouteIdx(r0, (t - D0 - 0.05) / 1.0);
+        double iT0 = FxInk.RouteIdx(r0, (t - D0 - 0.05) / D);
         double[] q0c = FxInk.RouteAt(r0, ic0);
         double bx0 = cP0.MapX(q0c[0], q0c[1]);
         double by0 = cP0.MapY(q0c[0], q0c[1]);
@@ -67,7 +67,7 @@ public sealed class CamK1 : CamVariant
         kp.T = t;
         // Gear spins faster while drawing and drops back to the base rate of 140 per second at
         // 1.98.
-        kp.Gear = (140.0 * t) + (260.0 * FxConst.C01((t - D0) / 1.0) * (t < 1.98 ? 1.0 : 0.0));
+        kp.Gear = (140.0 * t) + (260.0 * FxConst.C01((t - D0) / D) * (t < 1.98 ? 1.0 : 0.0));
         CamVariant.KindFace(k, t, emerge);
         // Overrides the Happy curve set by KindFace: a dip to 0.15 while drawing starts, then full
         // at 2.00.
@@ -126,7 +126,7 @@ public sealed class CamK1 : CamVariant
             {
                 new InkRoute(r0, ic0, iT0, Math.Max(3, 0.032 * cP0.W)),
             },
-            1.0 - FxConst.Ss((t - D0 - 1.00) / 0.25),
+            1.0 - FxConst.Ss((t - D0 - D) / 0.25),
             1.0 - (FxConst.Ss((t - 2.25) / 0.30) * 0.55),
             new InkFill(
                 FxConst.Ch(0, t, FxConst.K(2.0, 1, 0.72, 8.5)),

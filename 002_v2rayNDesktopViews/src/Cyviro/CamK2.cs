@@ -107,8 +107,8 @@ public sealed class CamK2 : CamVariant
         kp.GripL = grip;
 
         double settle = FxConst.Ch(0, t, FxConst.K(2.30, 1, 0.9, 10));
-        double chestX = CamVariant.G2sX(l, 0, 1, 32);
-        double chestY = CamVariant.G2sY(l, 0, 1, 55.2);
+        double chestX = CamVariant.G2sX(l, 0, 1, CyviroGeom.HeartCx);
+        double chestY = CamVariant.G2sY(l, 0, 1, CyviroGeom.HeartCy);
         double chestW = 8.88 * l.S0;
         // From 2.30 the heart shrinks toward 8.88·S0 (the pose heart's width) and moves to gel
         // (32, 55.2) shifted by body Ty, landing on the chest.

@@ -85,8 +85,8 @@ public sealed class CamK3 : CamVariant
 
         // the filled heart shrinks onto the chest after the beats
         double settle = FxConst.Ch(0, t, FxConst.K(2.70, 1, 0.9, 10));
-        double chestX = CamVariant.G2sX(l, 0, 1, 32);
-        double chestY = CamVariant.G2sY(l, 0, 1, 55.2);
+        double chestX = CamVariant.G2sX(l, 0, 1, CyviroGeom.HeartCx);
+        double chestY = CamVariant.G2sY(l, 0, 1, CyviroGeom.HeartCy);
         double zoom = FxConst.LerpD(1.0 + (0.12 * FxConst.BeatFx(t - 2.30)), 8.88 * l.S0 / cP0.W, settle);
         double sw = Math.Max(3, 0.030 * cP0.W);
         Ink ink = new Ink(cP0,

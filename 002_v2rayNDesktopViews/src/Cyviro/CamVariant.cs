@@ -58,7 +58,7 @@ public abstract class CamVariant
     public static double G2sY(Lay2 l, double ey, double ez, double y)
     {
         // Gel y = 79.5 is the vertical centre that maps to Ay + ey.
-        return l.Ay + ey + ((y - 79.5) * l.S0 * ez);
+        return l.Ay + ey + ((y - CyviroGeom.FootY) * l.S0 * ez);
     }
 
     public static double S2gX(Lay2 l, double ex, double ez, double x)
@@ -69,7 +69,7 @@ public abstract class CamVariant
 
     public static double S2gY(Lay2 l, double ey, double ez, double y)
     {
-        return 79.5 + ((y - l.Ay - ey) / (l.S0 * ez));
+        return CyviroGeom.FootY + ((y - l.Ay - ey) / (l.S0 * ez));
     }
 
     // Лицо состояний сердечка — общее для вариантов.
@@ -106,7 +106,7 @@ public abstract class CamVariant
         double dist = CyviroGeom.Hypot(dx, dy);
         // Reach is the distance minus the 5 px tip and the 5.6 px forearm, never shorter than the
         // 5.4 hand length.
-        double ext = Math.Max(5.4, dist - 5 - 5.6);
+        double ext = Math.Max(5.4, dist - 5 - CyviroGeom.Upper);
         double deg = Math.Atan2(dx, dy) * 180.0 / Math.PI;
         // Atan2 gives −180..180; this folds it into 0..360.
         if (deg < 0)

@@ -39,14 +39,14 @@ public sealed class EdgeT
         // Pose coordinates are taken relative to the anchor (32, 79.5), then scaled, rotated, and
         // placed at (X, Y). For example, at Er 0 and S 2, (42, 79.5) maps to (X+20, Y).
         var lx = (gx - 32d) * S;
-        var ly = (gy - 79.5) * S;
+        var ly = (gy - CyviroGeom.FootY) * S;
         return X + (lx * _c) - (ly * _sn);
     }
 
     public double G2sY(double gx, double gy)
     {
         var lx = (gx - 32d) * S;
-        var ly = (gy - 79.5) * S;
+        var ly = (gy - CyviroGeom.FootY) * S;
         return Y + (lx * _sn) + (ly * _c);
     }
 
@@ -63,6 +63,6 @@ public sealed class EdgeT
     {
         var qx = (px - X) / S;
         var qy = (py - Y) / S;
-        return 79.5 - (qx * _sn) + (qy * _c);
+        return CyviroGeom.FootY - (qx * _sn) + (qy * _c);
     }
 }

@@ -49,7 +49,7 @@ public sealed class FxArt
 
 public sealed class FxHooks
 {
-  public readonly Avalonia.Media.Color Angry = Svg.Rgb("#EF4444");
+  public readonly Avalonia.Media.Color Angry = Svg.Rgb(FxConst.AccAngry);
   public double Puff;
   public bool PuffWhole;
   public FxFist FistR;

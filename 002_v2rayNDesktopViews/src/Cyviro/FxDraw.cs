@@ -60,7 +60,7 @@ public static class FxDraw
         var tt = calm ? v.Hero : t;                // calm 定格取最高光那一刻
         var frame = v.Frame(tt, l);
         var f = frame.F;
-        var acc = Svg.Rgb(v.Kind ? "#00FFA3" : "#EF4444", 1);
+        var acc = Svg.Rgb(v.Kind ? FxConst.AccKind : FxConst.AccAngry, 1);
         Scrim(dc, scene, v.Kind, calm ? 1 : f.Scrim);
         // In calm mode there is no blob, so land stays false and the face stretch below is never
         // applied.
@@ -110,7 +110,7 @@ public static class FxDraw
             // anchor with rotation and scale. The stretch factors are clamped to 0.001 so the
             // matrix never becomes singular.
             var mt = Mx.Chain(Mx.T(l.Ax + f.Ex, l.Ay + f.Ey), Mx.R(f.Er), Mx.S(sc),
-                Mx.T(-32, -79.5), Mx.T(32, u), Mx.S(Math.Max(0.001, jx), Math.Max(0.001, jy)), Mx.T(-32, -57.5));
+                Mx.T(-32, -CyviroGeom.FootY), Mx.T(32, u), Mx.S(Math.Max(0.001, jx), Math.Max(0.001, jy)), Mx.T(-32, -57.5));
             using (dc.PushTransform(mt))
             {
                 CyviroFigure.Draw(dc, pose, acc, art, fx, hk);
@@ -282,7 +282,7 @@ public static class FxDraw
             var fi = ink.Fill;
             if (fi is { O: > 0.003, Level: > 0.002 })
             {
-                var unit = h.W / 14.8;
+                var unit = h.W / FxConst.HeartW;
                 var scale = Math.Max(0.001, fi.S);
                 var op = FxConst.C01(fi.O) * a;
                 // A unit of 14.8 heart widths maps the heart path onto the heart slot; Mx.T(-32,
@@ -319,7 +319,7 @@ public static class FxDraw
                 {
                     // The hot stroke covers about the last 13% of the route's segments behind
                     // FLine, reaching up to FPen.
-                    var of = Math.Max(0, r.FLine - 0.13 * (r.Route.N - 1));
+                    var of = Math.Max(0, r.FLine - FxInk.InkHotLen * (r.Route.N - 1));
                     var pp = fx.Pool.Take();
                     if (FxInk.RibbonPath(r.Route, of, r.FPen, h, r.Wmul * FxInk.InkHot.K, pp))
                         Dc.Fill(dc, pp.ToGeometry(), FxInk.InkHot.Color, FxInk.InkHot.O * FxConst.C01(ink.Hot) * a);
@@ -354,7 +354,7 @@ public static class FxDraw
         var (l, fx, art, hk) = (scene.Lay3, scene.Fx, scene.Art, scene.Hooks);
         var frame = v.Frame(calm ? v.Hero : t, l);
         var scrim = calm ? 1 : frame.Scrim;
-        var acc = Svg.Rgb(v.Kind ? "#00FFA3" : "#EF4444", 1);
+        var acc = Svg.Rgb(v.Kind ? FxConst.AccKind : FxConst.AccAngry, 1);
         Scrim(dc, scene, v.Kind, scrim);
         // 左侧 42% 暗角渐变（0.8 × 暗场 α）
         var ga = 0.8 * FxConst.C01(scrim);
@@ -384,7 +384,7 @@ public static class FxDraw
         // The figure and the fists are drawn before the paper prims, so the props held in the
         // hands appear on top of both.
         fx.Pool.Begin();
-        var mt = Mx.Chain(Mx.T(place.X, place.Y), Mx.R(place.Er), Mx.S(place.S), Mx.T(-32, -79.5));
+        var mt = Mx.Chain(Mx.T(place.X, place.Y), Mx.R(place.Er), Mx.S(place.S), Mx.T(-32, -CyviroGeom.FootY));
         using (dc.PushTransform(mt))
         {
             CyviroFigure.Draw(dc, pose, acc, art, fx, hk);

@@ -23,7 +23,7 @@ public abstract class EdgeVariant {
 		// dx by sg mirrors the left arm into the right arm's frame.
 		double sx = 32 + sg * 13.6, shy = 52 + ty;
 		double dx = (x - sx) * sg, dy = y - shy;
-		const double u1 = 5.6, u2 = 5.4;
+		const double u1 = CyviroGeom.Upper, u2 = 5.4;
 		double R = CyviroGeom.Hypot(dx, dy), ph = Math.Atan2(dx, dy);
 		// With bones 5.6 and 5.4 the arm is straight from R 10.997 on; ext is 0 at R 11, then
 		// grows to 2 at R about 28.3, e.g. R 19.64 gives ((19.64-5.6)/5.4-1)/1.6 = 1.

@@ -10,7 +10,7 @@ public static class FxInk
 {
     public const double InkHotLen = 0.13;
 
-    public static double[] Hu(double x, double y) => [(x - 32) / 14.8, (y - 50) / 14.8];
+    public static double[] Hu(double x, double y) => [(x - 32) / FxConst.HeartW, (y - 50) / FxConst.HeartW];
 
     private static readonly double[][][] Hseg =
     {

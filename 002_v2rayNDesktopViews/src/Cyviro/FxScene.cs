@@ -43,7 +43,7 @@ public sealed class Lay2
         Ay = 0.86 * h;
         Src = new CamSrc(0.5 * w, System.Math.Max(10, 0.035 * h), 5.5, true);
         Hang = new Point(Src.X, Src.Y + 14);
-        T = new Point(Ax, Ay + (57.5 - 79.5) * S0);
+        T = new Point(Ax, Ay + (57.5 - CyviroGeom.FootY) * S0);
         A = 17 * S0;
         B = 15 * S0;
     }

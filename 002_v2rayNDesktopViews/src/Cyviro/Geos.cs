@@ -118,7 +118,7 @@ namespace v2rayN.Desktop.Views.Cyviro
 
         public GeoKB(Lay3 l)
         {
-            Tr = new EdgeT(0.5 * l.W, 0.8 * l.H, 0, l.S0 * 1.25);
+            Tr = new EdgeT(0.5 * l.W, 0.8 * l.H, 0, l.S0 * FxEdgeVariants.KbZ);
             Cx = Tr.G2sX(32, 52); Cy = Tr.G2sY(32, 52);
             Hw = 42 * Tr.S; K = Hw / 32;
 
@@ -170,7 +170,7 @@ namespace v2rayN.Desktop.Views.Cyviro
 
         public GeoKC(Lay3 l)
         {
-            Tr = new EdgeT(0.3 * l.W, 0.8 * l.H, 0, l.S0 * 1.1);
+            Tr = new EdgeT(0.3 * l.W, 0.8 * l.H, 0, l.S0 * FxEdgeVariants.KcZ);
             Cx = Tr.G2sX(57, 50); Cy = Tr.G2sY(57, 50);
             Hw = 32 * Tr.S;
             Cw = 1.5 * l.S0;
