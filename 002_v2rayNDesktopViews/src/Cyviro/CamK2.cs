@@ -68,9 +68,8 @@ public sealed class CamK2 : CamVariant
         kp.HGlow = FxConst.Ch(0.5, t, FxConst.K(2.62, 1, 1, 6));
         kp.HeartScale = 1.0 + (0.42 * FxConst.BeatFx(t - 2.62)) + (0.20 * FxConst.BeatFx(t - 2.84));
         kp.Cheeks = FxConst.Ch(0, t, FxConst.K(0.9, 0.6, 1, 6), FxConst.K(2.62, 1, 1, 8));
-        // The lift holds while drawing; the second term adds a brief bump at t1, scaled by D =
-        // 0.80.
-        kp.Lift = (0.6 * FxConst.Ss((t - 0.9) / 0.12) * (1.0 - FxConst.Ss((t - t1 - 0.02) / 0.15))) + (D * FxConst.BumpD((t - t1) / 0.22));
+        // The lift holds while drawing; the second term adds a brief bump at t1, scaled by 0.8.
+        kp.Lift = (0.6 * FxConst.Ss((t - 0.9) / 0.12) * (1.0 - FxConst.Ss((t - t1 - 0.02) / 0.15))) + (0.8 * FxConst.BumpD((t - t1) / 0.22));
         kp.Neck = FxConst.Ch(0.45, t, FxConst.K(0.9, 0.30, 0.6, 9), FxConst.K(2.30, 0.40, 0.7, 8));
         CyviroGeom.BlinkNow blink = FxConst.BlinksFx(t, new (double, string)[] { (2.06, "normal") });
         kp.Blink = Math.Max(Math.Max(FxBlob.EyesOpen(t, emerge.Wake), blink.Up), 0.85 * squint);
@@ -82,7 +81,7 @@ public sealed class CamK2 : CamVariant
         CyviroGeom.Head head = FxPose.HeadGeomOf(kp);
         // Gaze follows the average height of the two pen tips.
         double ymeank = (penGy0 + penGy1) / 2;
-        double gazeK = FxConst.Ch(0, t, FxConst.K(emerge.Wake + 0.05, 1, D, 12));
+        double gazeK = FxConst.Ch(0, t, FxConst.K(emerge.Wake + 0.05, 1, 0.8, 12));
         // After 2.30 the downward gaze fades out and a fixed 1.5 downward offset takes over until
         // about 2.90.
         kp.Gy = (gazeK * Math.Max(-4, Math.Min(4, (ymeank - head.Y) * 0.25)) * (1.0 - FxConst.Ss((t - 2.30) / 0.20)))

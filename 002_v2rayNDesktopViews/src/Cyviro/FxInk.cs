@@ -547,7 +547,7 @@ public static class FxInk
             prims.Add(new Prim(p, Haze, Op: 0.035 * op, Tf: tf));
         var p2 = pool.Take();
         if (Ribbon(st, u0, u1, 1.5, 0.3 * wid, null, p2))
-            prims.Add(new Prim(p2, Halo, Op: InkHotLen * op, Tf: tf));
+            prims.Add(new Prim(p2, Halo, Op: 0.13 * op, Tf: tf));
         var p3 = pool.Take();
         if (Ribbon(st, u0, u1, 1, 0, null, p3))
             prims.Add(new Prim(p3, BodyC, Op: (cool ?? 0.97) * op, Tf: tf));
