@@ -46,8 +46,7 @@ public sealed class CamK1 : CamVariant
 
         HeartAt cP0 = new HeartAt(cuspHx, cuspHy, cuspRr, -6.0);
         Route r0 = FxInk.CamRoutes.K1;
-        double lag0 = (t - D0) / D;
-        double ic0 = FxInk.RouteIdx(r0, lag0);
+        double ic0 = FxInk.RouteIdx(r0, (t - D0) / D);
         // Trailing index 0.05 s behind the pen tip; the stroke drawn lies between iT0 and ic0.
         double iT0 = FxInk.RouteIdx(r0, (t - D0 - 0.05) / D);
         double[] q0c = FxInk.RouteAt(r0, ic0);
@@ -59,8 +58,6 @@ public sealed class CamK1 : CamVariant
         double penGy = CamVariant.S2gY(l, 0, 1, by0);
 
         CupArms cup = CupArms.Make();
-
-        double liftK1 = 0.7 * FxConst.Ss((t - 0.9) / 0.12) * (1.0 - FxConst.Ss((t - 2.0) / 0.15));
 
         FxPose k = new FxPose();
         PoseInput kp = k.P;
@@ -77,7 +74,7 @@ public sealed class CamK1 : CamVariant
 
         // Сердечко: два удара — 2.36 и 2.58.
         kp.HeartScale = 1.0 + (0.18 * FxConst.BeatFx(t - 2.36)) + (0.18 * FxConst.BeatFx(t - 2.58));
-        kp.Lift = liftK1;
+        kp.Lift = 0.7 * FxConst.Ss((t - 0.9) / 0.12) * (1.0 - FxConst.Ss((t - 2.0) / 0.15));
         kp.Neck = FxConst.Ch(0.45, t, FxConst.K(0.90, 0.62, 0.6, 9), FxConst.K(2.10, 0.50, 0.7, 8));
         CamVariant.Blink(k, t, emerge, (2.22, "normal"));
 

@@ -66,10 +66,8 @@ public sealed class EdgeKA : EdgeVariant {
 		p.HeartScale = 1 + 0.18 * FxConst.BeatFx(t - 2.32);
 		p.HGlow = FxConst.Ch(0.5, t, FxConst.K(2.10, 1, 1, 6));
 		// The frame's envelope fades out 0.18s after the drive ends.
-		double acty = Te;
-
 		return new EdgeFrame(
-			gT, o, FxConst.Ch(0, t, FxConst.K(0, 1, 1, 11), FxConst.K(acty + 0.18, 0, 1, 7)),
+			gT, o, FxConst.Ch(0, t, FxConst.K(0, 1, 1, 11), FxConst.K(Te + 0.18, 0, 1, 7)),
 			0, null, null,
 			(hs, pool) => {
 				var list = new List<Prim>();

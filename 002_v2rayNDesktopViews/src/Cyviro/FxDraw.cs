@@ -258,9 +258,8 @@ public static class FxDraw
             {
                 var op = FxConst.C01(cord.O) * a;
                 var g = c.ToGeometry();
-                var brush = Svg.Rgb("#5f7d70", 1);
                 Dc.Stroke(dc, g, Svg.Rgb("#06100b", 1), 6, op, PenLineCap.Round);
-                Dc.Stroke(dc, g, brush, 3.6, op, PenLineCap.Round);
+                Dc.Stroke(dc, g, Svg.Rgb("#5f7d70", 1), 3.6, op, PenLineCap.Round);
                 Dc.Stroke(dc, g, Svg.Rgb("#cfe9dd", 1), 1, 0.35 * op, PenLineCap.Round);
             }
             if (cord.Cur > 0)
@@ -309,9 +308,8 @@ public static class FxDraw
             {
                 foreach (var lay in FxInk.InkCam)
                 {
-                    var route = r.Route;
                     var pp = fx.Pool.Take();
-                    if (FxInk.RibbonPath(route, 0, Math.Max(0, r.FLine), h, r.Wmul * lay.K, pp))
+                    if (FxInk.RibbonPath(r.Route, 0, Math.Max(0, r.FLine), h, r.Wmul * lay.K, pp))
                         Dc.Fill(dc, pp.ToGeometry(), lay.Color, FxConst.C01(lay.O * ink.LineO) * a);
                 }
 

@@ -77,7 +77,7 @@ namespace v2rayN.Desktop.Views.Cyviro
             {
                 // The tail grows to 13% of Hw over 18 steps; the quadratic side term bends it
                 // slightly as it lengthens.
-                double aa = (k / (double)(TAIL * 1.0)) * 0.13 * Hw;
+                double aa = ((double)k / TAIL) * 0.13 * Hw;
                 pts.Add(new[] { l0[0] + fx * aa - fy * 0.0016 * aa * aa, l0[1] + fy * aa + fx * 0.0016 * aa * aa });
             }
             var tw = new Poly(pts);
@@ -174,7 +174,7 @@ namespace v2rayN.Desktop.Views.Cyviro
             Cx = Tr.G2sX(57, 50); Cy = Tr.G2sY(57, 50);
             Hw = 32 * Tr.S;
             Cw = 1.5 * l.S0;
-            var bCw = Cw; double cw = bCw;
+            double cw = Cw;
             // Angles PI to 3*PI trace one full turn starting from PI, so pts[0] and the stroke
             // start sit at that point.
             var pts = FxInk.HeartPts(Cx, Cy, Hw, Math.PI, 3 * Math.PI, 1, 240, null);
