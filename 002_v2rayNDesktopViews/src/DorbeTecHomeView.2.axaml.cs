@@ -33,8 +33,8 @@ public partial class DorbeTecHomeView : ReactiveUserControl<StatusBarViewModel>,
             return;
         }
 
-        var paint = FennenorCardStateResolver.Resolve(state, planeBExpire, null);
-        switch (paint)
+        var cardState = FennenorCardStateResolver.Resolve(state, planeBExpire, null);
+        switch (cardState)
         {
             case Account.FennenorHomeCardState.Inactive:
                 RenderInactiveCard(state);
@@ -105,7 +105,7 @@ public partial class DorbeTecHomeView : ReactiveUserControl<StatusBarViewModel>,
     private void ApplyMasterConnectionState(bool connected, bool partial)
     {
         bool fetching = ViewModel?.SpeedFetching == true;
-        bool closedPill = connected && !partial;
+        bool fullyConnected = connected && !partial;
         // Any state other than fully connected, not fetching and not blocked by the kill switch
         // ends the breathing animation first; every branch below then releases the handover.
         if (!(ViewModel?.IsKillSwitchBlocking != true && !fetching && connected && !partial))
@@ -141,7 +141,7 @@ public partial class DorbeTecHomeView : ReactiveUserControl<StatusBarViewModel>,
         // Transition classes are added only on an edge: "arriving" when entering full connection
         // from any other state, "dropping" when leaving "connected"; a repeated call with the same
         // state leaves them untouched.
-        if (closedPill && !Classes.Contains("connected"))
+        if (fullyConnected && !Classes.Contains("connected"))
         {
             Classes.Remove("dropping");
             Classes.Add("arriving");

@@ -43,7 +43,7 @@ public partial class DorbeTecHomeView
     }
 
     /// <summary>The companion looks at the pointer while it moves over the home screen.</summary>
-    private void WireAimi()
+    private void WireCompanionGaze()
     {
         PointerMoved += (_, e) =>
         {

@@ -41,14 +41,14 @@ public partial class DorbeTecHomeView : ReactiveUserControl<StatusBarViewModel>,
         // The parameterless constructor has no view model, so the emblem starts in the
         // disconnected pose.
         PaintTurbine(ServiceLib.Handler.FennenorTurbinePose.Disconnected);
-        WireAimi();
+        WireCompanionGaze();
     }
 
     public DorbeTecHomeView(FennenorShellView shell)
     {
         InitializeComponent();
         WireInteractionMirrors();
-        WireAimi();
+        WireCompanionGaze();
         _shell = shell;
         ViewModel = StatusBarViewModel.Instance;
         if (_shell is not null)

@@ -119,7 +119,7 @@ namespace v2rayN.Desktop.Views
         {
             // Top alignment with a 7 px top margin keeps the dot beside the first 20 px line
             // instead of centred on a wrapped paragraph.
-            var rail = new Avalonia.Controls.Shapes.Ellipse
+            var dot = new Avalonia.Controls.Shapes.Ellipse
             {
                 Width = 4,
                 Height = 4,
@@ -127,7 +127,7 @@ namespace v2rayN.Desktop.Views
                 VerticalAlignment = Avalonia.Layout.VerticalAlignment.Top,
                 Margin = new Avalonia.Thickness(0, 7, 8, 0)
             };
-            Grid.SetColumn(rail, 0);
+            Grid.SetColumn(dot, 0);
 
             var textBlock = BuildParagraph(text);
             Grid.SetColumn(textBlock, 1);
@@ -135,7 +135,7 @@ namespace v2rayN.Desktop.Views
             return new Grid
             {
                 ColumnDefinitions = new ColumnDefinitions("Auto,*"),
-                Children = { rail, textBlock }
+                Children = { dot, textBlock }
             };
         }
 

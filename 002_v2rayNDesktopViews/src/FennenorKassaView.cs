@@ -168,7 +168,7 @@ public sealed partial class FennenorKassaView : Panel
                 new TextBlock { Text = "Поздравляем!", FontSize = 24, FontWeight = FontWeight.ExtraBold,
                                 LetterSpacing = -0.4, Foreground = Brushes.White },
                 new TextBlock { Text = "Места добавлены", FontSize = 14, FontWeight = FontWeight.Bold,
-                                Margin = new Thickness(0, 4, 0, 0), Foreground = new SolidColorBrush(Ink2) },
+                                Margin = new Thickness(0, 4, 0, 0), Foreground = new SolidColorBrush(InkSoft) },
             },
         };
 
@@ -188,7 +188,7 @@ public sealed partial class FennenorKassaView : Panel
             Children = { headline, _stamp },
         };
 
-        _arrow = new TextBlock { Text = "→", FontSize = 26, VerticalAlignment = VerticalAlignment.Center, Foreground = new SolidColorBrush(Ink2) };
+        _arrow = new TextBlock { Text = "→", FontSize = 26, VerticalAlignment = VerticalAlignment.Center, Foreground = new SolidColorBrush(InkSoft) };
         _afterText = new TextBlock
         {
             Text = after.ToString(System.Globalization.CultureInfo.InvariantCulture),
@@ -430,8 +430,8 @@ public sealed partial class FennenorKassaView : Panel
         float heroAt = SeatsImpactMs;
         // _land is in ascending order, so _land[0] is the earliest landing. The arrow starts 220
         // ms before it and finishes 40 ms after. With no new seats it falls back to SeatsImpactMs.
-        float lastLand = _land.Length > 0 ? _land[0] : heroAt;
-        double arrowIn = OutCubic(Span(clock, lastLand - 220, 260));
+        float firstLand = _land.Length > 0 ? _land[0] : heroAt;
+        double arrowIn = OutCubic(Span(clock, firstLand - 220, 260));
         _arrow.Opacity = arrowIn;
         _arrow.RenderTransform = Translate(Mix(-6, 0, arrowIn), 0);
         foreach (var s in _seats)
@@ -441,8 +441,8 @@ public sealed partial class FennenorKassaView : Panel
             s.Lit = s.K >= 0 && s.K < _land.Length && clock >= _land[s.K];
             if (s.K >= 0 && s.K < _land.Length)
             {
-                double prog2 = OutCubic(Span(clock, _land[s.K], 320));
-                double env = Math.Sin(Math.PI * prog2);
+                double landProg = OutCubic(Span(clock, _land[s.K], 320));
+                double env = Math.Sin(Math.PI * landProg);
                 // The squash peaks mid-span at about +16% width and -14% height, then returns to 1
                 // after 320 ms.
                 s.RenderTransform = new ScaleTransform(1 + 0.16 * env, 1 - 0.14 * env);
@@ -748,6 +748,6 @@ public sealed partial class FennenorKassaView : Panel
         OffsetX = 0,
         OffsetY = 0,
     };
-    static readonly Avalonia.Media.Color Ink2 = Avalonia.Media.Color.Parse("#E8EEEA");
+    static readonly Avalonia.Media.Color InkSoft = Avalonia.Media.Color.Parse("#E8EEEA");
     static readonly Avalonia.Media.Color Zinc300 = Avalonia.Media.Color.Parse("#D4D4D8");
 }

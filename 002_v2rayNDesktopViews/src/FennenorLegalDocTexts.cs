@@ -30,14 +30,14 @@ public enum FennenorLegalBlockKind
 /// renumbering the following texts by hand, and also any cross-reference to them, as "п. 4.3." in
 /// clause 4.4 refers to 4.3. A bullet list has no grouping object. It is simply a run of
 /// consecutive Bullet blocks, often after a Paragraph that introduces it, as in 4.3 and 4.1.
-/// Section 03 of the Agreement shows that a section may also consist of bullets alone.
+/// Section 03 of the Privacy doc shows that a section may also consist of bullets alone.
 /// </summary>
 public sealed record FennenorLegalBlock(FennenorLegalBlockKind Kind, string Text);
 
 /// <summary>
 /// Both documents are static get-only properties, so each is built once when the type is first used
 /// and the same instance is shared by every screen that shows it. Only the License title comes from
-/// ResUI and so follows the UI language. The Agreement title, both tags and all section and block
+/// ResUI and so follows the UI language. The Privacy title, both tags and all section and block
 /// texts are fixed Russian literals. Translating a document therefore means editing these strings,
 /// not the resources. Section order on screen is list order. Number is a display string with its
 /// trailing dot, such as "01.", so it is not a sort key. IconKey is a plain string key, and nothing
@@ -95,7 +95,7 @@ public sealed record FennenorLegalDoc(
     /// <summary>
     /// Политика обработки данных: иконка Shield, разделы 01–07.
     /// </summary>
-    public static FennenorLegalDoc Agreement { get; } = new(
+    public static FennenorLegalDoc Privacy { get; } = new(
         Title: "Конфиденциальность",
         Tag: "ПОЛИТИКА ОБРАБОТКИ ДАННЫХ",
         IconKey: "Fennenor.Icon.Shield",

@@ -334,7 +334,7 @@ public partial class FennenorPaymentsDialog : UserControl
             // Marking the hold as fired keeps the release that follows the right-click from also
             // counting as a tap.
             _holdFired = true;
-            OpenUnlinkWindow(method, card);
+            OpenUnlinkPopup(method, card);
             e.Handled = true;
             return;
         }
@@ -350,7 +350,7 @@ public partial class FennenorPaymentsDialog : UserControl
             if (_pressed is { } held && _pressedCard is { } heldCard)
             {
                 _holdFired = true;
-                OpenUnlinkWindow(held, heldCard);
+                OpenUnlinkPopup(held, heldCard);
             }
         };
         _holdTimer.Start();
@@ -420,7 +420,7 @@ public partial class FennenorPaymentsDialog : UserControl
     }
 
     /// <summary>Вынесенная подсказка «Отвязать» открывается по правому клику или удержанию и не меняет раскладку карточки.</summary>
-    private void OpenUnlinkWindow(FennenorPaymentMethod method, Border card)
+    private void OpenUnlinkPopup(FennenorPaymentMethod method, Border card)
     {
         var button = new Button
         {
@@ -431,9 +431,9 @@ public partial class FennenorPaymentsDialog : UserControl
             BorderThickness = new Thickness(1),
             Content = new TextBlock { Text = "Отвязать", FontSize = 13, FontWeight = FontWeight.SemiBold, Foreground = Brush("#FCA5A5") },
         };
-        button.Click += (_, _) => ShowWindow(BuildConfirm(method), card);
+        button.Click += (_, _) => ShowPopup(BuildConfirm(method), card);
         AutomationProperties.SetAutomationId(button, "card.delete:" + method.Id.ToString(CultureInfo.InvariantCulture));
-        ShowWindow(button, card);
+        ShowPopup(button, card);
     }
 
     /// <summary>Подтверждение отвязки: вопрос, пояснение, «Отмена» и «Отвязать».</summary>
@@ -488,7 +488,7 @@ public partial class FennenorPaymentsDialog : UserControl
     /// <summary>
     /// Ставит подсказку над карточкой, по её центру и в пределах оверлея.
     /// </summary>
-    private void ShowWindow(Control content, Border card)
+    private void ShowPopup(Control content, Border card)
     {
         overlay.Children.Clear();
         var menu = new Border { CornerRadius = new CornerRadius(18), Background = Brush("#1A1414"), BorderBrush = Brush("#4DEF4444"), BorderThickness = new Thickness(1), Padding = new Thickness(14), Child = content };

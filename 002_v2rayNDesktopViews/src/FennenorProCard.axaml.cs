@@ -167,8 +167,8 @@ public partial class FennenorProCard : UserControl
             avatarImageHost.IsVisible = false;
             return;
         }
-        long expected = userId.Value;
-        var cached = FennenorAvatarLoader.TryGetCached(expected);
+        long id = userId.Value;
+        var cached = FennenorAvatarLoader.TryGetCached(id);
         if (cached is not null)
         {
             avatarImage.Source = cached;
@@ -177,7 +177,7 @@ public partial class FennenorProCard : UserControl
         }
         // Cold cache: keep the photo hidden until the bitmap lands.
         avatarImageHost.IsVisible = false;
-        _ = LoadAvatarAsync(expected, gen);
+        _ = LoadAvatarAsync(id, gen);
     }
 
     private async System.Threading.Tasks.Task LoadAvatarAsync(long userId, int gen)

@@ -112,7 +112,7 @@ public partial class FennenorPurchaseDialog : UserControl
         // The second argument is true when no slot quote has been loaded, which lets the hint
         // describe an estimate.
         rows.Children.Add(ReceiptRow("Спишется сейчас", FennenorSeats.ChargeHint(quote, _slotQuote == null),
-            amount is { } gate ? $"{gate} ₽" : string.Empty, TextWhiteHex, 18));
+            amount is { } rub ? $"{rub} ₽" : string.Empty, TextWhiteHex, 18));
         rows.Children.Add(DashedLine());
         // Every receipt states the unchanged cycle end (the continuity contract).
         rows.Children.Add(ReceiptRow("Подписка до", "срок не меняется",

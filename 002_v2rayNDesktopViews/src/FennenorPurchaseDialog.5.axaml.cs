@@ -25,7 +25,7 @@ public partial class FennenorPurchaseDialog : UserControl
     /// and settles slowly, and it is shared by the height and opacity transitions of the device
     /// section.
     /// </summary>
-    private const string CardEasing = "0.16,1,0.3,1";
+    private const string DeviceSectionEasing = "0.16,1,0.3,1";
 
     private Border dlgScrim;
     private Border dlgCard;
@@ -183,13 +183,13 @@ public partial class FennenorPurchaseDialog : UserControl
             {
                 Property = Layoutable.HeightProperty,
                 Duration = TimeSpan.FromMilliseconds(300),
-                Easing = Easing.Parse(CardEasing)
+                Easing = Easing.Parse(DeviceSectionEasing)
             },
             new DoubleTransition
             {
                 Property = Visual.OpacityProperty,
                 Duration = TimeSpan.FromMilliseconds(200),
-                Easing = Easing.Parse(CardEasing)
+                Easing = Easing.Parse(DeviceSectionEasing)
             }
         };
 

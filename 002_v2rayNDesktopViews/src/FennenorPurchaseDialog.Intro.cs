@@ -81,7 +81,7 @@ public partial class FennenorPurchaseDialog
         }
         if (index >= _privacyStart && index < _privacyEnd)
         {
-            return FennenorLegalDoc.Agreement;
+            return FennenorLegalDoc.Privacy;
         }
         return null;
     }
@@ -134,6 +134,6 @@ public partial class FennenorPurchaseDialog
 
     /// <summary>Process-wide, so every sheet shares one charge marker store.</summary>
     internal static FennenorChargeMarkerStore ChargeMarkers()
-        => _sharedMarker ?? (_sharedMarker = new FennenorFileChargeMarkerStore(Utils.GetConfigPath("")));
+        => _sharedChargeMarkers ?? (_sharedChargeMarkers = new FennenorFileChargeMarkerStore(Utils.GetConfigPath("")));
 
 }

@@ -182,7 +182,7 @@ public partial class FennenorPurchaseDialog
     {
         rcvRenew.IsVisible = false;
         rcvSlotHost.IsVisible = true;
-        txtConfirmTitle.Text = SlotKey;
+        txtConfirmTitle.Text = ExtraSeatsLabel;
         txtConfirmSubtitle.Text = "Способ оплаты";
 
         var body = new StackPanel { Spacing = 12 };

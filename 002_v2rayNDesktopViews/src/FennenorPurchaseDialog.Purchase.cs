@@ -195,7 +195,7 @@ public partial class FennenorPurchaseDialog
         var extras = Math.Max(0, _slotTarget - seats.Limit);
         var minExtras = Math.Max(0, _slotMinTarget - seats.Limit);
         var maxExtras = Math.Max(minExtras, seats.Ceiling - seats.Limit);
-        slotHost.Children.Add(BuildQtyRow(SlotKey, extras, extras > minExtras, extras < maxExtras));
+        slotHost.Children.Add(BuildQtyRow(ExtraSeatsLabel, extras, extras > minExtras, extras < maxExtras));
         slotHost.Children.Add(new Border { Height = 22 });
         slotHost.Children.Add(BuildSlotReceipt(tick: true));
         if (_slotLastQuoteError is { } qe)

@@ -92,9 +92,9 @@ public partial class FennenorPurchaseDialog : UserControl
     private DispatcherTimer? _slotDoneClose;
     private readonly List<IDisposable> _kassaLook = new();
 
-    private const string SlotKey = "Ещё мест";
+    private const string ExtraSeatsLabel = "Ещё мест";
 
-    private static FennenorChargeMarkerStore? _sharedMarker;
+    private static FennenorChargeMarkerStore? _sharedChargeMarkers;
 
     private const string QuoteErrorTitle = "Не удалось узнать цену доплаты";
     private const string PayErrorTitle = "Не удалось перейти к оплате";

@@ -92,15 +92,15 @@ public sealed record FennenorServerRow
     {
         var p = Math.Clamp(loadPercent, 0, 100);
         var frac = p / 100.0;
-        var load = p <= LoadGreenMax ? RingGreen : p <= LoadAmberMax ? RingAmber : RingRed;
+        var tierColor = p <= LoadGreenMax ? RingGreen : p <= LoadAmberMax ? RingAmber : RingRed;
         return new ConicGradientBrush
         {
             Center = Avalonia.RelativePoint.Center,
             Angle = 0,
             GradientStops =
             {
-                new GradientStop(load, 0),
-                new GradientStop(load, frac),
+                new GradientStop(tierColor, 0),
+                new GradientStop(tierColor, frac),
                 new GradientStop(RingTrack, frac),
                 new GradientStop(RingTrack, 1),
             },
@@ -110,23 +110,23 @@ public sealed record FennenorServerRow
     public static Avalonia.Media.IBrush BuildLoadTierBrush(int loadPercent)
     {
         var p = Math.Clamp(loadPercent, 0, 100);
-        var load = p <= LoadGreenMax ? RingGreen : p <= LoadAmberMax ? RingAmber : RingRed;
-        return new SolidColorBrush(load, 1);
+        var tierColor = p <= LoadGreenMax ? RingGreen : p <= LoadAmberMax ? RingAmber : RingRed;
+        return new SolidColorBrush(tierColor, 1);
     }
 
     public static Avalonia.Media.IBrush BuildLoadGrooveBrush(int loadPercent)
     {
         var p = Math.Clamp(loadPercent, 0, 100);
         var frac = p / 100.0;
-        var load = p <= LoadGreenMax ? RingGreen : p <= LoadAmberMax ? RingAmber : RingRed;
+        var tierColor = p <= LoadGreenMax ? RingGreen : p <= LoadAmberMax ? RingAmber : RingRed;
         return new LinearGradientBrush
         {
             StartPoint = new(0, 0.5, Avalonia.RelativeUnit.Relative),
             EndPoint = new(1, 0.5, Avalonia.RelativeUnit.Relative),
             GradientStops =
             {
-                new GradientStop(load, 0),
-                new GradientStop(load, frac),
+                new GradientStop(tierColor, 0),
+                new GradientStop(tierColor, frac),
                 new GradientStop(RingTrack, frac),
                 new GradientStop(RingTrack, 1),
             },

@@ -16,9 +16,9 @@ namespace v2rayN.Desktop.Views
 {
     public partial class FennenorServersView : UserControl
     {
-        private partial class XamlClosure_6
+        private partial class GroupTemplate
         {
-            public static object Build_2(IServiceProvider provider)
+            public static object BuildGroup(IServiceProvider provider)
             {
                 var root = (FennenorServersView)((IRootObjectProvider)provider.GetService(typeof(IRootObjectProvider))!).RootObject;
                 var nameScope = provider.GetService(typeof(INameScope)) as INameScope;
@@ -157,13 +157,13 @@ namespace v2rayN.Desktop.Views
                 chevron.Child = CreateIcon(root, "Fennenor.Icon.ChevronDown", "Fennenor.Brush.PlateDim");
                 chevronZone.Children.Add(chevron);
 
-                // Each item container calls Build_4 with the shared provider; the row object
+                // Each item container calls BuildRow with the shared provider; the row object
                 // passed to the template is not used in building the control.
                 var content = new ItemsControl
                 {
                     Name = "grpContent",
-                    ItemsPanel = new FuncTemplate<Panel>(() => (Panel)Build_3(provider)),
-                    ItemTemplate = new FuncDataTemplate<FennenorServerRow>((row, scope) => (Control)Build_4(provider)),
+                    ItemsPanel = new FuncTemplate<Panel>(() => (Panel)BuildRowsPanel(provider)),
+                    ItemTemplate = new FuncDataTemplate<FennenorServerRow>((row, scope) => (Control)BuildRow(provider)),
                 };
                 nameScope?.Register("grpContent", content);
                 content.Bind(ItemsControl.ItemsSourceProperty, new Binding("Rows"));

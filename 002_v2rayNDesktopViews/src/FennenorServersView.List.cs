@@ -59,7 +59,7 @@ public partial class FennenorServersView
             filters.Children.Add(button);
         }
         panel.Children.Add(filters);
-        _groupList.ItemTemplate = new FuncDataTemplate<FennenorCountryGroup>((_, _) => (Control)XamlClosure_6.Build_2(new TemplateServices(this)));
+        _groupList.ItemTemplate = new FuncDataTemplate<FennenorCountryGroup>((_, _) => (Control)GroupTemplate.BuildGroup(new TemplateServices(this)));
         panel.Children.Add(_groupList);
         _emptyText.Classes.Add("mono");
         panel.Children.Add(_emptyText);
@@ -173,11 +173,11 @@ public partial class FennenorServersView
         }
     }
 
-    private partial class XamlClosure_6
+    private partial class GroupTemplate
     {
-        private static object Build_3(IServiceProvider provider) => CreateSpacedPanel();
+        private static object BuildRowsPanel(IServiceProvider provider) => CreateSpacedPanel();
 
-        private static object Build_4(IServiceProvider provider) =>
+        private static object BuildRow(IServiceProvider provider) =>
             ((FennenorServersView)((IRootObjectProvider)provider.GetService(typeof(IRootObjectProvider))!).RootObject)
                 .BuildServerRow((INameScope)provider.GetService(typeof(INameScope))!);
     }

@@ -13,7 +13,6 @@ using ServiceLib.Fennenor.Journal;
 using ServiceLib.Common;
 using ServiceLib.Resx;
 using ServiceLib.ViewModels;
-using FennenorStatusBarInstance = ServiceLib.ViewModels.StatusBarViewModel;
 
 namespace v2rayN.Desktop.Views;
 
@@ -42,12 +41,12 @@ public partial class FennenorServersView : UserControl
         string? activeIndexId)
     {
         var profileRemarks = profiles.Select(p => p.Remarks).ToList();
-        var favorites = FennenorStatusBarInstance.Instance.FennenorFavoriteServerCodes;
-        var bannerFr = FennenorStatusBarInstance.Instance.GetOrCreateFreshness();
+        var favorites = StatusBarViewModel.Instance.FennenorFavoriteServerCodes;
+        var freshness = StatusBarViewModel.Instance.GetOrCreateFreshness();
         // Load ring, tier and percentage text are filled only while the last server list is
         // considered live; when the freshness flag is false they stay null. A null freshness
         // object counts as live.
-        var trustTelemetry = bannerFr?.LastServersAreLive != false;
+        var trustTelemetry = freshness?.LastServersAreLive != false;
 
         // A picked code that no longer appears in the server list is dropped, so the Auto row
         // becomes the selected one and a stale pick never leaves the list with nothing selected.
@@ -169,7 +168,7 @@ public partial class FennenorServersView : UserControl
                 await vm.SetDefaultServerSelectionOnly();
             }
 
-            var statusBar = FennenorStatusBarInstance.Instance;
+            var statusBar = StatusBarViewModel.Instance;
             // Auto rows and rows with a code persist a code (null for Auto); fallback rows, which
             // have no code, persist only the profile remark.
             if (row.IsAuto || row.Code.IsNotEmpty())

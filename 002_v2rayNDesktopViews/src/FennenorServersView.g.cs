@@ -111,19 +111,19 @@ namespace v2rayN.Desktop.Views
             loadFill.Bind(Border.BackgroundProperty, new Binding("LoadGrooveBrush"));
             rowLoadBar.Child = loadFill;
 
-            var delay = new TextBlock
+            var loadText = new TextBlock
             {
                 FontWeight = FontWeight.Bold,
                 TextAlignment = TextAlignment.Right,
                 VerticalAlignment = VerticalAlignment.Center,
             };
-            Grid.SetColumn(delay, 2);
-            delay.Classes.Add("mono");
-            delay.Bind(TextBlock.TextProperty, new Binding("LoadText"));
-            delay.Bind(Visual.IsVisibleProperty, new Binding("HasRing"));
-            BindResource(delay, TextBlock.FontSizeProperty, "Fennenor.Text.13");
-            delay.Bind(TextBlock.ForegroundProperty, new Binding("LoadTierBrush"));
-            grid.Children.Add(delay);
+            Grid.SetColumn(loadText, 2);
+            loadText.Classes.Add("mono");
+            loadText.Bind(TextBlock.TextProperty, new Binding("LoadText"));
+            loadText.Bind(Visual.IsVisibleProperty, new Binding("HasRing"));
+            BindResource(loadText, TextBlock.FontSizeProperty, "Fennenor.Text.13");
+            loadText.Bind(TextBlock.ForegroundProperty, new Binding("LoadTierBrush"));
+            grid.Children.Add(loadText);
 
             var btnRowFav = new Button
             {

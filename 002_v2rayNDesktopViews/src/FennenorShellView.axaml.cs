@@ -396,5 +396,5 @@ public partial class FennenorShellView : UserControl
     }
 
     /// <summary>Открытая модалка важной новости, если есть.</summary>
-    public FennenorImportantNewsModal? ImportantNewsWindow => conNewsModal.Content as FennenorImportantNewsModal;
+    public FennenorImportantNewsModal? ImportantNewsModal => conNewsModal.Content as FennenorImportantNewsModal;
 }

@@ -172,8 +172,8 @@ internal sealed class KassaConfetti : Avalonia.Controls.Control
                 continue;
             // All motion is a closed-form function of elapsed time, so any frame can be drawn out
             // of order.
-            var t2 = _t - p.T0;
-            if (t2 < 0 || t2 > p.Life)
+            var age = _t - p.T0;
+            if (age < 0 || age > p.Life)
                 continue;
             Point origin;
             if (p.Anchor == 0)
@@ -186,7 +186,7 @@ internal sealed class KassaConfetti : Avalonia.Controls.Control
                 var sp = s >= 0 && s < a.Seats.Length ? a.Seats[s] : new Point((a.SlotLeft + a.SlotRight) / 2, a.SlotY);
                 origin = new Point(sp.X + p.U, sp.Y + p.V);
             }
-            var sec = t2 / 1000;
+            var sec = age / 1000;
             // Motion with linear drag K and gravity G; linear tends to 1, so drift stops at Vx/K
             // while fall tends to the terminal speed G/K. With K = 3 and G = 1500 that is 500
             // px/s.
@@ -196,7 +196,7 @@ internal sealed class KassaConfetti : Avalonia.Controls.Control
             var oy = origin.Y + (p.Vy - gOver) / p.K * linear + gOver * sec;
             if (p.Shape >= KassaSalvo.Spark)
             {
-                DrawSpark(ctx, p, ox, oy, t2);
+                DrawSpark(ctx, p, ox, oy, age);
                 continue;
             }
             var life = p.Life / 1000;
@@ -234,10 +234,10 @@ internal sealed class KassaConfetti : Avalonia.Controls.Control
         }
     }
 
-    private static void DrawSpark(DrawingContext ctx, KassaSalvo.Particle p, double x, double y, double t2)
+    private static void DrawSpark(DrawingContext ctx, KassaSalvo.Particle p, double x, double y, double age)
     {
-        var life = t2 / p.Life;
-        var sec = t2 / 1000;
+        var life = age / p.Life;
+        var sec = age / 1000;
         // The factor W/32 scales the 32-px glow drawing down to the spark's size; the size ramps
         // up over the first 10% of life and down over the last 30%.
         var grow = (0.5 + 0.5 * Math.Abs(Math.Sin(p.Fp + p.Fs * sec))) * (life > 0.7 ? (1 - life) / 0.3 : 1)
