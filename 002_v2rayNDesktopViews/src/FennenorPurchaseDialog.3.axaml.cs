@@ -23,7 +23,7 @@ namespace v2rayN.Desktop.Views;
 
 public partial class FennenorPurchaseDialog : UserControl
 {
-    // ---------- +/- per key (full Semi button, 48 px, no stock hover) ----------
+    // ---------- +/- per key (full button, 48 px, no stock hover) ----------
 
     private Grid BuildQtyRow(string key, int value, bool canMinus, bool canPlus)
     {
@@ -98,7 +98,7 @@ public partial class FennenorPurchaseDialog : UserControl
         return button;
     }
 
-    // ---------- receipt ruled panel: quote, breath, amount, cycle ----------
+    // ---------- receipt panel: seats after, charge now, cycle end ----------
 
     private Border BuildSlotReceipt(bool tick)
     {
@@ -199,7 +199,7 @@ public partial class FennenorPurchaseDialog : UserControl
         };
     }
 
-    // ---------- confirm view: pay bar (label + amount + PRIMARY CTA) ----------
+    // ---------- slot step: pay bar (label + amount + CTA to the confirm step) ----------
 
     private Border BuildPayBar()
     {

@@ -5,7 +5,7 @@ namespace v2rayN.Desktop.Views;
 public partial class FennenorServersView : UserControl
 {
     /// <summary>
-    /// Tile filter modes for this view; values are explicit integers.
+    /// Filter modes of the server list; values are explicit integers.
     /// </summary>
     private enum ServerFilter
     {

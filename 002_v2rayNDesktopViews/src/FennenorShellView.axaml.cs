@@ -249,7 +249,7 @@ public partial class FennenorShellView : UserControl
         }
         return BuildPlaceholder(ResUI.menuSetting, ResUI.menuOptionSetting, () =>
         {
-            // Options open in the legacy MainWindow settings dialog.
+            // Options open as the saved config file in the system's editor.
             _owner?.ViewModel?.OptionSettingCmd?.Execute().Subscribe();
         });
     }
