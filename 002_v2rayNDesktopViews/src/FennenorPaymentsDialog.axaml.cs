@@ -203,7 +203,7 @@ public partial class FennenorPaymentsDialog : UserControl
         lane.Children.Clear();
         // Before the first load, the lane stays empty even though _methods already holds the /me
         // method. The count and hint stay blank for the same reason.
-        var methods = _methodsKnown ? LaneOrder() : (IReadOnlyList<FennenorPaymentMethod>)System.Array.Empty<FennenorPaymentMethod>();
+        var methods = _methodsKnown ? LaneOrder() : System.Array.Empty<FennenorPaymentMethod>();
         txtMethodsCount.Text = _methodsKnown ? FennenorPaymentsSection.MethodsCountText(methods.Count) : string.Empty;
         txtLaneHint.Text = _methodsKnown ? FennenorPaymentsSection.LaneHint(methods.Count) ?? string.Empty : string.Empty;
         txtLaneHint.IsVisible = !string.IsNullOrEmpty(txtLaneHint.Text);
@@ -221,10 +221,9 @@ public partial class FennenorPaymentsDialog : UserControl
                 card.BorderBrush = Brush("#00FFA3");
                 card.BorderThickness = new Thickness(2);
             }
-            var captured = method;
-            card.PointerPressed += (s, e) => OnCardPressed(captured, (Border)s!, e);
+            card.PointerPressed += (_, e) => OnCardPressed(method, card, e);
             card.PointerMoved += (_, e) => OnCardMoved(e);
-            card.PointerReleased += (_, e) => OnCardReleased(captured, e);
+            card.PointerReleased += (_, e) => OnCardReleased(method, e);
             // The automation id carries the method id in invariant digits so each card can be told
             // apart in UI automation.
             AutomationProperties.SetAutomationId(card, "card.primary:" + method.Id.ToString(CultureInfo.InvariantCulture));

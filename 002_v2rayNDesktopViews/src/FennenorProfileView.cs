@@ -206,7 +206,7 @@ public sealed class FennenorProfileView : UserControl, IFennenorModalHost
 
     private static Button LinkButton(string text)
     {
-        var button = new Button
+        return new Button
         {
             Content = text,
             HorizontalAlignment = HorizontalAlignment.Stretch,
@@ -219,6 +219,5 @@ public sealed class FennenorProfileView : UserControl, IFennenorModalHost
             Foreground = Brushes.White,
             FontSize = 14,
         };
-        return button;
     }
 }

@@ -233,7 +233,7 @@ public partial class FennenorPurchaseDialog
     /// <c>IsHitTestVisible=false</c> so taps on the badge still reach the card.</summary>
     private Border BuildSbpBadge()
     {
-        Border badge = new()
+        return new Border
         {
             Background = Brush(BrandHex),
             CornerRadius = new CornerRadius(50),
@@ -252,7 +252,6 @@ public partial class FennenorPurchaseDialog
                 LetterSpacing = 0.8,
             },
         };
-        return badge;
     }
 
     private Control BuildTypeLogo(FennenorPaymentType type) => type switch
@@ -265,7 +264,7 @@ public partial class FennenorPurchaseDialog
 
     private Control BuildSbpLogo()
     {
-        Border clip = new()
+        return new Border
         {
             Width = 28,
             Height = 28,
@@ -274,13 +273,12 @@ public partial class FennenorPurchaseDialog
             HorizontalAlignment = HorizontalAlignment.Left,
             Child = new Image { Source = LogoImage("Fennenor.Logo.Sbp"), Stretch = Stretch.Uniform },
         };
-        return clip;
     }
 
     /// <summary>T-Pay логотип из ресурса Fennenor.Logo.TPay; крупнее СБП.</summary>
     private Control BuildTPayLogo()
     {
-        Border clip = new()
+        return new Border
         {
             Width = 32,
             Height = 32,
@@ -289,7 +287,6 @@ public partial class FennenorPurchaseDialog
             HorizontalAlignment = HorizontalAlignment.Left,
             Child = new Image { Source = LogoImage("Fennenor.Logo.TPay"), Stretch = Stretch.Uniform },
         };
-        return clip;
     }
 
     /// <summary>SberPay из Assets/sberpay_logo.png; круглый клип.</summary>
@@ -307,7 +304,7 @@ public partial class FennenorPurchaseDialog
             Logging.SaveLog("FennenorPurchaseDialog sberpay logo", ex);
         }
 
-        Border clip = new()
+        return new Border
         {
             Width = 32,
             Height = 32,
@@ -316,7 +313,6 @@ public partial class FennenorPurchaseDialog
             HorizontalAlignment = HorizontalAlignment.Left,
             Child = img,
         };
-        return clip;
     }
 
     /// <summary>Рамка 28×28 с иконкой карты.</summary>

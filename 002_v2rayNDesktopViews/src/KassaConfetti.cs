@@ -95,8 +95,8 @@ internal sealed class KassaSalvo
             }
         }
         // вспышки
-        salvo.Flashes.Add(((double)(impact - 10), 420, 1.5, 150, 1));
-        salvo.Flashes.Add(((double)(impact + 160), 320, 0.8, 110, 0.7));
+        salvo.Flashes.Add((impact - 10, 420, 1.5, 150, 1));
+        salvo.Flashes.Add((impact + 160, 320, 0.8, 110, 0.7));
         return salvo;
     }
 
