@@ -77,7 +77,7 @@ public partial class FennenorPurchaseDialog : UserControl
     private FennenorSlotQuote? _slotQuote;
     private string? _slotLastQuoteError;
     private int _slotQuoteSeq;
-    private string _slotPlan = "year";
+    private string _slotPlan = DefaultPlanId;
 
     private FennenorSlotTopUpService _slots = null!;
     private FennenorSlotBill? _slotWaitingFor;

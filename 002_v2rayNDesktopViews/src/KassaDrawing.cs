@@ -380,7 +380,7 @@ internal sealed class KassaStamp : Control
         var natural = glyphs.Sum(g => g.WidthIncludingTrailingWhitespace);
         // Huruf diratakan mengisi 276px busur, jarak tiap huruf sama.
         var extra = (RingLength - natural) / _text.Length;
-        var start = 3.141592653589793; // mulai dari kiri
+        var start = Math.PI; // mulai dari kiri
         var offset = 0.0;
         foreach (var g in glyphs)
         {
@@ -391,7 +391,7 @@ internal sealed class KassaStamp : Control
             var center = new Point(60 + (45 * Math.Cos(ring)), 60 + (45 * Math.Sin(ring)));
             using (ctx.PushTransform(
                 Matrix.CreateTranslation(-g.WidthIncludingTrailingWhitespace / 2, -g.Baseline)
-                * Matrix.CreateRotation(ring + 1.570796326794896619)
+                * Matrix.CreateRotation(ring + Math.PI / 2)
                 * Matrix.CreateTranslation(center.X, center.Y)))
             {
                 ctx.DrawText(g, new Point(0, 0));
