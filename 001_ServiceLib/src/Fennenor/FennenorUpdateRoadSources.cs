@@ -270,11 +270,11 @@ public sealed class FennenorUpdateRoadSources
             if (signed is not null && !paths.Any(p => p.Path == signed))
             {
                 paths.Add((signed, url));
-                var stream = await DownloadViaRoadsAsync(signed, url, size, matchesSigned, progress, false, ct)
+                var verifiedPath = await DownloadViaRoadsAsync(signed, url, size, matchesSigned, progress, false, ct)
                     .ConfigureAwait(false);
-                if (stream is not null)
+                if (verifiedPath is not null)
                 {
-                    return stream;
+                    return verifiedPath;
                 }
             }
         }
@@ -305,11 +305,11 @@ public sealed class FennenorUpdateRoadSources
 
         foreach (var (path, url) in paths)
         {
-            var stream = await DownloadViaRoadsAsync(path, url, size, matchesSigned, progress, true, ct)
+            var verifiedPath = await DownloadViaRoadsAsync(path, url, size, matchesSigned, progress, true, ct)
                 .ConfigureAwait(false);
-            if (stream is not null)
+            if (verifiedPath is not null)
             {
-                return stream;
+                return verifiedPath;
             }
         }
 
@@ -519,11 +519,11 @@ public sealed class FennenorUpdateRoadSources
 
     private static string? JournalPathOf(string? path)
     {
-        var safe = FennenorRoadFn.JournalPath(path);
+        var journalPath = FennenorRoadFn.JournalPath(path);
         // A path that fails the safety check or looks secret is journaled as null rather than
         // altered.
-        return FennenorJournalSchema.IsSafePath(safe) && !FennenorJournalSchema.LooksSecret(safe)
-            ? safe
+        return FennenorJournalSchema.IsSafePath(journalPath) && !FennenorJournalSchema.LooksSecret(journalPath)
+            ? journalPath
             : null;
     }
 

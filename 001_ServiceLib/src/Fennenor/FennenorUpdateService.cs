@@ -318,14 +318,14 @@ public sealed class FennenorUpdateService
 
         // Without road sources, any verdict reached through the plain mirrors may be read as "up
         // to date".
-        return (await FetchAndVerify728Async(state, now, ct), true);
+        return (await FetchAndVerifyFromMirrorsAsync(state, now, ct), true);
     }
 
     /// <summary>
     /// One fetch per configured URL; a verdict that allows the next mirror
     /// advances, any other verdict is final.
     /// </summary>
-    private async Task<FennenorVerifyResult> FetchAndVerify728Async(
+    private async Task<FennenorVerifyResult> FetchAndVerifyFromMirrorsAsync(
         FennenorUpdateState state, DateTimeOffset now, CancellationToken ct)
     {
         FennenorVerifyResult? last = null;
@@ -398,8 +398,7 @@ public sealed class FennenorUpdateService
         // No road world in composition: sequential single-downloader attempts.
         foreach (var url in pc.Urls ?? new List<string>())
         {
-            var verified = url;
-            if (verified.IsNullOrEmpty())
+            if (url.IsNullOrEmpty())
             {
                 continue;
             }
@@ -410,7 +409,7 @@ public sealed class FennenorUpdateService
             var okDl = false;
             try
             {
-                okDl = await _deps.DownloadFile(verified, dest, DownloadProgress, ct);
+                okDl = await _deps.DownloadFile(url, dest, DownloadProgress, ct);
             }
             catch (Exception ex)
             {
@@ -428,7 +427,7 @@ public sealed class FennenorUpdateService
             }
 
             // Re-verify EVERY downloaded file against the signed size+sha256.
-            if (!MatchesSigned(dest, pc, verified))
+            if (!MatchesSigned(dest, pc, url))
             {
                 TryDelete(dest);
                 continue;

@@ -180,11 +180,11 @@ public sealed class FennenorChatMediaLoader
         catch (Exception ex)
         {
             // The URL never leaves the client; the exception type is all that does.
-            var size = Inner<FennenorRoadBodyTooLargeException>(ex);
-            Logging.SaveLog("FennenorChatMedia load: " + (size
+            var tooLarge = HasInner<FennenorRoadBodyTooLargeException>(ex);
+            Logging.SaveLog("FennenorChatMedia load: " + (tooLarge
                 ? "body over the limit"
                 : ex.GetType().Name));
-            return Refused<FennenorChatPicture>(size ? FennenorChatMediaRefusal.Size : FennenorChatMediaRefusal.Network);
+            return Refused<FennenorChatPicture>(tooLarge ? FennenorChatMediaRefusal.Size : FennenorChatMediaRefusal.Network);
         }
     }
 
@@ -235,7 +235,7 @@ public sealed class FennenorChatMediaLoader
     private static FennenorChatMediaResult<T> Refused<T>(string refusal) where T : class =>
         new(null, refusal);
 
-    private static bool Inner<TException>(Exception ex) where TException : Exception
+    private static bool HasInner<TException>(Exception ex) where TException : Exception
     {
         for (var e = ex; e is not null; e = e.InnerException)
         {

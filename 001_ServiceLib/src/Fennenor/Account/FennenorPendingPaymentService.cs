@@ -170,10 +170,10 @@ public sealed class FennenorPendingPaymentService
                 // The window check uses the saved creation stamp, not this start time, so a
                 // restart does not grant a fresh window.
                 if (FennenorPaymentWaitPolicy.IsUsablePaymentId(fennenor.PendingPaymentId)
-                    && TryReadStamp(fennenor.PendingPaymentCreatedAtUtcMs, out var idxCreatedAt)
-                    && !FennenorPaymentWaitPolicy.IsWindowExpired(_now() - idxCreatedAt))
+                    && TryReadStamp(fennenor.PendingPaymentCreatedAtUtcMs, out var pendingCreatedAt)
+                    && !FennenorPaymentWaitPolicy.IsWindowExpired(_now() - pendingCreatedAt))
                 {
-                    resume = BeginRunLocked(fennenor.PendingPaymentId!, idxCreatedAt, isActiveWait: true);
+                    resume = BeginRunLocked(fennenor.PendingPaymentId!, pendingCreatedAt, isActiveWait: true);
                 }
                 else if (HasActiveRecord(fennenor))
                 {
@@ -1031,11 +1031,11 @@ public sealed class FennenorPendingPaymentService
         var configPath = Utils.GetConfigPath();
         var deviceId = new FennenorDeviceId(configPath);
         var api = FennenorApiClient.CreateDefault(new FennenorTokenStore(configPath), deviceId);
-        var accounts = FennenorAccountPlane.Shared(configPath);
+        var account = FennenorAccountPlane.Shared(configPath);
 
         return new FennenorPurchaseService(
             api,
-            accounts,
+            account,
             _ => { });
     }
 

@@ -87,11 +87,11 @@ public static class FennenorSeats
     {
         // Russian plural rule: last digit 1 gives "место" except 11; 2-4 give "места" except
         // 12-14. So 21 becomes "21 место", 12 becomes "12 мест" and 22 becomes "22 места".
-        var id = n % 10;
-        var nn = n % 100;
+        var mod10 = n % 10;
+        var mod100 = n % 100;
         var word =
-            id == 1 && nn != 11 ? "место" :
-            id >= 2 && id <= 4 && (nn < 10 || nn >= 20) ? "места" : "мест";
+            mod10 == 1 && mod100 != 11 ? "место" :
+            mod10 >= 2 && mod10 <= 4 && (mod100 < 10 || mod100 >= 20) ? "места" : "мест";
         return $"{n} {word}";
     }
 
@@ -100,10 +100,10 @@ public static class FennenorSeats
     /// </summary>
     public static string DayWord(int n)
     {
-        var id = n % 10;
-        var nn = n % 100;
-        if (id == 1 && nn != 11) return "день";
-        if (id >= 2 && id <= 4 && (nn < 10 || nn >= 20)) return "дня";
+        var mod10 = n % 10;
+        var mod100 = n % 100;
+        if (mod10 == 1 && mod100 != 11) return "день";
+        if (mod10 >= 2 && mod10 <= 4 && (mod100 < 10 || mod100 >= 20)) return "дня";
         return "дней";
     }
 

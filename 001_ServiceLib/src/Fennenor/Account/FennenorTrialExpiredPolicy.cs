@@ -32,7 +32,7 @@ public static class FennenorTrialExpiredPolicy
 
     /// <summary>Строка цены: со скидкой — цена со скидкой и зачёркнутая базовая,
     /// без скидки — только базовая; нет плана — (null, null).</summary>
-    public static (string KopecksText, string? StrikeText) PriceLine(FennenorPlanDisplay? month)
+    public static (string PriceText, string? StrikeText) PriceLine(FennenorPlanDisplay? month)
     {
         // With no plan the price text is null despite its non-nullable type, so callers must check
         // for null before using it.
@@ -44,12 +44,12 @@ public static class FennenorTrialExpiredPolicy
         var newPrice = month.DiscountedPrice;
         // Prices are shown as stored, with no formatting; for example a discounted 199 against a
         // base of 299 gives "199 ₽" and a struck-through "299 ₽".
-        if (newPrice is not { } kopecks)
+        if (newPrice is not { } discounted)
         {
             return ($"{month.BasePrice} ₽", null);
         }
 
-        return ($"{kopecks} ₽", $"{month.BasePrice} ₽");
+        return ($"{discounted} ₽", $"{month.BasePrice} ₽");
     }
 
     /// <summary>Месячный план (Id == "month") или null, если его нет.</summary>

@@ -227,7 +227,7 @@ public sealed class FennenorFreshnessService
             string? subUserinfo = null;
             FennenorRoadTrust fetchTrust = FennenorRoadTrust.None;
             bool fetchDecides = true;
-            FennenorSubTransport? fennenorSubWire = null;
+            FennenorSubTransport? subTransport = null;
             if (storedOn)
             {
                 // The fetch gets both the caller's token and the deadline. Only a deadline firing
@@ -239,12 +239,12 @@ public sealed class FennenorFreshnessService
                         with { Conn = Line(storedOn, journalConn, "refused", "cancel_user", startTs) };
                 }
 
-                fennenorSubWire = sub.Outcome;
+                subTransport = sub.Outcome;
                 switch (ClassifySubAnswer(sub))
                 {
                     case FennenorSubVerdict.ServerSaidNo:
                         return AbortAndLog(FennenorFreshnessAbort.ServerSaidNo, ResUI.MsgFennenorSubFetchFailed, "server-said-no")
-                            with { SubTransport = fennenorSubWire, Conn = Line(storedOn, journalConn, "refused", "server_said_no", startTs) };
+                            with { SubTransport = subTransport, Conn = Line(storedOn, journalConn, "refused", "server_said_no", startTs) };
                     case FennenorSubVerdict.NoAnswer:
                         // No answer from the backend lets the stored profiles stand in, subject to
                         // the origin check in ConnectStoredAsync.
@@ -257,7 +257,7 @@ public sealed class FennenorFreshnessService
                         break;
                     default:
                         return AbortAndLog(FennenorFreshnessAbort.FetchFailed, ResUI.MsgFennenorSubFetchFailed, "unknown-answer")
-                            with { SubTransport = fennenorSubWire, Conn = Line(storedOn, journalConn, "refused", "unknown", startTs) };
+                            with { SubTransport = subTransport, Conn = Line(storedOn, journalConn, "refused", "unknown", startTs) };
                 }
             }
             else if (fetcher.Origin is not null)
@@ -326,7 +326,7 @@ public sealed class FennenorFreshnessService
             // -2 from the import path falls back to the stored profiles when stored connect is on.
             // Without stored connect it counts as a failed import below.
             if (imported == -2 && storedOn)
-                return await ConnectStoredAsync(fetcher, row, uuid, ux, fennenorSubWire ?? FennenorSubTransport.Answered, startTs, journalConn).ConfigureAwait(false);
+                return await ConnectStoredAsync(fetcher, row, uuid, ux, subTransport ?? FennenorSubTransport.Answered, startTs, journalConn).ConfigureAwait(false);
 
             if (imported < 1)
             {
@@ -369,7 +369,7 @@ public sealed class FennenorFreshnessService
             AppEvents.ProfilesRefreshRequested.Publish();
             AppEvents.SubscriptionsRefreshRequested.Publish();
             return storedOn
-                ? FennenorFreshnessOutcome.Refreshed() with { SubTransport = fennenorSubWire, Conn = Line(storedOn, journalConn, "fresh", "ok", startTs) }
+                ? FennenorFreshnessOutcome.Refreshed() with { SubTransport = subTransport, Conn = Line(storedOn, journalConn, "fresh", "ok", startTs) }
                 : FennenorFreshnessOutcome.Refreshed();
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
@@ -686,8 +686,8 @@ public sealed class FennenorFreshnessService
 
             var hasRouting = json["routing"] is not null;
             // The alternative shape needs both route and dns. Route alone doesn't qualify.
-            var hasXrayRoute = json["route"] is not null && json["dns"] is not null;
-            if (hasRouting || hasXrayRoute)
+            var hasSingBoxRoute = json["route"] is not null && json["dns"] is not null;
+            if (hasRouting || hasSingBoxRoute)
             {
                 return true;
             }
@@ -872,7 +872,7 @@ public sealed class FennenorFreshnessService
         => _useStoredConnect() && fetcher.ReportsRoadTrust && fetcher.Origin is not null;
 
     private ISubBodyFetcher CurrentFetcher()
-        => _fetcher is FennenorProgramSubFetcher witness ? witness.Resolve() : _fetcher;
+        => _fetcher is FennenorProgramSubFetcher programFetcher ? programFetcher.Resolve() : _fetcher;
 
     internal static bool IsFennenorHost(string? host) =>
         Roads.FennenorBaked.OwnHosts.Any(h => host.Equals(h, StringComparison.OrdinalIgnoreCase));
@@ -928,9 +928,9 @@ public sealed class FennenorFreshnessService
 
     // First hyphenated digit run, "1" when there is none. Only EXACT number
     // equality is decidable -- never substring (Belize-1 must not match Belize-10).
-    private static string CountryPositionNumber(string text) => TrailingNumber(text) ?? "1";
+    private static string CountryPositionNumber(string text) => FirstHyphenNumber(text) ?? "1";
 
-    private static string? TrailingNumber(string text)
+    private static string? FirstHyphenNumber(string text)
     {
         // The first "-digits" that ends at a word boundary, for example "node-12a" has no match,
         // while "node-12 x" gives "12". Digits must follow a hyphen.

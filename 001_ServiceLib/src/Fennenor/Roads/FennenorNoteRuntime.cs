@@ -26,8 +26,8 @@ public static class FennenorNoteRuntime
     /// <summary>Builds the parts once while roads are on; returns null when they are off.</summary>
     public static FennenorNoteRuntimeParts EnsureCreated()
     {
-        Func<bool> charterOn = delegate { return FennenorRoadWorld.IsOn; };
-        return EnsureCreated(charterOn, BuildForTests ?? Build);
+        Func<bool> roadsOn = delegate { return FennenorRoadWorld.IsOn; };
+        return EnsureCreated(roadsOn, BuildForTests ?? Build);
     }
 
     public static void Start()
@@ -63,13 +63,13 @@ public static class FennenorNoteRuntime
     }
     private static FennenorNoteRuntimeParts Build()
     {
-        Func<bool> charterOn = delegate { return FennenorRoadWorld.IsOn; };
+        Func<bool> roadsOn = delegate { return FennenorRoadWorld.IsOn; };
         FennenorNoteService service = FennenorNoteService.CreateDefault();
         FennenorRoadBookSource books = new FennenorRoadBookSource(service, FennenorBaked.MainHost);
         // The transport reads NameTrustStrict through a delegate, so a later switch change takes
         // effect without rebuilding the parts.
         ServiceLib.Fennenor.Roads.FennenorRoadTransport ladderTransport = new ServiceLib.Fennenor.Roads.FennenorRoadTransport(ServiceLib.Fennenor.Roads.FennenorRoadTransportOptions.FromProfile(FennenorBaked.Trust, delegate { return FennenorRoadWorld.Switches.NameTrustStrict; }));
-        FennenorNoteLadder ladder = new FennenorNoteLadder(service, ladderTransport, FennenorBaked.MainHost, charterOn, null);
+        FennenorNoteLadder ladder = new FennenorNoteLadder(service, ladderTransport, FennenorBaked.MainHost, roadsOn, null);
         return new FennenorNoteRuntimeParts(service, books, ladder, ladderTransport);
     }
 }

@@ -63,11 +63,11 @@ public sealed class FennenorRoadTransport : IDisposable
         var isPublic = IsPublicRequest(request, path);
         // Public requests on a channel other than money may use a note-only road; any other
         // request needs a road listed for all uses.
-        var road1 = book.Find(road.Id, isPublic && channel != FennenorRoadChannel.Money
+        var bookRoad = book.Find(road.Id, isPublic && channel != FennenorRoadChannel.Money
             ? FennenorRoadUse.SignedOrPublic : FennenorRoadUse.All);
         // The second lookup only picks the message: the road exists but is limited to public
         // traffic, or it is missing from the book.
-        if (road1 is null)
+        if (bookRoad is null)
             throw book.Find(road.Id, FennenorRoadUse.SignedOrPublic) is not null
                 ? new InvalidOperationException(
                     $"road {road.Id} is note-only: it carries only GET /api/web/ping and GET /m/* without credentials (S1)")
@@ -80,11 +80,11 @@ public sealed class FennenorRoadTransport : IDisposable
             throw new InvalidOperationException("a money request never carries «Expect: 100-continue»");
 
         // The request's own authority is replaced by the road's before it can be sent.
-        var authority = $"{road1.Host ?? road1.Ip}:{road1.Port}";
+        var authority = $"{bookRoad.Host ?? bookRoad.Ip}:{bookRoad.Port}";
         // A Host header other than the road's authority would send a name different from the one
         // used for SNI and the certificate check; one that matches is removed below.
-        var author = request.Headers.Host;
-        if (author is not null && !string.Equals(author, authority, StringComparison.OrdinalIgnoreCase))
+        var hostHeader = request.Headers.Host;
+        if (hostHeader is not null && !string.Equals(hostHeader, authority, StringComparison.OrdinalIgnoreCase))
             throw new InvalidOperationException(
                 "a Host header must not replace the road's name (SNI, name check)");
         request.Headers.Host = null;
@@ -110,7 +110,7 @@ public sealed class FennenorRoadTransport : IDisposable
         if (mark is not null)
             request.Content = mark;
 
-        var lane = Acquire(book, road1, channel);
+        var lane = Acquire(book, bookRoad, channel);
         // The refusal count is taken before sending, so only refusals that happen during this
         // attempt are attributed to it.
         var refusalsBefore = lane.Trust.Refusals;
@@ -142,7 +142,7 @@ public sealed class FennenorRoadTransport : IDisposable
             msToHeaders = checked((long)Stopwatch.GetElapsedTime(attemptStart).TotalMilliseconds);
             await ReadBody(response, channel, path, sink, beforeRead, linked.Token).ConfigureAwait(false);
             return new FennenorRoadAttempt(
-                new FennenorRoadAttemptOrigin(road1, channel), response, headerStatus, null,
+                new FennenorRoadAttemptOrigin(bookRoad, channel), response, headerStatus, null,
                 sent.Value?.Started ?? true, false, false, lane.Trust.Class)
             { MsToHeaders = msToHeaders };
         }
@@ -155,7 +155,7 @@ public sealed class FennenorRoadTransport : IDisposable
             // User cancel wins over the deadline, which wins over the attempt's own limits.
             var userCancel = person.IsCancellationRequested;
             return new FennenorRoadAttempt(
-                new FennenorRoadAttemptOrigin(road1, channel), null, headerStatus, error,
+                new FennenorRoadAttemptOrigin(bookRoad, channel), null, headerStatus, error,
                 sent.Value?.Started ?? true, userCancel, !userCancel && deadline.IsCancellationRequested,
                 lane.Trust.Class, outcome, trust) { MsToHeaders = msToHeaders };
         }
