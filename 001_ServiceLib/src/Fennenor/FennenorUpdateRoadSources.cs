@@ -280,7 +280,7 @@ public sealed class FennenorUpdateRoadSources
         }
 
         // The plain mirrors use the address itself with no tunnel or road.
-        var direct = new FennenorUpdateRoute("direct", null);
+        var direct = new FennenorUpdateRoute(FennenorUpdateRoutes.DirectName, null);
         foreach (var url in urls)
         {
             if (url.IsNullOrEmpty() || ct.IsCancellationRequested)
@@ -406,7 +406,7 @@ public sealed class FennenorUpdateRoadSources
     private async Task<IReadOnlyList<FennenorUpdateRoute>> TunnelsAsync(CancellationToken ct)
     {
         // Only routes named "tunnel" are kept. An empty list skips the tunnel stage.
-        return (await _routes(ct).ConfigureAwait(false)).Where(r => r.Name == "tunnel").ToList();
+        return (await _routes(ct).ConfigureAwait(false)).Where(r => r.Name == FennenorUpdateRoutes.TunnelName).ToList();
     }
 
     private static HttpRequestMessage NewRequest(string path)
@@ -537,7 +537,7 @@ public sealed class FennenorUpdateRoadSources
             }
 
             // Port 443 is left out of the mirror road name, and any other port is kept.
-            var road = uri.Port == 443 ? $"M:{uri.Host}" : $"M:{uri.Host}:{uri.Port}";
+            var road = uri.Port == FennenorRoad.DefaultPort ? $"M:{uri.Host}" : $"M:{uri.Host}:{uri.Port}";
             _journal().Write("NET", new (string, object?)[]
             {
                 ("att", 1),

@@ -19,7 +19,7 @@ public static class FennenorCardStateResolver
         }
 
         var at = now ?? DateTimeOffset.UtcNow;
-        var planeBAlive = planeBExpire is > 0 and < 253402300799
+        var planeBAlive = planeBExpire is > 0 and < FennenorSubUserinfo.MaxRenderableEpochSeconds
             && DateTimeOffset.FromUnixTimeSeconds(planeBExpire.Value) > at;
         return state.Phase switch
         {

@@ -379,7 +379,7 @@ public sealed class FennenorSupportChatSession
     {
         if (!ShowsPictureInWindow(msg))
         {
-            return Task.FromResult(new FennenorChatMediaResult<T>(null, "off"));
+            return Task.FromResult(new FennenorChatMediaResult<T>(null, FennenorChatMediaRefusal.Off));
         }
         return _media!.LoadAsync(msg.MediaUrl, decode, ct);
     }

@@ -68,7 +68,7 @@ public sealed class FennenorFreshnessService
         FennenorDeviceId deviceId = new(configPath);
         FennenorApiClient api = FennenorApiClient.CreateDefault(new FennenorTokenStore(configPath), deviceId);
         FennenorAccountService account = FennenorAccountPlane.Shared(configPath);
-        FennenorServerSnapshot snapshot = new(Path.Combine(configPath, "fennenor_servers_snapshot.json"));
+        FennenorServerSnapshot snapshot = new(Path.Combine(configPath, FennenorServerSnapshot.FileName));
         return new FennenorFreshnessService(config, account, api,
             FennenorSubFetchers.ForProgram(), serverSnapshot: snapshot,
             useStoredConnect: () => FennenorRoadWorld.Switches.UseStoredConnect);
@@ -325,7 +325,7 @@ public sealed class FennenorFreshnessService
 
             // -2 from the import path falls back to the stored profiles when stored connect is on.
             // Without stored connect it counts as a failed import below.
-            if (imported == -2 && storedOn)
+            if (imported == FennenorSubOrigin.RefusedByOrigin && storedOn)
                 return await ConnectStoredAsync(fetcher, row, uuid, ux, subTransport ?? FennenorSubTransport.Answered, startTs, journalConn).ConfigureAwait(false);
 
             if (imported < 1)
@@ -928,7 +928,7 @@ public sealed class FennenorFreshnessService
 
     // First hyphenated digit run, "1" when there is none. Only EXACT number
     // equality is decidable -- never substring (Belize-1 must not match Belize-10).
-    private static string CountryPositionNumber(string text) => FirstHyphenNumber(text) ?? "1";
+    private static string CountryPositionNumber(string text) => FirstHyphenNumber(text) ?? FirstServerPosition;
 
     private static string? FirstHyphenNumber(string text)
     {

@@ -193,9 +193,9 @@ public static class FennenorUiJournal
     // Texts that do not come from resources, keyed by the id they are journalled under.
     private static readonly IReadOnlyDictionary<string, string> TextConstants = new Dictionary<string, string>(StringComparer.Ordinal)
     {
-        ["FennenorServerRefusal.ChargeUnknown"] = "Не удалось подтвердить оплату. Не платите ещё раз. Если деньги списались, а срок в профиле не обновился за 10 минут — напишите в поддержку.",
-        [$"{nameof(FennenorPurchaseService)}.{nameof(FennenorPurchaseService.QuickPayWait)}"] = "Прошлая оплата без перехода в банк ещё не подтверждена — не платите ещё раз. Если деньги списались, а срок в профиле не обновился за 10 минут — напишите в поддержку.",
-        ["FennenorSlotTopUpService.ChargeUnknown"] = "Не удалось подтвердить оплату. Не платите ещё раз. Если деньги списались, а места в профиле не добавились за 10 минут — напишите в поддержку.",
+        ["FennenorServerRefusal.ChargeUnknown"] = FennenorServerRefusal.ChargeUnknown,
+        [$"{nameof(FennenorPurchaseService)}.{nameof(FennenorPurchaseService.QuickPayWait)}"] = FennenorPurchaseService.QuickPayWait,
+        ["FennenorSlotTopUpService.ChargeUnknown"] = FennenorSlotTopUpService.ChargeUnknown,
     };
 
     // The ids whose text means the charge outcome is unknown.

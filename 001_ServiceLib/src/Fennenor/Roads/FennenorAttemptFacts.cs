@@ -111,7 +111,7 @@ public static class FennenorAttemptClassifier
                         MayHaveLeft: facts.HeadersSent),
 
                     HttpRequestError.SecureConnectionError => new FennenorAttemptVerdict(
-                        kind, Strike: true, "tls_other", null,
+                        kind, Strike: true, FennenorRoadIdentity.TlsOther, null,
                         MayHaveLeft: facts.HeadersSent),
 
                     HttpRequestError.ProxyTunnelError => new FennenorAttemptVerdict(

@@ -201,7 +201,7 @@ public sealed class FennenorNoteService
         verdict = FennenorNoteGate.Check(envelopeJson, _keys, Floor);
         if (!verdict.Ok)
             return new FennenorNoteAcceptOutcome(
-                verdict.Reason == "older_than_floor" ? FennenorNoteAcceptResult.Unchanged : FennenorNoteAcceptResult.Rejected,
+                verdict.Reason == FennenorNoteGate.OlderThanFloor ? FennenorNoteAcceptResult.Unchanged : FennenorNoteAcceptResult.Rejected,
                 verdict.Reason, null);
 
         lock (_gate)

@@ -12,7 +12,7 @@ namespace ServiceLib.Fennenor.Roads;
 /// </summary>
 public static class FennenorPaymentUrlRule
 {
-    private static readonly Lazy<IReadOnlyList<string>> _profileHosts = new Lazy<IReadOnlyList<string>>(delegate { return ParseHosts(FennenorBaked.ReadResource("Fennenor.Baked.trust.json")); });
+    private static readonly Lazy<IReadOnlyList<string>> _profileHosts = new Lazy<IReadOnlyList<string>>(delegate { return ParseHosts(FennenorBaked.ReadResource(FennenorBaked.TrustResourceName)); });
 
     internal static readonly IReadOnlyList<string> StoreConfirmationPaths = ["/checkout/payments/", "/api-pages/", "/payments/external/confirmation"];
     public static IReadOnlyList<string> ProfileHosts => _profileHosts.Value;

@@ -246,7 +246,7 @@ public sealed class FennenorRoadAttempt : IDisposable
     /// The verdict's outcome, with <c>tls_other</c> replaced by the refusal string when there is one.
     /// </summary>
     public string OutcomeOf(FennenorAttemptVerdict verdict) =>
-        verdict.Outcome == "tls_other" && Refusal is not null ? Refusal : verdict.Outcome;
+        verdict.Outcome == FennenorRoadIdentity.TlsOther && Refusal is not null ? Refusal : verdict.Outcome;
 
     /// <summary>Disposes the received response.</summary>
     public void Dispose() => Response?.Dispose();
