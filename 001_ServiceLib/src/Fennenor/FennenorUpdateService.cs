@@ -589,7 +589,7 @@ public sealed class FennenorUpdateService
         }
 
         // Four-component suffixes are dropped.
-        var packed = (long)major * ResponseCapBytes + (long)minor * 1000 + patch;
+        var packed = (long)major * 1_000_000 + (long)minor * 1000 + patch;
         // Major values above 2147 push the packed value past int.MaxValue and are refused here,
         // even though the component check allows up to 9999.
         if (packed > int.MaxValue)
