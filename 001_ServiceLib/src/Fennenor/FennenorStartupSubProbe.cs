@@ -111,8 +111,7 @@ public static class FennenorStartupSubProbe
     {
         try
         {
-            var flagOn = config?.UiItem?.FennenorUx?.UseSubUserinfo == true;
-            if (!flagOn)
+            if (config?.UiItem?.FennenorUx?.UseSubUserinfo != true)
             {
                 return FennenorStartupProbeOutcome.FlagOff;
             }

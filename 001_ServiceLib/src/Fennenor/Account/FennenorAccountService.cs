@@ -298,8 +298,7 @@ public sealed class FennenorAccountService
         try
         {
             // Only the identity and subscription fields are persisted to keep the on-disk data minimal.
-            var serializable = CardPart(me);
-            var json = JsonSerializer.SerializeToUtf8Bytes(serializable, FennenorApiClient.JsonOptions);
+            var json = JsonSerializer.SerializeToUtf8Bytes(CardPart(me), FennenorApiClient.JsonOptions);
             File.WriteAllBytes(_meCachePath, FennenorSecretProtector.Instance.Protect(json));
         }
         catch (Exception ex)

@@ -64,7 +64,7 @@ public static class FennenorChatPictureRules
 
         // Callers read refusal only when the result is null.
         refusal = null!;
-        return new FennenorChatPicture((byte[])body.ToArray(), type, width, height);
+        return new FennenorChatPicture(body.ToArray(), type, width, height);
     }
 
     /// <summary>The first bytes carry the real format. The system's decoders accept more than the

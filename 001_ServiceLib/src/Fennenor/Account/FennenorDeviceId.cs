@@ -144,8 +144,7 @@ public sealed class FennenorDeviceId
             }
 
             var encoded = Encoding.UTF8.GetBytes(value);
-            var protectedBytes = _protector.Protect(encoded);
-            File.WriteAllBytes(_filePath, protectedBytes);
+            File.WriteAllBytes(_filePath, _protector.Protect(encoded));
         }
         catch
         {

@@ -203,8 +203,7 @@ public sealed class FennenorPendingPaymentService
                 }
 
                 // An outcome that was never acknowledged is replayed; an unreadable one is cleared.
-                var replayable = TryReadUndelivered(fennenor, out var undelivered);
-                if (replayable)
+                if (TryReadUndelivered(fennenor, out var undelivered))
                 {
                     // The final true marks the replay as still needing a receipt, so
                     // AcknowledgeAnnouncementAsync clears it once it has been shown.
@@ -228,7 +227,7 @@ public sealed class FennenorPendingPaymentService
 
             // The replay goes out before any run starts, so it cannot overtake that run's own
             // outcome.
-            if ((object?)replay is not null)
+            if (replay is not null)
             {
                 AppEvents.FennenorPaymentWatchChanged.Publish(replay);
             }

@@ -144,8 +144,7 @@ public sealed class FennenorTokenStore
             Directory.CreateDirectory(dir);
         }
 
-        var protectedBytes = _protector.Protect(Encoding.UTF8.GetBytes(token));
-        File.WriteAllBytes(_filePath, protectedBytes);
+        File.WriteAllBytes(_filePath, _protector.Protect(Encoding.UTF8.GetBytes(token)));
     }
 
     private void ClearOnDisk()

@@ -41,10 +41,9 @@ public static class FennenorTrialExpiredPolicy
             return (null!, null);
         }
 
-        var newPrice = month.DiscountedPrice;
         // Prices are shown as stored, with no formatting; for example a discounted 199 against a
         // base of 299 gives "199 ₽" and a struck-through "299 ₽".
-        if (newPrice is not { } discounted)
+        if (month.DiscountedPrice is not { } discounted)
         {
             return ($"{month.BasePrice} ₽", null);
         }
