@@ -5,7 +5,7 @@ using ServiceLib.Fennenor.Account.Models;
 namespace ServiceLib.Fennenor.Account;
 
 /// <summary>
-/// Orchestrates the server Account screen data flow: device auth → GET /v1/me → account state.
+/// Orchestrates the server Account screen data flow: device auth → GET /api/web/me → account state.
 /// Also owns the central unauthorized → clear token → re-auth flow.
 ///
 /// Kept UI-free and ReactiveUI-free on purpose: <see cref="AccountState"/>-shaped values are
@@ -45,7 +45,7 @@ public sealed class FennenorAccountService
     }
 
     /// <summary>
-    /// Start sequence on Account open: ensure a device token, then GET /v1/me.
+    /// Start sequence on Account open: ensure a device token, then GET /api/web/me.
     /// Authorization failures and offline/timeout are reported as distinct states so the UI can show the
     /// matching message.
     /// </summary>
@@ -71,7 +71,7 @@ public sealed class FennenorAccountService
         }
     }
 
-    /// <summary>Poll step: only /v1/me (see <see cref="OfflineOrError"/>).</summary>
+    /// <summary>Poll step: only /api/web/me (see <see cref="OfflineOrError"/>).</summary>
     public async Task<AccountState> RefreshMeAsync(CancellationToken cancellationToken = default)
     {
         try
@@ -85,7 +85,7 @@ public sealed class FennenorAccountService
     }
 
     /// <summary>
-    /// Activates a connection code via the API, then re-fetches /v1/me so the card reflects the
+    /// Activates a connection code via the API, then re-fetches /api/web/me so the card reflects the
     /// newly linked subscription.
     /// </summary>
     /// <remarks>
@@ -166,7 +166,7 @@ public sealed class FennenorAccountService
     }
 
     /// <summary>
-    /// Toggles automatic card renewal via the API, then re-fetches /v1/me so the card reflects
+    /// Toggles automatic card renewal via the API, then re-fetches /api/web/me so the card reflects
     /// the change. Returns a UI-ready network error text when the request fails.
     /// </summary>
     public async Task<AutoRenewToggleResult> ToggleAutoRenewAsync(bool enabled,
@@ -184,7 +184,7 @@ public sealed class FennenorAccountService
             }
 
             // As with activation, the toggle counts as successful once the API answered, even if
-            // the follow-up /v1/me only yields an offline or error state.
+            // the follow-up /api/web/me only yields an offline or error state.
             var state = await RefreshMeAsync(cancellationToken).ConfigureAwait(false);
             return AutoRenewToggleResult.Success(state);
         }
@@ -212,8 +212,8 @@ public sealed class FennenorAccountService
     }
 
     /// <summary>
-    /// Central unauthorized handling: when /v1/me reports error "unauthorized",
-    /// clear the token and re-auth once, then retry /v1/me.
+    /// Central unauthorized handling: when /api/web/me reports error "unauthorized",
+    /// clear the token and re-auth once, then retry /api/web/me.
     /// </summary>
     private async Task<AccountState> LoadMeWithUnauthorizedRetryAsync(CancellationToken cancellationToken)
     {
@@ -282,7 +282,7 @@ public sealed class FennenorAccountService
     };
 
     /// <summary>
-    /// Persists the card part of the last good /v1/me for the offline fallback
+    /// Persists the card part of the last good /api/web/me for the offline fallback
     /// (see <see cref="OfflineOrError"/>). The blob is protected with <see cref="FennenorSecretProtector"/>,
     /// the same at-rest model as the token store.
     /// </summary>

@@ -9,7 +9,7 @@ using System.Net.Sockets;
 /// </summary>
 /// <param name="Error">The exception that ended the attempt, or <c>null</c> when a response arrived.</param>
 /// <param name="Status">The HTTP status code, or <c>null</c> when none produced a response.</param>
-/// <param name="HeadersSent">Whether a response message's header block had arrived by the time the attempt ended.</param>
+/// <param name="HeadersSent">Whether the request headers were sent by the time the attempt ended.</param>
 /// <param name="OwnDeadlineFired">The per-call linked timeout source fired.</param>
 /// <param name="CallerCancelled">The caller's token was cancelled.</param>
 public sealed record FennenorAttemptFacts(

@@ -70,12 +70,12 @@ public sealed class FennenorRoadTransport : IDisposable
         if (bookRoad is null)
             throw book.Find(road.Id, FennenorRoadUse.SignedOrPublic) is not null
                 ? new InvalidOperationException(
-                    $"road {road.Id} is note-only: it carries only GET /api/web/ping and GET /m/* without credentials (S1)")
+                    $"road {road.Id} is note-only: it carries only GET /api/web/ping and GET /m/* without credentials")
                 : new ArgumentException($"road {road.Id} is not in the book", nameof(road));
         if (channel == FennenorRoadChannel.Note &&
             (!isPublic || request.Method != HttpMethod.Get || path != ManifestPath))
             throw new InvalidOperationException(
-                $"the note channel carries only GET {ManifestPath} without credentials (S2)");
+                $"the note channel carries only GET {ManifestPath} without credentials");
         if (channel == FennenorRoadChannel.Money && request.Headers.ExpectContinue == true)
             throw new InvalidOperationException("a money request never carries «Expect: 100-continue»");
 
