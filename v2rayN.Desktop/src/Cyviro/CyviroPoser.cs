@@ -224,8 +224,8 @@ public static class CyviroPoser
 
         ArmPose ArmOf(double sg, double deg, double ext, double grip, double elb, double wr)
         {
-            // Normalises the angle to -180..180; below -4 marks the arm as small. For example, 350
-            // becomes -10, so it is small.
+            // Normalises the angle to -180..180; below -4 marks the arm as drawn in front of the
+            // body. For example, 350 becomes -10, so it is in front.
             var front = (((deg % 360) + 540) % 360) - 180 < -4;
             var a = CyviroGeom.ArmGeom(sg, deg, ext, ty, elb);
             var sx = a.Sx + sh; var sy = a.Sy;
